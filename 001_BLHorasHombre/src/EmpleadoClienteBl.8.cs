@@ -1,0 +1,212 @@
+namespace BL.HorasHombre
+{
+    #region
+    using PPE.Utils;
+    using System;
+    using System.Collections.Generic;
+    using DAL;
+    using MySql.Data.MySqlClient;
+    using System.Linq;
+    using Dynamic = System.Dynamic;
+
+    #endregion
+
+    /// <summary>
+    /// Seccion: Reporte SuperAdministrador
+    /// Descripción: contiene la funciónes que me permiten realizar operaciones aplicadas para los reportes del super administrador en la base de datos.
+    /// </summary>
+    public class EmpleadoClienteBl
+    {
+        #region Metodo obtener
+
+        /// <summary>
+        ///  Metodo para realizar la consulta de registros en tablas
+        /// </summary>
+        /// <param name="fecha"> filtro a nivel de fecha</param>
+        /// <param name="datos"> datos de los usarios realizado numero de registros</param>
+        /// <returns> datos de la transaccion</returns>
+        public Transaction ReporteTablaCliente<T, E, Z>(string fecha, long empresaId, List<long> datos, RequestDT request) where Z : new()
+        {
+            Transaction transaction = new Transaction();
+            MySqlConnection mySqlConnection = new MySqlConnection();
+            try
+            {
+                mySqlConnection = AccesoBaseDatos.AbrirConexion();
+                // User ids are sent as one comma-separated string for FIND_IN_SET; an empty list
+                // matches no rows.
+                var consultaDatosUsuarios = string.Join(",", datos);
+
+                string consultaConteo = "select  count( gesUsuarioId) ";
+                string consultaFrom = " FROM hoh_actividad hh  LEFT JOIN ges_empresas cli on hh.GesEmpresaId = cli.Id ";
+                string consultaWhere = " WHERE hh.Estado=1 AND FIND_IN_SET(hh.GesUsuarioId, @Usuarios)";
+
+
+                // With empresaId 0 the count and the detail only take work that has no company;
+                // otherwise only that company. Both ranges run from the given date to the last day
+                // of its month, so @Fecha must be in dd/mm/yyyy.
+                consultaWhere += (empresaId == 0)
+                                ? " AND hh.GesEmpresaId is null  AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha,'%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha,'%d/%m/%Y')) "
+                                : " AND hh.GesEmpresaId = @EmpresaId AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha,'%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha,'%d/%m/%Y')) ";
+
+                var consulInicial = consultaConteo + " " + consultaFrom + " " + consultaWhere;
+
+                var habilitadosPortal = new List<E>();
+                var empleadosSalarios = new List<T>();
+                var subTotal = 0.00f;
+
+                int records;
+                using (var miComando = mySqlConnection.CreateCommand())
+                {
+                    miComando.CommandText = consulInicial;
+                    miComando.Prepare();
+
+                    miComando.Parameters.AddWithValue("@EmpresaId", empresaId);
+                    miComando.Parameters.AddWithValue("@Fecha", fecha);
+                    miComando.Parameters.AddWithValue("@Usuarios", consultaDatosUsuarios);
+
+                    // The count decides whether the detail and salary queries run at all and is
+                    // returned as RecordsTotal.
+                    records = int.Parse(miComando.ExecuteScalar().ToString());
+                }
+
+                // With no records both lists stay empty and an empty OK result is returned.
+                if (records > 0)
+                {
+                    string consultaSql = " select cli.NombreComercial as Empresa,hh.GesEmpresaId as EmpresaId,GesUsuarioId as UsuarioId,";
+                    consultaSql += "cast(sum((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)) AS DECIMAL(4, 1)) as Horas  ";
+                    consultaSql += " FROM hoh_actividad hh   LEFT JOIN ges_clientes cli on hh.GesClienteId = cli.Id  ";
+                    consultaSql += " WHERE hh.Estado = 1 AND FIND_IN_SET(hh.GesUsuarioId, @Usuarios)  ";
+
+                    consultaSql += (empresaId == 0)
+                                ? " AND hh.GesEmpresaId is null  AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha,'%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha,'%d/%m/%Y')) "
+                                : " AND hh.GesEmpresaId = @EmpresaId AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha,'%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha,'%d/%m/%Y')) ";
+
+                    consultaSql += " group by gesClienteId, GesUsuarioId ";
+                    using (var miComando = mySqlConnection.CreateCommand())
+                    {
+                        miComando.CommandText = consultaSql;
+                        miComando.Prepare();
+                        miComando.Parameters.AddWithValue("@EmpresaId", empresaId);
+                        miComando.Parameters.AddWithValue("@Fecha", fecha);
+                        miComando.Parameters.AddWithValue("@Usuarios", consultaDatosUsuarios);
+                        using (var reader = miComando.ExecuteReader())
+                        {
+                            // The hours query groups by client and user, so one row per client per
+                            // employee; its Horas is summed per pair and cast to DECIMAL(4,1).
+                            habilitadosPortal = PPE.Utils.Utils.AutoMapperList<E>(reader);
+                        }
+                    }
+
+                    // The wage per hour is the latest salary row's base pay plus bonuses and other
+                    // items divided by 240, e.g. 2,400,000 / 240 = 10,000 per hour. Rows are
+                    // grouped by emp.GesEmpresaId, which is returned under the alias UsuarioId and
+                    // matched against the hours rows below.
+                    consultaSql = " SELECT ((SELECT SUM(sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
+                       " FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  " +
+                       " WHERE FIND_IN_SET(us.Id, @Usuarios) " +
+                       " GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId;";
+
+                    using (var miComando = mySqlConnection.CreateCommand())
+                    {
+                        miComando.CommandText = consultaSql;
+                        miComando.Prepare();
+                        miComando.Parameters.AddWithValue("@Usuarios", consultaDatosUsuarios);
+                        using (var reader = miComando.ExecuteReader())
+                        {
+                            empleadosSalarios = PPE.Utils.Utils.AutoMapperList<T>(reader);
+                        }
+                    }
+
+
+                }
+
+                var listaCang = new List<Z>();
+                foreach (var hab in habilitadosPortal)
+                {
+                    dynamic habb = hab;
+                    foreach (var sal in empleadosSalarios)
+                    {
+                        dynamic sall = sal;
+                        // Only hours rows whose UsuarioId equals a salary row's UsuarioId are
+                        // costed; rows with no match are dropped from the totals and from
+                        // subTotal.
+                        if (habb.UsuarioId == sall.UsuarioId)
+                        {
+                            bool existe = false;
+                            foreach (var can in listaCang)
+                            {
+                                dynamic canp = can;
+                                // Rows are merged by client name, not by id, so two clients with
+                                // the same NombreComercial fall into one entry, and each entry
+                                // keeps the EmpresaId of the first row that created it.
+                                if (habb.Empresa == canp.Empresa)
+                                {
+                                    existe = true;
+                                    // subTotal grows once per matched pair, so if several salary
+                                    // rows match one hours row its hours count more than once.
+                                    subTotal += habb.Horas;
+                                    canp.Valor += habb.Horas * sall.Valor;
+                                    canp.Horas += habb.Horas;
+                                    break;
+                                }
+                            }
+
+                            if (!existe)
+                            {
+                                subTotal += habb.Horas;
+                                // Z is built by reflection and must have public settable Empresa,
+                                // Valor, Horas and EmpresaId properties whose types accept the
+                                // assigned values, or SetValue throws and the whole report fails.
+                                Z canton = new Z();
+                                var propiedad = typeof(Z).GetProperty("Empresa");
+                                propiedad.SetValue(canton, habb.Empresa);
+                                propiedad = typeof(Z).GetProperty("Valor");
+                                propiedad.SetValue(canton, habb.Horas * sall.Valor);
+                                propiedad = typeof(Z).GetProperty("Horas");
+                                propiedad.SetValue(canton, habb.Horas);
+                                propiedad = typeof(Z).GetProperty("EmpresaId");
+                                propiedad.SetValue(canton, habb.EmpresaId);
+                                listaCang.Add(canton);
+                            }
+
+                        }
+                    }
+                }
+
+
+                // Porcentaje
+                foreach (var lista in listaCang)
+                {
+                    dynamic listaa = lista;
+                    // Each client's share of the summed hours, e.g. 30 of 120 hours gives 25. When
+                    // subTotal is zero the list is empty, so this division does not run.
+                    float porcentaje = ((listaa.Horas * 100) / subTotal);
+                    listaa.Porcentaje = porcentaje;
+                }
+
+
+                transaction = new Transaction
+                {
+                    Result = listaCang,
+                    RecordsTotal = records,
+                    State = TransactionState.OK
+                };
+            }
+            catch (Exception ex)
+            {
+                // On any failure the transaction keeps its default state and carries only the
+                // exception message.
+                transaction.Message = ex.Message;
+            }
+            finally
+            {
+                // The connection is closed here on both success and failure.
+                AccesoBaseDatos.CerrarConexion(mySqlConnection);
+            }
+
+            return transaction;
+        }
+
+    }
+    #endregion
+}
