@@ -40,7 +40,7 @@ namespace BL.HorasHombre
                     }
                 }
                 transaccion.Result = listaMetas;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {

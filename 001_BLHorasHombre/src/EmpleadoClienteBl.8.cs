@@ -189,7 +189,7 @@ namespace BL.HorasHombre
                 {
                     Result = listaCang,
                     RecordsTotal = records,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception ex)

@@ -73,7 +73,7 @@ namespace BL.Parametrizacion
 
                 t.Result = entidad;
                 t.RecordsTotal = recordsTotal;
-                t.State = TransactionState.OK;
+                t.State = TransactionState.Ok;
             }
             catch (Exception e)
             {
@@ -159,7 +159,7 @@ namespace BL.Parametrizacion
                     // default state with no message.
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        t.State = TransactionState.OK;
+                        t.State = TransactionState.Ok;
                         t.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -199,7 +199,7 @@ namespace BL.Parametrizacion
                         row = Utils.AutoMapper<T>(dr);
                     }
                     t.Result = row;
-                    t.State = TransactionState.OK;
+                    t.State = TransactionState.Ok;
                 }
             }
             catch (Exception e)
@@ -248,7 +248,7 @@ namespace BL.Parametrizacion
                     // as a failure.
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        t.State = TransactionState.OK;
+                        t.State = TransactionState.Ok;
                         t.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -286,7 +286,7 @@ namespace BL.Parametrizacion
                         row = Utils.AutoMapperList<T>(dr);
                     }
                     t.Result = row;
-                    t.State = TransactionState.OK;
+                    t.State = TransactionState.Ok;
                 }
             }
             catch (Exception e)

@@ -69,7 +69,7 @@ namespace BL.Parametrizacion
                 {
                     Result = lista,
                     RecordsTotal = resultado,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception ex)
@@ -103,7 +103,7 @@ namespace BL.Parametrizacion
                 }
 
                 ts.Result = lista;
-                ts.State = TransactionState.OK;
+                ts.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {
@@ -145,7 +145,7 @@ namespace BL.Parametrizacion
 
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        ts.State = TransactionState.OK;
+                        ts.State = TransactionState.Ok;
                         ts.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -184,7 +184,7 @@ namespace BL.Parametrizacion
                     ts = new Transaction()
                     {
                         Result = obj,
-                        State = TransactionState.OK
+                        State = TransactionState.Ok
                     };
                 }
             }
@@ -236,7 +236,7 @@ namespace BL.Parametrizacion
 
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        ts.State = TransactionState.OK;
+                        ts.State = TransactionState.Ok;
                         ts.Message = "Transacción finalizada correctamente.";
                     }
                 }

@@ -45,7 +45,7 @@ namespace BL.Parametrizacion
                     objListResult = ADB.QueryList<T>(sqlInstructionContent, args);
                 }
 
-                result = new Transaction { Result = objListResult, RecordsTotal = count, State = TransactionState.OK };
+                result = new Transaction { Result = objListResult, RecordsTotal = count, State = TransactionState.Ok };
             }
             catch (Exception ex)
             {
@@ -66,7 +66,7 @@ namespace BL.Parametrizacion
                 oTransaction = new Transaction
                 {
                     Result = objResult,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                 };
             }
             catch (Exception ex)
@@ -108,7 +108,7 @@ namespace BL.Parametrizacion
                 oTransaction = new Transaction
                 {
                     Result = id,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                     Message = "Creación tipo de documentos exitoso.",
                 };
 
@@ -180,7 +180,7 @@ namespace BL.Parametrizacion
                 oTransaction = new Transaction
                 {
                     Result = id,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                     Message = "Edición tipo de documentos exitoso.",
                 };
             }

@@ -206,7 +206,7 @@ namespace BL.Trafico
                 // any step throws, State keeps its default and Message holds the exception text.
                 // Because the update runs last, a task is marked read only when all reads before
                 // it succeeded.
-                result.State = TransactionState.OK;
+                result.State = TransactionState.Ok;
             }
             catch (Exception e)
             {

@@ -73,7 +73,7 @@ namespace BL.Prueba
                 var id = ADB.Insert(query1, param1, trx);
 
                 //Realizacion de Update
-                var query2 = "UPDATE par_paises_ SET Nombre = @Nombre WHERE Id = @Id";
+                var query2 = "UPDATE par_paises SET Nombre = @Nombre WHERE Id = @Id";
                 // The Id is the value returned by the insert above, so the update targets the row
                 // created in this same transaction.
                 var param2 = new { Nombre = "PruebaORM2", Id = id };

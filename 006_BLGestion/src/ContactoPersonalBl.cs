@@ -44,7 +44,7 @@ namespace BL.Gestion
                 {
                     Result = result,
                     RecordsTotal = recordsTotal,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                 };
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace BL.Gestion
                 transaccion = new Transaction
                 {
                     Result = id,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                     Message = "Creación de contacto exitoso"
                 };
             }
@@ -145,7 +145,7 @@ namespace BL.Gestion
                 transaccion = new Transaction
                 {
                     Result = result,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                 };
             }
             catch (Exception ex)
@@ -207,7 +207,7 @@ namespace BL.Gestion
                 transaccion = new Transaction
                 {
                     Result = result,
-                    State = TransactionState.OK,
+                    State = TransactionState.Ok,
                     Message = "Edición de contacto exitoso"
                 };
             }

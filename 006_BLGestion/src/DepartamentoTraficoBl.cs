@@ -56,7 +56,7 @@ namespace BL.Gestion
                             lista = Utils.AutoMapperList<T>(reader);
                     }
                 }
-                transaccion = new Transaction() { Result = lista, RecordsTotal = reccount, State = TransactionState.ok };
+                transaccion = new Transaction() { Result = lista, RecordsTotal = reccount, State = TransactionState.Ok };
                 /// #Fin
             }
             catch (Exception e)
@@ -78,7 +78,7 @@ namespace BL.Gestion
             {
 
                 /// #Validaciones
-                if (ExisteNombre(model.Nombre)) { return new Transaction() { Message = "Este Nombre ya se encuentra registrado.", State = TransactionState.error }; }
+                if (ExisteNombre(model.Nombre)) { return new Transaction() { Message = "Este Nombre ya se encuentra registrado.", State = TransactionState.Error }; }
                 cnn = AccesoBaseDatos.AbrirConexion();
                 /// # Guarda el departamento
                 string sql = "INSERT INTO ges_deptos_trafico (Nombre) VALUES (@Nombre)";
@@ -89,7 +89,7 @@ namespace BL.Gestion
                     cmd.Parameters.AddWithValue("@Nombre", model.Nombre);
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        transaccion.State = TransactionState.ok;
+                        transaccion.State = TransactionState.Ok;
                         transaccion.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -123,7 +123,7 @@ namespace BL.Gestion
                     using (MySqlDataReader mDataReader = cmd.ExecuteReader())
                         resultado = Utils.AutoMapper<T>(mDataReader);
                     transaccion.Result = resultado;
-                    transaccion.State = TransactionState.ok;
+                    transaccion.State = TransactionState.Ok;
                 }
             }
             catch (Exception e)
@@ -145,7 +145,7 @@ namespace BL.Gestion
             {
 
                 /// #Validaciones
-                if (ExisteNombre(model.Nombre, model.Id)) { return new Transaction() { Message = "Este Nombre ya se encuentra registrado.", State = TransactionState.error }; }
+                if (ExisteNombre(model.Nombre, model.Id)) { return new Transaction() { Message = "Este Nombre ya se encuentra registrado.", State = TransactionState.Error }; }
                 cnn = AccesoBaseDatos.AbrirConexion();
                 /// # Guarda el departamento
                 string sql = "UPDATE ges_deptos_trafico SET Nombre = @Nombre, Estado = @Estado WHERE Id = @Id";
@@ -158,7 +158,7 @@ namespace BL.Gestion
                     cmd.Parameters.AddWithValue("@Id", model.Id);
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        transaccion.State = TransactionState.ok;
+                        transaccion.State = TransactionState.Ok;
                         transaccion.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -246,7 +246,7 @@ namespace BL.Gestion
                 }
                 transaccion.Result = lista;
                 transaccion.RecordsTotal = reccount;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
                 /// #Fin
             }
             catch (Exception e)
@@ -267,7 +267,7 @@ namespace BL.Gestion
             try
             {
                 var data = ADB.QueryList<T>(sql, null);
-                transaction.State = TransactionState.ok;
+                transaction.State = TransactionState.Ok;
                 transaction.Result = data;
 
             }
@@ -320,7 +320,7 @@ namespace BL.Gestion
                 }
                 transaccion.Result = lista;
                 transaccion.RecordsTotal = reccount;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
                 /// #Fin
             }
             catch (Exception e)
@@ -375,7 +375,7 @@ namespace BL.Gestion
                 }
                 transaccion.Result = lista;
                 transaccion.RecordsTotal = reccount;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
                 /// #Fin
             }
             catch (Exception e)
@@ -431,7 +431,7 @@ namespace BL.Gestion
                 }
                 transaccion.Result = lista;
                 transaccion.RecordsTotal = reccount;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
                 /// #Fin
             }
             catch (Exception e)
@@ -463,7 +463,7 @@ namespace BL.Gestion
                         data = Utils.AutoMapperList<T>(reader);
                 }
                 transaccion.Result = data;
-                transaccion.State = TransactionState.ok;
+                transaccion.State = TransactionState.Ok;
                 /// #Fin
             }
             catch (Exception e)

@@ -75,7 +75,7 @@ namespace BL.Gestion
                 }
                 else
                 {
-                    transaction.State = TransactionState.SUCCESS;
+                    transaction.State = TransactionState.Success;
                 }
             }
             catch (Exception e)

@@ -68,7 +68,7 @@ namespace BL.Gestion
 
                 // State is set only when both update and fallback creation finish without
                 // throwing; otherwise it keeps its default and only Message is filled.
-                transaction.State = TransactionState.commited;
+                transaction.State = TransactionState.Commited;
             }
             catch (Exception ex)
             {

@@ -56,7 +56,7 @@ namespace BL.Gestion {
                 response = new Transaction {
                     Result = result,
                     RecordsTotal = recordsFiltered,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             } catch (Exception ex) {
                 response.Message = ex.Message;
@@ -89,7 +89,7 @@ namespace BL.Gestion {
                     command.Parameters.AddWithValue("@TipoId", model.TipoId);
 
                     if (command.ExecuteNonQuery() > 0) {
-                        response.State = TransactionState.OK;
+                        response.State = TransactionState.Ok;
                         response.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -122,7 +122,7 @@ namespace BL.Gestion {
 
                 response = new Transaction {
                     Result = result,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             } catch (Exception ex) {
                 response.Message = ex.Message;
@@ -156,7 +156,7 @@ namespace BL.Gestion {
                     command.Parameters.AddWithValue("@Id", model.Id);
 
                     if (command.ExecuteNonQuery() > 0) {
-                        response.State = TransactionState.OK;
+                        response.State = TransactionState.Ok;
                         response.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -229,7 +229,7 @@ namespace BL.Gestion {
                     command.Parameters.AddWithValue("@Id", id);
 
                     if (command.ExecuteNonQuery() > 0) {
-                        response.State = TransactionState.OK;
+                        response.State = TransactionState.Ok;
                         response.Message = "Transacción finalizada correctamente.";
                     }
                 }

@@ -95,7 +95,7 @@ namespace BL.Gestion
                 int total = ADB.Query<int>(sqlCount, Param);
                 //Consultamos los registros paginados
                 List<T> listado = ADB.QueryList<T>(sqlFormat, Param);
-                transaction.State = TransactionState.SUCCESS;
+                transaction.State = TransactionState.Success;
                 transaction.Result = listado;
                 transaction.RecordsTotal = total;
             }

@@ -34,7 +34,7 @@ namespace BL.Gestion
                 }
                 response.RecordsTotal = recordsTotal;
                 response.Result = list;
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {
@@ -58,7 +58,7 @@ namespace BL.Gestion
 
                 ADB.Insert(cmd, parametros);
                 response.Message = "Transacción finalizada correctamente";
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (System.Exception ex)
             {
@@ -76,7 +76,7 @@ namespace BL.Gestion
 
                 ADB.Update(cmd, parametros);
                 response.Message = "Transacción finalizada correctamente";
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (System.Exception ex)
             {
@@ -110,7 +110,7 @@ namespace BL.Gestion
                 response = new Transaction()
                 {
                     Result = data,
-                    State = TransactionState.ok
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace BL.Gestion
 
                 response.RecordsTotal = recordsTotal;
                 response.Result = list;
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace BL.Gestion
 
                 ADB.Insert(cmd, parametros);
                 response.Message = "Transacción finalizada correctamente";
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (System.Exception ex)
             {
@@ -80,7 +80,7 @@ namespace BL.Gestion
 
                 ADB.Update(cmd, parametros);
                 response.Message = "Transacción finalizada correctamente";
-                response.State = TransactionState.ok;
+                response.State = TransactionState.Ok;
             }
             catch (System.Exception ex)
             {
@@ -114,7 +114,7 @@ namespace BL.Gestion
                 response = new Transaction()
                 {
                     Result = data,
-                    State = TransactionState.ok
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception ex)

@@ -49,7 +49,7 @@ namespace BL.Gestion
                     }
                 }
 
-                rsT = new Transaction() { Result = result, RecordsTotal = recordsTotal, State = TransactionState.OK };
+                rsT = new Transaction() { Result = result, RecordsTotal = recordsTotal, State = TransactionState.Ok };
 
             }
             catch (Exception ex)
@@ -136,7 +136,7 @@ namespace BL.Gestion
                     }
                 }
 
-                rsT = new Transaction() { Result = result, RecordsTotal = recordsTotal, State = TransactionState.OK };
+                rsT = new Transaction() { Result = result, RecordsTotal = recordsTotal, State = TransactionState.Ok };
 
             }
             catch (Exception ex)
@@ -202,7 +202,7 @@ namespace BL.Gestion
 
                         if (cmd.ExecuteNonQuery() > 0)
                         {
-                            rsT.State = TransactionState.OK;
+                            rsT.State = TransactionState.Ok;
                             rsT.Message = "Transacción finalizada correctamente.";
                         }
                     }
@@ -239,7 +239,7 @@ namespace BL.Gestion
                         item = Utils.AutoMapper<T>(reader);
                     }
 
-                    rsT = new Transaction() { Result = item, State = TransactionState.OK };
+                    rsT = new Transaction() { Result = item, State = TransactionState.Ok };
                 }
             }
             catch (Exception ex)
@@ -278,7 +278,7 @@ namespace BL.Gestion
 
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        rsT.State = TransactionState.OK;
+                        rsT.State = TransactionState.Ok;
                         rsT.Message = "Transacción finalizada correctamente.";
                     }
                 }

@@ -78,7 +78,7 @@ namespace BL.Gestion
                     resp = DAL.ADB.QueryList<T>(Query, Param);
                 }
 
-                transaction = new PPE.Utils.Transaction { Result = resp, RecordsTotal = total, State = PPE.Utils.TransactionState.SUCCESS };
+                transaction = new PPE.Utils.Transaction { Result = resp, RecordsTotal = total, State = PPE.Utils.TransactionState.Success };
             }
             catch (Exception ex)
             {

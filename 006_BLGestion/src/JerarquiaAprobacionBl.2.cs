@@ -206,7 +206,7 @@ namespace BL.Gestion {
                     // and every insert succeeded.
                     ADB.Commit(tranDb);
 
-                    transaction.State = TransactionState.OK;
+                    transaction.State = TransactionState.Ok;
                     transaction.Message = "Transacción finalizada correctamente.";
                 }
                 catch (Exception) {

@@ -87,7 +87,7 @@ namespace BL.Gestion
                 {
                     Result= user,
                     RecordsTotal = recordsTotal,
-                    State = TransactionState.ok
+                    State = TransactionState.Ok
                 };
                 
             }
@@ -196,7 +196,7 @@ namespace BL.Gestion
                     transaction.Commit();
 
                     result.Message = "Transacción realizada correctamente.";
-                    result.State = TransactionState.ok;
+                    result.State = TransactionState.Ok;
                 }
                 catch (Exception)
                 {
@@ -253,7 +253,7 @@ namespace BL.Gestion
                 }
 
                 result.Result = archivo;
-                result.State = TransactionState.ok;
+                result.State = TransactionState.Ok;
             }
             catch (Exception e)
             {
@@ -296,7 +296,7 @@ namespace BL.Gestion
 
                 // Reported as ok even when no row has this id, since the affected-row count is not
                 // checked.
-                result.State = TransactionState.ok;
+                result.State = TransactionState.Ok;
                 result.Message = "Transacción finalizada correctamente.";
             }
             catch (Exception e)

@@ -55,7 +55,7 @@ namespace BL.Gestion
                 });
 
                 transaction.Message = "Transacción finalizada correctamente";
-                transaction.State = TransactionState.OK;
+                transaction.State = TransactionState.Ok;
             }
             catch (Exception e)
             {

@@ -48,7 +48,7 @@ namespace BL.Gestion
                     }
                 }
 
-                transaccion.State = TransactionState.OK;
+                transaccion.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {

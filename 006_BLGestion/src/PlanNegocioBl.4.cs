@@ -35,7 +35,7 @@ namespace BL.Gestion
                 if (existe > 0)
                 {
                     transaction.Message = "Ya se encuentra registrado un plan de negocio para el año seleccionado. Verifique e intente nuevamente";
-                    transaction.State = TransactionState.ERROR;
+                    transaction.State = TransactionState.Error;
 
                     ADB.Rollback(conn);
                     return transaction;
@@ -64,7 +64,7 @@ namespace BL.Gestion
                     transaction = new Transaction
                     {
                         Message = "No fue posible actualizar el plan de negocio. Verifique e intente nuevamente",
-                        State = TransactionState.ERROR
+                        State = TransactionState.Error
                     };
 
                     ADB.Rollback(conn);
@@ -72,7 +72,7 @@ namespace BL.Gestion
 
                 }
 
-                transaction.State = TransactionState.OK;
+                transaction.State = TransactionState.Ok;
                 transaction.Result = model.DetallePlan.Id;
 
                 //Ahora vamos a editar mensualmente el plan de negocio
@@ -80,10 +80,10 @@ namespace BL.Gestion
 
                 // The monthly edit runs on the same connection, so rolling back here also undoes
                 // the header update.
-                if (queryPlanMensualEditar.State == TransactionState.ERROR)
+                if (queryPlanMensualEditar.State == TransactionState.Error)
                 {
                     transaction.Message = queryPlanMensualEditar.Message;
-                    transaction.State = TransactionState.ERROR;
+                    transaction.State = TransactionState.Error;
 
                     ADB.Rollback(conn);
                     return transaction;
@@ -93,10 +93,10 @@ namespace BL.Gestion
                 // same transaction.
                 var queryRecursoMensualEditar = this.EditarPlanRecursos(model.DetallePlan.Id, model, conn) as Transaction;
 
-                if (queryRecursoMensualEditar.State == TransactionState.ERROR)
+                if (queryRecursoMensualEditar.State == TransactionState.Error)
                 {
                     transaction.Message = queryRecursoMensualEditar.Message;
-                    transaction.State = TransactionState.ERROR;
+                    transaction.State = TransactionState.Error;
 
                     ADB.Rollback(conn);
                     return transaction;
@@ -106,7 +106,7 @@ namespace BL.Gestion
                 // succeeded.
                 ADB.Commit(conn);
 
-                transaction = new Transaction { Message = "Edición del plan de negocio exitoso", State = TransactionState.OK };
+                transaction = new Transaction { Message = "Edición del plan de negocio exitoso", State = TransactionState.Ok };
             }
             catch (Exception e)
             {

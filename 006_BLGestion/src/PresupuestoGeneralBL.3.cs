@@ -49,7 +49,7 @@ namespace BL.Gestion
                 }
 
                 tan.Message = "Transacción finalizada correctamente.";
-                tan.State = TransactionState.Committed;
+                tan.State = TransactionState.Commited;
 
             }
             catch (Exception e)
@@ -101,7 +101,7 @@ namespace BL.Gestion
                 }
 
                 tan.Message = "Transacción finalizada correctamente.";
-                tan.State = TransactionState.Committed;
+                tan.State = TransactionState.Commited;
 
             }
             catch (Exception e)

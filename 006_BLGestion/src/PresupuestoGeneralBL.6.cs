@@ -60,7 +60,7 @@ namespace BL.Gestion
                     // Reached with a null item list too, committing an empty transaction and still
                     // reporting success.
                     ADB.Commit(tran);
-                    T.State = TransactionState.OK;
+                    T.State = TransactionState.Ok;
                     T.Message = "Transacción finalizada correctamente.";
                 }
 
@@ -115,7 +115,7 @@ namespace BL.Gestion
                     }
 
                     ADB.Commit(tran);
-                    T.State = TransactionState.OK;
+                    T.State = TransactionState.Ok;
                     T.Message = "Transacción finalizada correctamente.";
                 }
 

@@ -55,7 +55,7 @@ namespace BL.Gestion
                 int recordsFiltered = DAL.ADB.Query<int>(queryFiltered, cmdParams);
                 IEnumerable<T> proveedores = DAL.ADB.QueryList<T>(strSql, cmdParams);
                 
-                transaction.State = TransactionState.OK;
+                transaction.State = TransactionState.Ok;
                 transaction.Result = proveedores;
                 transaction.RecordsTotal = recordsFiltered;
             }
@@ -98,7 +98,7 @@ namespace BL.Gestion
                 }
             
                 transaction.Result = result;
-                transaction.State = TransactionState.OK;
+                transaction.State = TransactionState.Ok;
             }
             catch (Exception e)
             {
@@ -158,7 +158,7 @@ namespace BL.Gestion
                     };
                     ADB.Insert(sqlCreate, cmdParamsCreate);
                     
-                    transaction.State = TransactionState.OK;
+                    transaction.State = TransactionState.Ok;
                     transaction.Message = "Item tarifario creado exitosamente";
 
                 }
@@ -214,7 +214,7 @@ namespace BL.Gestion
                 if (res > 0)
                 {
                     transaction.Message = "Edición de item tarifario exitoso";
-                    transaction.State = TransactionState.OK;
+                    transaction.State = TransactionState.Ok;
                 }
                 else
                 {
@@ -263,7 +263,7 @@ namespace BL.Gestion
                     transaction.State = TransactionState.Error;
                     return transaction;
                 }
-                transaction.State = TransactionState.OK;
+                transaction.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {
@@ -294,7 +294,7 @@ namespace BL.Gestion
                 if (res > 0)
                 {
                     transaction.Message = "Edición de item tarifario exitoso";
-                    transaction.State = TransactionState.OK;
+                    transaction.State = TransactionState.Ok;
                 }
                 else
                 {

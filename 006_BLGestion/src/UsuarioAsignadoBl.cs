@@ -51,7 +51,7 @@ namespace BL.Gestion
                 
                 model.Result = result;
                 model.RecordsTotal = recordsFiltered;
-                model.State = TransactionState.OK;
+                model.State = TransactionState.Ok;
             }
             catch (System.Exception ex)
             {
@@ -93,7 +93,7 @@ namespace BL.Gestion
                         if (cmd.ExecuteNonQuery() > 0)
                         {
                             modelResult.Message = "Transacción finalizada correctamente";
-                            modelResult.State = TransactionState.OK;
+                            modelResult.State = TransactionState.Ok;
                         }
                     }
                 }
@@ -160,7 +160,7 @@ namespace BL.Gestion
 
                     if (cmd.ExecuteNonQuery() > 0)
                     {
-                        modelResult.State = TransactionState.OK;
+                        modelResult.State = TransactionState.Ok;
                         modelResult.Message = "Transacción finalizada correctamente.";
                     }
                 }
@@ -189,7 +189,7 @@ namespace BL.Gestion
                 var parameters = new { UsuarioId = usuarioId };
                 var result = ADB.QueryList<T>(sql, parameters);
                 model.Result = result;
-                model.State = TransactionState.OK;
+                model.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {

@@ -74,7 +74,7 @@ namespace BL.Produccion
                 }
                 trans.Result = rows;
                 trans.RecordsTotal = recordsFilteredCount;
-                trans.State = TransactionState.ok;
+                trans.State = TransactionState.Ok;
             }
             catch (Exception ex)
             {

@@ -43,7 +43,7 @@ namespace BL.Produccion
                 mensaje = $"{"Se ha actualizado el correctamente"}";
 
                 // Result is fixed at 1 and does not depend on how many rows the writes changed.
-                respuestaOperacion = new Transaction() { Message = mensaje, State = TransactionState.OK, Result = 1 };
+                respuestaOperacion = new Transaction() { Message = mensaje, State = TransactionState.Ok, Result = 1 };
                 ADB.Commit(transaccion);
             }
             catch (Exception e)
@@ -89,7 +89,7 @@ namespace BL.Produccion
                 var valores = new { Id = legalizacionId };
                 var respuesta = ADB.Query<T>(sql, valores);
                 respuestaOperacion.Result = respuesta;
-                respuestaOperacion.State = TransactionState.OK;
+                respuestaOperacion.State = TransactionState.Ok;
                 respuestaOperacion.Message = "Transacción finalizada correctamente.";
             }
 
@@ -138,7 +138,7 @@ namespace BL.Produccion
                         respuesta = Utils.AutoMapperList<T>(reader);
                     }
                     respuestaOperacion.Result = respuesta;
-                    respuestaOperacion.State = TransactionState.OK;
+                    respuestaOperacion.State = TransactionState.Ok;
                 }
 
             }

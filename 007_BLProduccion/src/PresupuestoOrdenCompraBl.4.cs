@@ -137,7 +137,7 @@ namespace BL.Produccion
                 {
                     Result = data,
                     RecordsTotal = cantidadTotalRegistros,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception e)
@@ -224,7 +224,7 @@ namespace BL.Produccion
                 {
                     _transaction.Result = OrdenCompra;
                 }
-                _transaction.State = TransactionState.OK;
+                _transaction.State = TransactionState.Ok;
                 _transaction.Message = "Transacción finalizada correctamente.";
             }
             catch (Exception e)
@@ -267,7 +267,7 @@ namespace BL.Produccion
                 _transaction = new Transaction
                 {
                     Result = listOrdenCompra,
-                    State = TransactionState.OK
+                    State = TransactionState.Ok
                 };
             }
             catch (Exception e)

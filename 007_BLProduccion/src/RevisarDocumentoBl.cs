@@ -193,7 +193,7 @@ namespace BL.Produccion
                 {
                     Result = lst,
                     RecordsTotal = registros,
-                    State = TransactionState.CREATED
+                    State = TransactionState.Created
                 };
             }
             catch (Exception ex)
@@ -362,7 +362,7 @@ namespace BL.Produccion
                         {
                             // This flags a document that is no longer pending. The message is
                             // replaced if a later document in the same batch succeeds and commits.
-                            resultado.State = TransactionState.ERROR;
+                            resultado.State = TransactionState.Error;
                             resultado.Message = "ERROR AL APROBAR EL DOCUMENTO ";
                         }
                     }
@@ -377,7 +377,7 @@ namespace BL.Produccion
                     resultado = new Transaction()
                     {
                         Message = "SE HA APROBADO EL DOCUMENTO ",
-                        State = TransactionState.CREATED
+                        State = TransactionState.Created
                     };
                 }
             }
@@ -475,7 +475,7 @@ namespace BL.Produccion
                         }
                         else
                         {
-                            resultado.State = TransactionState.ERROR;
+                            resultado.State = TransactionState.Error;
                             resultado.Message = "ERROR AL RECHAZAR EL DOCUMENTO ";
                         }
                     }
@@ -489,7 +489,7 @@ namespace BL.Produccion
                     resultado = new Transaction()
                     {
                         Message = "SE HA RECHAZADO EL DOCUMENTO ",
-                        State = TransactionState.CREATED
+                        State = TransactionState.Created
                     };
                 }
             }
@@ -700,7 +700,7 @@ namespace BL.Produccion
                 {
                     Result = lst,
                     RecordsTotal = registros,
-                    State = TransactionState.CREATED
+                    State = TransactionState.Created
                 };
             }
             catch (Exception ex)
@@ -781,7 +781,7 @@ namespace BL.Produccion
                 {
                     Result = lst,
                     RecordsTotal = registros,
-                    State = TransactionState.CREATED
+                    State = TransactionState.Created
                 };
             }
             catch (Exception ex)

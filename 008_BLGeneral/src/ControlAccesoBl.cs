@@ -4,9 +4,7 @@ using PPE.Utils;
 using MySql.Data.MySqlClient;
 using MySqlHelper = MySql.Data.MySqlClient.MySqlHelper;
 using PPE.Security;
-using PPE.ValidationDataAnnotations;
 using System.ComponentModel.DataAnnotations;
-using DAL.Models;
 using DAL;
 
 namespace BL.General
