@@ -5,15 +5,10 @@ using DAL;
 using BL.Gestion;
 using BL.General;
 using BL.Parametrizacion;
-using static DAL.HorasHombre.ActividadDa;
-using PPE.HorasHombre;
-using PPE.Parametrizacion;
 using static BL.General.GeneralBl;
 using static DAL.AccesoBaseDatos;
 using static PPE.Utils.Utils;
-using PPE.Planeacion;
 using System.Globalization;
-using static PPE.Constantes;
 
 namespace BL.HorasHombre
 {

@@ -7,10 +7,8 @@ namespace BL.HorasHombre
     using MySql.Data.MySqlClient;
     using PPE.Utils;
     using DAL;
-    using Resource;
     using PPE;
     using BL.General;
-    using PPE.Resource;
     using BL.Parametrizacion;
     using BL.Gestion;
 

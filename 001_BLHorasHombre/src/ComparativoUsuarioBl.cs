@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PPE.Utils;
 using MySql.Data.MySqlClient;
-using PPE.Utils.Messages;
 namespace BL.HorasHombre
 {
     /// <summary>

@@ -6,7 +6,7 @@ using DAL;
 
 namespace BL.HorasHombre
 {
-	public class EmpleadoClienteBl
+	public partial class EmpleadoClienteBl
 	{
 		
 		public Transaction ReporteRablasEmpresaPorArea<T,E,Z>(string fecha, long areaId, RequestDT request)

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
-using MIDANIX.Messages;
-using MIDANIX.Utils;
+using PPE.Utils;
+using PPE.Utils;
 using DAL;
 using System.Linq;
 using BL.General;

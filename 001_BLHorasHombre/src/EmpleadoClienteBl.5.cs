@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace BL.HorasHombre
 {
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
       
       

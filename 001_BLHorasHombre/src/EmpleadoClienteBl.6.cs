@@ -4,14 +4,14 @@ using System.Reflection;
 using BL.General;
 using MySql.Data.MySqlClient;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using BL.Gestion;
 using System.Linq;
 using BL.Parametrizacion;
 
 namespace BL.HorasHombre
 {
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
         public Transaction ReporteTablaPorArea<T, E, Z>(String fecha, long empresaId, long areaId, RequestDT request)
         {

@@ -7,7 +7,7 @@ using DAL;
 
 namespace BL.HorasHombre
 {
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
         public Transaction ReporteUsuriosPieClientes<T>(string fecha, List<long> datos, long empresaId)
         {

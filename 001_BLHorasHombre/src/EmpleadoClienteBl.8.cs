@@ -15,7 +15,7 @@ namespace BL.HorasHombre
     /// Seccion: Reporte SuperAdministrador
     /// Descripción: contiene la funciónes que me permiten realizar operaciones aplicadas para los reportes del super administrador en la base de datos.
     /// </summary>
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
         #region Metodo obtener
 

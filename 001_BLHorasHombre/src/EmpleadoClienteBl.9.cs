@@ -1,6 +1,6 @@
 using MySql.Data.MySqlClient;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.HorasHombre
 {

@@ -10,7 +10,7 @@ namespace BL.HorasHombre
     /// Business operations for staff hours. Each method opens its own connection, closes it in
     /// finally, and reports failure through Transaction.Message instead of throwing.
     /// </summary>
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
         /// <summary>
         /// Lists the active companies linked to a user, with the distinct company count in

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PPE.Utils;
 using MySql.Data.MySqlClient;
-using PPE.Utils.Messages;
 namespace BL.HorasHombre
 {
     public class IndicadorCorporativoBl

@@ -1,7 +1,7 @@
 using System;
 using MySql.Data.MySqlClient;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.HorasHombre
 {

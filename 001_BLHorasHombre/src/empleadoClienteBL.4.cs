@@ -8,7 +8,7 @@ using DAL;
 
 namespace BL.HorasHombre
 {
-    public class EmpleadoClienteBl
+    public partial class EmpleadoClienteBl
     {
         public Transaction ReporteTablaUsuario<T, E, Z>(string fecha, List<long> datos, RequestDT request)
         {

@@ -1,7 +1,6 @@
 using DAL;
 using MySql.Data.MySqlClient;
 using PPE.Utils;
-using PPE.Utils.ExtentionMethods;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,4 @@
-using DAL.Interfaces;
 using PPE.Utils;
-using PPE.Utils.Interfaces;
 using DAL;
 using MySql.Data.MySqlClient;
 

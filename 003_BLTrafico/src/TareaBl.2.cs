@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Utils = MIDANIX.Utils;
-using MIDANIX.Utils;
+using Utils = PPE.Utils;
+using PPE.Utils;
 using DAL;
 using MySql.Data.MySqlClient;
 using BL.Gestion;

@@ -42,7 +42,7 @@ namespace BL.Trafico
 
                     // The budget must be waiting for client approval; approving from any other
                     // state is refused before anything is written.
-                    if (presupuestoEstado != BL.Produccion.PresupuestoBl.EstadoPresupuesto.PendienteAprobacionCliente.GetHashCode())
+                    if (presupuestoEstado != BL.Produccion.PresupuestoBl.EstadoPresupuesto.PendienteDeAprobacionCliente.GetHashCode())
                     {
                         objTransaction.Message = "El Presupuesto no se encuentra en estado 'Pendiente de Aprobación Cliente'.";
                         return objTransaction;

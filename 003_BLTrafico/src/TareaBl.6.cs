@@ -5,7 +5,7 @@ using BL.Gestion;
 using BL.Produccion;
 using DAL;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Trafico
 {
@@ -45,7 +45,7 @@ namespace BL.Trafico
                     var estadoPresupuesto =
                         PresupuestoBl.ConsultarEstadoPresupuestoId(model.PresupuestoId);
                     if (estadoPresupuesto !=
-                        PresupuestoBl.EstadoPresupuesto.PendienteAprobacionCliente.GetHashCode())
+                        PresupuestoBl.EstadoPresupuesto.PendienteDeAprobacionCliente.GetHashCode())
                     {
                         transaction.Message =
                             "El Presupuesto no se encuentra en estado 'Pendiente de Aprobación Cliente'.";

@@ -3,9 +3,6 @@ using DAL;
 using PPE.Utils;
 
 using Microsoft.SqlServer.Server;
-using System.Management.Instrumentation;
-using BL.General.Related;
-using BL.Gestion.Mantenimiento;
 
 namespace BL.Trafico
 {

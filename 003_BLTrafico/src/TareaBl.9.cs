@@ -1,5 +1,5 @@
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 

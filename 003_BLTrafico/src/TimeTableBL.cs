@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DAL.Interfaces;
 using PPE.Utils;
-using PPE.Utils.Interfaces;
 using DAL;
 using MySql.Data.MySqlClient;
 

@@ -1,6 +1,6 @@
 using DAL;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 

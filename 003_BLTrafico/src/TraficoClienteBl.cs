@@ -1,11 +1,8 @@
 using DAL;
-using Models.Trafico.Administracion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MIDANIX.Utils;
-using Models.Gestion;
-using Models.Administrativo.Administracion;
+using PPE.Utils;
 
 namespace BL.Trafico
 

@@ -6,7 +6,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class PlanNegocioBl
+    public partial class PlanNegocioBl
     {
         /// <summary>
         /// Método que registra los recursos del plan de negocio

@@ -5,7 +5,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class ClienteBl
+    public partial class ClienteBl
     {
         public Transaction Listar<T>(RequestDT request)
         {

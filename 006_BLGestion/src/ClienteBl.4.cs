@@ -1,5 +1,5 @@
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using MySql.Data.MySqlClient;
 namespace BL.Gestion
 {

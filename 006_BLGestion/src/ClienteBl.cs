@@ -1,5 +1,5 @@
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using DAL;
 
@@ -25,7 +25,7 @@ namespace BL.Gestion
                 {
                     // Duplicate checks run before any insert, so an early return leaves nothing to
                     // roll back; the finally block still closes the connection.
-                    if (this.ExisteNombreComercial(model.NombreComercial))
+                    if (ExisteNombreComercial(model.NombreComercial))
                     {
                         var errorTransaction = new Transaction()
                         {
@@ -35,7 +35,7 @@ namespace BL.Gestion
                         return errorTransaction;
                     }
 
-                    if (this.ExisteRazonSocial(model.NombreLegal))
+                    if (ExisteRazonSocial(model.NombreLegal))
                     {
                         var errorTransaction = new Transaction()
                         {
@@ -45,7 +45,7 @@ namespace BL.Gestion
                         return errorTransaction;
                     }
 
-                    if (this.ExisteNit(model.Nit))
+                    if (ExisteNit(model.Nit))
                     {
                         var errorTransaction = new Transaction()
                         {

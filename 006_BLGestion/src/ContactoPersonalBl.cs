@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MIDANIX.Utils;
+using PPE.Utils;
 using DAL;
 
 namespace BL.Gestion

@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
 using System.Text;
-using BL.Base;
 using PPE.Utils;
 using DAL;
 
 namespace BL.Gestion
 {
-    public class EmpleadoBl
+    public partial class EmpleadoBl
     {
 
        

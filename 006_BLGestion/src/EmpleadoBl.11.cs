@@ -27,7 +27,7 @@ namespace BL.Gestion
                 string sql = "UPDATE ges_empleados_hijos SET Estado              =    0 WHERE GesEmpleadoId =    @Id";
                 // This runs even when the model has no children, so an empty or null list leaves
                 // the employee with no active children.
-                ADB.Update(typeof(ADB), sql, new { Id = empleadoId }, transaccion);
+                ADB.Update(sql, new { Id = empleadoId }, transaccion);
                 // Verificar si ingreso valores desde la vista
                 if (model.ListadoHijos != null && model.ListadoHijos.Count > 0)
                 {
@@ -66,7 +66,7 @@ namespace BL.Gestion
                 // Eliminar Distribucion
                 string sql = "UPDATE ges_empleados_pagos_salariales SET Estado              =    0 WHERE GesEmpleadoId =    @Id";
                 // An empty or null split list leaves no active payment rows for the employee.
-                ADB.Update(typeof(ADB), sql, new { Id = empleadoId }, transaccion);
+                ADB.Update(sql, new { Id = empleadoId }, transaccion);
                 // Verificar si ingreso valores desde la vista
                 if (model.DistribucionSalarial != null && model.DistribucionSalarial.Count > 0)
                 {

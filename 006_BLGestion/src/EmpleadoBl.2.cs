@@ -1,10 +1,8 @@
 using System;
-using BL.Generales;
-using BL.Modelos;
 
 namespace BL.Gestion
 {
-    public class EmpleadoBl
+    public partial class EmpleadoBl
     {
         public PPE.Utils.Transaction CrearPersona(dynamic model, dynamic transaccion)
         {

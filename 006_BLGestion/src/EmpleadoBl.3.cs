@@ -3,11 +3,6 @@ using System.Linq;
 using System.Text;
 using DAL;
 using PPE.Utils;
-using BL.Entities.Common;
-using BL.Entities;
-using BL.Entities.Gestion;
-using BL.Entities.Common.Prueba;
-using BL.Entities.Common.DNANomina;
 
 namespace BL.Gestion
 {

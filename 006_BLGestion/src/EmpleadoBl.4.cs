@@ -34,7 +34,7 @@ namespace BL.Gestion
 
 
                     dynamic o;
-                    var parameters = new bp<Int64, dynamic, dynamic, dynamic, dynamic>(empleado, empresa, unidad, porcentaje, usuario);
+                    var parameters = new Parametros<Int64, dynamic, dynamic, dynamic, dynamic>(empleado, empresa, unidad, porcentaje, usuario);
 
                     // Parameters bind by position to @Empleado, @Empresa, @UnidadNegocio,
                     // @Porcentaje, @Usuario, so the tuple order must match the query.

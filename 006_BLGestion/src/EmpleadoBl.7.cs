@@ -1,6 +1,6 @@
 using System;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using MySql.Data.MySqlClient;
 
 namespace BL.Gestion

@@ -4,7 +4,7 @@ using System;
 
 namespace BL.Gestion
 {
-    public class EmpleadoBl
+    public partial class EmpleadoBl
     {
         public Transaction ActualizarPersona(dynamic model, dynamic transaccion)
         {

@@ -10,7 +10,7 @@ namespace BL.Gestion
     /// Read-only queries over employees and their related people. Every public query except
     /// ConsutarPersonaId reports failure through the returned Transaction instead of throwing.
     /// </summary>
-    public class EmpleadoBl
+    public partial class EmpleadoBl
     {
 
         private dynamic _sesion;

@@ -100,7 +100,7 @@ namespace BL.Gestion
 
             try
             {
-                long? DocumentoId = AccesoArchivos.GuardarArchivo(model.DocumentoModel, AccesoArchivos.Carpeta.EmpleadosDocumentos);
+                long? DocumentoId = AccesoArchivos.GuardarArchivo(AccesoArchivos.Carpeta.EmpleadosDocumentos, model.DocumentoModel);
                 if (DocumentoId == null)
                 {
                     transaction.Message = "Ocurrio un error adjuntando el documento.";
@@ -205,7 +205,7 @@ namespace BL.Gestion
             { 
                 if (model.Documento != null)
                 {
-                    var docId = AccesoArchivos.GuardarArchivo(model.DocumentoModel, AccesoArchivos.Carpeta.EmpleadosDocumentos);
+                    var docId = AccesoArchivos.GuardarArchivo(AccesoArchivos.Carpeta.EmpleadosDocumentos, model.DocumentoModel);
                     if (docId == null)
                     {
                         transaction.Message = "Ocurrio un error adjuntando el documento.";

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Gestion
 {

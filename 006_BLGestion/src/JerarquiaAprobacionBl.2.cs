@@ -2,15 +2,6 @@ using DAL;
 using MySql.Data.MySqlClient;
 using PPE.Utils;
 using System;
-using BL.Base.EntidadBasica;
-using BL.DataContext;
-using BL.DataContext.Gestion;
-using BL.Base.ZCMaestros;
-using BL.Base;
-using BL.Base.DireccionBasica;
-using BL.Base.LogAuditoria;
-using BL.Validators;
-using BL.Transactions;
 
 
 namespace BL.Gestion {

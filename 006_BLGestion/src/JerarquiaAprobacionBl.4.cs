@@ -27,10 +27,10 @@ namespace BL.Gestion
             {
                 // These lookups run before the database transaction is opened, so they are not
                 // part of it.
-                var empleado = this.ConsultarEmpresaId(model.Id);
-                var cliente = this.ConsultarClienteId(model.Id);
-                var centroCosto = this.ConsultarCentroCostoId(model.Id);
-                var jerarquiaAprobacionTipoId = this.ConsultarJerarquiaAprobacionTipoId(model.Id);
+                var empleado = ConsultarEmpresaId(model.Id);
+                var cliente = ConsultarClienteId(model.Id);
+                var centroCosto = ConsultarCentroCostoId(model.Id);
+                var jerarquiaAprobacionTipoId = ConsultarJerarquiaAprobacionTipoId(model.Id);
 
                 var dbTransaction = ADB.GetTransaction();
                 try
@@ -49,16 +49,16 @@ namespace BL.Gestion
 
                     // User links are deactivated before their groups, and both before recreating,
                     // so the new set fully replaces the old one instead of adding to it.
-                    this.DesactivarGruposUsuarios(model.Id, dbTransaction);
+                    DesactivarGruposUsuarios(model.Id, dbTransaction);
 
-                    this.DesactivarGrupos(model.Id, dbTransaction);
+                    DesactivarGrupos(model.Id, dbTransaction);
 
                     foreach (var grupo in model.Grupos)
                     {
                         // Each group is created first because its returned id is required to
                         // attach that group's users; a null id makes .Value throw, which rolls
                         // back everything.
-                        long? rentabilidadId = this.CrearJerarquiaAprobacionGrupo(
+                        long? rentabilidadId = CrearJerarquiaAprobacionGrupo(
                             model.Id,
                             grupo.Grupo,
                             grupo.Orden,
@@ -68,7 +68,7 @@ namespace BL.Gestion
                         );
 
                         foreach (var usuario in grupo.Usuarios)
-                            this.CrearJerarquiaAprobacionGrupoUsuario(
+                            CrearJerarquiaAprobacionGrupoUsuario(
                                 model.Id,
                                 rentabilidadId.Value,
                                 usuario,

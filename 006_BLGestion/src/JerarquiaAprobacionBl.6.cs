@@ -1,9 +1,6 @@
 namespace BL.Gestion
 {
     using DAL;
-    using Entities;
-    using PPE.Utils.ExtensionMethods;
-    using BL.Gestion.ClassBase;
     using System.Linq.Expressions;
 
     public partial class JerarquiaAprobacionBl

@@ -5,7 +5,7 @@ namespace BL.Gestion
     using System;
     using System.Collections.Generic;
 
-    public class JerarquiaAprobacionBl
+    public partial class JerarquiaAprobacionBl
     {
         private object _sesion;
 

@@ -3,7 +3,7 @@ using DAL;
 using MySql.Data.MySqlClient;
 namespace BL.Gestion
 {
-    public class PersonaBl
+    public partial class PersonaBl
     {
         public static long? Crear(dynamic model, dynamic tr)
         {

@@ -13,7 +13,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class PersonaBl
+    public partial class PersonaBl
     {
         object _sesion = null;
         public PersonaBl(object sesion = null)

@@ -4,7 +4,7 @@ using System;
 
 namespace BL.Gestion
 {
-    public class PlanNegocioBl
+    public partial class PlanNegocioBl
     {
         public Transaction CrearPlanMensual(long planNegocioId, dynamic model, dynamic transaccionAtom)
         {

@@ -1,4 +1,3 @@
-using BL.Utils;
 using DAL;
 using MySql.Data.MySqlClient;
 using System;

@@ -1,5 +1,5 @@
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,7 @@ namespace BL.Gestion
 {
     public partial class PlanNegocioBl
     {
-        object _sesion;
+        dynamic _sesion;
 
         public PlanNegocioBl(object session = null)
         {

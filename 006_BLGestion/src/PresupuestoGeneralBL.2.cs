@@ -10,7 +10,7 @@ namespace BL.Gestion
     /// Reads rate groups and companies for budgets; each public method opens its own connection and
     /// always closes it, returning a Transaction instead of throwing.
     /// </summary>
-    public class PresupuestoGeneralBL
+    public partial class PresupuestoGeneralBL
     {
         public Transaction ListarItems<G,I,P>(long presupuestoGeneralId)
         {

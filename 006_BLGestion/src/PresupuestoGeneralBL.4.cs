@@ -1,11 +1,11 @@
 using DAL;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 
 namespace BL.Gestion
 {
-  public class PresupuestoGeneralBL
+  public partial class PresupuestoGeneralBL
   {
     public Transaction Parametrizar(dynamic model)
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DAL;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Gestion
 {
@@ -10,7 +10,7 @@ namespace BL.Gestion
     /// Business logic for yearly budgets; each public method opens its own connection and always
     /// closes it in finally.
     /// </summary>
-    public class PresupuestoGeneralBL
+    public partial class PresupuestoGeneralBL
     {
         public Transaction Listar<T>(RequestDT request)
         {

@@ -5,7 +5,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class ProspectoBl
+    public partial class ProspectoBl
     {
         public Transaction ActualizarPersona(dynamic model, dynamic transaccion)
         {

@@ -19,7 +19,7 @@ namespace BL.Gestion
                 // Every split row for this id is marked inactive before the new rows go in, so
                 // afterwards only the inserted rows are active. The update's result is not
                 // checked, so the method still goes on when no rows match.
-                var respuestaEstado = ADB.Update(typeof(ADB), db, actualizarEstado, transaccion);
+                var respuestaEstado = ADB.Update(db, actualizarEstado, transaccion);
 
                 if (model.DistribucionSalarial != null && model.DistribucionSalarial.Count > 0)
                 {
@@ -77,7 +77,7 @@ namespace BL.Gestion
                         Porcentaje                = model[i].Porcentaje,
                         Usuario                   = _sesion.Id
                     };
-                    var respuesta = ADB.Insert(typeof(ADB), dbCrearUnidadNegocio, newDistribucion, transaccion);
+                    var respuesta = ADB.Insert(dbCrearUnidadNegocio, newDistribucion, transaccion);
                     // Stops at the first insert that affects no rows. Earlier rows in the same
                     // call have already been written.
                     if (respuesta <= 0)

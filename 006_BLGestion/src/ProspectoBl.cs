@@ -5,7 +5,7 @@ using PPE.Utils;
 
 namespace BL.Gestion
 {
-    public class ProspectoBl
+    public partial class ProspectoBl
     {
         /// <summary>
         /// Sesion global de session

@@ -2,7 +2,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class ProveedorBl
+    public partial class ProveedorBl
     {
         /// <summary>
         /// True if any active supplier (Estado = 1) has this trade name, other than excluirId.

@@ -4,7 +4,7 @@ using PPE.Utils;
 
 namespace BL.Gestion
 {
-    public class ProveedorBl
+    public partial class ProveedorBl
     {
         public static bool ExisteNit(string nit, long? excluirId = null)
         {

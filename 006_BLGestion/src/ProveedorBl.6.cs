@@ -7,7 +7,7 @@ using DAL;
 
 namespace BL.Gestion
 {
-    public class ProveedorBl
+    public partial class ProveedorBl
     {
         /// <summary>
         /// Metodo que consulta un proveedor

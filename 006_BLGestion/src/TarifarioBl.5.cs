@@ -2,7 +2,6 @@ using System;
 using MySql.Data.MySqlClient;
 using static DAL.AccesoBaseDatos;
 using static PPE.Utils.Utils;
-using PPE.Entities;
 using PPE.Utils;
 using System.Collections.Generic;
 using static System.Convert;

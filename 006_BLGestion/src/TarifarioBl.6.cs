@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MIDANIX.Utils;
+using PPE.Utils;
 using MySql.Data.MySqlClient;
 using DAL;
-using static MIDANIX.Utils.Utils;
+using static PPE.Utils.Utils;
 
 namespace BL.Gestion
 {

@@ -3,7 +3,7 @@ namespace BL.Gestion
     using System;
     using DAL;
     using MySql.Data.MySqlClient;
-    using MIDANIX.Utils;
+    using PPE.Utils;
 
     /// <summary>
     /// Clase de Logica de negocio para gestionar todo lo relacionado a los 
@@ -26,7 +26,7 @@ namespace BL.Gestion
             {
                 // model.Id is passed so the record being edited is not counted as a duplicate of
                 // its own name.
-                var buscaItem = this.ExisteNombreTarifarioSubGrupo(model.Item, model.SubGrupoId, model.Id);
+                var buscaItem = ExisteNombreTarifarioSubGrupo(model.Item, model.SubGrupoId, model.Id);
                 if (buscaItem == true)
                 {
                     transaction.Message = "El nombre del item ya se adiciono a este subgrupo.";

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace BL.Gestion
 {
-    public class TarifarioBl
+    public partial class TarifarioBl
     {
         /// <summary>
         /// Determina si existe el nombre

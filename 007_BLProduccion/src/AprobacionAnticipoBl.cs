@@ -1,6 +1,6 @@
 using BL.Gestion;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 using static BL.Gestion.JerarquiaAprobacionBl;
@@ -34,7 +34,7 @@ namespace BL.Produccion
 
                 var centroCostoId = PresupuestoBl.ConsultarCentroCostoId(model.PresupuestoId);
 
-                long? jerarquiaAprobacionId = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionId(empresaId, clienteId, centroCostoId, JerarquiaAprobacionTipo.Anticipo);
+                long? jerarquiaAprobacionId = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionId(empresaId, clienteId, centroCostoId, JerarquiaAprobacionTipo.Anticipos);
 
                 // The three checks below stop the request before anything is written. Without
                 // them, an advance could move to "in approval" with no groups or users left to
@@ -79,7 +79,7 @@ namespace BL.Produccion
                         PresupuestoId = model.PresupuestoId,
                         PresupuestoVersionId = versionPresupuestoId,
                         JerarquiaAprobacionId = jerarquiaAprobacionId,
-                        JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipo.GetHashCode(),
+                        JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipos.GetHashCode(),
                         AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                         ProAnticipoId = model.AnticipoId,
                         UsuarioId = _sesion.Id
@@ -202,7 +202,7 @@ namespace BL.Produccion
                 var sqlParams = new
                 {
                     Search = "%" + param + "%",
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipo.GetHashCode(),
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipos.GetHashCode(),
                     AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                     UsuarioId = _sesion.Id,                   
                     Estado = estado
@@ -558,7 +558,7 @@ namespace BL.Produccion
                 var sqlTotal = sqlSelect + " " + sqlCount + " " + sqlFilter;
 
                 var param = new {
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipo.GetHashCode(),
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionTipo.Anticipos.GetHashCode(),
                     AnticipoId = anticipoId
                 };
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Produccion
 {

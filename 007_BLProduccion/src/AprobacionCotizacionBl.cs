@@ -44,7 +44,7 @@ namespace BL.Produccion
 
                 // Picks the sales-total hierarchy for this company, client and cost centre. When
                 // none matches, the method stops before anything is written.
-                long? jerarquiaAprobacionVentasId = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionId(empresaId, clienteId, centroCostoId, JerarquiaAprobacionBl.JerarquiaAprobacionTipo.VentasTotal);
+                long? jerarquiaAprobacionVentasId = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionId(empresaId, clienteId, centroCostoId, JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Cotizacion);
                 if (!jerarquiaAprobacionVentasId.HasValue)
                 {
                     tran.Message = "No se ha parametrizado la jerarquía de aprobación, comuníquese en el administrador.";
@@ -85,7 +85,7 @@ namespace BL.Produccion
                         PresupuestoId = model.PresupuestoId,
                         PresupuestoVersionId = presupuestoId,
                         JerarquiaAprobacionId = jerarquiaAprobacionVentasId,
-                        JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.VentasTotal.GetHashCode(),
+                        JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Cotizacion.GetHashCode(),
                         AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                         UsuarioId = _sesion.Id,
                         PosicionRentabilidad = posicionRentabilidad
@@ -182,7 +182,7 @@ namespace BL.Produccion
                 var dataTotalRecords = new
                 {
                     Search = "%" + Search + "%",
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.VentasTotal.GetHashCode(),
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Cotizacion.GetHashCode(),
                     AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                     UsuarioId = _sesion.Id,
                     Estado = estado
@@ -434,7 +434,7 @@ namespace BL.Produccion
                 var dataTotalRecords = new
                 {
                     PresupuestoId = presupuestoId,
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.VentasTotal.GetHashCode()
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Cotizacion.GetHashCode()
                 };
                 var totalRecords = ADB.Query<int>(sqlTotalRecords, dataTotalRecords);
 

@@ -26,9 +26,9 @@ namespace BL.Produccion
         /// Result holds the new pro_aprobaciones Id. Configuration errors return early with a
         /// Message and write nothing.
         /// </summary>
-        public MIDANIX.Utils.Transaction Crear(dynamic model)
+        public PPE.Utils.Transaction Crear(dynamic model)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -128,7 +128,7 @@ namespace BL.Produccion
 
                     transaccion.Result = aprobacionId;
                     transaccion.Message = "Transacción finalizada correctamente";
-                    transaccion.State = MIDANIX.Utils.TransactionState.Ok;
+                    transaccion.State = PPE.Utils.TransactionState.Ok;
                 }
                 catch (Exception)
                 {
@@ -151,9 +151,9 @@ namespace BL.Produccion
         /// Pages the invoice approvals that are waiting on the signed-in user. estado, when given,
         /// also filters on the approval status Id.
         /// </summary>
-        public MIDANIX.Utils.Transaction Listar<T>(MIDANIX.Utils.RequestDT request, long? estado)
+        public PPE.Utils.Transaction Listar<T>(PPE.Utils.RequestDT request, long? estado)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -210,11 +210,11 @@ namespace BL.Produccion
                 }
 
                 // A new Transaction replaces the earlier one, so on success Message is left unset.
-                transaccion = new MIDANIX.Utils.Transaction()
+                transaccion = new PPE.Utils.Transaction()
                 {
                     Result = lista,
                     RecordsTotal = recordsFiltered,
-                    State = MIDANIX.Utils.TransactionState.Ok
+                    State = PPE.Utils.TransactionState.Ok
                 };
             }
             catch (Exception e)
@@ -229,9 +229,9 @@ namespace BL.Produccion
         /// Records one approver's answer and advances or closes the chain. model.AprobacionStatusId
         /// is the answer's status Id, and model.Observaciones is stored with it.
         /// </summary>
-        public MIDANIX.Utils.Transaction Responder(dynamic model)
+        public PPE.Utils.Transaction Responder(dynamic model)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -346,7 +346,7 @@ namespace BL.Produccion
                     // Result is the approval Id in every successful branch. Callers can use it to
                     // look up the next approvers.
                     transaccion.Result = presupuestoAprobacionId;
-                    transaccion.State = MIDANIX.Utils.TransactionState.Ok;
+                    transaccion.State = PPE.Utils.TransactionState.Ok;
                 }
                 catch (Exception)
                 {
@@ -367,10 +367,10 @@ namespace BL.Produccion
         /// Lists the name and the two e-mail addresses of the users in the next pending group of a
         /// pending, active approval. The result is empty once the approval is no longer Pendiente.
         /// </summary>
-        public MIDANIX.Utils.Transaction ListarUsuariosSiguientesPendientesPorAprobar<T>(
+        public PPE.Utils.Transaction ListarUsuariosSiguientesPendientesPorAprobar<T>(
             long presupuestoAprobacionId)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -386,7 +386,7 @@ namespace BL.Produccion
                     AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode()
                 });
 
-                transaccion.State = MIDANIX.Utils.TransactionState.Ok;
+                transaccion.State = PPE.Utils.TransactionState.Ok;
                 transaccion.Result = result;
             }
             catch (Exception e)
@@ -401,9 +401,9 @@ namespace BL.Produccion
         /// Returns the invoice, order, budget and sender details for one approval Id. LIMIT 1 keeps
         /// Result to a single row even if the joins multiply.
         /// </summary>
-        public MIDANIX.Utils.Transaction Consultar<T>(long facturaAprobacionId)
+        public PPE.Utils.Transaction Consultar<T>(long facturaAprobacionId)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -415,7 +415,7 @@ namespace BL.Produccion
                     FacturaAprobacionId = facturaAprobacionId
                 });
 
-                transaccion.State = MIDANIX.Utils.TransactionState.Ok;
+                transaccion.State = PPE.Utils.TransactionState.Ok;
                 transaccion.Result = result;
             }
             catch (Exception e)
@@ -430,9 +430,9 @@ namespace BL.Produccion
         /// Pages the group and user rows of every invoice-type approval raised for facturaId,
         /// including answered ones. This makes it serve as the approval history.
         /// </summary>
-        public MIDANIX.Utils.Transaction ListarJerarquia<T>(long facturaId, MIDANIX.Utils.RequestDT request)
+        public PPE.Utils.Transaction ListarJerarquia<T>(long facturaId, PPE.Utils.RequestDT request)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -474,11 +474,11 @@ namespace BL.Produccion
                     );
                 }
 
-                transaccion = new MIDANIX.Utils.Transaction()
+                transaccion = new PPE.Utils.Transaction()
                 {
                     Result = result,
                     RecordsTotal = recordsFiltered,
-                    State = MIDANIX.Utils.TransactionState.Ok
+                    State = PPE.Utils.TransactionState.Ok
                 };
             }
             catch (Exception e)
@@ -492,9 +492,9 @@ namespace BL.Produccion
         /// <summary>
         /// Result is the approval's status Id, or null when no active approval has that Id.
         /// </summary>
-        public MIDANIX.Utils.Transaction ConsultarStatus(long aprobacionPresupuestoId)
+        public PPE.Utils.Transaction ConsultarStatus(long aprobacionPresupuestoId)
         {
-            var transaccion = new MIDANIX.Utils.Transaction();
+            var transaccion = new PPE.Utils.Transaction();
 
             try
             {
@@ -507,7 +507,7 @@ namespace BL.Produccion
                 });
 
                 transaccion.Result = result;
-                transaccion.State = MIDANIX.Utils.TransactionState.Ok;
+                transaccion.State = PPE.Utils.TransactionState.Ok;
             }
             catch (Exception e)
             {

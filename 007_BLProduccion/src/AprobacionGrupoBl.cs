@@ -2,7 +2,6 @@ using System;
 using BL.Gestion;
 using BL.General;
 using DAL;
-using PPE.Utils.AppExceptions;
 
 namespace BL.Produccion
 {

@@ -1,5 +1,5 @@
 using BL.Gestion;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 using System.Collections.Generic;
 using BL.General;
@@ -42,7 +42,7 @@ namespace BL.Produccion
                 // result means nothing is configured for that combination, and the method stops
                 // before any write.
                 long? jerarquiaAprobacionId = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionId(empresaId, clienteId, centroCostoId,
-                    JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Aprobacion);
+                    JerarquiaAprobacionBl.JerarquiaAprobacionTipo.PresupuestoInterno);
 
                 if (jerarquiaAprobacionId == null)
                 {
@@ -91,7 +91,7 @@ namespace BL.Produccion
                         PresupuestoId = model.PresupuestoId,
                         PresupuestoVersionId = presupuestoId,
                         JerarquiaAprobacionId = jerarquiaAprobacionId,
-                        JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Aprobacion.GetHashCode(),
+                        JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.PresupuestoInterno.GetHashCode(),
                         AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                         UsuarioId = _sesion.Id,
                         PosicionRentabilidad = posicionRentabilidad
@@ -199,7 +199,7 @@ namespace BL.Produccion
                 var obj = new
                 {
                     Search = like,
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Aprobacion.GetHashCode(),
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.PresupuestoInterno.GetHashCode(),
                     AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode(),
                     UsuarioId = _sesion.Id,
                     Estado = estado
@@ -464,7 +464,7 @@ namespace BL.Produccion
                 var obj = new
                 {
                     PresupuestoId = presupuestoId,
-                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.Aprobacion.GetHashCode()
+                    JerarquiaAprobacionTipoId = JerarquiaAprobacionBl.JerarquiaAprobacionTipo.PresupuestoInterno.GetHashCode()
                 };
 
                 var recordsTotal = ADB.Query<int>(countQuery, obj);

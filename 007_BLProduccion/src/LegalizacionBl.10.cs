@@ -1,4 +1,3 @@
-using PPE.Utils.AppExceptions;
 using DAL;
 using BL.Gestion;
 using BL.General;

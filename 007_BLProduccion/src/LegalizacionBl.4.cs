@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 using BL.General;
 using BL.Gestion;
 using DAL;
@@ -28,17 +28,17 @@ namespace BL.Produccion
             {
 
                 //Se consulta el valor del item a cancelar
-                decimal valorItem = this.ConsultarValorItem(legalizacionId, legaliacionItemId);
+                decimal valorItem = ConsultarValorItem(legalizacionId, legaliacionItemId);
                 //Se consulta el total impuestos del item a cancelar
-                decimal totalImpuestosItem = this.ConsultarImpuestosItem(legalizacionId, legaliacionItemId);
+                decimal totalImpuestosItem = ConsultarImpuestosItem(legalizacionId, legaliacionItemId);
                 //Se consultan el total de items no modificados
-                decimal totalItemsNoModificados = this.ConsultarTotalItemsNoModificados(legalizacionId, legaliacionItemId);
+                decimal totalItemsNoModificados = ConsultarTotalItemsNoModificados(legalizacionId, legaliacionItemId);
                 //Se cambia el estado del item de la legalizacion
-                this.CambiarEstadoItemLegalizacion(legaliacionItemId, this._sesion, transaccion);
+                CambiarEstadoItemLegalizacion(legaliacionItemId, this._sesion, transaccion);
                 //Se actualizan los totales de la legalizacion
-                this.ActualizarTotalesLegalizacion(legalizacionId,  valorItem, totalImpuestosItem, totalItemsNoModificados, this._sesion, transaccion);
+                ActualizarTotalesLegalizacion(legalizacionId,  valorItem, totalImpuestosItem, totalItemsNoModificados, this._sesion, transaccion);
                 //Se actualiza el estado de los impuestos de ggregados al item cancelado
-                this.CambiarEstadoItemLegalizacionImpuesto(legaliacionItemId, this._sesion, transaccion);
+                CambiarEstadoItemLegalizacionImpuesto(legaliacionItemId, this._sesion, transaccion);
 
                 mensaje = $"{"Se ha actualizado el correctamente"}";
 

@@ -1,8 +1,6 @@
 using System;
 using PPE.Utils;
-using BO;
 using MySql.Data.MySqlClient;
-using REP = DAL.REP;
 using BL.Gestion;
 using BL.General;
 

@@ -1,6 +1,6 @@
 using System;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Produccion
 {
@@ -64,12 +64,12 @@ namespace BL.Produccion
                 {
                     // The version is read once, before the loop, so every item in this call is
                     // stamped with the same version id.
-                    var versionLegalizacionID = this.ConsultarVersionActualLegalizacionId(model.LegalizacionId);
+                    var versionLegalizacionID = ConsultarVersionActualLegalizacionId(model.LegalizacionId);
 
                     // The totals are updated before the items are inserted, inside the same
                     // transaction. If any later insert throws, the rollback undoes this update as
                     // well.
-                    this.ActualizarTotalesLegalizacion(model.LegalizacionId, sumaValorLegalizacion, valorImpuestos, totalLegalizado, _sesion, transaction);
+                    ActualizarTotalesLegalizacion(model.LegalizacionId, sumaValorLegalizacion, valorImpuestos, totalLegalizado, _sesion, transaction);
 
                     foreach (var item in model.Legalizaciones)
                     {

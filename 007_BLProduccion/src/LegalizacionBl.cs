@@ -5,7 +5,7 @@ using DAL;
 
 namespace BL.Produccion
 {
-    public class LegalizacionBl
+    public partial class LegalizacionBl
     {
         private dynamic _sesion;
 

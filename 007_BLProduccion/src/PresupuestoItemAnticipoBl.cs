@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using PPE.Utils;
-using PPE.Utils.Resources;
-using PPE.Utils.Utils;
 using DAL;
 using BL.Gestion;
 

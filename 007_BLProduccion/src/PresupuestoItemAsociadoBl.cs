@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DAL;
 using MySql.Data.MySqlClient;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Produccion
 {

@@ -1,12 +1,11 @@
 using System;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Produccion
 {
     public partial class PresupuestoItemBl
     {
-        private readonly dynamic _sesion;
 
         /// <summary>
         /// Adds a blank item to the latest version of a quote, after itemSeleccionadoId when given

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MIDANIX.Utils;
+using PPE.Utils;
 using DAL;
 using BL.Gestion;
 using MySql.Data.MySqlClient;

@@ -3,13 +3,12 @@ namespace BL.Produccion
     using BL.Gestion;
     using DAL;
     using MySql.Data.MySqlClient;
-    using MIDANIX.Utils;
+    using PPE.Utils;
     using System;
     using System.Collections.Generic;
 
     public partial class PresupuestoItemBl
     {
-        private readonly dynamic _sesion;
 
         public Transaction EditarComision(long presupuestoId, long itemId, bool comisionable)
         {

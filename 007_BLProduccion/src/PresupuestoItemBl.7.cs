@@ -5,7 +5,6 @@ using MySql.Data.MySqlClient;
 using PPE.Utils;
 using BL.Gestion;
 using DAL;
-using BL.Gestion.General;
 using BL.General;
 
 namespace BL.Produccion

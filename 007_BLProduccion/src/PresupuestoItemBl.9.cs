@@ -4,13 +4,14 @@ using System.Collections.Generic;
 using BL.Gestion;
 using BL.General;
 using DAL;
+using PPE.BL;
 
 using MySql.Data;
 using MySql.Data.MySqlClient;
 
 namespace BL.Produccion
 {
-    public class PresupuestoItemBl
+    public partial class PresupuestoItemBl
     {
         public static void CalcularTotalItemsPorPresupuesto(long presupuestoId)
         {

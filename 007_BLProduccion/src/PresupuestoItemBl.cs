@@ -1,5 +1,4 @@
 using BL.Gestion;
-using Dal.Core;
 using DAL;
 using PPE.Utils;
 
@@ -7,7 +6,7 @@ namespace BL.Produccion
 {
     public partial class PresupuestoItemBl
     {
-        private readonly object _sesion;
+        private readonly dynamic _sesion;
         /// <summary>
         /// Session is optional; null is stored unchanged when none is given.
         /// </summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 
 namespace BL.Produccion
 {

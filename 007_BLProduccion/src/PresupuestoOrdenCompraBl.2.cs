@@ -1,7 +1,7 @@
 using BL.General;
 using BL.Gestion;
 using DAL;
-using MIDANIX.Utils;
+using PPE.Utils;
 using System;
 
 namespace BL.Produccion

@@ -7,7 +7,6 @@ namespace BL.Produccion
 {
     public partial class PresupuestoOrdenCompraBl
     {
-        private readonly dynamic _sesion;
         public Transaction Cancelar(dynamic model)
         {
             // State is set to Ok only after a successful commit; every early return carries just a

@@ -8,7 +8,6 @@ namespace BL.Produccion
 {
     public partial class PresupuestoOrdenCompraBl
     {
-        private readonly dynamic _sesion;
 
         /// <summary>
         /// Editar Orden de compra

@@ -1,6 +1,5 @@
 using System;
 
-using GenHelper;
 using DAL;
 using BL.General;
 using MySql.Data.MySqlClient;

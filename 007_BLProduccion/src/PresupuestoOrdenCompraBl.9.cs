@@ -1,14 +1,9 @@
 using MySql.Data.MySqlClient;
-using DAL.Base;
-
-using PPEUtils;
 
 
 
-using BusinessLogicLayer;
 
-using DataAccessLayer;
-using DataAccessLayer.ProduccionBD.Presupuesto;
+
 
 
 namespace BL.Produccion

@@ -5,7 +5,7 @@ namespace BL.Produccion
         /// <summary>
         /// Null when constructed without a session; uses must tolerate that.
         /// </summary>
-        private readonly object _sesion;
+        private readonly dynamic _sesion;
 
         /// <summary>
         /// Session is optional and stored as given.

@@ -1,5 +1,4 @@
 using BL.General;
-using BL.Gestion.Sesion;
 using DAL;
 using MySql.Data.MySqlClient;
 using PPE.Utils;

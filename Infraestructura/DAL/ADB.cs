@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Dapper;
 using MySql.Data.MySqlClient;
-using PPE.Utils;
+using Utils = PPE.Utils.Utils;
 
 namespace DAL
 {
@@ -20,17 +20,17 @@ namespace DAL
         }
 
         public static T Query<T>(string sql, object param = null, object trx = null) =>
-            Run(trx, (conn, tx) => { using (var reader = conn.ExecuteReader(sql, param, tx)) return reader.AutoMapper<T>(); });
+            Run(trx, (conn, tx) => { using (var reader = conn.ExecuteReader(sql, param, tx)) return Utils.AutoMapper<T>(reader); });
 
         public static List<T> QueryList<T>(string sql, object param = null, object trx = null) =>
-            Run(trx, (conn, tx) => { using (var reader = conn.ExecuteReader(sql, param, tx)) return reader.AutoMapperList<T>(); });
+            Run(trx, (conn, tx) => { using (var reader = conn.ExecuteReader(sql, param, tx)) return Utils.AutoMapperList<T>(reader); });
 
         /// <summary>Runs an INSERT and returns the id it generated.</summary>
-        public static long Insert(string sql, object param = null, object trx = null) =>
+        public static long? Insert(string sql, object param = null, object trx = null) =>
             Run(trx, (conn, tx) =>
             {
                 conn.Execute(sql, param, tx);
-                return conn.ExecuteScalar<long>("SELECT LAST_INSERT_ID()", null, tx);
+                return (long?)conn.ExecuteScalar<long>("SELECT LAST_INSERT_ID()", null, tx);
             });
 
         /// <summary>Runs an UPDATE (or DELETE) and returns the rows it matched.</summary>

@@ -17,7 +17,7 @@ namespace PPE.Utils
         Error = 0,
         Ok,
         Accepted, Adviced, Alert, Commit, Commited, CommittedSuccess, Completed, Consulta, Correct, Created,
-        Denied, EJECUCION, Failed, Faulted, Information, Ko, MESSAGE, Memory, NoChange, NoRecords, NoValida,
+        Denied, EJECUCION_OK, Failed, Faulted, Information, Ko, MESSAGE, Memory, NoChange, NoRecords, NoValida,
         NotFound, Rollback, Satisfactorio, Saved, State, Succeeded, Success, Successful, Unsuccessful, Warning
     }
 }

@@ -9,11 +9,19 @@ using Newtonsoft.Json;
 
 namespace PPE.Utils
 {
+    /// <summary>Utils' mappers called as methods of the data reader.</summary>
+    public static class UtilsExtensions
+    {
+        public static List<T> AutoMapperList<T>(this IDataReader reader) => Utils.AutoMapperList<T>(reader);
+        public static T AutoMapper<T>(this IDataReader reader) => Utils.AutoMapper<T>(reader);
+        public static T AutoMapperField<T>(this IDataReader reader, string field) => Utils.AutoMapperField<T>(reader, field);
+    }
+
     /// <summary>Maps data readers to objects and lists to and from JSON.</summary>
     public static class Utils
     {
         /// <summary>Every row of the reader as T: an ExpandoObject for dynamic, the first column for a simple type, else a T by column names.</summary>
-        public static List<T> AutoMapperList<T>(this IDataReader reader)
+        public static List<T> AutoMapperList<T>(IDataReader reader)
         {
             if (typeof(T) != typeof(object) && typeof(T) != typeof(ExpandoObject))
                 return reader.Parse<T>().ToList();
@@ -29,10 +37,10 @@ namespace PPE.Utils
         }
 
         /// <summary>The first row of the reader as T, or default when there is none.</summary>
-        public static T AutoMapper<T>(this IDataReader reader) => reader.AutoMapperList<T>().FirstOrDefault();
+        public static T AutoMapper<T>(IDataReader reader) => AutoMapperList<T>(reader).FirstOrDefault();
 
         /// <summary>The named column of the first row, or default when there is no row or it is null.</summary>
-        public static T AutoMapperField<T>(this IDataReader reader, string field)
+        public static T AutoMapperField<T>(IDataReader reader, string field)
         {
             if (!reader.Read())
                 return default;
