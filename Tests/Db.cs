@@ -13,7 +13,7 @@ namespace BL.Tests
         public static long Insertar(string tabla, object valores)
         {
             var columnas = valores.GetType().GetProperties().Select(p => p.Name).ToList();
-            return ADB.Insert($"INSERT INTO {tabla} ({string.Join(", ", columnas)}) VALUES ({string.Join(", ", columnas.Select(c => "@" + c))})", valores);
+            return ADB.Insert($"INSERT INTO {tabla} ({string.Join(", ", columnas)}) VALUES ({string.Join(", ", columnas.Select(c => "@" + c))})", valores).Value;
         }
 
         public static T Valor<T>(string sql, object param = null) => ADB.Query<T>(sql, param);
