@@ -68,6 +68,7 @@ CREATE TABLE gen_facturas_pagos_proveedores_estados (
 CREATE TABLE gen_facturas_tipos_documentos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
+  FechaHora DATETIME,
   IpAddress VARCHAR(255),
   Nombre VARCHAR(255),
   Sigla VARCHAR(255),
@@ -466,6 +467,7 @@ CREATE TABLE ges_empleados_memorandos (
   IpAddress VARCHAR(255),
   MemorandoId BIGINT,
   Observacion TEXT,
+  UserAgent VARCHAR(255),
   UsuarioId BIGINT
 );
 CREATE TABLE ges_empleados_movimientos (
@@ -782,6 +784,7 @@ CREATE TABLE ges_memorandos_archivos (
   Nombre VARCHAR(255),
   Path VARCHAR(255),
   Type VARCHAR(255),
+  UserAgent VARCHAR(255),
   UsuarioId BIGINT
 );
 CREATE TABLE ges_nominas (
@@ -1275,7 +1278,10 @@ CREATE TABLE par_dias_festivos (
 CREATE TABLE par_empleados_documentos_tipos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_empresas_documentos_tipos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1372,6 +1378,9 @@ CREATE TABLE par_salario_minimo (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Ano INT,
   Estado INT DEFAULT 1,
+  IpAddress VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT,
   Valor DECIMAL(20,4)
 );
 CREATE TABLE par_salarios_integrales (
@@ -1403,7 +1412,9 @@ CREATE TABLE par_tipos_credito (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
   IpAddress VARCHAR(255),
-  Nombre VARCHAR(255)
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_doc_legales (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1417,17 +1428,26 @@ CREATE TABLE par_tipos_doc_legales (
 CREATE TABLE par_tipos_doc_legales_prvd (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_documento (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_nvd_empleado (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_pagos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1440,7 +1460,10 @@ CREATE TABLE par_tipos_pagos (
 CREATE TABLE par_tipos_prd_banco (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_preguntas_briefs (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1453,7 +1476,10 @@ CREATE TABLE par_tipos_preguntas_briefs (
 CREATE TABLE par_tipos_rangos_cantidades (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  Nombre VARCHAR(255)
+  IpAddress VARCHAR(255),
+  Nombre VARCHAR(255),
+  UserAgent VARCHAR(255),
+  UsuarioId BIGINT
 );
 CREATE TABLE par_tipos_regimen (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1598,6 +1624,7 @@ CREATE TABLE pro_facturas_historicos (
   GenFacturaEstadoId BIGINT,
   GesUsuarioId BIGINT,
   Observacion TEXT,
+  ObservacionCancelacion TEXT,
   ProFacturaId BIGINT,
   ProPresupuestoOrdenCompraId BIGINT,
   Registrada TINYINT(1) DEFAULT 0,
@@ -1718,8 +1745,11 @@ CREATE TABLE pro_presupuestos_anticipos_desembolsos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
   FechaDesembolso DATETIME,
+  GenAnticipoFormaPagoId BIGINT,
+  Observaciones TEXT,
   ProPresupuestoAnticipoId BIGINT,
-  UsuarioId BIGINT
+  UsuarioId BIGINT,
+  ValorDesembolsado DECIMAL(20,4)
 );
 CREATE TABLE pro_presupuestos_anticipos_historicos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -1888,6 +1918,7 @@ CREATE TABLE pro_presupuestos_items (
 );
 CREATE TABLE pro_presupuestos_items_historico (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
+  AcumuladoAnticipo DECIMAL(20,4),
   Cantidad DECIMAL(20,4),
   CantidadAsociados DECIMAL(20,4),
   Comisionable DECIMAL(20,4),
@@ -1897,11 +1928,13 @@ CREATE TABLE pro_presupuestos_items_historico (
   DescripcionInterna TEXT,
   Dias INT,
   GesProveedorId BIGINT,
+  GesUsuarioModificaId BIGINT,
   Grupo VARCHAR(255),
   Mandato TINYINT(1) DEFAULT 0,
   Nombre VARCHAR(255),
   Orden INT,
   PorcentajeAnticipo DECIMAL(20,4),
+  PorcentajeRentabilidadNeta DECIMAL(20,4),
   PorcentajeRentabilidadParcial DECIMAL(20,4),
   ProPresupuestoId BIGINT,
   ProPresupuestoItemId BIGINT,
@@ -1909,6 +1942,7 @@ CREATE TABLE pro_presupuestos_items_historico (
   ProPresupuestoOrdenCompraId BIGINT,
   ProPresupuestoOrdenProduccionId BIGINT,
   ProPresupuestoVersionId BIGINT,
+  RentabilidadNeta DECIMAL(20,4),
   RentabilidadParcial DECIMAL(20,4),
   SubTotalAsociados DECIMAL(20,4),
   SubTotalExterno DECIMAL(20,4),
@@ -2115,6 +2149,7 @@ CREATE TABLE rep_reportes (
 );
 CREATE TABLE tra_brief_archivos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
+  Nombre VARCHAR(255),
   Path VARCHAR(255),
   TraBriefId BIGINT
 );
@@ -2124,6 +2159,7 @@ CREATE TABLE tra_briefs (
   FechaHora DATETIME,
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesBriefId BIGINT,
+  GesUsuarioId BIGINT,
   Nombre VARCHAR(255),
   Observacion TEXT,
   TraOrdenTrabajoId BIGINT
@@ -2266,7 +2302,7 @@ CREATE TABLE tra_tarea_administrativa_solicitud_archivo (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Nombre VARCHAR(255),
   Path VARCHAR(255),
-  TraTareaAdministrativaSolicitudId BIGINT
+  traTareaAdministrativaSolicitudId BIGINT
 );
 CREATE TABLE tra_tarea_administrativa_solicitud_director (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -2305,12 +2341,14 @@ CREATE TABLE tra_tarea_cliente_solicitud_contacto (
   SegundoNombre VARCHAR(255),
   Telefono VARCHAR(255),
   TraTareaClienteId BIGINT,
+  UserAgent VARCHAR(255),
   Usuarioid VARCHAR(255),
   correo VARCHAR(255)
 );
 CREATE TABLE tra_tarea_cliente_solicitud_observacion (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
+  GesUsuarioId BIGINT,
   Observacion TEXT,
   TraTareaClienteSolicitudId BIGINT
 );
@@ -2354,12 +2392,14 @@ CREATE TABLE tra_tarea_pendiente_solicitud_contacto (
   SegundoNombre VARCHAR(255),
   Telefono VARCHAR(255),
   TraTareaPendienteId BIGINT,
+  UserAgent VARCHAR(255),
   Usuarioid VARCHAR(255),
   correo VARCHAR(255)
 );
 CREATE TABLE tra_tarea_pendiente_solicitud_observacion (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
+  GesUsuarioId BIGINT,
   Observacion TEXT,
   TraTareaPendienteSolicitudId BIGINT
 );
