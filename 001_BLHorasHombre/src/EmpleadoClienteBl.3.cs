@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using PPE.Utils;
-using PPE.Utils;
 using DAL;
 using System.Linq;
 using BL.General;
