@@ -42,7 +42,7 @@ namespace BL.Tests
             ADB.Update($"UPDATE {tabla} SET Estado = 0 WHERE Id = @id", new { id });
             var ts = listar();
             Assert.Equal(PPE.Utils.TransactionState.Ok, ts.State);
-            var textos = Filas(ts.Result).Select(f => (string)f["Text"]).ToList();
+            var textos = Filas(ts.Result).Select(f => (string)f.Single(c => c.Key.Equals("Text", StringComparison.OrdinalIgnoreCase)).Value).ToList();
             Assert.Contains(activo, textos);
             Assert.DoesNotContain(inactivo, textos);
         }

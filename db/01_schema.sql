@@ -1320,9 +1320,9 @@ CREATE TABLE par_entidades_salud (
 );
 CREATE TABLE par_horario_laboral (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  Dias INT,
+  Dias VARCHAR(255),
   Estado INT DEFAULT 1,
-  HorasHombre DECIMAL(20,4),
+  HorasHombre TINYINT(1),
   IpAddress VARCHAR(255),
   TotalDiasPorSemana DECIMAL(20,4),
   TotalHorasPorDia DECIMAL(20,4),
@@ -1342,8 +1342,8 @@ CREATE TABLE par_impuestos (
 CREATE TABLE par_monetizacion_salarial (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  FechaFinal DATETIME,
-  FechaInicial DATETIME,
+  FechaFinal VARCHAR(10),
+  FechaInicial VARCHAR(10),
   Resolucion VARCHAR(255),
   Valor DECIMAL(20,4)
 );
@@ -1388,7 +1388,7 @@ CREATE TABLE par_salarios_integrales (
   Anio INT,
   Estado INT DEFAULT 1,
   FechaCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
-  Periodo INT,
+  Periodo VARCHAR(10),
   Valor DECIMAL(20,4)
 );
 CREATE TABLE par_tipos_actividades (

@@ -42,4 +42,5 @@ INSERT INTO gen_facturas_estados (Id, Nombre, Sigla) VALUES -- [FacturaProveedor
 INSERT INTO gen_facturas_tipos_documentos (Id, Nombre, Sigla) VALUES -- [TipoDocumentoFactura]
 (1, 'Factura', 'FAC'), (2, 'Cuenta de cobro', 'CBR'), (3, 'Póliza de cumplimiento', 'POL'), (4, 'Obligaciones legales', 'LEG'),
 (5, 'Relación bancaria', 'RBL'), (6, 'Anticipo', 'ANT');
-INSERT INTO gen_tipos_impuestos (Id, Nombre, Sigla) VALUES (1, 'Retención', 'REN'), (2, 'Ordenable', 'ORD');
+INSERT INTO gen_tipos_impuestos (Id, Nombre, Sigla) VALUES (1, 'Rentable', 'REN'), (2, 'Ordenable', 'ORD'), (3, 'Retencion', NULL);
+INSERT INTO par_paises (Id, Nombre, Moneda, SimboloMonetario) VALUES (1, 'Colombia', 'Peso', '$'); -- ParPaisId = 1 in ImpuestoBl and LegalizacionBl

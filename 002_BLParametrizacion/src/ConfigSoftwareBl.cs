@@ -126,8 +126,8 @@ namespace BL.Parametrizacion
 
                         objCommand.Prepare();
 
-                        objCommand.Parameters.Add("@Empresas", model.Empresas);
-                        objCommand.Parameters.Add("@Usuarios", model.Usuarios);
+                        objCommand.Parameters.AddWithValue("@Empresas", model.Empresas);
+                        objCommand.Parameters.AddWithValue("@Usuarios", model.Usuarios);
 
                         objCommand.Parameters.AddWithValue("@SesionId", _sesion.Id);
                         objCommand.Parameters.AddWithValue("@IpAddress", _sesion.IpAddress);

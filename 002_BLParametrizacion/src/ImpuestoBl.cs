@@ -456,14 +456,9 @@ namespace BL.Parametrizacion
 
                     using (MySqlDataReader reader = command.ExecuteReader())
                     {
-                        // The value is read through the int mapping even though the method returns
-                        // float, so any fractional part of Porcentaje is not carried into the
-                        // division below.
-                        porcentaje = Utils.AutoMapperField<int>(reader, "Porcentaje");
+                        porcentaje = Utils.AutoMapperField<float>(reader, "Porcentaje");
                     }
 
-                    // Integer division: Porcentaje is read as int, so 19 / 100 gives 0, not 0.19.
-                    // Only 100 or more gives a nonzero result, e.g. 150 / 100 = 1.
                     porcentaje = porcentaje / 100;
                 }
 

@@ -139,12 +139,10 @@ namespace BL.Parametrizacion
                                     "@UserAgent " +
                                     ")";
 
-                // The member names give the parameters Nombre, Id, IpAddress and UserAgent. The
-                // insert text refers to @Usuario, and no parameter here carries that name.
                 var parameters = new
                 {
                     model.Nombre,
-                    _sesion.Id,
+                    Usuario = _sesion.Id,
                     _sesion.IpAddress,
                     _sesion.UserAgent 
                 }; 
