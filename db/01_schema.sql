@@ -1206,8 +1206,8 @@ CREATE TABLE hoh_actividad (
   GesUsuarioId BIGINT,
   HoraFinal TIME,
   HoraInicial TIME,
-  Hora_final TIME,
-  Hora_inicial TIME,
+  Hora_final TIME AS (HoraFinal) VIRTUAL,
+  Hora_inicial TIME AS (HoraInicial) VIRTUAL,
   Observacion TEXT,
   ParTipoActividadId BIGINT,
   ProPresupuestoId BIGINT,
@@ -1221,10 +1221,6 @@ CREATE TABLE hoh_cierre_registro_diario (
   FechaCierre DATETIME,
   GesUsuarioId BIGINT,
   fecha DATETIME
-);
-CREATE TABLE hoh_tipo_actividad (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  descripcion TEXT
 );
 CREATE TABLE par_cajas_compensacion (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -2500,3 +2496,6 @@ CREATE TABLE tra_tareas_usuarios (
   Lectura TINYINT(1) DEFAULT 0,
   TraTareaId BIGINT
 );
+
+-- The activity types under the name and column that ComparativoUsuarioBl reads.
+CREATE VIEW hoh_tipo_actividad AS SELECT Id, Nombre AS descripcion FROM par_tipos_actividades;

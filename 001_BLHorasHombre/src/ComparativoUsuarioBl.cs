@@ -77,7 +77,7 @@ namespace BL.HorasHombre
                             lst = dr.AutoMapperList<T>();
                         }
                     }
-                    // T must expose a writable actividades member and an int UsuarioId, because
+                    // T must expose a writable actividades member and a UsuarioId, because
                     // these are resolved at run time through dynamic.
                     foreach (dynamic user in lst)
                     {
@@ -110,7 +110,7 @@ namespace BL.HorasHombre
         /// <summary>
         /// Horas registradas por usuario comparativas.
         /// </summary>
-        public static List<E> HorasRegistradasPorUsuario<E>(int usuarioId,String fecha)
+        public static List<E> HorasRegistradasPorUsuario<E>(long usuarioId,String fecha)
         {
             MySqlConnection conn = new MySqlConnection();
 

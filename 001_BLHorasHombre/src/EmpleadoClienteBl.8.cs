@@ -127,10 +127,10 @@ namespace BL.HorasHombre
                     foreach (var sal in empleadosSalarios)
                     {
                         dynamic sall = sal;
-                        // Only hours rows whose UsuarioId equals a salary row's UsuarioId are
-                        // costed; rows with no match are dropped from the totals and from
-                        // subTotal.
-                        if (habb.UsuarioId == sall.UsuarioId)
+                        // Only hours rows whose company equals a salary row's company (its
+                        // UsuarioId column) are costed; rows with no match are dropped from the
+                        // totals and from subTotal.
+                        if (habb.EmpresaId == sall.UsuarioId)
                         {
                             bool existe = false;
                             foreach (var can in listaCang)
