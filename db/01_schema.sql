@@ -236,7 +236,7 @@ CREATE TABLE ges_briefs (
   Estado INT DEFAULT 1,
   GesUnidadNegocioId BIGINT,
   Nombre VARCHAR(255),
-  UnidadNegocioId BIGINT
+  UnidadNegocioId BIGINT AS (GesUnidadNegocioId) VIRTUAL
 );
 CREATE TABLE ges_briefs_preguntas (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -2231,7 +2231,7 @@ CREATE TABLE tra_ordenes_trabajo (
   GenEstadoOrdenTrabajoId BIGINT,
   GesClienteId BIGINT,
   GesClienteProductoId BIGINT,
-  GesEjecutivoId BIGINT,
+  GesEjecutivoId BIGINT AS (GesUsuarioEjecutivoId) VIRTUAL,
   GesEmpresaClienteContactoId BIGINT,
   GesEmpresaId BIGINT,
   GesSubProductoId BIGINT,
