@@ -2424,7 +2424,7 @@ CREATE TABLE tra_tareas (
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraFinalizacion DATETIME,
   GenTareaEstadoId BIGINT,
-  GesDeptoId BIGINT,
+  GesDeptoId BIGINT AS (GesDeptoTraficoId) VIRTUAL,
   GesDeptoTraficoId BIGINT,
   GesUsuarioId BIGINT,
   HoraEntrega TIME,

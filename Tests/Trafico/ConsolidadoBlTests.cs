@@ -1,0 +1,70 @@
+using BL.Trafico;
+using BL.Tests.Parametrizacion;
+using PPE.Utils;
+
+namespace BL.Tests.Trafico
+{
+    public class ConsolidadoBlTests
+    {
+        /// <summary>The (indexLabel, y) pairs of a chart.</summary>
+        static Dictionary<string, long> Torta(Transaction ts) =>
+            Db.Filas(ts.Result).ToDictionary(f => (string)f["indexLabel"], f => Convert.ToInt64(f["y"]));
+
+        static IDictionary<string, object> Fila(Transaction ts) => Db.Filas(ts.Result).Single();
+
+        // An executive's two open orders for one client; the first has two tasks of one department,
+        // one of them on a budget version pending the client's approval.
+        [Fact]
+        public void ConsolidadoDelEjecutivo()
+        {
+            var e = new Escenario();
+            long ot = e.Ot();
+            e.Ot();
+            var depto = Db.Unico("Depto");
+            long deptoId = Db.Insertar("ges_deptos_trafico", new { Nombre = depto });
+            long version = Db.Insertar("pro_presupuestos_versiones", new { GenEstadoPresupuestoId = 3, TotalCostoExterno = 500 });
+            Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = ot, GesDeptoTraficoId = deptoId, Numero = "1", ProPresupuestoVersionId = version });
+            Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = ot, GesDeptoTraficoId = deptoId, Numero = "2" });
+            string desde = DateTime.Now.AddDays(-1).ToString("dd/MM/yyyy"), hasta = DateTime.Now.AddDays(1).ToString("dd/MM/yyyy");
+            long x = e.EjecutivoId, c = e.ClienteId;
+            var req = Catalogo.Buscar(null);
+            var cliente = Db.Valor<string>("SELECT NombreComercial FROM ges_clientes WHERE Id = @c", new { c });
+            var bl = new ConsolidadoBl();
+
+            Assert.Equal(new Dictionary<string, long> { ["Abierta"] = 2 }, Torta(bl.ReporteOtCreada<dynamic>(desde, hasta, x)));
+            Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaOtsCreadas<dynamic>(desde, hasta, x, req))["Cant"]));
+            Assert.Equal(new Dictionary<string, long> { [cliente] = 2 }, Torta(bl.ReporteClientePie<dynamic>(desde, hasta, x, 1)));
+            Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaClientes<dynamic>(desde, hasta, x, req))["Activas"]));
+            Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.ProductosCliente<dynamic>(desde, hasta, x, c)));
+            Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaProductos<dynamic>(desde, hasta, x, c, req))["Cantidad"]));
+            Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.SumatoriaProductosPie<dynamic>(desde, hasta, x)));
+            Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaProductosSumatoria<dynamic>(desde, hasta, x, req))["Cantidad"]));
+
+            Assert.Equal(new Dictionary<string, long> { [depto] = 2 }, Torta(bl.TareasCliente<dynamic>(desde, hasta, x, c)));
+            Assert.Equal(new Dictionary<string, long> { [depto] = 2 }, Torta(bl.SumatoriaTareasPie<dynamic>(desde, hasta, x)));
+            Assert.Equal(depto, (string)Fila(bl.TablaTareas<dynamic>(desde, hasta, x, c, req))["Producto"]);
+            Assert.Equal(depto, (string)Fila(bl.TablaClienteSumatoria<dynamic>(desde, hasta, x, req))["Producto"]);
+            Assert.Equal(ot, Db.Valor<long>("SELECT TraOrdenTrabajoId FROM tra_tareas WHERE Id = @id", new { id = Convert.ToInt64(Fila(bl.TablaOts<dynamic>(desde, hasta, x, c, req))["TareaId"]) }));
+
+            var estado = "Pendiente de aprobación cliente";
+            Assert.Equal(new Dictionary<string, long> { [estado] = 1 }, Torta(bl.PresupuestoPie<dynamic>(desde, hasta, c, x)));
+            Assert.Equal(new Dictionary<string, long> { [estado] = 1 }, Torta(bl.SumatoriaPresupuesto<dynamic>(desde, hasta, x)));
+            foreach (var fila in new[] { Fila(bl.TablaPresupuesto<dynamic>(desde, hasta, x, c, req)), Fila(bl.TablaPresupuestoTotal<dynamic>(desde, hasta, x, req)) })
+                Assert.Equal((estado, 500m), ((string)fila["Estado"], Convert.ToDecimal(fila["Valor"])));
+
+            // Nothing falls outside the dates.
+            Assert.Empty(Torta(bl.ReporteOtCreada<dynamic>("01/01/2000", "31/12/2000", x)));
+        }
+
+        [Fact]
+        public void DatosUsuario()
+        {
+            long personaId = Db.Insertar("ges_personas", new { PrimerNombre = "Ana", PrimerApellido = "Ríos" });
+            long cargo = Db.Insertar("ges_cargos", new { Nombre = "Ejecutiva" });
+            Db.Insertar("ges_empleados", new { GesPersonaId = personaId, GesCargoId = cargo });
+            long usuarioId = Db.Insertar("ges_usuarios", new { UserName = Db.Unico("u"), GesPersonaId = personaId });
+            dynamic datos = new ConsolidadoBl().DatosUsuario<dynamic>(usuarioId).Result;
+            Assert.Equal(("Ana Ríos", "Ejecutiva"), ((string)datos.Nombre, (string)datos.Cargo));
+        }
+    }
+}
