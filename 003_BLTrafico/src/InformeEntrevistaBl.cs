@@ -379,7 +379,7 @@ namespace BL.Trafico
                                 UsuarioId = compromisosAgencia.UsuarioId,
                                 InformeReunionId = id,
                                 Fecha = compromisosAgencia.Fecha,
-                                Descripcion = compromisosAgencia.Descripcion,
+                                Compromiso = compromisosAgencia.Descripcion,
                             };
 
                             ADB.Insert(insert7, obj7, transact);
@@ -396,7 +396,7 @@ namespace BL.Trafico
                                 Nombre = compromisoCliente.Nombre,
                                 InformeReunionId = id,
                                 Fecha = compromisoCliente.Fecha,
-                                Descripcion = compromisoCliente.Descripcion
+                                Compromiso = compromisoCliente.Descripcion
                             };
 
                             ADB.Insert(insert8, obj8, transact);
@@ -938,7 +938,7 @@ namespace BL.Trafico
                                 UsuarioId = compromisoAgencia.UsuarioId,
                                 InformeEntrevistaId = id,
                                 Fecha = compromisoAgencia.fecha,
-                                Descripcion = compromisoAgencia.descripcion
+                                Compromiso = compromisoAgencia.descripcion
                             };
 
                             ADB.Insert(insert7, obj7, transact);
@@ -956,7 +956,7 @@ namespace BL.Trafico
                                 Nombre = compromisoCliente.nombre,
                                 InformeEntrevistaId = id,
                                 Fecha = compromisoCliente.fecha,
-                                Descripcion = compromisoCliente.descripcion
+                                Compromiso = compromisoCliente.descripcion
                             };
 
                             ADB.Insert(insert8, obj8, transact);
