@@ -2283,10 +2283,11 @@ CREATE TABLE tra_respuesta_brief (
 CREATE TABLE tra_tarea_administrativa_solicitud (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Fecha DATETIME,
-  Fecha_Hora DATETIME,
-  GenTareaAdministrativaSolicitudEstadoId BIGINT,
+  FechaCierre DATETIME,
+  Fecha_Hora DATETIME DEFAULT CURRENT_TIMESTAMP,
+  GenTareaAdministrativaSolicitudEstadoId BIGINT DEFAULT 1,
   GenTareaAdministrativaTipoRequerimientoId BIGINT,
-  GenTraficoAdministrativoMarcaId BIGINT,
+  GenTraficoAdministrativoMarcaId BIGINT DEFAULT 1,
   GesDeptoId BIGINT,
   GesUsuarioCierreId BIGINT,
   GesUsuarioId BIGINT,
@@ -2307,7 +2308,7 @@ CREATE TABLE tra_tarea_administrativa_solicitud_director (
 );
 CREATE TABLE tra_tarea_administrativa_status (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   Observacion TEXT,
   TipoStatus VARCHAR(255),

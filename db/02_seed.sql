@@ -44,3 +44,5 @@ INSERT INTO gen_facturas_tipos_documentos (Id, Nombre, Sigla) VALUES -- [TipoDoc
 (5, 'Relación bancaria', 'RBL'), (6, 'Anticipo', 'ANT');
 INSERT INTO gen_tipos_impuestos (Id, Nombre, Sigla) VALUES (1, 'Rentable', 'REN'), (2, 'Ordenable', 'ORD'), (3, 'Retencion', NULL);
 INSERT INTO par_paises (Id, Nombre, Moneda, SimboloMonetario) VALUES (1, 'Colombia', 'Peso', '$'); -- ParPaisId = 1 in ImpuestoBl and LegalizacionBl
+INSERT INTO gen_tareas_administrativas_solicitudes_estados (Id, Nombre) VALUES (1, 'Abierta'), (2, 'Cerrada'), (3, 'En espera'); -- the states the traffic requests' lists filter by; 2 is what CierreSolicitud sets, the names are a guess
+INSERT INTO gen_trafico_solicitudes_pendientes_marca (Id, Nombre) VALUES (1, 'Sin marca'); -- a new request's mark, left out of SolicitudPendienteBl.ConsultarMarcas
