@@ -839,8 +839,6 @@ CREATE TABLE ges_personas (
   SegundoApellido VARCHAR(255),
   SegundoNombre VARCHAR(255),
   Telefonos VARCHAR(255),
-  TraTareaClienteSolicitudId BIGINT,
-  TraTareaPendienteSolicitudId BIGINT,
   UserName VARCHAR(255)
 );
 CREATE TABLE ges_personas_representantes (
@@ -2316,7 +2314,7 @@ CREATE TABLE tra_tarea_administrativa_status (
 );
 CREATE TABLE tra_tarea_cliente_solicitud (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenGruposSolicitudesClientesId BIGINT,
   GenTareaClienteSolicitudEstadoId BIGINT,
   GesDepartamentoId BIGINT,
@@ -2345,6 +2343,7 @@ CREATE TABLE tra_tarea_cliente_solicitud_contacto (
 CREATE TABLE tra_tarea_cliente_solicitud_observacion (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   Observacion TEXT,
   TraTareaClienteSolicitudId BIGINT
@@ -2358,7 +2357,7 @@ CREATE TABLE tra_tarea_cliente_solicitud_responsable (
 CREATE TABLE tra_tarea_cliente_solicitud_status (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   Observacion TEXT,
   Status VARCHAR(255),
@@ -2367,7 +2366,7 @@ CREATE TABLE tra_tarea_cliente_solicitud_status (
 CREATE TABLE tra_tarea_pendiente_solicitud (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   FechaEntrega DATETIME,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenGruposSolicitudesPendientesId BIGINT,
   GenTareaPendienteSolicitudEstadoId BIGINT,
   GesDepartamentoId BIGINT,
@@ -2396,6 +2395,7 @@ CREATE TABLE tra_tarea_pendiente_solicitud_contacto (
 CREATE TABLE tra_tarea_pendiente_solicitud_observacion (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   Observacion TEXT,
   TraTareaPendienteSolicitudId BIGINT
@@ -2409,7 +2409,7 @@ CREATE TABLE tra_tarea_pendiente_solicitud_responsable (
 CREATE TABLE tra_tarea_pendiente_solicitud_status (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   Observacion TEXT,
   Status VARCHAR(255),
