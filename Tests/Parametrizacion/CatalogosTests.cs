@@ -18,7 +18,7 @@ namespace BL.Tests.Parametrizacion
 
     public class CiudadBlTests
     {
-        [Fact] public void Ciclo() => Catalogo.Ciclo(new CiudadBl(Db.Sesion()), "par_ciudades", new { DepartamentoId = 1L });
+        [Fact] public void Ciclo() => Catalogo.Ciclo(new CiudadBl(Db.Sesion()), "par_ciudades", new { DepartamentoId = Db.Insertar("par_deptos", new { Nombre = Db.Unico("Depto"), ParPaisId = 1 }) });
         [Fact] public void ListarOpcionesPorDepartamento() => Catalogo.OpcionesPorPadre("par_ciudades", "ParDeptoId", id => new CiudadBl().ListarOpcionesPorDepartamento<dynamic>(id));
     }
 
