@@ -2139,7 +2139,9 @@ CREATE TABLE pro_presupuestos_versiones (
   VersionInterna INT
 );
 CREATE TABLE rep_reportes (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY
+  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
+  Campo VARCHAR(255),
+  Consulta TEXT
 );
 CREATE TABLE tra_brief_archivos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,

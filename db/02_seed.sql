@@ -46,3 +46,9 @@ INSERT INTO gen_tipos_impuestos (Id, Nombre, Sigla) VALUES (1, 'Rentable', 'REN'
 INSERT INTO par_paises (Id, Nombre, Moneda, SimboloMonetario) VALUES (1, 'Colombia', 'Peso', '$'); -- ParPaisId = 1 in ImpuestoBl and LegalizacionBl
 INSERT INTO gen_tareas_administrativas_solicitudes_estados (Id, Nombre) VALUES (1, 'Abierta'), (2, 'Cerrada'), (3, 'En espera'); -- the states the traffic requests' lists filter by; 2 is what CierreSolicitud sets, the names are a guess
 INSERT INTO gen_trafico_solicitudes_pendientes_marca (Id, Nombre) VALUES (1, 'Sin marca'); -- a new request's mark, left out of SolicitudPendienteBl.ConsultarMarcas
+-- The budget-state groups that ApiTraficoBL's billing reports add up (the grouping is our reading of the state names).
+UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Propuesta' WHERE Id IN (1, 17, 22);
+UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Pendiente_Aprobar' WHERE Id IN (2, 3, 11, 14, 18);
+UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Aprobado' WHERE Id IN (5, 7, 19);
+UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Facturado' WHERE Id IN (8, 9, 10, 12, 21);
+UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Cancelado' WHERE Id IN (4, 6, 13, 15, 16, 20);
