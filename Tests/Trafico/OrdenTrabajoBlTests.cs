@@ -16,7 +16,8 @@ namespace BL.Tests.Trafico
 
         public static long Usuario(string nombre = null)
         {
-            long personaId = Db.Insertar("ges_personas", new { Documento = Db.Unico("D"), NombreCompleto = nombre ?? Db.Unico("Persona") });
+            nombre ??= Db.Unico("Persona");
+            long personaId = Db.Insertar("ges_personas", new { Documento = Db.Unico("D"), PrimerNombre = nombre, NombreCompleto = nombre });
             return Db.Insertar("ges_usuarios", new { UserName = Db.Unico("u"), GesPersonaId = personaId, GesEmpresaId = 1 });
         }
 
