@@ -52,3 +52,4 @@ UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Pendiente_Aprobar' WHER
 UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Aprobado' WHERE Id IN (5, 7, 19);
 UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Facturado' WHERE Id IN (8, 9, 10, 12, 21);
 UPDATE gen_estados_presupuestos SET Grupo = 'Presupuesto_Cancelado' WHERE Id IN (4, 6, 13, 15, 16, 20);
+INSERT INTO gen_parentescos (Id, Nombre) VALUES (7, 'Conyugue'); -- EmpleadoBl.CrearConyugue writes parentesco 7 and ConsultarDatosConyugue finds it by this name

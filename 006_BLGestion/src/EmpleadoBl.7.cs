@@ -25,7 +25,7 @@ namespace BL.Gestion
                 // throws into the catch.
                 var datosBasicosResult = ActualizarPersona(model.DatosBasicos, transaction) as Transaction;
 
-                if (datosBasicosResult.State == TransactionState.Failed)
+                if (datosBasicosResult.State == TransactionState.Error)
                 {
                     tran.Message = datosBasicosResult.Message;
                     tran.State = TransactionState.Failed;
@@ -114,7 +114,7 @@ namespace BL.Gestion
                 long empleadoId = model.EmpleadoId;
                 var contactoEmergenciaResult = ActualizarContactoEmergencia(empleadoId, model.ContactoEmergencia, transaction) as Transaction;
 
-                if (contactoEmergenciaResult.State == TransactionState.Failed)
+                if (contactoEmergenciaResult.State == TransactionState.Error)
                 {
                     tran.Message = contactoEmergenciaResult.Message;
                     tran.State = TransactionState.Failed;
@@ -124,7 +124,7 @@ namespace BL.Gestion
 
                 var conyugueResult = ActualizarConyugue(empleadoId, model.Conyugue, transaction) as Transaction;
 
-                if (conyugueResult.State == TransactionState.Failed)
+                if (conyugueResult.State == TransactionState.Error)
                 {
                     tran.Message = conyugueResult.Message;
                     tran.State = TransactionState.Failed;
@@ -136,7 +136,7 @@ namespace BL.Gestion
                 // be non-null or this line throws.
                 var hijosResult = ActualizarHijos(empleadoId, model.Hijos.RegistroHijos, model.Hijos, transaction) as Transaction;
 
-                if (hijosResult.State == TransactionState.Failed)
+                if (hijosResult.State == TransactionState.Error)
                 {
                     tran.Message = hijosResult.Message;
                     tran.State = TransactionState.Failed;
@@ -148,7 +148,7 @@ namespace BL.Gestion
                 // earlier in the same transaction.
                 var distribucionResult = ActualizarDistribucionSalarial(empleadoId, model.InformacionSalarial.RegistroDistribucion, model.InformacionSalarial, transaction) as Transaction;
 
-                if (distribucionResult.State == TransactionState.Failed)
+                if (distribucionResult.State == TransactionState.Error)
                 {
                     tran.Message = distribucionResult.Message;
                     tran.State = TransactionState.Failed;

@@ -48,7 +48,8 @@ namespace DAL
         {
             var tx = (MySqlTransaction)trx;
             var conn = tx.Connection;
-            if (conn == null)
+            // A transaction that a called operation already ended (its connection closed) is left as it is.
+            if (conn == null || conn.State != System.Data.ConnectionState.Open)
                 return;
             if (commit) tx.Commit(); else tx.Rollback();
             conn.Close();
