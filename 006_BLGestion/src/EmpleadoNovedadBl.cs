@@ -261,7 +261,7 @@ namespace BL.Gestion
             {
                 conexion = AccesoBaseDatos.AbrirConexion();
                 
-                const string sql = "SELECT TotalDiasPorSemana as Dias FROM par_horario_laboral WHERE  Estado = 1 ";
+                const string sql = "SELECT Dias as Dias FROM par_horario_laboral WHERE  Estado = 1 ";
                 using (var comando = conexion.CreateCommand())
                 {
                     comando.CommandText = sql;
