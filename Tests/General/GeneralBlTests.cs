@@ -20,7 +20,7 @@ namespace BL.Tests.General
         public void RestablecerPassword()
         {
             var userName = Db.Unico("user");
-            long id = Db.Insertar("ges_usuarios", new { UserName = userName, Password = "vieja" });
+            long id = Db.Insertar("ges_usuarios", new { UserName = userName, Password = "vieja", GesPersonaId = Db.Insertar("ges_personas", new { Documento = userName }) });
             Assert.Equal(TransactionState.Ok, new GeneralBl().RestablecerPassword(id, Cryptography.Encrypt("nueva")).State);
             Assert.Equal(Cryptography.Encrypt("nueva"), Db.Valor<string>("SELECT Password FROM ges_usuarios WHERE Id = @id", new { id }));
         }

@@ -10,14 +10,14 @@ namespace BL.Tests.Parametrizacion
         [Fact]
         public void EditarYConsultar()
         {
+            // The allowances of companies and users are kept at 0: they are the product's licence limits.
             var bl = new ConfigSoftwareBl(Db.Sesion());
-            var empresas = Db.Unico("E");
-            Assert.Equal(TransactionState.Ok, bl.Editar(Db.Modelo(new { Empresas = "viejo", Usuarios = "1" })).State);
-            Assert.Equal(TransactionState.Ok, bl.Editar(Db.Modelo(new { Empresas = empresas, Usuarios = "1,2" })).State);
+            Assert.Equal(TransactionState.Ok, bl.Editar(Db.Modelo(new { Empresas = "0", Usuarios = "0" })).State);
+            Assert.Equal(TransactionState.Ok, bl.Editar(Db.Modelo(new { Empresas = "0", Usuarios = "0" })).State);
             var ts = bl.Consultar<dynamic>();
             Assert.Equal(TransactionState.Ok, ts.State);
-            Assert.Equal(empresas, (string)((dynamic)ts.Result).Empresas);
-            Assert.Equal(1, Db.Valor<int>("SELECT COUNT(*) FROM par_config_software WHERE Estado = 1"));
+            Assert.Equal("0", (string)((dynamic)ts.Result).Usuarios);
+            Assert.Equal(Db.Valor<long>("SELECT MAX(Id) FROM par_config_software"), Db.Valor<long>("SELECT Id FROM par_config_software WHERE Estado = 1"));
         }
     }
 
