@@ -671,7 +671,7 @@ CREATE TABLE ges_empresas_impuestos (
   ParImpuestoId BIGINT,
   Porcentaje DECIMAL(20,4),
   UsuarioId BIGINT,
-  Valor DECIMAL(20,4)
+  Valor DECIMAL(20,4) AS (Porcentaje) VIRTUAL
 );
 CREATE TABLE ges_empresas_plan_negocio (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,

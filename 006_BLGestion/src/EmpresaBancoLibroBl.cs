@@ -38,7 +38,7 @@ namespace BL.Gestion
                 string limit = request.SqlLimit;
                 string order = request.SqlOrder;
                 string finalCountQuery = $"{countSql} {sql} {where} {limit}";
-                int count = ADB.Query<int>(finalCountQuery, new { Search = $"%{search}%", BancoId, Id });
+                int count = ADB.Query<int>(finalCountQuery, new { Search = $"%{search}%", GesBancoId = BancoId, GenTipoProductoBancoId = Id });
                 List<T> listResult = new List<T>();
                 // The page query runs only when something matched; with zero matches Result stays
                 // an empty list.
@@ -46,7 +46,7 @@ namespace BL.Gestion
                 {
                     string selectSql = "SELECT gebl.Id, gebl.AFavorDe, gebl.Valor, gmca.Nombre AS Tipo, gpe.NombreCompleto AS RetiradoPor, gebl.FechaHoraRetiro AS FechaRetiro, gmca.Id as TipoId ";
                     string finalQuery = $"{selectSql} {sql} {where} {order} {limit}";
-                    listResult = ADB.QueryList<T>(finalQuery, new { Search = $"%{search}%", BancoId, Id });
+                    listResult = ADB.QueryList<T>(finalQuery, new { Search = $"%{search}%", GesBancoId = BancoId, GenTipoProductoBancoId = Id });
                 }
                 transaction.Result = listResult;
                 transaction.RecordsTotal = count;

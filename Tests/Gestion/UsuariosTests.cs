@@ -176,10 +176,10 @@ namespace BL.Tests.Gestion
             var u = new Usuario();
             long e1 = Db.Insertar("ges_empresas", new { NombreComercial = Db.Unico("Empresa") }), e2 = Db.Insertar("ges_empresas", new { NombreComercial = Db.Unico("Empresa") });
             var bl = new UsuarioEmpresaBl(Db.Sesion(u.Id));
-            Assert.Contains(e1, Db.Filas(bl.ListarEmpresasNoAsignadas<dynamic>(u.Id, Catalogo.Buscar(null)).Result).Select(f => Convert.ToInt64(f["Id"])));
+            Assert.Contains(e1, Db.Filas(bl.ListarEmpresasNoAsignadas<dynamic>(u.Id, Catalogo.Todo()).Result).Select(f => Convert.ToInt64(f["Id"])));
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear(Db.Modelo(new { UsuarioId = u.Id, Empresas = new List<long> { e1, e2 } }))).State);
             Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(Db.Modelo(new { UsuarioId = u.Id, Empresas = new List<long> { e1 } }))).State);
-            Assert.DoesNotContain(e1, Db.Filas(bl.ListarEmpresasNoAsignadas<dynamic>(u.Id, Catalogo.Buscar(null)).Result).Select(f => Convert.ToInt64(f["Id"])));
+            Assert.DoesNotContain(e1, Db.Filas(bl.ListarEmpresasNoAsignadas<dynamic>(u.Id, Catalogo.Todo()).Result).Select(f => Convert.ToInt64(f["Id"])));
             Assert.Equal(new[] { e1, e2 }, Db.Filas(bl.ListarOpcionesPorUsuario<dynamic>().Result).Select(f => Convert.ToInt64(f["Value"])).OrderBy(i => i));
             Assert.Contains(u.Id, Db.Filas(bl.ListarOpcionesUsuariosPorEmpresa<dynamic>(e1).Result).Select(f => Convert.ToInt64(f["Value"])));
 

@@ -8,6 +8,9 @@ namespace BL.Tests.Parametrizacion
     {
         public static RequestDT Buscar(string texto) => new RequestDT { search = new RequestDT.SearchDT { value = texto }, length = 10 };
 
+        /// <summary>Every row, in one page.</summary>
+        public static RequestDT Todo() => new RequestDT();
+
         /// <summary>The anonymous object's values with those of another laid over them, as a dynamic model.</summary>
         public static dynamic Modelo(object valores, object mas = null)
         {
