@@ -212,7 +212,7 @@ namespace BL.Gestion
                     model.Nombre,
                     model.EmpresaId,
                     Estado = model.Estado ? 1 : 0,
-                    _sesion.Id
+                    Usuario = _sesion.Id
                 });
 
                 // Zero or fewer inserted rows is reported as a failure with its own message
