@@ -332,7 +332,7 @@ CREATE TABLE ges_clientes_productos (
   Fee DECIMAL(20,4),
   GesClienteId BIGINT,
   GesClienteProductoId BIGINT,
-  GesProductosId BIGINT,
+  GesProductosId BIGINT AS (GesClienteProductoId) VIRTUAL,
   Nombre VARCHAR(255)
 );
 CREATE TABLE ges_clientes_tarifario (
@@ -900,7 +900,7 @@ CREATE TABLE ges_prospectos (
   GesEmpresaId BIGINT,
   GesPersonaId BIGINT,
   ModalidaPagoId BIGINT,
-  PersonaId BIGINT,
+  PersonaId BIGINT AS (GesPersonaId) VIRTUAL,
   Salario DECIMAL(20,4),
   UsuarioId BIGINT
 );

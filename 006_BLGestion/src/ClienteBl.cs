@@ -93,7 +93,7 @@ namespace BL.Gestion
                     // connection and transaction so both commit or roll back together.
                     var result = this.RegistrarEmpresasCliente(model, Convert.ToInt64(id), con, mysqlTransaction);
 
-                    if (result.State == TransactionState.Faulted)
+                    if (result.State == TransactionState.Error)
                     {
                         // staff refers to the same object as transaction, so this sets the
                         // returned message to the failure text.

@@ -471,9 +471,9 @@ namespace BL.Gestion
 
                     cmd.Prepare();
 
-                    cmd.Parameters.Add("@Id", model.Id);
-                    cmd.Parameters.Add("@Nombre", model.Nombre);
-                    cmd.Parameters.Add("@Fee", model.Fee);
+                    cmd.Parameters.AddWithValue("@Id", model.Id);
+                    cmd.Parameters.AddWithValue("@Nombre", model.Nombre);
+                    cmd.Parameters.AddWithValue("@Fee", model.Fee);
 
                     cmd.ExecuteNonQuery();
                 }

@@ -33,6 +33,7 @@ namespace BL.Gestion
                 if (resultado > 0)
                 {
                     transaction.Message = "Ya fue registrado una tarifa con el mismo nombre y grupo tarifario" ;
+                    transaction.State = TransactionState.Failed;
                 }
                 else
                 {

@@ -77,9 +77,9 @@ namespace BL.Gestion
                 // them.
                 if (model.PlanMensual != null && model.PlanMensual.Count > 0) {
                     var mensual = CrearPlanMensual(id,model,tr) as Transaction;
-                    // A Warning from either detail step rolls back the whole plan, including the
+                    // A failure of either detail step rolls back the whole plan, including the
                     // header row already inserted.
-                    if (mensual.State == TransactionState.Warning) {
+                    if (mensual.State == TransactionState.Error) {
                         transaction.Message = mensual.Message;
                         transaction.State = TransactionState.Warning;
                         ADB.Rollback(tr);
@@ -90,7 +90,7 @@ namespace BL.Gestion
                 if (model.PlanRecurso != null && model.PlanRecurso.Count > 0)
                 {
                     var recurso = CrearPlanRecursos(id, model, tr) as Transaction;
-                    if (recurso.State == TransactionState.Warning)
+                    if (recurso.State == TransactionState.Denied)
                     {
                         transaction.Message = recurso.Message;
                         transaction.State = TransactionState.Warning;

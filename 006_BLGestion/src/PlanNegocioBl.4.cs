@@ -80,7 +80,7 @@ namespace BL.Gestion
 
                 // The monthly edit runs on the same connection, so rolling back here also undoes
                 // the header update.
-                if (queryPlanMensualEditar.State == TransactionState.Error)
+                if (queryPlanMensualEditar.State == TransactionState.Warning)
                 {
                     transaction.Message = queryPlanMensualEditar.Message;
                     transaction.State = TransactionState.Error;

@@ -57,7 +57,7 @@ namespace BL.Gestion
                     // the prospect is added. It runs inside the same database transaction, so a
                     // later failure undoes it too.
                     Transaction _transaccion4 = ActualizarPersona(model.DatosBasicos, _transaccionBd) as Transaction;
-                    if (_transaccion4.State == TransactionState.Error)
+                    if (_transaccion4.State == TransactionState.Adviced)
                     {
                         trn.Message = _transaccion4.Message;
                         trn.State = TransactionState.Error;
@@ -168,7 +168,7 @@ namespace BL.Gestion
                     // Convert.ToInt64 unwraps the nullable id returned by the insert. The splits
                     // are tied to the prospect, not to the job-information row.
                     Transaction _transaccion6 = CrearDistribucion(Convert.ToInt64(_prospectoId), model.InformacionSalarial.DistribucionSalarial, _transaccionBd) as Transaction;
-                    if (_transaccion6.State == TransactionState.Error)
+                    if (_transaccion6.State == TransactionState.Unsuccessful)
                     {
                         // A failure in the salary splits discards the prospect and job information
                         // already inserted in this transaction.

@@ -181,7 +181,7 @@ namespace BL.Gestion
                               "WHERE Id = @id";
 
                         command.Prepare();
-                        command.Parameters.Add("@id", model.Id);
+                        command.Parameters.AddWithValue("@id", model.Id);
 
                         command.ExecuteNonQuery();
                     }

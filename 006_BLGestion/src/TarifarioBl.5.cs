@@ -118,7 +118,7 @@ namespace BL.Gestion
                             "UPDATE ges_tarifarios_grupos  SET Estado = 0 WHERE Id = @id";
                         cmdr.CommandText = getItemSubGrupo;
                         cmdr.Prepare();
-                        cmdr.Parameters.Add("@id", model.Id);
+                        cmdr.Parameters.AddWithValue("@id", model.Id);
                         cmdr.ExecuteNonQuery();
                     }
 
