@@ -687,7 +687,7 @@ CREATE TABLE ges_empresas_plan_negocio (
 CREATE TABLE ges_empresas_plan_negocio_mensual (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   GesEmpresaPlanNegocioId BIGINT,
-  Mes INT,
+  Mes VARCHAR(20),
   MesId BIGINT,
   MetaEstimada DECIMAL(20,4),
   MetaEstimadaRecurso DECIMAL(20,4),
