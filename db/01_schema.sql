@@ -953,7 +953,6 @@ CREATE TABLE ges_prospectos_info_laboral (
 CREATE TABLE ges_prospectos_pagos_salariales (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  GesEmpleadoId BIGINT,
   GesEmpresaId BIGINT,
   GesProspectoId BIGINT,
   GesUnidadNegocioId BIGINT,

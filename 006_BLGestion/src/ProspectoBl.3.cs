@@ -14,7 +14,7 @@ namespace BL.Gestion
             {
                 //Se actualizan los datos del empleado
                 var estado = registroDistribucion == true ? "1" : "0";
-                var db = @"UPDATE ges_prospectos_pagos_salariales SET Estado              =    0 WHERE GesEmpleadoId =    @Id";
+                var db = @"UPDATE ges_prospectos_pagos_salariales SET Estado              =    0 WHERE GesProspectoId =    @Id";
                 dynamic actualizarEstado = new { Id = prospectoId };
                 // Every split row for this id is marked inactive before the new rows go in, so
                 // afterwards only the inserted rows are active. The update's result is not
