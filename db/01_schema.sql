@@ -997,7 +997,7 @@ CREATE TABLE ges_proveedores_contactos (
   DiaNacimiento INT,
   Estado INT DEFAULT 1,
   FechaHora DATETIME,
-  FechaNacimiento DATETIME,
+  FechaNacimiento VARCHAR(10),
   GesEmpresaId BIGINT,
   GesEmpresaProveedorId BIGINT,
   GesProveedorId BIGINT,

@@ -84,7 +84,7 @@ namespace BL.Gestion
 
                 if (search != null)
                 {
-                    where += " AND ( pi.Descripcion LIKE @search OR gei.Valor LIKE @search ) ";
+                    where += " AND ( gpdl.DocumentoEspecifico LIKE @search OR gp.NombreComercial LIKE @search ) ";
                 }
 
                 var vFullComando = vCantidadRegistros + " " + vFrom + " " + where;

@@ -222,7 +222,7 @@ namespace BL.Gestion
 				        $"INNER JOIN ges_proveedores gp ON gp.Id = ppi.GesProveedorId " +
 				        $"WHERE ppa.Id = @anticipoId" +
 				        $") pap ON pap.Id = gpdl.GesProveedorId " +
-				        $"INNER JOIN par_tipos_doc_legales ptdl ON ptdl.Id = gpdl.ParTipoDocLegalId ";
+				        $"INNER JOIN par_tipos_doc_legales_prvd ptdl ON ptdl.Id = gpdl.ParTipoDocLegalId ";
 
 				string where = $"WHERE gpdl.Estado = 1";
 
