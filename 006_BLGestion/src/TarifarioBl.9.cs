@@ -26,7 +26,7 @@ namespace BL.Gestion
             {
                 // model.Id is passed so the record being edited is not counted as a duplicate of
                 // its own name.
-                var buscaItem = ExisteNombreTarifarioSubGrupo(model.Item, model.SubGrupoId, model.Id);
+                var buscaItem = ExisteNombreTarifarioItem(model.Item, model.SubGrupoId, model.Id);
                 if (buscaItem == true)
                 {
                     transaction.Message = "El nombre del item ya se adiciono a este subgrupo.";

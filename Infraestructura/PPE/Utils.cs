@@ -59,7 +59,10 @@ namespace PPE.Utils
 
         public static string SerializeJsonFromList<T>(List<T> list) => JsonConvert.SerializeObject(list);
 
+        /// <summary>A dynamic T gets each object as an ExpandoObject, like the BL's models.</summary>
         public static List<T> DeserializeJsonToList<T>(string json) =>
-            string.IsNullOrEmpty(json) ? new List<T>() : JsonConvert.DeserializeObject<List<T>>(json);
+            string.IsNullOrEmpty(json) ? new List<T>()
+            : typeof(T) == typeof(object) ? JsonConvert.DeserializeObject<List<ExpandoObject>>(json).Cast<T>().ToList()
+            : JsonConvert.DeserializeObject<List<T>>(json);
     }
 }
