@@ -884,7 +884,7 @@ CREATE TABLE ges_presupuestos_generales_tarifario (
   Estado INT DEFAULT 1,
   GesPresupuestoGeneralGrupoId BIGINT,
   Nombre VARCHAR(255),
-  Tipo INT
+  Tipo VARCHAR(50)
 );
 CREATE TABLE ges_presupuestos_generales_tarifario_detalle (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,

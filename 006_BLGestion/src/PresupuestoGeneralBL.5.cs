@@ -148,10 +148,9 @@ namespace BL.Gestion
             try
             {
                 connection = DAL.AccesoBaseDatos.AbrirConexion();
-                // The join to pgtp keeps only groups that have at least one child row, and can
-                // repeat a group once per child; without DISTINCT or group by here, such a group
-                // would appear and be filled several times.
-                var query = @"SELECT pgt.Id AS Id, pgt.Nombre AS Nombre FROM ges_presupuestos_generales_tarifario pgt INNER JOIN (SELECT DISTINCT(t.GesPresupuestoGeneralGrupoId) AS GrupoId FROM ges_presupuestos_generales_tarifario_detalle d INNER JOIN ges_presupuestos_generales_tarifario t ON t.Id = d.GesPresupuestoGeneralItemId WHERE d.GesPresupuestoGeneralId = @PresupuestoGeneralId AND d.Estado = 1 ) pftd ON pftd.GrupoId = pgt.Id INNER JOIN ges_presupuestos_generales_tarifario pgtp on(pgtp.GesPresupuestoGeneralGrupoId = pgt.Id and pgt.Tipo= 'Metas')WHERE pgt.Estado = 1 AND pgt.GesPresupuestoGeneralGrupoId IS NULL";
+                // The join to pgtp keeps only groups that have at least one child row; DISTINCT
+                // lists such a group once however many children it has.
+                var query = @"SELECT DISTINCT pgt.Id AS Id, pgt.Nombre AS Nombre FROM ges_presupuestos_generales_tarifario pgt INNER JOIN (SELECT DISTINCT(t.GesPresupuestoGeneralGrupoId) AS GrupoId FROM ges_presupuestos_generales_tarifario_detalle d INNER JOIN ges_presupuestos_generales_tarifario t ON t.Id = d.GesPresupuestoGeneralItemId WHERE d.GesPresupuestoGeneralId = @PresupuestoGeneralId AND d.Estado = 1 ) pftd ON pftd.GrupoId = pgt.Id INNER JOIN ges_presupuestos_generales_tarifario pgtp on(pgtp.GesPresupuestoGeneralGrupoId = pgt.Id and pgt.Tipo= 'Metas')WHERE pgt.Estado = 1 AND pgt.GesPresupuestoGeneralGrupoId IS NULL";
                 var data = new List<G>();
               
                 using (var command = connection.CreateCommand())

@@ -108,4 +108,78 @@ namespace BL.Tests.Gestion
             Assert.Equal(Tuple.Create(70d, 2f, 0L), bl.CargarTarifaPorId<dynamic>(porRango.Id, item, 50).Result);
         }
     }
+
+    public class PresupuestoGeneralTarifarioBLTests
+    {
+        [Fact]
+        public void GruposEItemsDelPresupuestoGeneral()
+        {
+            var bl = new PresupuestoGeneralTarifarioBL();
+            var nombre = Db.Unico("Gastos");
+            Assert.Equal(TransactionState.Ok, bl.CrearGrupo<dynamic>(Db.Modelo(new { Nombre = nombre, Tipo = "Metas" })).State);
+            Assert.Equal("Ya existe un registro con este Nombre.", bl.CrearGrupo<dynamic>(Db.Modelo(new { Nombre = nombre, Tipo = "Metas" })).Message);
+            long grupo = Convert.ToInt64(Db.Filas(bl.ListarGrupos<dynamic>(Catalogo.Buscar(nombre)).Result).Single()["Id"]);
+            Assert.Contains(nombre, Catalogo.Textos(bl.ListarOpcionesGrupos<dynamic>()));
+            Assert.Equal(TransactionState.Ok, bl.EditarGrupo(Db.Modelo(new { Id = grupo, Nombre = nombre + "E" })).State);
+            Assert.Equal(nombre + "E", (string)((dynamic)bl.ConsultarGrupo<dynamic>(grupo).Result).Nombre);
+
+            var item = Db.Unico("Arriendo");
+            Assert.Equal(TransactionState.Ok, bl.CrearItem(Db.Modelo(new { Nombre = item, GrupoId = grupo })).State);
+            Assert.NotEqual(TransactionState.Ok, bl.CrearItem(Db.Modelo(new { Nombre = item, GrupoId = grupo })).State);
+            dynamic fila = Db.Filas(bl.ListarItems<dynamic>(Catalogo.Buscar(item)).Result).Single();
+            Assert.Equal((nombre + "E", "Metas"), ((string)fila.Grupo, (string)fila.Tipo));
+            long itemId = Convert.ToInt64(fila.Id);
+            Assert.Equal(TransactionState.Ok, bl.EditarItem(Db.Modelo(new { Id = itemId, Nombre = item + "E", GrupoId = grupo })).State);
+            Assert.Equal(item + "E", (string)((dynamic)bl.ConsultarItem<dynamic>(itemId).Result).Nombre);
+            Assert.Equal(TransactionState.Ok, bl.EliminarItem(itemId).State);
+            Assert.Equal(0, bl.ListarItems<dynamic>(Catalogo.Buscar(item)).RecordsTotal);
+            Assert.Equal(TransactionState.Ok, bl.EliminarGrupo(grupo).State);
+            Assert.DoesNotContain(nombre + "E", Catalogo.Textos(bl.ListarOpcionesGrupos<dynamic>()));
+        }
+    }
+
+    public class PresupuestoGeneralBLTests
+    {
+        [Fact]
+        public void PresupuestoAnualConItemsPorcentajesYMeses()
+        {
+            long empresa = Empresas.Nueva();
+            long unidad = Db.Insertar("ges_unidades_negocio", new { Nombre = "Unidad", GesEmpresaId = empresa });
+            long grupo = Db.Insertar("ges_presupuestos_generales_tarifario", new { Nombre = Db.Unico("Ventas"), Tipo = "Metas" });
+            long item = Db.Insertar("ges_presupuestos_generales_tarifario", new { Nombre = "Meta", GesPresupuestoGeneralGrupoId = grupo });
+            long otro = Db.Insertar("ges_presupuestos_generales_tarifario", new { Nombre = "Bono", GesPresupuestoGeneralGrupoId = grupo });
+            var bl = new PresupuestoGeneralBL();
+            var unidades = (IEnumerable<dynamic>)((dynamic)Db.Filas(bl.ListarEmpresas<dynamic, dynamic>().Result).Single(e => Convert.ToInt64(e["Id"]) == empresa)).UnidadesNegocio;
+            Assert.Equal(unidad, Convert.ToInt64(unidades.Single().Id));
+
+            Assert.Equal(TransactionState.Ok, bl.Crear(Db.Modelo(new { Anio = 2031, EmpresaId = empresa, Items = new List<dynamic> { Db.Modelo(new { Id = item, ValorMes = 1000m }) } })).State);
+            Assert.True((bool)bl.ExistePresupuestoPorAnio(2031, (int)empresa).Result);
+            Assert.False(bl.ValidarExistePresupuestoPorAnio(2032, (int)empresa));
+            long id = Db.Valor<long>("SELECT Id FROM ges_presupuestos_generales WHERE EmpresaId = @empresa", new { empresa });
+            Assert.Equal(2031, Convert.ToInt32(((dynamic)bl.Consultar<dynamic>(id).Result).Anio));
+            Assert.Contains(id, Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar("2031")).Result).Select(f => Convert.ToInt64(f["Id"])));
+
+            Assert.Equal(TransactionState.Commited, bl.AdicionarItem(Db.Modelo(new { PresupuestoGeneralId = id, ItemId = otro, ValorMes = 50m })).State);
+            Assert.NotEqual(TransactionState.Commited, bl.AdicionarItem(Db.Modelo(new { PresupuestoGeneralId = id, ItemId = otro, ValorMes = 50m })).State);
+            Assert.Equal(TransactionState.Commited, bl.EliminarItem(id, otro).State);
+            Assert.False(bl.ExisteItemPresupuesto(id, otro));
+
+            // Percentages by company add up on the item; those by unit do not.
+            dynamic Parte(long parte, decimal porcentaje) => Db.Modelo(new { Id = parte, ItemId = item, Porcentaje = porcentaje });
+            Assert.Equal(TransactionState.Ok, bl.Parametrizar(Db.Modelo(new { PresupuestoGeneralId = id, Empresas = new List<dynamic> { Parte(empresa, 60m), Parte(Empresas.Nueva(), 40m) }, UnidadesNegocio = new List<dynamic> { Parte(unidad, 25m) } })).State);
+            Assert.Equal(TransactionState.Ok, bl.ActualizarValorItems(Db.Modelo(new { PresupuestoGeneralId = id, ItemsParametizar = new List<dynamic> { Db.Modelo(new { ItemId = item, ValorMes = 1200m }) } })).State);
+            dynamic itemLeido = ((IEnumerable<dynamic>)((dynamic)Db.Filas(bl.ListarItems<dynamic, dynamic, dynamic>(id).Result).Single()).Items).Single();
+            Assert.Equal((1200m, 100m, 3), ((decimal)itemLeido.ValorMes, (decimal)itemLeido.PorcentajeAcumulado, ((IEnumerable<dynamic>)itemLeido.Porcentajes).Count()));
+
+            // Feeding a month again replaces its value.
+            dynamic Mes(decimal valor) => Db.Modelo(new { PresupuestoGeneralId = id, ItemsAlimentacion = new List<dynamic> { Db.Modelo(new { ItemId = item, Mes = 1, Valor = valor }) } });
+            Assert.Equal(TransactionState.Ok, bl.Alimentar(Mes(100m)).State);
+            Assert.Equal(TransactionState.Ok, bl.Alimentar(Mes(110m)).State);
+            foreach (var arbol in new[] { bl.ListarAlimentacionItems<dynamic, dynamic, dynamic>(id), bl.ListarAlimentacionItemsMetas<dynamic, dynamic, dynamic>(id) })
+            {
+                dynamic meses = ((IEnumerable<dynamic>)((dynamic)Db.Filas(arbol.Result).Single()).Items).Single().Meses;
+                Assert.Equal(110m, (decimal)((IEnumerable<dynamic>)meses).Single().Valor);
+            }
+        }
+    }
 }
