@@ -51,7 +51,7 @@ namespace BL.Produccion
                 // An empty search string still adds the clause and becomes "%%" for the LIKE,
                 // while the exact-match comparisons use the same wrapped value.
                 if (search != null)
-                    where += " AND (gp.NombreComercial LIKE @Search OR pp.Id = @Search OR ppv.VersionInterna = @Search OR ppv.VersionExterna = @Search OR tipos.Nombre = @Search OR pp.Referencia = @Search OR empresa.NombreComercial = @Search OR cliente.NombreComercial = @Search OR gcp.Nombre = @Search OR tot.Codigo = @Search OR est.Nombre = @Search) ";
+                    where += " AND (cliente.NombreComercial LIKE @Search OR pp.Id = @Search OR ppv.VersionInterna = @Search OR ppv.VersionExterna = @Search OR tipos.Nombre = @Search OR pp.Referencia = @Search OR empresa.NombreComercial = @Search OR cliente.NombreComercial = @Search OR gcp.Nombre = @Search OR tot.Codigo = @Search OR est.Nombre = @Search) ";
                 var recordsFilteredSql = recordsFiltered + " " + from + " " + where + " ";
                 var rows = new List<T>();
                 var param = new

@@ -877,8 +877,8 @@ namespace BL.Produccion
                 string queryTotal = "SELECT COUNT(1) AS Total ";
                 string queryFrom = "FROM pro_presupuestos ppto ";
                 string queryFromAA = "FROM pro_presupuestos ppto " +
-                    " INNER JOIN pro_presupuestos_anticipos ppa ON ppto.Id = ppa.ProPresupuestoId " +
-                    " INNER JOIN pro_presupuestos_anticipos_legalizaciones ppal ON ppa.Id = ppal.ProPresupuestoAnticipoId ";
+                    " LEFT JOIN pro_presupuestos_anticipos ppa ON ppto.Id = ppa.ProPresupuestoId " +
+                    " LEFT JOIN pro_presupuestos_anticipos_legalizaciones ppal ON ppa.Id = ppal.ProPresupuestoAnticipoId ";
                 string queryWhere = "WHERE ppto.Id = @PresupuestoId AND ppto.Estado = 1 ";
                 string search = request.search.value;
                 string queryLimit = request.SqlLimit;
@@ -901,8 +901,8 @@ namespace BL.Produccion
                 if (total > 0)
                 {
                     // SUM makes this an aggregate over all legalizations of all advances of the
-                    // budget. COALESCE gives 0 when there are none. Because of the INNER JOINs, a
-                    // budget without legalized advances returns no row.
+                    // budget. COALESCE gives 0 when there are none; the LEFT JOINs keep the budget's
+                    // totals for a budget without legalized advances.
                     var query = "SELECT " + 
                     "COALESCE(SUM(ppal.TotalLegalizacion),0) AS TotalLegalizado, "+
                     "ppto.TotalValoresComisionables, "+

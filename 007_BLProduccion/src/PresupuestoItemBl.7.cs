@@ -43,7 +43,7 @@ namespace BL.Produccion
                 if (dataToSearchObj != null)
                 {
                     //Agrego el filtro de busqueda a la consulta
-                    queryWhere+=" AND ( gp.NombreComercial LIKE @search )";
+                    queryWhere+=" AND ( DescripcionInterna LIKE @search )";
                 }
 
                 // The count uses the same FROM and WHERE as the listing, so RecordsTotal matches
@@ -169,7 +169,7 @@ namespace BL.Produccion
                 if (dataToSearchObj != null)
                 {
                     //Agrego el filtro de busqueda a la consulta
-                    queryWhere += " AND ( gp.NombreComercial LIKE @search )";
+                    queryWhere += " AND ( DescripcionInterna LIKE @search )";
                 }
 
                 var queryCountRegistros = queryCantidadRegistros + " " + queryFrom + " " + queryWhere + " ";
@@ -301,7 +301,7 @@ namespace BL.Produccion
                 if (dataToSearchObj != null)
                 {
                     //Agrego el filtro de busqueda a la consulta
-                    queryWhere += " AND ( gp.NombreComercial LIKE @search )";
+                    queryWhere += " AND ( NombreItem LIKE @search )";
                 }
 
                 var queryCountRegistros = queryCantidadRegistros + " " + queryFrom + " " + queryWhere + " ";
@@ -472,7 +472,7 @@ namespace BL.Produccion
                 if (dataToSearchObj != null)
                 {
                     //Agrego el filtro de busqueda a la consulta
-                    queryWhere += " AND ( gp.NombreComercial LIKE @search )";
+                    queryWhere += " AND ( NombreItem LIKE @search )";
                 }
 
                 var queryCountRegistros = queryCantidadRegistros + " " + queryFrom + " " + queryWhere + " ";

@@ -23,9 +23,8 @@ namespace BL.Produccion
             {
                 var sqlCount = "SELECT COUNT(1) AS Total ";
                 var sqlFrom = "FROM pro_presupuestos_versiones ppv INNER JOIN gen_estados_presupuestos gep ON gep.Id = ppv.GenEstadoPresupuestoId ";
-                // Versions are matched by the version's own Id against presupuestoId, not by a
-                // parent quote column.
-                var sqlWhere = "WHERE ppv.Id = @PresupuestoId AND ppv.Estado = 1 ";
+                // Every version of the budget is listed.
+                var sqlWhere = "WHERE ppv.ProPresupuestoId = @PresupuestoId AND ppv.Estado = 1 ";
 
                 //Campos opcionales
                 var search = request.search.value;
