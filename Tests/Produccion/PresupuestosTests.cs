@@ -90,6 +90,22 @@ namespace BL.Tests.Produccion
         }
 
         [Fact]
+        public void AprobacionDelClienteYCostosExternos()
+        {
+            var p = new Presupuesto();
+            Assert.Equal(TransactionState.Error, p.Bl.ConsultarPresupuestoExterno(p.Id).State);
+            p.Item("Impresión", 100m, 150m, impuestos: true);
+            Assert.Equal(357d, (double)p.Bl.ConsultarPresupuestoExterno(p.Id).Result);
+            Assert.Equal(357d, ConsultarValorPresupuestoExterno(p.Id));
+            object tr = ADB.GetTransaction();
+            AprobarCliente(p.Id, p.VersionId, tr, p.E.Sesion);
+            ADB.Commit(tr);
+            dynamic leido = p.Bl.Consultar<dynamic>(p.Id).Result;
+            Assert.Equal(((long)EstadoPresupuesto.AprobadoPorCliente, 2), (Convert.ToInt64(leido.EstadoId), Convert.ToInt32(leido.VersionExterna)));
+            Assert.True(ValidarOrdenTrabajoId(p.OtId, p.Id));
+        }
+
+        [Fact]
         public void CancelarSoloSinOrdenesNiAnticipos()
         {
             var p = new Presupuesto();
@@ -100,6 +116,94 @@ namespace BL.Tests.Produccion
             var conOrden = new Presupuesto();
             Db.Insertar("pro_presupuestos_ordenes_compras", new { ProPresupuestoId = conOrden.Id });
             Assert.Equal(TransactionState.Error, conOrden.Bl.cancelarPPTO(conOrden.Id, conOrden.VersionId, null).State);
+        }
+    }
+}
+
+namespace BL.Tests.Produccion
+{
+    public class PresupuestoVersionBlTests
+    {
+        [Fact]
+        public void VersionesInternaYExternaGuardanLosItems()
+        {
+            var p = new Presupuesto();
+            p.Item("Impresión", 100m, 150m);
+            long inicial = p.VersionId;
+            var bl = new PresupuestoVersionBl(p.E.Sesion);
+            Assert.Equal(TransactionState.Ok, bl.CrearInterna(p.Id).State);
+            Assert.Equal(TransactionState.Ok, bl.CrearExterna(p.Id).State);
+            dynamic leido = p.Bl.Consultar<dynamic>(p.Id).Result;
+            Assert.Equal((2, 2), (Convert.ToInt32(leido.VersionInterna), Convert.ToInt32(leido.VersionExterna)));
+            // The items move to the newest version; each version's items stay in the history.
+            Assert.Equal(1, p.Items.Listar<dynamic>(p.Id, p.VersionId, Catalogo.Buscar(null)).RecordsTotal);
+            Assert.Equal(0, p.Items.Listar<dynamic>(p.Id, inicial, Catalogo.Buscar(null)).RecordsTotal);
+            Assert.Equal(2, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_items_historico WHERE ProPresupuestoId = @Id", new { p.Id }));
+            Assert.Equal(new[] { 1, 2, 2 }, Db.Filas(new PresupuestoRentabilidadBl().Listar<dynamic>(p.Id, Catalogo.Todo()).Result).Select(f => Convert.ToInt32(f["PresupuestoVersionInterna"])).OrderBy(v => v));
+
+            DAL.ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)EstadoPresupuesto.Facturado, p.Id });
+            Assert.Equal("No se puede generar una nueva versión interna en este estado del presupuesto.", bl.CrearInterna(p.Id).Message);
+        }
+    }
+
+    public class PresupuestoCotizacionBlTests
+    {
+        [Fact]
+        public void CotizacionAprobadaPasaAPresupuesto()
+        {
+            var p = new Presupuesto(TipoPresupuesto.Cotizacion);
+            Assert.Equal((long)EstadoPresupuesto.CotizacionSinAprobar, ConsultarEstadoPresupuestoId(p.Id));
+            var bl = new PresupuestoCotizacionBl(p.E.Sesion);
+            Assert.Equal("No se encuentra en estado \"Cotización Aprobada\".", bl.ConvertirEnPresupuesto(Db.Modelo(new { PresupuestoId = p.Id })).Message);
+            DAL.ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)EstadoPresupuesto.CotizacionAprobada, p.Id });
+            Assert.Equal(TransactionState.Ok, bl.ConvertirEnPresupuesto(Db.Modelo(new { PresupuestoId = p.Id })).State);
+            Assert.Equal((long)EstadoPresupuesto.InicialsinAprobar, ConsultarEstadoPresupuestoId(p.Id));
+        }
+    }
+
+    public class PresupuestoHistoricoBlTests
+    {
+        [Fact]
+        public void RentabilidadDelPresupuesto()
+        {
+            var p = new Presupuesto();
+            p.Item("Impresión", 100m, 150m);
+            var bl = new PresupuestoHistoricoBl();
+            Assert.Equal(100m, (decimal)((dynamic)bl.ConsultarRentabilidadPresupuesto<dynamic>(p.Id).Result).TotalRentabilidadNeta);
+            dynamic final = bl.ConsultarRentabilidadPresupuestoFinal<dynamic>(p.Id).Result;
+            // External 300 plus its 10 % commission, less 7.66 %, against an internal 200.
+            Assert.Equal((100m, 105m), ((decimal)final.TotalRentabilidadBruta, (decimal)final.TotalRentabilidadNeta));
+        }
+    }
+
+    public class BuscarPresupuestoBlTests
+    {
+        [Fact]
+        public void BuscarPorOrdenDeTrabajoYCliente()
+        {
+            var p = new Presupuesto();
+            Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = p.E.UsuarioId, GesEmpresaId = p.E.EmpresaId });
+            var bl = new BuscarPresupuestoBl(p.E.Sesion);
+            Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(null)).Result).Single()["Id"]));
+            var cliente = Db.Valor<string>("SELECT NombreComercial FROM ges_clientes WHERE Id = @ClienteId", new { p.E.ClienteId });
+            Assert.Equal(p.Referencia, (string)((dynamic)Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(2, p.Id, Catalogo.Buscar(cliente.Substring(0, 5))).Result).Single()).Referencia);
+            // Another user sees none of it.
+            Assert.Equal(0, new BuscarPresupuestoBl(Db.Sesion(BL.Tests.Trafico.Escenario.Usuario())).ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(null)).RecordsTotal);
+        }
+    }
+
+    public class PresupuestoItemImpuestoBlTests
+    {
+        [Fact]
+        public void ImpuestosInternosYExternosDelItem()
+        {
+            var p = new Presupuesto();
+            long item = p.Item("Impresión", 100m, 150m, impuestos: true);
+            Assert.Equal((38m, 57m), (PresupuestoItemImpuestoBl.CalcularTotalImpuestosInternos(item), PresupuestoItemImpuestoBl.CalcularTotalImpuestosExternos(item)));
+            Assert.Equal(p.ImpuestoId, PresupuestoItemImpuestoBl.ListarImpuestosExternosIdPorItemId(item).Single());
+            PresupuestoItemImpuestoBl.EliminarExternos(item, null);
+            Assert.Empty(PresupuestoItemImpuestoBl.ListarImpuestosExternosIdPorItemId(item));
+            Assert.Equal(p.ImpuestoId, PresupuestoItemImpuestoBl.ListarImpuestosInternosIdPorItemId(item).Single());
         }
     }
 }
