@@ -16,6 +16,7 @@ if ! client -e 'SELECT 1' >/dev/null 2>&1; then
     --bind-address=127.0.0.1 --port="$port" --lower-case-table-names=1 \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci \
     --session-track-system-variables= --session-track-schema=OFF --session-track-state-change=OFF \
+    --transaction-isolation=READ-COMMITTED \
     >"$data/server.log" 2>&1 &
   for _ in $(seq 60); do client -e 'SELECT 1' >/dev/null 2>&1 && break; sleep 1; done
 fi

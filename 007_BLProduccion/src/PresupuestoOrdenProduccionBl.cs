@@ -134,9 +134,7 @@ namespace BL.Produccion
                                 return tr;
                             }
 
-                            // Shown to the user as a purchase order conflict, but the call is the
-                            // same production order check that follows.
-                            if (PresupuestoItemBl.ValidarAsociadosConOrdenProduccion(item, ts))
+                            if (PresupuestoItemBl.ValidarAsociadosConOrdenCompra(item, ts))
                             {
                                 DAL.ADB.Rollback(ts);
                                 var pitemId = PresupuestoItemBl.ConsultarOrden(item);
@@ -144,8 +142,6 @@ namespace BL.Produccion
                                 return tr;
                             }
 
-                            // Same call as the block above, so this branch is reached only if the
-                            // result differs between the two calls.
                             if (PresupuestoItemBl.ValidarAsociadosConOrdenProduccion(item, ts))
                             {
                                 DAL.ADB.Rollback(ts);
@@ -195,9 +191,7 @@ namespace BL.Produccion
                                 return tr;
                             }
 
-                            // Same call repeated in the next block; the purchase order message is
-                            // shown whenever it returns true.
-                            if (PresupuestoItemAsociadoBl.ValidarItemConOrdenProduccion(itemAsociado, ts))
+                            if (PresupuestoItemAsociadoBl.ValidarItemConOrdenCompra(itemAsociado, ts))
                             {
                                 DAL.ADB.Rollback(ts);
                                 var pitemId = PresupuestoItemBl.ConsultarOrden(itemAsociado);

@@ -7,7 +7,8 @@ namespace BL.Tests.Produccion
 {
     /// <summary>
     /// A budget made through PresupuestoBl.Crear on a work order of a new Escenario, under a negotiation whose
-    /// commission is given and which carries a 19 % tax, with a cost centre and a classification.
+    /// commission is given and which carries a 19 % tax, with a cost centre and a classification. The tests
+    /// over budgets share the collection "Presupuestos": their full-table updates would deadlock if run together.
     /// </summary>
     public class Presupuesto
     {
@@ -34,6 +35,7 @@ namespace BL.Tests.Produccion
         }
 
         public PresupuestoBl Bl => new PresupuestoBl(E.Sesion);
+        public void Estado(EstadoPresupuesto estado) => DAL.ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)estado, Id });
         public PresupuestoItemBl Items => new PresupuestoItemBl(E.Sesion);
         public long VersionId => ConsultarVersionPresupuestoId(Id);
 
@@ -43,7 +45,8 @@ namespace BL.Tests.Produccion
             Transaction ts = Items.Crear(Id, null);
             Assert.Equal(TransactionState.Ok, ts.State);
             long id = Convert.ToInt64(ts.Result);
-            Assert.Equal(TransactionState.Ok, Items.EditarListaItems(Id, new List<dynamic> { Modelo(id, nombre, interno, externo, proveedorId, grupo, impuestos) }).State);
+            Transaction editado = Items.EditarListaItems(Id, new List<dynamic> { Modelo(id, nombre, interno, externo, proveedorId, grupo, impuestos) });
+            Assert.True(editado.State == TransactionState.Ok, editado.Message);
             return id;
         }
 

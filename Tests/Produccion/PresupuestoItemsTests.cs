@@ -5,6 +5,7 @@ using static BL.Produccion.PresupuestoItemBl;
 
 namespace BL.Tests.Produccion
 {
+    [Collection("Presupuestos")]
     public class PresupuestoItemBlTests
     {
         static List<IDictionary<string, object>> Items(Presupuesto p) =>
@@ -81,6 +82,7 @@ namespace BL.Tests.Produccion
         }
     }
 
+    [Collection("Presupuestos")]
     public class PresupuestoItemAsociadoBlTests
     {
         [Fact]

@@ -6,11 +6,9 @@ using static BL.Produccion.PresupuestoBl;
 
 namespace BL.Tests.Produccion
 {
+    [Collection("Presupuestos")]
     public class PresupuestoBlTests
     {
-        static void Estado(Presupuesto p, EstadoPresupuesto estado) =>
-            ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)estado, p.Id });
-
         [Fact]
         public void CrearConsultarYTotalizar()
         {
@@ -67,7 +65,7 @@ namespace BL.Tests.Produccion
             Assert.Equal("No se puede editar el presupuesto ya que esta bloqueado", p.Bl.EditarFactoring(p.Id, 10m).Message);
             Assert.Equal("No se puede editar el presupuesto ya que esta bloqueado", p.Items.Crear(p.Id, null).Message);
             p.Bl.Bloquear(p.Id, 0);
-            Estado(p, EstadoPresupuesto.Facturado);
+            p.Estado(EstadoPresupuesto.Facturado);
             Assert.Equal(TransactionState.Error, p.Bl.Editar(cambio).State);
             Assert.Equal("No se puede editar el factoring del presupuesto en este estado del presupuesto", p.Bl.EditarFactoring(p.Id, 10m).Message);
         }
@@ -80,12 +78,12 @@ namespace BL.Tests.Produccion
             Assert.False(ValidarPresupuestoATrasladar(p.OtId));
             Assert.Empty(Db.Filas(p.Bl.ListarOpcionesPorOrdenTrabajo<dynamic>(p.OtId).Result));
 
-            Estado(p, EstadoPresupuesto.PendienteDeAprobacionCliente);
+            p.Estado(EstadoPresupuesto.PendienteDeAprobacionCliente);
             Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(p.Bl.ListaOpcionesPendientesAprobacionClientePorOrdenTrabajo<dynamic>(p.OtId).Result).Single()["Value"]));
-            Estado(p, EstadoPresupuesto.EnOrdenacion);
+            p.Estado(EstadoPresupuesto.EnOrdenacion);
             Assert.True(ValidarPresupuestoATrasladar(p.OtId));
             Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(p.Bl.ListarOpcionesPorOrdenTrabajo<dynamic>(p.OtId).Result).Single()["Value"]));
-            Estado(p, EstadoPresupuesto.Facturado);
+            p.Estado(EstadoPresupuesto.Facturado);
             Assert.Equal($"{p.Id} - {p.Referencia}", Catalogo.Textos(p.Bl.ListarOpcionesPorCliente<dynamic>(p.E.ClienteId)).Single());
         }
 
@@ -122,6 +120,7 @@ namespace BL.Tests.Produccion
 
 namespace BL.Tests.Produccion
 {
+    [Collection("Presupuestos")]
     public class PresupuestoVersionBlTests
     {
         [Fact]
@@ -141,11 +140,12 @@ namespace BL.Tests.Produccion
             Assert.Equal(2, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_items_historico WHERE ProPresupuestoId = @Id", new { p.Id }));
             Assert.Equal(new[] { 1, 2, 2 }, Db.Filas(new PresupuestoRentabilidadBl().Listar<dynamic>(p.Id, Catalogo.Todo()).Result).Select(f => Convert.ToInt32(f["PresupuestoVersionInterna"])).OrderBy(v => v));
 
-            DAL.ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)EstadoPresupuesto.Facturado, p.Id });
+            p.Estado(EstadoPresupuesto.Facturado);
             Assert.Equal("No se puede generar una nueva versión interna en este estado del presupuesto.", bl.CrearInterna(p.Id).Message);
         }
     }
 
+    [Collection("Presupuestos")]
     public class PresupuestoCotizacionBlTests
     {
         [Fact]
@@ -155,12 +155,14 @@ namespace BL.Tests.Produccion
             Assert.Equal((long)EstadoPresupuesto.CotizacionSinAprobar, ConsultarEstadoPresupuestoId(p.Id));
             var bl = new PresupuestoCotizacionBl(p.E.Sesion);
             Assert.Equal("No se encuentra en estado \"Cotización Aprobada\".", bl.ConvertirEnPresupuesto(Db.Modelo(new { PresupuestoId = p.Id })).Message);
-            DAL.ADB.Update("UPDATE pro_presupuestos SET GenEstadoPresupuestoId = @estado WHERE Id = @Id", new { estado = (long)EstadoPresupuesto.CotizacionAprobada, p.Id });
-            Assert.Equal(TransactionState.Ok, bl.ConvertirEnPresupuesto(Db.Modelo(new { PresupuestoId = p.Id })).State);
+            p.Estado(EstadoPresupuesto.CotizacionAprobada);
+            Transaction convertido = bl.ConvertirEnPresupuesto(Db.Modelo(new { PresupuestoId = p.Id }));
+            Assert.True(convertido.State == TransactionState.Ok, convertido.Message);
             Assert.Equal((long)EstadoPresupuesto.InicialsinAprobar, ConsultarEstadoPresupuestoId(p.Id));
         }
     }
 
+    [Collection("Presupuestos")]
     public class PresupuestoHistoricoBlTests
     {
         [Fact]
@@ -176,6 +178,7 @@ namespace BL.Tests.Produccion
         }
     }
 
+    [Collection("Presupuestos")]
     public class BuscarPresupuestoBlTests
     {
         [Fact]
@@ -192,6 +195,7 @@ namespace BL.Tests.Produccion
         }
     }
 
+    [Collection("Presupuestos")]
     public class PresupuestoItemImpuestoBlTests
     {
         [Fact]
