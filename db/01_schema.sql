@@ -1867,7 +1867,7 @@ CREATE TABLE pro_presupuestos_impuestos (
 );
 CREATE TABLE pro_presupuestos_items (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  AcumuladoAnticipo DECIMAL(20,4),
+  AcumuladoAnticipo DECIMAL(20,4) DEFAULT 0,
   Cantidad DECIMAL(20,4),
   CantidadAsociados DECIMAL(20,4) DEFAULT 0,
   CantidadAsociado DECIMAL(20,4) AS (CantidadAsociados) VIRTUAL,
@@ -1903,7 +1903,7 @@ CREATE TABLE pro_presupuestos_items (
   SubTotalExterno DECIMAL(20,4),
   SubTotalInterno DECIMAL(20,4),
   TotalCostoAsociados DECIMAL(20,4),
-  TotalImpuestoAnticipo DECIMAL(20,4),
+  TotalImpuestoAnticipo DECIMAL(20,4) DEFAULT 0,
   TotalImpuestosExternos DECIMAL(20,4),
   TotalImpuestosInternos DECIMAL(20,4),
   TotalVolumen DECIMAL(20,4),
@@ -1961,21 +1961,8 @@ CREATE TABLE pro_presupuestos_items_impuestos (
   Tipo INT,
   Total DECIMAL(20,4)
 );
-CREATE TABLE pro_presupuestos_items_view (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  AcumuladoAnticipo DECIMAL(20,4),
-  Cantidad DECIMAL(20,4),
-  Dias INT,
-  Estado INT DEFAULT 1,
-  Grupo VARCHAR(255),
-  Nombre VARCHAR(255),
-  Orden INT,
-  ProPresupuestoId BIGINT,
-  ProPresupuestoVersionId BIGINT,
-  SubTotalInterno DECIMAL(20,4),
-  TotalImpuestoAnticipo DECIMAL(20,4),
-  ValorUnitarioInterno DECIMAL(20,4)
-);
+-- The items that advances are requested on, as PresupuestoItemAnticipoBl reads them.
+CREATE VIEW pro_presupuestos_items_view AS SELECT * FROM pro_presupuestos_items;
 CREATE TABLE pro_presupuestos_legalizaciones (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,

@@ -532,7 +532,7 @@ namespace BL.Produccion
         // With LEFT JOINs, each disbursement of the advance yields one more row. A missing
         // disbursement date is shown as '0000-00-00', and an advance with no attachment returns a
         // single space.
-        string sql = @"SELECT ppa.Id AS Id, gpe.NombreCompleto AS UsuarioRegistro, ppa.Observacion as RazonSolicitud, DATE_FORMAT(ppa.FechaCreacion, '%d/%m/%Y') AS FechaRegistro, DATE_FORMAT(ppa.FechaEsperaAnticipo, '%d/%m/%Y') AS FechaAnticipo, DATE_FORMAT(ppa.FechaLegalizacion, '%d/%m/%Y') AS FechaLegalizacionAnticipo, gafp.Nombre AS FormaPago, gea.Nombre AS Estado, IFNULL(DATE_FORMAT(ppad.FechaDesembolso, '%d/%m/%Y'), '0000-00-00') AS FechaDesembolsoAnticipo, ppa.ValorTotalNeto AS TotalAnticipo, ppa.ValorDesembolsado AS TotalLegalizado, ppa.ValorLegalizado AS TotalDesembolsado, IFNULL(ppa.Adjuntos, ' ') AS Adjunto FROM pro_presupuestos_anticipos ppa LEFT JOIN gen_anticipos_formas_pagos gafp ON gafp.Id = ppa.GenAnticipoFormaPagoId LEFT JOIN gen_estados_anticipos gea ON gea.Id = ppa.GenAnticipoEstadoId LEFT JOIN ges_usuarios gu ON gu.Id = ppa.GesUsuarioId LEFT JOIN pro_presupuestos_anticipos_desembolsos ppad ON ppa.Id = ppad.ProPresupuestoAnticipoId LEFT JOIN ges_personas gpe ON gpe.Id = gu.GesPersonaId ";
+        string sql = @"SELECT ppa.Id AS Id, gpe.NombreCompleto AS UsuarioRegistro, ppa.Observacion as RazonSolicitud, DATE_FORMAT(ppa.FechaCreacion, '%d/%m/%Y') AS FechaRegistro, DATE_FORMAT(ppa.FechaEsperaAnticipo, '%d/%m/%Y') AS FechaAnticipo, DATE_FORMAT(ppa.FechaLegalizacion, '%d/%m/%Y') AS FechaLegalizacionAnticipo, gafp.Nombre AS FormaPago, gea.Nombre AS Estado, IFNULL(DATE_FORMAT(ppad.FechaDesembolso, '%d/%m/%Y'), '0000-00-00') AS FechaDesembolsoAnticipo, ppa.ValorTotalNeto AS TotalAnticipo, ppa.ValorDesembolsado AS TotalDesembolsado, ppa.ValorLegalizado AS TotalLegalizado, IFNULL(ppa.Adjuntos, ' ') AS Adjunto FROM pro_presupuestos_anticipos ppa LEFT JOIN gen_anticipos_formas_pagos gafp ON gafp.Id = ppa.GenAnticipoFormaPagoId LEFT JOIN gen_estados_anticipos gea ON gea.Id = ppa.GenAnticipoEstadoId LEFT JOIN ges_usuarios gu ON gu.Id = ppa.GesUsuarioId LEFT JOIN pro_presupuestos_anticipos_desembolsos ppad ON ppa.Id = ppad.ProPresupuestoAnticipoId LEFT JOIN ges_personas gpe ON gpe.Id = gu.GesPersonaId ";
         string sqlCondicion = "WHERE ppa.Id = @Id AND ppa.ProPresupuestoId = @ProPresupuestoId AND ppa.Estado = 1 ";
 
         var sqlFinal = sql + " " + sqlCondicion + " ";
@@ -573,7 +573,7 @@ namespace BL.Produccion
         string Search = request.search.value;
         //verifica si existe un filtro de busqueda
         if (!string.IsNullOrEmpty(Search))
-          SQLCondicion += "AND ( ppa.Id LIKE @Search OR gpe.NombreCompleto LIKE @Search OR ppa.Observacion LIKE @Search OR gafp.Nombre LIKE @Search OR gea.Nombre LIKE @Search ) ";
+          SQLCondicion += "AND ( ppa.Id LIKE @Search OR ppi.Nombre LIKE @Search OR ppa.Observacion LIKE @Search OR ppi.DescripcionInterna LIKE @Search OR gas.Nombre LIKE @Search ) ";
 
         var sqlLimit = request.SqlLimit;
         var sqlOrder = request.SqlOrder;
