@@ -1730,7 +1730,7 @@ CREATE TABLE pro_presupuestos_anticipos (
   UsuarioId BIGINT,
   ValorDesembolsado DECIMAL(20,4),
   ValorImpuestos DECIMAL(20,4),
-  ValorLegalizado DECIMAL(20,4),
+  ValorLegalizado DECIMAL(20,4) DEFAULT 0,
   ValorTotalBruto DECIMAL(20,4),
   ValorTotalNeto DECIMAL(20,4)
 );

@@ -22,7 +22,7 @@ namespace BL.Produccion
                 string consulta = "SELECT p.Correo AS CorreoPersonal " +
                                   "FROM ges_usuarios u " +
                                   "INNER JOIN ges_personas p ON p.Id = u.GesPersonaId " +
-                                  "INNER JOIN pro_presupuestos_anticipos ppa ON ppa.GesUsuarioId = u.GesPersonaId " +
+                                  "INNER JOIN pro_presupuestos_anticipos ppa ON ppa.GesUsuarioId = u.Id " +
                                   "WHERE ppa.Id = @Id LIMIT 1";
 
                 var param = new { Id = anticipoId };
@@ -174,11 +174,10 @@ namespace BL.Produccion
 
                 // Filtro para la conuslta
                 string search = request.search.value;
-                // The search filter refers to the aliases ppa, gpe, gafp and gea, and the FROM
-                // clause must join those tables for the filtered count and page queries to run.
+                // The search filter looks in the legalization's items.
                 if (!string.IsNullOrEmpty(search))
-                    where += "AND ( ppa.Id LIKE @Search OR gpe.NombreCompleto LIKE @Search " +
-                        "OR ppa.Observacion LIKE @Search OR gafp.Nombre LIKE @Search OR gea.Nombre LIKE @Search ) ";
+                    where += "AND ( ppal.Id LIKE @Search OR ppal.Beneficiario LIKE @Search " +
+                        "OR ppal.Concepto LIKE @Search OR ppal.NumeroFactura LIKE @Search OR ppal.Nit LIKE @Search ) ";
 
                 // Consulta completa para la paginación
                 string countComplete = count + " " + from + " " + where;
