@@ -76,6 +76,7 @@ namespace BL.Tests.Produccion
             var p = new Presupuesto();
             Assert.True(ValidarPresupuestoSinCerrarPorOrdenTrabajo(p.OtId));
             Assert.False(ValidarPresupuestoATrasladar(p.OtId));
+            p.Estado(EstadoPresupuesto.Rechazado);
             Assert.Empty(Db.Filas(p.Bl.ListarOpcionesPorOrdenTrabajo<dynamic>(p.OtId).Result));
 
             p.Estado(EstadoPresupuesto.PendienteDeAprobacionCliente);
