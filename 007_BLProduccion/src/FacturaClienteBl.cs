@@ -392,8 +392,7 @@ namespace BL.Produccion
             try
             {
                 connection = DAL.AccesoBaseDatos.AbrirConexion();
-                // This lookup runs on its own. The query below filters on the id parameter as
-                // received.
+                // id is a version of the budget; the invoices are those of the budget it belongs to.
                 var presupuestoPadreId = PresupuestoBl.ConsultarPresupuestoIdPorVersionId(id);
 
                 //El histórico está asociado a la factura de cliente
@@ -405,14 +404,13 @@ namespace BL.Produccion
                                 "LEFT JOIN ges_usuarios gu2 ON gu2.Id = pfc.GesUsuarioRechazaId " +
                                 "LEFT JOIN ges_personas gpe2 ON gpe2.Id = gu2.GesPersonaId ";
 
-                // Rows are matched by pfc.ProPresupuestoId against the id argument itself.
                 var sqlWhere = "WHERE pfc.ProPresupuestoId = @id ";
 
                 //Filtro del buscador
                 string search = request.search.value;
                 if (!string.IsNullOrEmpty(search))
-                    sqlWhere += " AND ( ppa.Id LIKE @Search OR ppa.FechaCreacion LIKE @Search OR ppa.FechaEsperaAnticipo LIKE @Search" +
-                        " OR ppa.FechaLegalizacion LIKE @Search OR ppa.Estado LIKE @Search)";
+                    sqlWhere += " AND ( pfc.Id LIKE @Search OR pfc.FechaHora LIKE @Search OR pfc.NumeroFactura LIKE @Search" +
+                        " OR pfc.FechaRechazo LIKE @Search OR gfce.Sigla LIKE @Search)";
 
                 string sql = sqlTotalRows + " " + sqlBody + " " + sqlWhere + " ";
                 var totalRows = 0L;
@@ -427,7 +425,7 @@ namespace BL.Produccion
                     // The search value is always bound, even when it is empty and the query text
                     // has no @search marker.
                     cmd.Parameters.AddWithValue("@search", "%" + search + "%");
-                    cmd.Parameters.AddWithValue("@id", id);
+                    cmd.Parameters.AddWithValue("@id", presupuestoPadreId);
 
                     // The count comes back as an object and is parsed as text into a long,
                     // whatever numeric type the server returns.
@@ -456,7 +454,7 @@ namespace BL.Produccion
                         cmd.Prepare();
 
                         cmd.Parameters.AddWithValue("@search", "%" + search + "%");
-                        cmd.Parameters.AddWithValue("@id", id);
+                        cmd.Parameters.AddWithValue("@id", presupuestoPadreId);
 
                         using (var dr = cmd.ExecuteReader())
                         {

@@ -174,7 +174,7 @@ namespace BL.Produccion
 
                     if (search != null)
                     {
-                        sqlWhere += " AND ( gp.NombreComercial LIKE @search )";
+                        sqlWhere += " AND ( pf.NumeroDocumento LIKE @search )";
                     }
 
                     var sqlTotal = sqlCount + " " + sqlJoins + " " + sqlWhere + " ";
@@ -289,7 +289,7 @@ namespace BL.Produccion
 
                     if (search != null)
                     {
-                        sqlWhere += " AND ( gp.NombreComercial LIKE @search )";
+                        sqlWhere += " AND ( gp.NombreCompleto LIKE @search )";
                     }
 
                     var sqlTotal = sqlCount + " " + sqlJoins + " " + sqlWhere + " ";

@@ -1,0 +1,141 @@
+using BL.Produccion;
+using BL.Tests.Parametrizacion;
+using PPE.Utils;
+using static BL.Produccion.PresupuestoBl;
+
+namespace BL.Tests.Produccion
+{
+    /// <summary>A budget approved by the client whose external cost is 357 (300 plus its 19 % tax), and invoice models for it.</summary>
+    public class Facturable
+    {
+        public readonly Presupuesto P = new Presupuesto();
+
+        public Facturable()
+        {
+            P.Item("Impresión", 100m, 150m, impuestos: true);
+            P.Estado(EstadoPresupuesto.AprobadoPorCliente);
+            Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = P.E.UsuarioId, GesEmpresaId = P.E.EmpresaId });
+        }
+
+        public dynamic Factura(string numero, decimal valor) => Db.Modelo(new
+        {
+            ListaDatosFactura = new List<dynamic> { Db.Modelo(new
+            {
+                PresupuestoId = P.Id, OrdenTrabajoId = P.OtId, ProductoId = P.E.ProductoId, ClienteId = P.E.ClienteId, EmpresaId = P.E.EmpresaId, NumeroFactura = numero,
+                FechaFactura = "10/01/2031", ValorFacturaSinIva = valor, ValorIvaFactura = valor * 0.19m
+            }) }
+        });
+
+        public long Facturar(string numero, decimal valor)
+        {
+            Assert.Equal(TransactionState.Ok, new FacturaClienteBl(P.E.Sesion).Crear(Factura(numero, valor)).State);
+            return Db.Valor<long>("SELECT Id FROM pro_facturas_clientes WHERE NumeroFactura = @numero AND ProPresupuestoId = @Id", new { numero, P.Id });
+        }
+    }
+
+    [Collection("Presupuestos")]
+    public class FacturaClienteBlTests
+    {
+        [Fact]
+        public void FacturarEnPartesHastaElTotal()
+        {
+            var f = new Facturable();
+            var bl = new FacturaClienteBl(f.P.E.Sesion);
+            long primera = f.Facturar("FC-1", 200m);
+            Assert.Equal(((long)EstadoPresupuesto.ParcialmenteFacturado, 119d), (ConsultarEstadoPresupuestoId(f.P.Id), (double)f.P.Bl.ConsultarValorPendienteFacturar(f.P.Id).Result));
+            long segunda = f.Facturar("FC-2", 100m);
+            Assert.Equal((long)EstadoPresupuesto.Facturado, ConsultarEstadoPresupuestoId(f.P.Id));
+
+            dynamic fila = Db.Filas(bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, f.P.E.ProductoId, f.P.OtId, "", "", Catalogo.Buscar("FC-1")).Result).Single();
+            Assert.Equal((primera, 238m), (Convert.ToInt64(fila.IdFactura), (decimal)fila.Total));
+            Assert.Equal("FC-2", (string)((dynamic)bl.ConsultarDetalleFacturaCliente<dynamic>(segunda).Result).Factura);
+            Assert.Equal(2, bl.VerHistorico<dynamic>(f.P.VersionId, Catalogo.Buscar("FC")).RecordsTotal);
+            Assert.Equal(("Registrada", 200d, 238m), (FacturaClienteBl.ConsultarEstadoFacturaCliente(primera), FacturaClienteBl.ConsultarValorFactura(primera), FacturaClienteBl.ConsultarValorTotalFactura(primera)));
+            Assert.Equal(new[] { "FC-1", "FC-2" }, Catalogo.Textos(bl.ListarOpcionesPorPresupuesto<dynamic>(f.P.E.ClienteId)));
+            Assert.Equal(f.P.Id, FacturaClienteBl.ConsultarIdPresupuesto(primera, f.P.E.ClienteId));
+            Assert.Equal(f.P.E.ProductoId, Convert.ToInt64(Db.Filas(bl.ConsultarProductos<dynamic>(f.P.E.ClienteId).Result).Single()["Value"]));
+            Assert.Equal(f.P.E.ClienteId, Convert.ToInt64(Db.Filas(bl.ConsultarClientes<dynamic>(f.P.E.EmpresaId).Result).Single()["Value"]));
+            Assert.Contains(2031, Db.Filas(bl.ConsultarListaAnios<dynamic>().Result).Select(r => Convert.ToInt32(r["Text"])));
+            Assert.Equal("IVA", (string)((dynamic)bl.ConsultarDetalleImpuesto<dynamic>(f.P.ImpuestoId).Result).Nombre);
+
+            // Cancelling returns the budget to ordering in a new version.
+            Assert.Equal(TransactionState.Ok, bl.Cancelar(segunda, f.P.Id).State);
+            Assert.Equal(("Cancelada", (long)EstadoPresupuesto.EnOrdenacion), (FacturaClienteBl.ConsultarEstadoFacturaCliente(segunda), ConsultarEstadoPresupuestoId(f.P.Id)));
+        }
+
+        [Fact]
+        public void SoloPresupuestosAprobadosOEnOrdenacion()
+        {
+            var f = new Facturable();
+            f.P.Estado(EstadoPresupuesto.InicialsinAprobar);
+            Assert.Equal(TransactionState.Error, new FacturaClienteBl(f.P.E.Sesion).Crear(f.Factura("FC-9", 10m)).State);
+            Assert.Equal(0, Db.Valor<int>("SELECT COUNT(*) FROM pro_facturas_clientes WHERE ProPresupuestoId = @Id", new { f.P.Id }));
+        }
+    }
+
+    [Collection("Presupuestos")]
+    public class FacturaPagoClienteBlTests
+    {
+        [Fact]
+        public void PagoParcialYTotal()
+        {
+            var f = new Facturable();
+            long factura = f.Facturar("FC-1", 300m);
+            var bl = new FacturaPagoClienteBl(f.P.E.Sesion);
+            dynamic Pago(decimal valor, FacturaPagoClienteBl.TipoPagoFacturasClientes tipo) => Db.Modelo(new
+            {
+                FacturaId = factura, ValorPagado = valor, FechaPago = "20/01/2031", TipoPagoId = (long)tipo, ClienteId = f.P.E.ClienteId, PresupuestoId = f.P.Id
+            });
+            Transaction ts = bl.Crear<dynamic>(Pago(100m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial));
+            long pago = Convert.ToInt64(ts.Result);
+            Assert.Equal(("Pagada parcial", (long)EstadoPresupuesto.PagadoParcialmente), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), ConsultarEstadoPresupuestoId(f.P.Id)));
+            Assert.Equal(100m, FacturaClienteBl.ConsultarValorTotalPagoFactura(factura));
+            dynamic fila = Db.Filas(bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, null, null, Catalogo.Buscar("FC-1")).Result).Single();
+            Assert.Equal((pago, 100m), (Convert.ToInt64(fila.IdPago), (decimal)fila.TotalPago));
+            Assert.Equal("FC-1", (string)((dynamic)bl.ListarPorIdPagoFacturaCliente<dynamic>(pago).Result).NumeroFactura);
+            Assert.Equal((factura, f.P.Id, 100m), (FacturaPagoClienteBl.ConsultarFacturaClienteIdPorPagoId(pago), FacturaPagoClienteBl.ConsultarPresupuestoIdPorFacturaClienteId(factura), FacturaPagoClienteBl.ConsultarValorPagoCliente(pago)));
+
+            // The rest of the invoice pays it in full.
+            bl.Crear<dynamic>(Pago(257m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial));
+            Assert.Equal(("Pagada total", (long)EstadoPresupuesto.Pagado), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), ConsultarEstadoPresupuestoId(f.P.Id)));
+            Assert.Equal(TransactionState.Error, bl.Crear<dynamic>(Pago(1m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial)).State);
+
+            // Cancelling a registered payment marks it cancelled and the invoice registered again.
+            Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
+            Assert.Equal(((long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado, "Registrada"), (FacturaPagoClienteBl.ConsultarEstadoPago(pago), FacturaClienteBl.ConsultarEstadoFacturaCliente(factura)));
+        }
+    }
+
+    [Collection("Presupuestos")]
+    public class FacturaProveedorBlTests
+    {
+        [Fact]
+        public void FacturaDeLaOrdenDeCompra()
+        {
+            var o = new Ordenes();
+            new PresupuestoOrdenCompraBl(o.P.E.Sesion).Crear(o.Modelo(new[] { o.ItemId }));
+            long orden = Db.Valor<long>("SELECT Id FROM pro_presupuestos_ordenes_compras WHERE ProPresupuestoId = @Id", new { o.P.Id });
+            var bl = new FacturaProveedorBl(o.P.E.Sesion);
+            var numero = Db.Unico("FP-");
+            dynamic Factura() => Db.Modelo(new
+            {
+                OrdenCompra = orden, TipoDocumento = 1L, NumeroDocumento = numero, FechaDocumento = "05/02/2031", FechaVencimientoDocumento = "05/03/2031", ValorDocumento = 200m,
+                ImpuestoDocumento = 38m, ValorTotalDocumento = 238m, Observacion = "", ListaAdjuntos = new List<dynamic> { Db.Modelo(new { Nombre = "factura.pdf" }) }, AdjuntoComprimido = ""
+            });
+            Transaction ts = bl.Crear<dynamic>(Factura());
+            long factura = Convert.ToInt64(ts.Result);
+            Assert.Equal((long)PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra.FacturadaPendientePorAprobar, PresupuestoOrdenCompraBl.ConsultarEstadoOrdenCompra(orden));
+            Assert.Equal(TransactionState.Error, bl.Crear<dynamic>(Factura()).State);
+
+            Assert.Equal(238m, (decimal)((dynamic)Db.Filas(bl.ListarPorId<dynamic>(factura, Catalogo.Buscar(numero)).Result).Single()).ValorTotalDocumento);
+            Assert.Equal(factura, Convert.ToInt64(((dynamic)bl.ConsultarFactura<dynamic>(orden).Result).FacturaId));
+            Assert.Equal(numero, (string)((dynamic)bl.ListarPorOrdenCompra<dynamic>(orden).Result).NumeroFactura);
+            Assert.Equal(factura, Convert.ToInt64(((dynamic)bl.ConsultarFacturaOrden<dynamic>(orden, "").Result).Id));
+            Assert.Equal(1, bl.Listar<dynamic>(Catalogo.Buscar(numero)).RecordsTotal);
+            Assert.Equal(("REG", orden), (FacturaProveedorBl.ConsultarEstado(factura), FacturaProveedorBl.ConsultarPresupuestoOrdenCompraId(factura)));
+
+            Assert.Equal(TransactionState.Ok, bl.Cancelar(orden, factura).State);
+            Assert.Equal(("CAN", (long)PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra.Registrada), (FacturaProveedorBl.ConsultarEstado(factura), PresupuestoOrdenCompraBl.ConsultarEstadoOrdenCompra(orden)));
+        }
+    }
+}
