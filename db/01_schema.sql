@@ -1614,6 +1614,7 @@ CREATE TABLE pro_facturas_historicos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
   Facturada TINYINT(1) DEFAULT 0,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenFacturaEstadoId BIGINT,
   GesUsuarioId BIGINT,
   Observacion TEXT,

@@ -36,6 +36,7 @@ INSERT INTO gen_facturas_pagos_clientes_tipos (Id, Nombre) VALUES (1, 'Parcial')
 INSERT INTO gen_facturas_clientes_estados (Id, Nombre, Sigla) VALUES -- [FacturaClienteBl.EstadoFacturaCliente]
 (1, 'Registrada', 'REG'), (2, 'Cancelada', 'REC'), (3, 'Pagada parcial', 'PGP'), (4, 'Pagada total', 'PGT');
 INSERT INTO gen_presupuestos_ordenes_produccion_estados (Id, Nombre) VALUES (1, 'Registrada'), (2, 'Cancelada'), (3, 'Trasladada'); -- [PresupuestoOrdenProduccionBl.EstadoPresupuestoOrdenProduccion]
+INSERT INTO gen_facturas_pagos_proveedores_estados (Id, Nombre) VALUES (1, 'Registrado'), (2, 'Cancelado'); -- [FacturaPagoProveedorBl.EstadoPagosProveedores], read back by name
 INSERT INTO gen_presupuestos_ordenes_compra_estados (Id, Nombre) VALUES -- [PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra]
 (1, 'Registrada'), (2, 'Cancelada'), (3, 'Facturada pendiente por aprobar'), (4, 'Facturada'), (5, 'Pagada');
 INSERT INTO gen_facturas_estados (Id, Nombre, Sigla) VALUES -- [FacturaProveedorBl.EstadoFactura]

@@ -622,7 +622,7 @@ namespace BL.Produccion
                 // bound.
                 if (search != null)
                 {
-                    sqlWhere += " AND ( gp.NombreComercial LIKE @search )";
+                    sqlWhere += " AND ( Proveedor LIKE @search )";
                 }
 
                 var sqlFrom = SelectCount + " " + sqlSelect + " " + sqlWhere + " ";

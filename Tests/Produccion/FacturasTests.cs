@@ -139,3 +139,107 @@ namespace BL.Tests.Produccion
         }
     }
 }
+
+namespace BL.Tests.Produccion
+{
+    /// <summary>A purchase order of an approved budget with a supplier's invoice on it, made through FacturaProveedorBl.Crear, and a reviewer.</summary>
+    public class Documento
+    {
+        public readonly Ordenes O = new Ordenes();
+        public readonly long OrdenId, FacturaId, Revisor = BL.Tests.Trafico.Escenario.Usuario();
+        public readonly string Numero = Db.Unico("FP-");
+
+        public Documento()
+        {
+            new PresupuestoOrdenCompraBl(O.P.E.Sesion).Crear(O.Modelo(new[] { O.ItemId }));
+            OrdenId = Db.Valor<long>("SELECT Id FROM pro_presupuestos_ordenes_compras WHERE ProPresupuestoId = @Id", new { O.P.Id });
+            FacturaId = Convert.ToInt64(new FacturaProveedorBl(O.P.E.Sesion).Crear<dynamic>(Db.Modelo(new
+            {
+                OrdenCompra = OrdenId, TipoDocumento = 1L, NumeroDocumento = Numero, FechaDocumento = "05/02/2031", FechaVencimientoDocumento = "05/03/2031", ValorDocumento = 200m,
+                ImpuestoDocumento = 38m, ValorTotalDocumento = 238m, Observacion = "", ListaAdjuntos = new List<dynamic>(), AdjuntoComprimido = ""
+            })).Result);
+            DAL.ADB.Update("UPDATE ges_personas SET Correo = 'r@localhost' WHERE Id = (SELECT GesPersonaId FROM ges_usuarios WHERE Id = @Revisor)", new { Revisor });
+        }
+
+        public dynamic Lista(string observacion = "") => Db.Modelo(new
+        {
+            CheckTodo = false, ListaUsuario = new List<long> { Revisor },
+            ListaDocumento = new List<dynamic> { Db.Modelo(new { FacturaId, OrdenCompraId = OrdenId, Observacion = observacion }) }
+        });
+
+        public void Enviar() => Assert.Equal(TransactionState.Ok, new EnviarDocumentoBl(O.P.E.Sesion).EnviarDocumento<dynamic>(Lista()).State);
+    }
+
+    [Collection("Presupuestos")]
+    public class EnviarDocumentoBlTests
+    {
+        [Fact]
+        public void EnviarAUnRevisorConNumeroDeCorte()
+        {
+            var d = new Documento();
+            var bl = new EnviarDocumentoBl(d.O.P.E.Sesion);
+            Assert.Equal(d.Numero, (string)((dynamic)Db.Filas(bl.ListarDocumento<dynamic>(1, d.OrdenId.ToString(), Catalogo.Buscar(null)).Result).Single()).Numero);
+            long corte = EnviarDocumentoBl.ConsultarNumeroCorte();
+            Transaction ts = bl.EnviarDocumento<dynamic>(d.Lista());
+            Assert.Equal(("r@localhost", "ENR"), (((IEnumerable<string>)ts.Result).Single(), FacturaProveedorBl.ConsultarEstado(d.FacturaId)));
+            Assert.Equal(corte, Db.Valor<long>("SELECT NumeroCorte FROM pro_facturas_enviadas WHERE ProFacturaId = @FacturaId", new { d.FacturaId }));
+            Assert.Equal(corte + 1, EnviarDocumentoBl.ConsultarNumeroCorte());
+            Assert.Empty(Db.Filas(bl.ListarDocumento<dynamic>(1, d.OrdenId.ToString(), Catalogo.Buscar(null)).Result));
+            Assert.Equal(1, bl.ListarHistoricoDocumento<dynamic>(0, null, Catalogo.Buscar(d.O.Proveedor.Nombre + " SAS")).RecordsTotal);
+        }
+    }
+
+    [Collection("Presupuestos")]
+    public class RevisarDocumentoBlTests
+    {
+        [Fact]
+        public void AprobarORechazarLoRecibido()
+        {
+            var d = new Documento();
+            d.Enviar();
+            var bl = new RevisarDocumentoBl(Db.Sesion(d.Revisor));
+            Assert.Equal(d.FacturaId, Convert.ToInt64(Db.Filas(bl.ListarDocumento<dynamic>(0, "", "", Catalogo.Buscar(null)).Result).Single()["DocumentoId"]));
+            Assert.Single(Db.Filas(bl.ListarTodosDocumentos<dynamic>().Result));
+            // Someone the document was not sent to cannot approve it.
+            Assert.NotEqual(TransactionState.Created, new RevisarDocumentoBl(d.O.P.E.Sesion).AprobarDocumento<dynamic>(d.Lista()).State);
+            Assert.Equal(TransactionState.Created, bl.AprobarDocumento<dynamic>(d.Lista()).State);
+            Assert.Equal("APR", FacturaProveedorBl.ConsultarEstado(d.FacturaId));
+            Assert.Equal(1, bl.ListarHistoricoDocumento<dynamic>(0, null, "", "", Catalogo.Buscar(null)).RecordsTotal);
+
+            var otro = new Documento();
+            otro.Enviar();
+            Assert.Equal(TransactionState.Created, new RevisarDocumentoBl(Db.Sesion(otro.Revisor)).RechazarDocumento<dynamic>(otro.Lista("Falta el RUT")).State);
+            Assert.Equal("REC", FacturaProveedorBl.ConsultarEstado(otro.FacturaId));
+        }
+    }
+
+    [Collection("Presupuestos")]
+    public class FacturaPagoProveedorBlTests
+    {
+        [Fact]
+        public void PagarYCancelarElPago()
+        {
+            var d = new Documento();
+            var e = d.O.P.E;
+            Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = e.UsuarioId, GesEmpresaId = e.EmpresaId });
+            var bl = new FacturaPagoProveedorBl(e.Sesion);
+            Assert.Contains(e.EmpresaId, Db.Filas(bl.ListarOpcionesEmpresasPermitidas<dynamic>().Result).Select(r => Convert.ToInt64(r["Value"])));
+            Assert.Equal(e.ClienteId, Convert.ToInt64(Db.Filas(bl.ConsultarClientes<dynamic>(e.EmpresaId).Result).Single()["Value"]));
+            Assert.Equal(e.ProductoId, Convert.ToInt64(Db.Filas(bl.ConsultarProductos<dynamic>(e.ClienteId).Result).Single()["Value"]));
+            Assert.Equal(d.O.P.OtId, Convert.ToInt64(Db.Filas(bl.ConsultarOt<dynamic>(e.EmpresaId, e.ClienteId, e.ProductoId).Result).Single()["Value"]));
+
+            Transaction ts = bl.Crear<dynamic>(Db.Modelo(new
+            {
+                NumeroOrdenCompra = d.OrdenId, NumeroFacturaProveedorId = d.FacturaId, TotalFactura = 238m, ValorIvaFactura = 0m, TotalPago = 238m, FechaPago = "10/03/2031",
+                ListaAdjuntos = new List<dynamic>(), AdjuntoComprimido = (string)null
+            }));
+            long pago = Convert.ToInt64(ts.Result);
+            Assert.Equal(("Pagada", "Registrado"), (FacturaPagoProveedorBl.ConsultarEstadoOrdenCompra(d.OrdenId), FacturaPagoProveedorBl.ConsultarEstadoPago(pago)));
+            Assert.Equal(pago, Convert.ToInt64(((dynamic)Db.Filas(bl.Listar<dynamic>(e.EmpresaId, e.ClienteId, null, null, Catalogo.Buscar(d.Numero)).Result).Single()).NumeroPago));
+            Assert.NotNull(bl.ListarPorIdPagoProveedor<dynamic>(pago).Result);
+
+            Assert.Equal(TransactionState.Ok, bl.CancelarPagoProveedor(Db.Modelo(new { idPagoProveedor = pago, idFactura = d.FacturaId, idOrdenCompra = d.OrdenId, Observacion = "Error" })).State);
+            Assert.Equal(("Cancelado", "Registrada", "Facturada"), (FacturaPagoProveedorBl.ConsultarEstadoPago(pago), FacturaPagoProveedorBl.ConsultarEstadoFactura(d.FacturaId), FacturaPagoProveedorBl.ConsultarEstadoOrdenCompra(d.OrdenId)));
+        }
+    }
+}
