@@ -45,6 +45,26 @@ namespace BL.Tests.Produccion
             }
             return id;
         }
+
+        /// <summary>
+        /// A budget-state request through its class: opened on a new budget (of the quotation type for quotations), it puts
+        /// the budget in the pending state, is listed, walked through both approvers and leaves the budget in the final state.
+        /// </summary>
+        public static void Recorrer(JerarquiaAprobacionTipo tipo, Func<dynamic, dynamic> bl, string campo, EstadoPresupuesto pendiente, EstadoPresupuesto final,
+            AprobacionBl.AprobacionStatus segunda, TransactionState exito = TransactionState.Ok)
+        {
+            var p = new Presupuesto(tipo == JerarquiaAprobacionTipo.Cotizacion ? TipoPresupuesto.Cotizacion : TipoPresupuesto.Presupuesto);
+            p.Item("Impresión", 100m, 150m);
+            var a = new Aprobadores(p.E.EmpresaId, tipo);
+            long id = Convert.ToInt64(((Transaction)bl(p.E.Sesion).Crear(Db.Modelo(new { PresupuestoId = p.Id }))).Result);
+            Assert.Equal((long)pendiente, ConsultarEstadoPresupuestoId(p.Id));
+            Assert.Single(Db.Filas(((Transaction)bl(p.E.Sesion).ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id)).Result));
+            Assert.Equal(p.Id, Convert.ToInt64(((dynamic)((Transaction)bl(p.E.Sesion).Consultar<dynamic>(id)).Result).PresupuestoId));
+            a.Aprobar(bl, campo, segunda, exito);
+            Assert.Equal((long)final, ConsultarEstadoPresupuestoId(p.Id));
+            Assert.Equal((long)segunda, Convert.ToInt64(((Transaction)bl(p.E.Sesion).ConsultarStatus(id)).Result));
+            Assert.Equal(2, ((Transaction)bl(p.E.Sesion).ListarJerarquia<dynamic>(p.Id, Catalogo.Todo())).RecordsTotal);
+        }
     }
 
     [Collection("Presupuestos")]
@@ -89,63 +109,24 @@ namespace BL.Tests.Produccion
     public class AprobacionCotizacionBlTests
     {
         [Fact]
-        public void CotizacionAprobada()
-        {
-            var p = new Presupuesto(TipoPresupuesto.Cotizacion);
-            p.Item("Impresión", 100m, 150m);
-            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.Cotizacion);
-            var bl = new AprobacionCotizacionBl(p.E.Sesion);
-            long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id })).Result);
-            Assert.Equal((long)EstadoPresupuesto.CotizacionPendientePorAprobar, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
-            Assert.Equal(p.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
-            a.Aprobar(s => new AprobacionCotizacionBl(s), "AprobacionPresupuestoGrupoUsuarioId");
-            Assert.Equal((long)EstadoPresupuesto.CotizacionAprobada, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Equal(2L, Convert.ToInt64(bl.ConsultarStatus(id).Result));
-            Assert.Equal(2, bl.ListarJerarquia<dynamic>(p.Id, Catalogo.Todo()).RecordsTotal);
-        }
+        public void CotizacionAprobada() => Aprobadores.Recorrer(JerarquiaAprobacionTipo.Cotizacion, s => new AprobacionCotizacionBl(s), "AprobacionPresupuestoGrupoUsuarioId",
+            EstadoPresupuesto.CotizacionPendientePorAprobar, EstadoPresupuesto.CotizacionAprobada, AprobacionBl.AprobacionStatus.Aprobado);
     }
 
     [Collection("Presupuestos")]
     public class AprobacionCierrePresupuestoBlTests
     {
         [Fact]
-        public void CierreRechazado()
-        {
-            var p = new Presupuesto();
-            p.Item("Impresión", 100m, 150m);
-            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.CierrePresupuesto);
-            var bl = new AprobacionCierrePresupuestoBl(p.E.Sesion);
-            long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id })).Result);
-            Assert.Equal((long)EstadoPresupuesto.PendienteDeCierre, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
-            Assert.Equal(p.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
-            a.Aprobar(s => new AprobacionCierrePresupuestoBl(s), "AprobacionCierrePresupuestoGrupoUsuarioId", AprobacionBl.AprobacionStatus.Rechazado);
-            Assert.Equal((long)EstadoPresupuesto.CierreRechazado, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Equal(3L, Convert.ToInt64(bl.ConsultarStatus(id).Result));
-            Assert.Equal(2, bl.ListarJerarquia<dynamic>(p.Id, Catalogo.Todo()).RecordsTotal);
-        }
+        public void CierreRechazado() => Aprobadores.Recorrer(JerarquiaAprobacionTipo.CierrePresupuesto, s => new AprobacionCierrePresupuestoBl(s), "AprobacionCierrePresupuestoGrupoUsuarioId",
+            EstadoPresupuesto.PendienteDeCierre, EstadoPresupuesto.CierreRechazado, AprobacionBl.AprobacionStatus.Rechazado);
     }
 
     [Collection("Presupuestos")]
     public class AprobacionCancelacionPresupuestoBlTests
     {
         [Fact]
-        public void CancelacionAprobada()
-        {
-            var p = new Presupuesto();
-            p.Item("Impresión", 100m, 150m);
-            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.CancelacionPresupuesto);
-            var bl = new AprobacionCancelacionPresupuestoBl(p.E.Sesion);
-            long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id })).Result);
-            Assert.Equal((long)EstadoPresupuesto.PendienteDeCancelacion, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
-            Assert.Equal(p.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
-            a.Aprobar(s => new AprobacionCancelacionPresupuestoBl(s), "AprobacionCancelacionPresupuestoGrupoUsuarioId", exito: TransactionState.Commited);
-            Assert.Equal((long)EstadoPresupuesto.Cancelado, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Equal(2L, Convert.ToInt64(bl.ConsultarStatus(id).Result));
-            Assert.Equal(2, bl.ListarJerarquia<dynamic>(p.Id, Catalogo.Todo()).RecordsTotal);
-        }
+        public void CancelacionAprobada() => Aprobadores.Recorrer(JerarquiaAprobacionTipo.CancelacionPresupuesto, s => new AprobacionCancelacionPresupuestoBl(s), "AprobacionCancelacionPresupuestoGrupoUsuarioId",
+            EstadoPresupuesto.PendienteDeCancelacion, EstadoPresupuesto.Cancelado, AprobacionBl.AprobacionStatus.Aprobado, TransactionState.Commited);
     }
 
     [Collection("Presupuestos")]
