@@ -269,25 +269,6 @@ CREATE TABLE ges_clientes (
   ParCiudadId BIGINT,
   Telefonos VARCHAR(255)
 );
-CREATE TABLE ges_clientes_contactos (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  Celular VARCHAR(255),
-  Estado INT DEFAULT 1,
-  FechaHora DATETIME,
-  FechaNacimiento DATETIME,
-  GesCargosId BIGINT,
-  GesClienteId BIGINT,
-  IpAddress VARCHAR(255),
-  NombreCompleto VARCHAR(255),
-  PrimerApellido VARCHAR(255),
-  PrimerNombre VARCHAR(255),
-  SegundoApellido VARCHAR(255),
-  SegundoNombre VARCHAR(255),
-  Telefono VARCHAR(255),
-  UserAgent VARCHAR(255),
-  Usuarioid VARCHAR(255),
-  correo VARCHAR(255)
-);
 CREATE TABLE ges_clientes_contratos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   DocumentoId BIGINT,
@@ -599,15 +580,21 @@ CREATE TABLE ges_empresas_clientes_contactos (
   Correo VARCHAR(255),
   Dia INT,
   Estado INT DEFAULT 1,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
+  FechaNacimiento DATETIME,
+  GesCargosId BIGINT,
   GesClienteId BIGINT,
   GesEmpresaId BIGINT,
+  IpAddress VARCHAR(255),
   Mes INT,
   NombreCompleto VARCHAR(255),
   PrimerApellido VARCHAR(255),
   PrimerNombre VARCHAR(255),
   SegundoApellido VARCHAR(255),
   SegundoNombre VARCHAR(255),
-  Telefono VARCHAR(255)
+  Telefono VARCHAR(255),
+  UserAgent VARCHAR(255),
+  Usuarioid VARCHAR(255)
 );
 CREATE TABLE ges_empresas_clientes_negociaciones (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -899,9 +886,7 @@ CREATE TABLE ges_prospectos (
   Estado INT DEFAULT 1,
   GesEmpresaId BIGINT,
   GesPersonaId BIGINT,
-  ModalidaPagoId BIGINT,
   PersonaId BIGINT AS (GesPersonaId) VIRTUAL,
-  Salario DECIMAL(20,4),
   UsuarioId BIGINT
 );
 CREATE TABLE ges_prospectos_info_laboral (
@@ -1324,7 +1309,7 @@ CREATE TABLE par_horario_laboral (
 );
 CREATE TABLE par_impuestos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  Descripcion TEXT,
+  Descripcion VARCHAR(255) AS (Nombre) VIRTUAL,
   Estado INT DEFAULT 1,
   GenTipoImpuestoId BIGINT,
   Nombre VARCHAR(255),
@@ -2492,3 +2477,5 @@ CREATE TABLE tra_tareas_usuarios (
 
 -- The activity types under the name and column that ComparativoUsuarioBl reads.
 CREATE VIEW hoh_tipo_actividad AS SELECT Id, Nombre AS descripcion FROM par_tipos_actividades;
+-- The client contacts that ClienteContactoBl writes and reads under both names.
+CREATE VIEW ges_clientes_contactos AS SELECT * FROM ges_empresas_clientes_contactos;

@@ -40,18 +40,18 @@ namespace BL.Gestion
 
                 string sqlFrom = @"FROM ges_empresas_clientes_contactos gecc 
                                     INNER JOIN ges_clientes gc ON gc.Id = gecc.GesClienteId 
-                                    INNER JOIN ges_empresas ge ON ge.Id = gecc.GesEmpresaId ";
+                                    LEFT JOIN ges_empresas ge ON ge.Id = gecc.GesEmpresaId ";
                 string sqlWhere = "WHERE gecc.GesClienteId = @ClienteId ";
 
 
                 var search = request.search.value;
                 if (!string.IsNullOrEmpty(search))
                 {
-                    sqlFrom = string.Format("{0} {1} ", sqlFrom, " AND ( gecc.NombreCompleto LIKE @Search || gecc.Cargo LIKE @Search || gecc.Correo LIKE @Search || gecc.Telefono LIKE @Search || gecc.Celular LIKE @Search )");
+                    sqlWhere = string.Format("{0} {1} ", sqlWhere, " AND ( gecc.NombreCompleto LIKE @Search || gecc.Cargo LIKE @Search || gecc.Correo LIKE @Search || gecc.Telefono LIKE @Search || gecc.Celular LIKE @Search )");
                 }
 
                 //VALIDAR QUE SEA UN CONTACTO PARA SU EMPRESA
-                if (empresaId != 0)
+                if (empresaId > 0)
                     sqlWhere += " AND gecc.GesEmpresaId = @EmpresaId ";
 
                 var sqlQueryCount = sqlSelectCount + " " + sqlFrom + " " + sqlWhere;
@@ -70,7 +70,7 @@ namespace BL.Gestion
 
                     comandoCount.Parameters.AddWithValue("@ClienteId", clienteId);
 
-                    if (empresaId != 0)//VALIDAR QUE SEA UN CONTACTO PARA SU EMPRESA
+                    if (empresaId > 0)//VALIDAR QUE SEA UN CONTACTO PARA SU EMPRESA
                         comandoCount.Parameters.AddWithValue("@EmpresaId", empresaId);
 
                     if (search != null)
@@ -102,7 +102,7 @@ namespace BL.Gestion
 
                         comando.Parameters.AddWithValue("@ClienteId", clienteId);
 
-                        if (empresaId != 0)//VALIDAR QUE SEA UN CONTACTO PARA SU EMPRESA
+                        if (empresaId > 0)//VALIDAR QUE SEA UN CONTACTO PARA SU EMPRESA
                             comando.Parameters.AddWithValue("@EmpresaId", empresaId);
 
                         if (search != null)

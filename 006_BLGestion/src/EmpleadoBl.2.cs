@@ -16,9 +16,9 @@ namespace BL.Gestion
                 var identificador = (model.Foto != null) ? model.Foto.Path : "";
 
                 var sql =
-                    "INSERT INTO ges_personas (Foto, Documento, GenTipoDocumentoId, PrimerNombre, SegundoNombre, PrimerApellido, SegundoApellido, GenSexoId, Correo,  "+
+                    "INSERT INTO ges_personas (Foto, Documento, GenTipoDocumentoId, PrimerNombre, SegundoNombre, PrimerApellido, SegundoApellido, NombreCompleto, GenSexoId, Correo,  "+
                     "FechaNacimiento, GenRHId, GenEstadoCivilId, Direcciones, Telefonos, Celulares) VALUES " +
-                    "(@Foto, @Documento, @TipoDocumentoId, @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido, @SexoId, @Correo, " +
+                    "(@Foto, @Documento, @TipoDocumentoId, @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido, CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido), @SexoId, @Correo, " +
                     "STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), @RHId, @EstadoCivilId, @Direcciones, @Telefonos, @Celulares)";
 
                 var data = new

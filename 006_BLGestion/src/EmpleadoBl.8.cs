@@ -20,7 +20,7 @@ namespace BL.Gestion
                 // never changed and the call reports an error through the zero-row path below.
                 string updateCmd = "UPDATE ges_personas SET Documento = @Documento," + defineFoto
                     + "GenTipoDocumentoId = @TipoDocumentoId,PrimerNombre = @PrimerNombre,"
-                    + "SegundoNombre = @SegundoNombre,PrimerApellido = @PrimerApellido,SegundoApellido = @SegundoApellido,"
+                    + "SegundoNombre = @SegundoNombre,PrimerApellido = @PrimerApellido,SegundoApellido = @SegundoApellido,NombreCompleto = CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido),"
                     + "GenSexoId = @SexoId,Correo = @Correo,FechaNacimiento = STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), "
                     + "GenRHId = @RHId, GenEstadoCivilId = @EstadoCivilId, Direcciones = @Direcciones, Telefonos = @Telefonos, "
                     + "Celulares = @Celulares WHERE Id = @Id AND EsSuperAdmin = 0 ";

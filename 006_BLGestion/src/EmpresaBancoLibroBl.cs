@@ -37,7 +37,7 @@ namespace BL.Gestion
                 // text, not as parameters.
                 string limit = request.SqlLimit;
                 string order = request.SqlOrder;
-                string finalCountQuery = $"{countSql} {sql} {where} {limit}";
+                string finalCountQuery = $"{countSql} {sql} {where}";
                 int count = ADB.Query<int>(finalCountQuery, new { Search = $"%{search}%", GesBancoId = BancoId, GenTipoProductoBancoId = Id });
                 List<T> listResult = new List<T>();
                 // The page query runs only when something matched; with zero matches Result stays

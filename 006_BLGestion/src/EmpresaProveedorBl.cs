@@ -156,7 +156,7 @@ namespace BL.Gestion
                                         "LEFT JOIN par_ciudades pc ON pc.Id = gp.ParCiudadId " +
                                         "LEFT JOIN par_deptos pd ON pd.Id = pc.ParDeptoId " +
                                         "LEFT JOIN par_paises pp ON pp.Id = pd.ParPaisId " +
-                                        "WHERE gp.Id = @Id " +
+                                        "WHERE gp.Id = @Id AND gep.Id = @EmpresaProveedorId " +
                                         "LIMIT 1" : "SELECT gp.Id as Id, gp.NombreComercial AS NombreComercial, gp.NombreLegal AS NombreLegal, " +
                                         "gp.Nit AS Nit, gp.Direccion AS Direccion, gp.Telefono AS Telefono, gp.Correo AS Correo, " +
                                         "pp.Nombre AS Pais, pd.Nombre AS Departamento, pc.Nombre AS Ciudad,gep.DiaPago, gep.GesEmpresaId " +
@@ -165,7 +165,7 @@ namespace BL.Gestion
                                         "LEFT JOIN par_ciudades pc ON pc.Id = gp.ParCiudadId " +
                                         "LEFT JOIN par_deptos pd ON pd.Id = pc.ParDeptoId " +
                                         "LEFT JOIN par_paises pp ON pp.Id = pd.ParPaisId " +
-                                        "WHERE gp.Id = @Id " +
+                                        "WHERE gp.Id = @Id AND gep.Id = @EmpresaProveedorId " +
                                         "LIMIT 1";
 
                 object result;
@@ -175,6 +175,7 @@ namespace BL.Gestion
                     cmd.CommandText = query;
                     cmd.Prepare();
                     cmd.Parameters.AddWithValue("@Id", proveedorId);
+                    cmd.Parameters.AddWithValue("@EmpresaProveedorId", id);
                     using (var dr = cmd.ExecuteReader())
                     {
                         result = Utils.AutoMapper<T>(dr);

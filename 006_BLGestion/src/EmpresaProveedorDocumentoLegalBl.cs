@@ -201,7 +201,7 @@ namespace BL.Gestion
                         vCmd.CommandText = vComando;
                         vCmd.Prepare();
                         vCmd.Transaction = vTransaction;
-                        vCmd.Parameters.AddWithValue("@EmpresaProveedorId", id);
+                        vCmd.Parameters.AddWithValue("@EmpresaProveedorId", model.EmpresaId);
                         vCmd.Parameters.AddWithValue("@NombreDocumentoLegal", model.NombreDocumentoLegal);
                         vCmd.ExecuteNonQuery();
                     }

@@ -249,7 +249,7 @@ namespace BL.Gestion
         /// <summary>
         /// Runs the check on the caller's transaction, so rows inserted earlier in the same
         /// transaction are seen. Unlike the overload above, it compares all three scope columns
-        /// with the null-safe "<=>", so a scope left empty matches an empty one, and does not filter on Estado.
+        /// with the null-safe "<=>", so a scope left empty matches an empty one.
         /// </summary>
         public static bool ExisteActivo(Int64 jerarquiaAprobacionTipoId, Int64? empresaId, Int64? clienteId, Int64? centroCostoId, object tr, Int64? excluirId = null)
         {
@@ -258,7 +258,7 @@ namespace BL.Gestion
             {
                 var consulta = "SELECT COUNT(*) " +
                     "FROM   ges_jerarquias_aprobaciones " +
-                    "WHERE  GenJerarquiaAprobacionTipoId = @JerarquiaAprobacionTipoId AND GesEmpresaId <=> @EmpresaId AND GesClienteId <=> @ClienteId AND GesEmpresaCentroCostoId <=> @CentroCostoId ";
+                    "WHERE  GenJerarquiaAprobacionTipoId = @JerarquiaAprobacionTipoId AND Estado = 1 AND GesEmpresaId <=> @EmpresaId AND GesClienteId <=> @ClienteId AND GesEmpresaCentroCostoId <=> @CentroCostoId ";
 
                 consulta = (excluirId.HasValue) ? consulta + " AND Id <> @Id" : consulta;
 

@@ -14,11 +14,11 @@ namespace BL.Gestion
                 // date.
                 var sql = "INSERT INTO ges_personas " +
                           "(" +
-                                "Documento,GenTipoDocumentoId,PrimerNombre,SegundoNombre,PrimerApellido,SegundoApellido,GenSexoId," +
+                                "Documento,GenTipoDocumentoId,PrimerNombre,SegundoNombre,PrimerApellido,SegundoApellido,NombreCompleto,GenSexoId," +
                                 "Correo,FechaNacimiento,GenRHId,GenEstadoCivilId,Direcciones,Telefonos,Celulares,ContactoEmergencia, Foto" +
                          ") VALUES (" +
                                 "@Documento,@TipoDocumentoId,@PrimerNombre,@SegundoNombre," +
-                                "@PrimerApellido,@SegundoApellido,@SexoId,@Correo,STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y')," +
+                                "@PrimerApellido,@SegundoApellido,CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido),@SexoId,@Correo,STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y')," +
                                 "@RHId,@EstadoCivilId,@Direcciones,@Telefonos,@Celulares,@ContactoEmergencia, @Foto" +
                          ")";
 

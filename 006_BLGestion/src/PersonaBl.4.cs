@@ -84,6 +84,7 @@ namespace BL.Gestion
                     "SegundoNombre = @SegundoNombre," +
                     "PrimerApellido = @PrimerApellido," +
                     "SegundoApellido = @SegundoApellido," +
+                    "NombreCompleto = CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido)," +
                     "GenSexoId = @SexoId," +
                     "Correo = @Correo," +
                     "FechaNacimiento = STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), " +

@@ -14,7 +14,7 @@ namespace BL.Gestion
             try
             {
                 var cadenaInsertPlanRecursos = @"INSERT INTO ges_empresas_plan_negocio_recursos (GesEmpresaPlanNegocioId,GesEmpleadoId, Porcentaje) VALUES(@PlanNegocioId, @EmpleadoId, @Porcentaje)";
-                var cadenaUpdatePlanRecursos = @"UPDATE ges_empresas_plan_negocio_recursos SET Estado = 1 WHERE GesEmpleadoId = @EmpleadoId AND GesEmpresaPlanNegocioId = @PlanNegocioId";
+                var cadenaUpdatePlanRecursos = @"UPDATE ges_empresas_plan_negocio_recursos SET Estado = 1, Porcentaje = @Porcentaje WHERE GesEmpleadoId = @EmpleadoId AND GesEmpresaPlanNegocioId = @PlanNegocioId";
                 var cadenaUpdatePlanRecursosPadre = @"UPDATE ges_empresas_plan_negocio_recursos SET Estado = 0 WHERE GesEmpresaPlanNegocioId = @PlanNegocioId";
 
 
@@ -46,8 +46,7 @@ namespace BL.Gestion
                     // a fresh insert.
                     if (count == 1)
                     {
-                        // Reactivation sets Estado only, so the Porcentaje stored for an existing
-                        // member is kept, not replaced by the model value.
+                        // Reactivation also stores the model's Porcentaje for an existing member.
                         ADB.Update(cadenaUpdatePlanRecursos, PlanRecursoModel, transaccionAtom);
                     }
                     else

@@ -18,7 +18,7 @@ namespace BL.Gestion
                 // The WHERE filter on EsSuperAdmin = 0 means a super-admin row never matches,
                 // which yields zero affected rows and the rollback below. FechaNacimiento must be
                 // text in day/month/year form, for example "05/03/1990".
-                var UpdateQueryPersona = "UPDATE ges_personas SET Documento = @Documento," + otroDB + "GenTipoDocumentoId = @TipoDocumentoId,PrimerNombre = @PrimerNombre,SegundoNombre = @SegundoNombre,PrimerApellido = @PrimerApellido,SegundoApellido = @SegundoApellido,GenSexoId = @SexoId,Correo = @Correo,FechaNacimiento = STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), GenRHId = @RHId, GenEstadoCivilId = @EstadoCivilId, Direcciones = @Direcciones, Telefonos = @Telefonos, Celulares = @Celulares WHERE Id = @Id AND EsSuperAdmin = 0 ";
+                var UpdateQueryPersona = "UPDATE ges_personas SET Documento = @Documento," + otroDB + "GenTipoDocumentoId = @TipoDocumentoId,PrimerNombre = @PrimerNombre,SegundoNombre = @SegundoNombre,PrimerApellido = @PrimerApellido,SegundoApellido = @SegundoApellido,NombreCompleto = CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido),GenSexoId = @SexoId,Correo = @Correo,FechaNacimiento = STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), GenRHId = @RHId, GenEstadoCivilId = @EstadoCivilId, Direcciones = @Direcciones, Telefonos = @Telefonos, Celulares = @Celulares WHERE Id = @Id AND EsSuperAdmin = 0 ";
                 var idPersona = model.PersonaId;
                 var fotoPath = model.Foto != null ? model.Foto.Path : "";
                 var preUpdateRegistroPersona = new

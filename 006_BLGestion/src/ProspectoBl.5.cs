@@ -32,9 +32,10 @@ namespace BL.Gestion
 							"gps.SegundoNombre AS SegundoNombre, " +
 							"gps.PrimerApellido AS PrimerApellido, " +
 							"gps.SegundoApellido AS SegundoApellido, " +
-							"gp.ModalidaPagoId AS ModalidaPagoId, " +
-							"gp.Salario AS Salario " +
+							"gpl.GenModalidadPagoId AS ModalidaPagoId, " +
+							"gpl.SalarioBase AS Salario " +
 							"FROM ges_prospectos gp " +
+							"LEFT JOIN ges_prospectos_info_laboral gpl ON gpl.GesProspectoId = gp.Id " +
 							"INNER JOIN ges_personas gps ON gps.Id = gp.PersonaId AND gps.EsSuperAdmin = 0 " +
 							"WHERE gp.Id = @Id AND gp.Estado = 1 LIMIT 1";
 				
@@ -86,7 +87,8 @@ namespace BL.Gestion
                           "PrimerNombre = @PrimerNombre, " +
                           "SegundoNombre = @SegundoNombre, " +
                           "PrimerApellido = @PrimerApellido, " +
-                          "SegundoApellido = @SegundoApellido " +
+                          "SegundoApellido = @SegundoApellido, " +
+                          "NombreCompleto = CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido) " +
                           "WHERE Id = @PersonaId";
 
                 var id = ADB.Update(sql, new

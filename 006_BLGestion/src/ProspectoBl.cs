@@ -102,7 +102,7 @@ namespace BL.Gestion
             {
                 // FechaNacimiento must be text in day/month/year form, e.g. "05/03/1990", for
                 // STR_TO_DATE to parse it.
-                string sqlCrearPersona = "INSERT INTO ges_personas (Foto, Documento, GenTipoDocumentoId, PrimerNombre, SegundoNombre, PrimerApellido, SegundoApellido, GenSexoId, Correo,  FechaNacimiento, GenRHId, GenEstadoCivilId, Direcciones, Telefonos, Celulares) VALUES (@Foto, @Documento, @TipoDocumentoId, @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido, @SexoId, @Correo, STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), @RHId, @EstadoCivilId, @Direcciones, @Telefonos, @Celulares)";
+                string sqlCrearPersona = "INSERT INTO ges_personas (Foto, Documento, GenTipoDocumentoId, PrimerNombre, SegundoNombre, PrimerApellido, SegundoApellido, NombreCompleto, GenSexoId, Correo,  FechaNacimiento, GenRHId, GenEstadoCivilId, Direcciones, Telefonos, Celulares) VALUES (@Foto, @Documento, @TipoDocumentoId, @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido, CONCAT_WS(' ', @PrimerNombre, @SegundoNombre, @PrimerApellido, @SegundoApellido), @SexoId, @Correo, STR_TO_DATE(@FechaNacimiento, '%d/%m/%Y'), @RHId, @EstadoCivilId, @Direcciones, @Telefonos, @Celulares)";
                 // Without a photo an empty string is stored, so the Foto column never receives
                 // null from here.
                 object foto = model.Foto != null ? model.Foto.Path : "";

@@ -71,7 +71,7 @@ namespace BL.Gestion
                 {
                     var listaEmpresasDelProveedor = new List<E>();
                     // Estado 1 gives ACTIVO, and any other value, including null, gives INACTIVO.
-                    string selectEmpresas = "SELECT ge.NombreComercial AS NombreEmpresa, DATE_FORMAT(gep.DiaPago, '%d/%m/%Y') as DiaPago,CASE WHEN gep.Estado= 1 THEN 'ACTIVO' ELSE 'INACTIVO' END AS DescripcionEstado ";
+                    string selectEmpresas = "SELECT ge.NombreComercial AS NombreEmpresa, gep.DiaPago,CASE WHEN gep.Estado= 1 THEN 'ACTIVO' ELSE 'INACTIVO' END AS DescripcionEstado ";
                     string queryEmpresas_Proveedores = selectEmpresas + " " + join + " " + where;
 
                     using (var cmd = conexion.CreateCommand())

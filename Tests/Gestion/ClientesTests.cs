@@ -127,6 +127,8 @@ namespace BL.Tests.Gestion
             Assert.Equal("Ana Ruiz Gil", (string)opcion["Text"]);
             long id = Convert.ToInt64(opcion["Value"]);
             Assert.Equal(cargo, Convert.ToInt64(((dynamic)bl.ConsultarPorId<dynamic>(id).Result).Cargo));
+            // It is the client's contact that the client's list, Consultar and Editar reach, with no company given.
+            Assert.Equal(id, Convert.ToInt64(Db.Filas(bl.ListarPorCliente<dynamic>(c.Id, Catalogo.Buscar("Ana")).Result).Single()["Id"]));
             Assert.Equal(TransactionState.Ok, bl.VerificarExistenciaValor("Correo", "b@localhost").State);
             Assert.NotEqual(TransactionState.Ok, bl.VerificarExistenciaValor("Correo", "a@localhost").State);
             Assert.NotEqual(TransactionState.Ok, bl.VerificarExistenciaValor("Correo; DROP", "a@localhost").State);
@@ -134,8 +136,9 @@ namespace BL.Tests.Gestion
             // The company-client contacts: listed by client and company, read and edited.
             long contacto = Db.Insertar("ges_empresas_clientes_contactos", new { GesClienteId = c.Id, GesEmpresaId = c.EmpresaId, NombreCompleto = "Luis Mora", PrimerNombre = "Luis", PrimerApellido = "Mora" });
             Assert.Equal(contacto, Convert.ToInt64(Db.Filas(bl.ListarPorCliente<dynamic>(c.Id, Catalogo.Buscar("Luis"), c.EmpresaId).Result).Single()["Id"]));
-            Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = contacto, PrimerNombre = "Luis", SegundoNombre = "", PrimerApellido = "Mora", SegundoApellido = "", Cargo = "Jefe", Correo = "l@localhost", Telefono = "1", Celular = "2", Mes = 3, Dia = 4 }))).State);
-            Assert.Equal("Jefe", (string)((dynamic)bl.Consultar<dynamic>(contacto).Result).Cargo);
+            Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = id, PrimerNombre = "Ana", SegundoNombre = "", PrimerApellido = "Mora", SegundoApellido = "", Cargo = "Jefe", Correo = "l@localhost", Telefono = "1", Celular = "2", Mes = 3, Dia = 4 }))).State);
+            Assert.Equal("Jefe", (string)((dynamic)bl.Consultar<dynamic>(id).Result).Cargo);
+            Assert.Equal("l@localhost", (string)((dynamic)bl.ConsultarPorId<dynamic>(id).Result).Correo);
         }
     }
 

@@ -89,7 +89,7 @@ namespace BL.Tests.Gestion
             Assert.Equal(TransactionState.Error, ((Transaction)bl.Crear(Modelo(documento, nombre))).State);
 
             var ts = bl.Listar<dynamic>(empresa, Catalogo.Buscar(documento));
-            Assert.Equal(1, ts.RecordsTotal);
+            Assert.Equal(nombre + " Ríos", (string)Db.Filas(ts.Result).Single()["NombreCompleto"]);
             Assert.Equal("Casada", (string)((dynamic)bl.Consultar<dynamic>(id).Result).EstadoCivil);
             Assert.Equal(documento, (string)((dynamic)bl.Consultar<dynamic>(id, true).Result).Documento);
             Assert.Equal("Rosa", (string)((dynamic)bl.ConsultarDatosContactoEmergencia<dynamic>(id).Result).PrimerNombreContactoEmergencia);
@@ -115,6 +115,7 @@ namespace BL.Tests.Gestion
             Assert.Null(bl.ConsultarDatosConyugue<dynamic>(id).Result);
             Assert.Single(Db.Filas(bl.ConsultarDistribucionSalarial<dynamic>(id).Result));
             Assert.Equal(2500000m, Db.Valor<decimal>("SELECT SalarioBase FROM ges_empleados WHERE Id = @id", new { id }));
+            Assert.Equal("Eva Ríos", (string)Db.Filas(bl.Listar<dynamic>(empresa, Catalogo.Buscar(documento)).Result).Single()["NombreCompleto"]);
 
             // A person that is not there fails the edit, and nothing of it is kept.
             model.DatosBasicos.PersonaId = -1L;

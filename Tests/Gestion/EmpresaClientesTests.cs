@@ -148,7 +148,9 @@ namespace BL.Tests.Gestion
             dynamic cambio = Modelo(240m, id);
             cambio.PlanMensual[0].Id = Convert.ToInt64(mes["Id"]);
             cambio.PlanMensual[0].MetaEstimada = 20m;
+            cambio.PlanRecurso[0].Porcentaje = 70m;
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(cambio)).State);
+            Assert.Equal(70m, Convert.ToDecimal(Db.Filas(bl.ListarRecursos<dynamic>(id).Result).Single()["Porcentaje"]));
             Assert.Equal(240m, Convert.ToDecimal(((dynamic)bl.Consultar<dynamic>(id).Result).MetaAnual));
             Assert.Equal(20m, Convert.ToDecimal(Db.Filas(bl.ListarDetalleMensual<dynamic>(id).Result).Single()["MetaEstimada"]));
         }

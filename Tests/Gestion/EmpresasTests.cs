@@ -188,6 +188,13 @@ namespace BL.Tests.Gestion
             var ts = new EmpresaBancoLibroBl().ListarCuentasAhorros<dynamic>(tipo, banco, Catalogo.Buscar(null));
             Assert.True(ts.State == TransactionState.Ok, ts.Message);
             Assert.Equal(libro, Convert.ToInt64(Db.Filas(ts.Result).Single()["Id"]));
+            // Three entries, two a page: the second page holds one, and the total stays three.
+            Db.Insertar("ges_empresas_bancos_libros", new { GesEmpresaBancoProductoId = producto, GenMarcaCuentaAhorroId = marca });
+            Db.Insertar("ges_empresas_bancos_libros", new { GesEmpresaBancoProductoId = producto, GenMarcaCuentaAhorroId = marca });
+            var pagina = Catalogo.Buscar(null);
+            (pagina.start, pagina.length) = (2, 2);
+            ts = new EmpresaBancoLibroBl().ListarCuentasAhorros<dynamic>(tipo, banco, pagina);
+            Assert.Equal((3L, 1), (ts.RecordsTotal, Db.Filas(ts.Result).Count));
         }
     }
 }

@@ -126,7 +126,8 @@ namespace BL.Tests.Gestion
         public void ImpuestosDeLaEmpresaConSusCorreos()
         {
             long empresa = Empresas.Nueva();
-            long impuesto = Db.Insertar("par_impuestos", new { Nombre = Db.Unico("ICA"), Descripcion = "Industria", Porcentaje = 1, GenTipoImpuestoId = 2 });
+            var nombre = Db.Unico("ICA");
+            long impuesto = Db.Insertar("par_impuestos", new { Nombre = nombre, Porcentaje = 1, GenTipoImpuestoId = 2 });
             long periocidad = Db.Insertar("gen_impuestos_periocidad_pago", new { Nombre = "Mensual" });
             var correos = new List<dynamic> { Db.Modelo(new { Text = "c1@localhost" }), Db.Modelo(new { Text = "c2@localhost" }) };
             dynamic Modelo() => Db.Modelo(new { EmpresaId = empresa, ImpuestoId = impuesto, Valor = 0.7m, PeriocidadId = periocidad, FechaVencimiento = "31/12/2031", CorreosElectronicos = correos });
@@ -137,7 +138,8 @@ namespace BL.Tests.Gestion
             Assert.Equal(0.7m, Convert.ToDecimal(((dynamic)bl.Consultar<dynamic>(id).Result).Valor));
             Assert.Equal(2, Db.Filas(bl.ListarOpcionesCorreosNotificacionPorEmpresaImpuestoId<dynamic>(id).Result).Count);
             Assert.Equal(impuesto, Convert.ToInt64(Db.Filas(bl.ListarOpcionesPorEmpresa<dynamic>(empresa).Result).Single()["Value"]));
-            Assert.Equal(0.7m, Convert.ToDecimal(((dynamic)Db.Filas(bl.ConsultarImpuestoPorEmpresa<dynamic>(empresa).Result).Single()).Valor));
+            dynamic impuestoEmpresa = Db.Filas(bl.ConsultarImpuestoPorEmpresa<dynamic>(empresa).Result).Single();
+            Assert.Equal((nombre, 0.7m), ((string)impuestoEmpresa.Nombre, Convert.ToDecimal(impuestoEmpresa.Valor)));
             Assert.Equal(0.7m, Convert.ToDecimal(((dynamic)bl.ConsultarImpuestosPorEmpresa<dynamic>(empresa).Single()).Valor));
 
             // Editing replaces the notification addresses.

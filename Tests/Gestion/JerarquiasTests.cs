@@ -54,7 +54,8 @@ namespace BL.Tests.Gestion
             long id = ConsultarJerarquiaAprobacionId(Empresas.Nueva(), cliente.Id, 0, JerarquiaAprobacionTipo.Cotizacion).Value;
             Assert.Equal(cliente.Id, ConsultarClienteId(id));
             Assert.Equal(TransactionState.Ok, bl.CambiarEstado(Db.Modelo(new { Id = id, Estado = false })).State);
-            Db.Insertar("ges_jerarquias_aprobaciones", new { GenJerarquiaAprobacionTipoId = (long)JerarquiaAprobacionTipo.Cotizacion, GesClienteId = cliente.Id });
+            // An inactive hierarchy does not hold its scope.
+            Assert.Equal(TransactionState.Ok, bl.Crear(Modelo(null, new[] { cliente.Id })).State);
             Assert.Equal("Ya existe una Jerarquia de Aprobacion con la misma (Empresa, Cliente y Centro de Costo)", bl.CambiarEstado(Db.Modelo(new { Id = id, Estado = true })).Message);
         }
     }

@@ -97,8 +97,10 @@ namespace BL.Tests.Gestion
             dynamic cambio = Modelo(documento, id);
             cambio.Foto = null;
             cambio.Correo = "nuevo@localhost";
+            cambio.PrimerNombre = "Raúl";
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(cambio)).State);
             Assert.Equal("nuevo@localhost", Db.Valor<string>("SELECT Correo FROM ges_personas WHERE Id = @id", new { id }));
+            Assert.Equal("Raúl Mora Ruiz", Db.Valor<string>("SELECT NombreCompleto FROM ges_personas WHERE Id = @id", new { id }));
         }
     }
 }

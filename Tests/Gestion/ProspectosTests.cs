@@ -53,7 +53,7 @@ namespace BL.Tests.Gestion
             var ts = bl.Listar<dynamic>(empresa, Catalogo.Buscar("Sara"));
             dynamic fila = Db.Filas(ts.Result).Single();
             long id = Convert.ToInt64(fila.Id);
-            Assert.Equal((documento, 2000m), ((string)fila.Documento, (decimal)fila.Salario));
+            Assert.Equal((documento, 2000m, "Sara  Rey "), ((string)fila.Documento, (decimal)fila.Salario, (string)fila.Nombre));
             Assert.Equal(2500m, (decimal)((dynamic)bl.Ver<dynamic>(id).Result).ValorTotalCosto);
             Assert.Equal(1, Distribuciones(id));
 
@@ -63,7 +63,9 @@ namespace BL.Tests.Gestion
             edicion.PrimerNombre = "Sarai";
             Assert.Equal(TransactionState.Ok, bl.Editar(edicion).State);
             Assert.Equal(3000m, (decimal)((dynamic)bl.ConsultarEdicion<dynamic>(id).Result).ValorSalario);
-            Assert.Equal("Sarai", (string)((dynamic)bl.Consultar<dynamic>(id).Result).PrimerNombre);
+            dynamic prospecto = bl.Consultar<dynamic>(id).Result;
+            Assert.Equal(("Sarai", 3000m, modalidad), ((string)prospecto.PrimerNombre, (decimal)prospecto.Salario, Convert.ToInt64(prospecto.ModalidaPagoId)));
+            Assert.Equal("Sarai  Rey ", (string)Db.Filas(bl.Listar<dynamic>(empresa, Catalogo.Buscar("Sarai")).Result).Single()["Nombre"]);
 
             // A new distribution replaces the active one.
             var reparto = Db.Modelo(new { DistribucionSalarial = new List<dynamic> { Db.Modelo(new { EmpresaId = empresa, UnidadNegocioId = unidad, Porcentaje = 60m }), Db.Modelo(new { EmpresaId = empresa, UnidadNegocioId = unidad, Porcentaje = 40m }) } });

@@ -36,7 +36,7 @@ namespace BL.Tests.Gestion
             dynamic fila = Db.Filas(bl.ConsultarProveedores<dynamic>(Catalogo.Buscar(p.Nit)).Result).Single();
             Assert.Equal(p.Id, Convert.ToInt64(fila.Id));
             dynamic leido = bl.ConsultarProveedorPorId<dynamic, dynamic>(p.Id).Result;
-            Assert.Equal(("Ciudad", "25/03/2010", 1), ((string)leido.Ciudad, (string)leido.FechaConstitucion, ((IEnumerable<dynamic>)leido.Empresas).Count()));
+            Assert.Equal(("Ciudad", "25/03/2010", 15), ((string)leido.Ciudad, (string)leido.FechaConstitucion, Convert.ToInt32(((IEnumerable<dynamic>)leido.Empresas).Single().DiaPago)));
 
             dynamic edicion = bl.ConsultarProveedorPorId<dynamic, dynamic>(p.Id, true).Result;
             Assert.Equal(p.CiudadId, Convert.ToInt64(edicion.ParCiudadId));
@@ -106,6 +106,12 @@ namespace BL.Tests.Gestion
             dynamic fila = Db.Filas(bl.ConsultarEmpresaProveedores<dynamic, dynamic>(p.EmpresaId, Catalogo.Buscar(p.Nombre)).Result).Single();
             Assert.Equal((p.Id, servicio), (Convert.ToInt64(fila.ProveedorId), (string)((IEnumerable<dynamic>)fila.Servicios).Single().Nombre));
             Assert.Equal(15, Convert.ToInt32(((dynamic)bl.ConsultarEmpresaProveedorPorId<dynamic>(p.AsociacionId, p.Id, true).Result).DiaPago));
+            // With a second company, each link reads its own.
+            long empresa = Empresas.Nueva();
+            new ProveedorBl().CrearAsociacionEmpresaProveedor(Db.Modelo(new { Id = p.Id, EmpresaId = empresa, DiaPago = 5 }));
+            long asociacion = Db.Valor<long>("SELECT Id FROM ges_empresas_proveedores WHERE GesEmpresaId = @empresa", new { empresa });
+            Assert.Equal(empresa, Convert.ToInt64(((dynamic)bl.ConsultarEmpresaProveedorPorId<dynamic>(asociacion, p.Id).Result).GesEmpresaId));
+            Assert.Equal(5, Convert.ToInt32(((dynamic)bl.ConsultarEmpresaProveedorPorId<dynamic>(asociacion, p.Id, true).Result).DiaPago));
             Assert.Equal(p.Nombre, Catalogo.Textos(bl.ListarOpciones<dynamic>(p.EmpresaId)).Single());
             Assert.Equal(TransactionState.Ok, bl.CambiarEstadoEmpresaProveedorPorId(p.AsociacionId, false).State);
             Assert.Empty(Catalogo.Textos(bl.ListarOpciones<dynamic>(p.EmpresaId)));
@@ -154,6 +160,9 @@ namespace BL.Tests.Gestion
             dynamic fila = Db.Filas(bl.ConsultarEmpresaProveedorDocumentoLegal<dynamic>(p.Id, p.AsociacionId, Catalogo.Buscar("RUT")).Result).Single();
             Assert.Equal(p.Nit, (string)fila.Nit);
             Assert.Equal("rut.pdf", (string)((dynamic)bl.ConsultarDocumento<dynamic>(Convert.ToInt64(fila.DocumentoId)).Result).Nombre);
+            // A new RUT retires the link's previous one.
+            Assert.Equal(TransactionState.Ok, bl.CrearEmpresaProveedorDocumentoLegal(p.Id, Db.Modelo(new { NombreDocumentoLegal = "RUT", EmpresaId = p.AsociacionId, DocumentoModel = archivo })).State);
+            Assert.Equal(1, Db.Valor<int>("SELECT COUNT(*) FROM ges_proveedor_documentos_legales WHERE GesEmpresaProveedorId = @AsociacionId AND Estado = 1", new { p.AsociacionId }));
         }
     }
 

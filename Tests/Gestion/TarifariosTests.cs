@@ -7,7 +7,7 @@ namespace BL.Tests.Gestion
     public class TarifarioBlTests
     {
         readonly TarifarioBl bl = new TarifarioBl();
-        readonly long empresa = Empresas.Nueva(ciudad: Cliente.Ciudad()), impuesto = Db.Insertar("par_impuestos", new { Nombre = "IVA", Descripcion = "IVA 19", Porcentaje = 19m });
+        readonly long empresa = Empresas.Nueva(ciudad: Cliente.Ciudad()), impuesto = Db.Insertar("par_impuestos", new { Nombre = "IVA 19", Porcentaje = 19m });
 
         long Grupo(string nombre)
         {
