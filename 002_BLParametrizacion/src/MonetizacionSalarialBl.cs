@@ -19,8 +19,7 @@ namespace BL.Parametrizacion
             string BaseQuery = " FROM par_monetizacion_salarial WHERE 1 = 1 ";
             if (!string.IsNullOrEmpty(vSearch))
             {
-                // The search term is passed as a parameter and used with LIKE as given, so the
-                // caller supplies any wildcards.
+                // The search term is passed as a parameter and matched anywhere in the value.
                 BaseQuery = $"{BaseQuery} {" AND ( Resolucion LIKE @Search OR Valor LIKE @Search)"}";
             }
             // SqlOrder and SqlLimit are inserted directly into the SQL text, not as parameters,
@@ -28,7 +27,7 @@ namespace BL.Parametrizacion
             var sqlQuery = $@"SELECT Id, FechaInicial, FechaFinal, Valor, Resolucion, CASE Estado WHEN 1 THEN 'Activo' WHEN 0 THEN 'DesActivo' END AS Estado {BaseQuery} {request.SqlOrder} {request.SqlLimit}";
             try
             {
-                var parametros = new { Search = vSearch };
+                var parametros = new { Search = "%" + vSearch + "%" };
                 string sqlCount = $"{"Select count(*) "} {BaseQuery}";
                 int count = ADB.Query<int>(sqlCount, parametros);
                 var listado = ADB.QueryList<T>(sqlQuery, parametros);

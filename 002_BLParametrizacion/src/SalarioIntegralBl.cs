@@ -18,8 +18,7 @@ namespace BL.Parametrizacion
 
             if (!string.IsNullOrEmpty(search))
             {
-                // The search text is bound as given with no wildcards added, so Anio matches
-                // exactly unless the caller includes %.
+                // The search text is bound between wildcards, so Anio matches any part of it.
                 query = $"{query} {" AND  ( Anio LIKE @Search )"}";
             }
 
@@ -27,7 +26,7 @@ namespace BL.Parametrizacion
 
             try
             {
-                var parms = new { Search = search };
+                var parms = new { Search = "%" + search + "%" };
 
                 // The count reuses the filter without order or limit, so RecordsTotal is the whole
                 // filtered set, not the current page.

@@ -27,7 +27,7 @@ namespace BL.Parametrizacion
             string sqlConsulta = $"SELECT Id, Sigla, Nombre, CASE Estado WHEN 1 THEN 'Activo' WHEN 0 THEN 'DesActivo' END AS Estado {sql} {request.SqlOrder} {request.SqlLimit}";
             try
             {
-                var parameters = new { Search = search };
+                var parameters = new { Search = "%" + search + "%" };
                 string sqlCount = $"{"Select count(*) "} {sql}";
 
                 var recordsTotal = ADB.Query<int>(sqlCount, parameters);

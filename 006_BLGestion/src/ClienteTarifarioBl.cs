@@ -66,7 +66,7 @@ namespace BL.Gestion
             if (!string.IsNullOrEmpty(filter))
             {
                 // Both the group name and the rate name are matched against the same @Search
-                // value; wildcards are whatever the caller put in the search text.
+                // value, found anywhere in them.
                 sql = $"{sql} {" AND ( gcgt.Nombre LIKE @Search || gct.Nombre LIKE @Search) "} ";
               
             }
@@ -78,7 +78,7 @@ namespace BL.Gestion
 
             try
             {
-                var parameters = new {Search = filter, ClienteId= clienteId };
+                var parameters = new {Search = "%" + filter + "%", ClienteId= clienteId };
                 // Counted before paging so the total is unaffected by SqlLimit.
                 var sqlTotalRegisters = $"{"Select count(*) "} {sql}";
                 var recordsTotal = ADB.Query<int>(sqlTotalRegisters, parameters);

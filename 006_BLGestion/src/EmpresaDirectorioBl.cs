@@ -82,7 +82,7 @@ namespace BL.Gestion
             {
                 var Param = new
                 {
-                    Search = search,
+                    Search = "%" + search + "%",
                     EmpresaId = empresaId,
                     UnidadNegocioId = unidadNegocioId,
                     AreaId = areaId,

@@ -30,7 +30,7 @@ namespace BL.Gestion
                 if (!string.IsNullOrEmpty(search))
                     sqlFrom += " AND (gc.NombreLegal LIKE @Search || gun.Nombre LIKE @Search)";
 
-                var param = new { Search = search, JerarquiaAprobacionTipoId = jerarquiaAprobacionTipoId };
+                var param = new { Search = "%" + search + "%", JerarquiaAprobacionTipoId = jerarquiaAprobacionTipoId };
 
                 string sqlCount = $"SELECT COUNT(*) " + sqlFrom;
                 int recordsTotal = ADB.Query<int>(sqlCount, param);

@@ -35,7 +35,7 @@ namespace BL.Gestion
             {
                 var arg = new
                 {
-                    Search = vSearch
+                    Search = "%" + vSearch + "%"
                 };
 
                 var vTotalSql = string.Format("{0} {1}", "Select count(*) ", vSql);

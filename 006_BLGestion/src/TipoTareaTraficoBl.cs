@@ -31,7 +31,7 @@ namespace BL.Gestion
             {
                 var parameters = new
                 {
-                    Search = searchValue
+                    Search = "%" + searchValue + "%"
                 };
 
                 var sqlCount = string.Format("{0} {1}", "Select count(*) ", sqlFiltros);

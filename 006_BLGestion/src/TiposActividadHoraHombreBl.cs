@@ -39,7 +39,7 @@ namespace BL.Gestion
             {
                 var filtros = new
                 {
-                    Search = search
+                    Search = "%" + search + "%"
                 };
 
                 var sql = $"{"Select count(*) "}{sqlWhere}";

@@ -213,7 +213,7 @@ namespace BL.Tests.Gestion
             dynamic Modelo() => Db.Modelo(new { ClienteId = c.Id, GrupoTarifarioId = grupo, Nombre = "Hora diseño", Tarifa = 50m });
             Assert.Equal(TransactionState.Commited, ((Transaction)bl.Crear<dynamic>(c.Id, Modelo())).State);
             Assert.Equal(TransactionState.Failed, ((Transaction)bl.Crear<dynamic>(c.Id, Modelo())).State);
-            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(c.Id, Catalogo.Buscar(null)).Result).Single()["id"]);
+            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(c.Id, Catalogo.Buscar("diseño")).Result).Single()["id"]);
             dynamic cambio = Modelo();
             cambio.Id = id;
             cambio.Tarifa = 60m;

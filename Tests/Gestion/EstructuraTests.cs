@@ -82,7 +82,7 @@ namespace BL.Tests.Gestion
             long persona = Db.Insertar("ges_personas", new { NombreCompleto = nombre });
             Db.Insertar("ges_empleados", new { GesPersonaId = persona, GesEmpresaId = empresa, GesUnidadNegocioId = unidad, GesCargoId = Db.Insertar("ges_cargos", new { Nombre = "Cargo" }), GesAreaId = Db.Insertar("ges_areas", new { Nombre = "Área" }) });
             var request = Catalogo.Todo();
-            request.search = new RequestDT.SearchDT();
+            request.search = new RequestDT.SearchDT { value = nombre.Substring(2) };
             request.adicional["filtroEmpresaId"] = empresa.ToString();
             var ts = new EmpresaDirectorioBl().Listar<dynamic>(request);
             Assert.Equal(TransactionState.Success, ts.State);
@@ -213,7 +213,7 @@ namespace BL.Tests.Gestion
             dynamic Modelo(long id = 0) => Db.Modelo(new { Id = id, DepartamentoTraficoId = depto, Nombre = nombre, Estado = true });
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear(Modelo())).State);
             Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(Modelo())).State);
-            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre)).Result).Single()["Id"]);
+            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre.Substring(2))).Result).Single()["Id"]);
             Assert.Equal(TransactionState.Ok, bl.VerificarExistenciaAtributo(depto, nombre, id).State);
             Assert.Equal(depto, Convert.ToInt64(((dynamic)bl.ConsultarPorId<dynamic>(id).Result).DepartamentoTraficoId));
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Modelo(id))).State);
@@ -232,7 +232,7 @@ namespace BL.Tests.Gestion
             dynamic Modelo(long id = 0) => Db.Modelo(new { Id = id, DepartamentoTraficoId = depto, Nombre = nombre, Estado = true });
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear(Modelo())).State);
             Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(Modelo())).State);
-            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre)).Result).Single()["Id"]);
+            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre.Substring(2))).Result).Single()["Id"]);
             Assert.Equal(nombre, (string)((dynamic)bl.ConsultarPorId<dynamic>(id).Result).Nombre);
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Modelo(id))).State);
         }
@@ -251,7 +251,7 @@ namespace BL.Tests.Gestion
             Assert.Equal(TransactionState.Error, bl.ValidaExistenciaTipo(tipo, depto).State);
             Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(Modelo())).State);
             var nombre = Db.Valor<string>("SELECT Nombre FROM par_tipos_actividades WHERE Id = @tipo", new { tipo });
-            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre)).Result).Single()["Id"]);
+            long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar(nombre.Substring(2))).Result).Single()["Id"]);
             Assert.Equal(tipo, Convert.ToInt64(((dynamic)bl.ConsultarPorId<dynamic>(id).Result).TipoActividad));
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Modelo(id))).State);
         }

@@ -24,7 +24,7 @@ namespace BL.Tests.Gestion
             Assert.Equal(TransactionState.Ok, bl.Crear(Modelo(new[] { cliente.EmpresaId }, new[] { cliente.Id }, new[] { centro })).State);
             long? id = ConsultarJerarquiaAprobacionId(cliente.EmpresaId, cliente.Id, centro, JerarquiaAprobacionTipo.Cotizacion);
 
-            var request = Catalogo.Buscar(cliente.Nombre + " SAS");
+            var request = Catalogo.Buscar(cliente.Nombre);
             Assert.Equal(id, Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(request, (long)JerarquiaAprobacionTipo.Cotizacion).Result).Single()["Id"]));
             dynamic leida = bl.Consultar<dynamic>(id.Value).Result;
             Assert.Equal(("Centro", 10m), ((string)leida.CentroCosto, (decimal)leida.PorcentajeRentabilidad));

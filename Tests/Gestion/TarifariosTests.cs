@@ -157,7 +157,9 @@ namespace BL.Tests.Gestion
             Assert.False(bl.ValidarExistePresupuestoPorAnio(2032, (int)empresa));
             long id = Db.Valor<long>("SELECT Id FROM ges_presupuestos_generales WHERE EmpresaId = @empresa", new { empresa });
             Assert.Equal(2031, Convert.ToInt32(((dynamic)bl.Consultar<dynamic>(id).Result).Anio));
-            Assert.Contains(id, Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar("2031")).Result).Select(f => Convert.ToInt64(f["Id"])));
+            var anio = Catalogo.Buscar("2031");
+            anio.length = 0; // every page: the report fixtures also make budgets of 2031
+            Assert.Contains(id, Db.Filas(bl.Listar<dynamic>(anio).Result).Select(f => Convert.ToInt64(f["Id"])));
 
             Assert.Equal(TransactionState.Commited, bl.AdicionarItem(Db.Modelo(new { PresupuestoGeneralId = id, ItemId = otro, ValorMes = 50m })).State);
             Assert.NotEqual(TransactionState.Commited, bl.AdicionarItem(Db.Modelo(new { PresupuestoGeneralId = id, ItemId = otro, ValorMes = 50m })).State);

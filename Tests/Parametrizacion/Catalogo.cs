@@ -22,7 +22,7 @@ namespace BL.Tests.Parametrizacion
 
         /// <summary>
         /// Crear makes a row (a second one of the same name is refused when duplicado), Listar finds it
-        /// by its name, Consultar reads it back and Editar renames it. Returns the row's id.
+        /// by part of its name, Consultar reads it back and Editar renames it. Returns the row's id.
         /// </summary>
         public static long Ciclo(dynamic bl, string tabla, object extra = null, bool duplicado = true, Func<long, Transaction> consultar = null,
             TransactionState exito = TransactionState.Ok)
@@ -35,7 +35,7 @@ namespace BL.Tests.Parametrizacion
             if (duplicado)
                 Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(model)).State);
 
-            ts = bl.Listar<dynamic>(Buscar(nombre));
+            ts = bl.Listar<dynamic>(Buscar(nombre.Substring(2)));
             Assert.Equal(exito, ts.State);
             Assert.Equal(1, ts.RecordsTotal);
             Assert.Equal(id, Convert.ToInt64(Db.Filas(ts.Result).Single()["Id"]));

@@ -57,7 +57,7 @@ namespace BL.Tests.Parametrizacion
             var resolucion = Db.Unico("Res");
             var bl = new MonetizacionSalarialBl();
             Assert.Equal(TransactionState.Ok, bl.Crear(Db.Modelo(new { FechaInicial = $"01/01/{anio}", FechaFinal = $"30/06/{anio}", Valor = 100m, Resolucion = resolucion })).State);
-            var ts = bl.Listar<dynamic>(Catalogo.Buscar(resolucion));
+            var ts = bl.Listar<dynamic>(Catalogo.Buscar(resolucion.Substring(2)));
             Assert.Equal(1, ts.RecordsTotal);
             long id = Convert.ToInt64(Db.Filas(ts.Result).Single()["Id"]);
             Assert.Equal(resolucion, (string)((dynamic)bl.ConsultarPorId<dynamic>(id).Result).Resolucion);
@@ -83,7 +83,7 @@ namespace BL.Tests.Parametrizacion
             Assert.Equal(TransactionState.Ok, bl.Crear(Db.Modelo(new { Periodo = $"01/01/{anio}", Anio = anio, Valor = 300m })).State);
             // A year whose period has begun is taken.
             Assert.Equal(TransactionState.Error, bl.Crear(Db.Modelo(new { Periodo = $"01/01/{anio}", Anio = anio, Valor = 1m })).State);
-            var ts = bl.Listar<dynamic>(Catalogo.Buscar(anio));
+            var ts = bl.Listar<dynamic>(Catalogo.Buscar(anio.Substring(1)));
             Assert.Equal(1, ts.RecordsTotal);
             long id = Convert.ToInt64(Db.Filas(ts.Result).Single()["Id"]);
             Assert.Equal(300m, Convert.ToDecimal(((dynamic)bl.ConsultarSalario<dynamic>(id).Result).Valor));
