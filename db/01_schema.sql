@@ -1041,14 +1041,6 @@ CREATE TABLE ges_roles_permisos (
   GesRolID BIGINT,
   UsuarioId BIGINT
 );
-CREATE TABLE ges_salarios (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  BeneficiosNoPrestaciones DECIMAL(20,4),
-  BonoAlimentacion DECIMAL(20,4),
-  GesEmpleadoId BIGINT,
-  Otros DECIMAL(20,4),
-  SalarioBase DECIMAL(20,4)
-);
 CREATE TABLE ges_tarifarios_grupos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
@@ -2397,7 +2389,7 @@ CREATE TABLE tra_tareas (
   Descripcion TEXT,
   Estado INT DEFAULT 1,
   FechaEntrega DATETIME,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraCancelacion DATETIME,
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraFinalizacion DATETIME,
@@ -2411,7 +2403,6 @@ CREATE TABLE tra_tareas (
   ObservacionesFinalizacion TEXT,
   ParTipoTareaId BIGINT,
   ProPresupuestoId BIGINT,
-  ProPresupuestoVersionId BIGINT,
   Titulo VARCHAR(255),
   TraOrdenTrabajoId BIGINT,
   TraTareaPadreId BIGINT,
@@ -2479,3 +2470,5 @@ CREATE TABLE tra_tareas_usuarios (
 CREATE VIEW hoh_tipo_actividad AS SELECT Id, Nombre AS descripcion FROM par_tipos_actividades;
 -- The client contacts that ClienteContactoBl writes and reads under both names.
 CREATE VIEW ges_clientes_contactos AS SELECT * FROM ges_empresas_clientes_contactos;
+-- The employees' pay, which EmpleadoBl stores on ges_empleados, as the cost reports read it.
+CREATE VIEW ges_salarios AS SELECT Id, Id AS GesEmpleadoId, SalarioBase, BonoAlimentacion, BeneficiosNoPrestacionales AS BeneficiosNoPrestaciones, Otros FROM ges_empleados;

@@ -842,7 +842,7 @@ namespace BL.Trafico
         {
             // Task counts per budget state for one client. Note the parameter order: clienteId
             // comes before usuarioId here, unlike the other per-client methods. Tasks without a
-            // budget version, or with a version whose state is missing, are dropped by the INNER
+            // budget, or whose budget's current version has no state, are dropped by the INNER
             // JOINs.
             Transaction tr = new Transaction();
             MySqlConnection conn = new MySqlConnection();
@@ -856,7 +856,7 @@ namespace BL.Trafico
                                 " from tra_ordenes_trabajo ot" +
                                 "  INNER JOIN " +
                                 "  tra_tareas ta ON ot.Id = ta.TraOrdenTrabajoId" +
-                                "  INNER JOIN pro_presupuestos_versiones pre ON pre.Id = ta.ProPresupuestoVersionId " +
+                                "  INNER JOIN pro_presupuestos pp ON pp.Id = ta.ProPresupuestoId INNER JOIN pro_presupuestos_versiones pre ON pre.Id = pp.ProPresupuestoVersionId " +
                                 "  INNER JOIN gen_estados_presupuestos est ON pre.GenEstadoPresupuestoId = est.Id" +
                                 " WHERE ot.GesEjecutivoId = @UsuarioId " +
                                 "  AND ot.FechaHoraCreacion BETWEEN STR_TO_DATE(@FechaInicio, '%d/%m/%Y') AND" +
@@ -904,7 +904,7 @@ namespace BL.Trafico
                 string strSqlFrom = " FROM tra_ordenes_trabajo ot" +
                                     "  INNER JOIN " +
                                     "  tra_tareas ta ON ot.Id = ta.TraOrdenTrabajoId " +
-                                    "  INNER JOIN pro_presupuestos_versiones pre ON pre.Id = ta.ProPresupuestoVersionId " +
+                                    "  INNER JOIN pro_presupuestos pp ON pp.Id = ta.ProPresupuestoId INNER JOIN pro_presupuestos_versiones pre ON pre.Id = pp.ProPresupuestoVersionId " +
                                     "  INNER JOIN gen_estados_presupuestos est ON pre.GenEstadoPresupuestoId = est.Id " +
                                     " WHERE ot.GesEjecutivoId = @UsuarioId " +
                                     "AND ot.FechaHoraCreacion BETWEEN STR_TO_DATE(@FechaInicio, '%d/%m/%Y') AND" +
@@ -978,7 +978,7 @@ namespace BL.Trafico
                                 " from tra_ordenes_trabajo ot" +
                                 "  INNER JOIN " +
                                 "  tra_tareas ta ON ot.Id = ta.TraOrdenTrabajoId" +
-                                "  INNER JOIN pro_presupuestos_versiones pre ON pre.Id = ta.ProPresupuestoVersionId" +
+                                "  INNER JOIN pro_presupuestos pp ON pp.Id = ta.ProPresupuestoId INNER JOIN pro_presupuestos_versiones pre ON pre.Id = pp.ProPresupuestoVersionId" +
                                 "  INNER JOIN gen_estados_presupuestos est ON pre.GenEstadoPresupuestoId = est.Id" +
                                 " WHERE ot.GesEjecutivoId = @UsuarioId " +
                                 "  AND ot.FechaHoraCreacion BETWEEN STR_TO_DATE(@FechaInicio, '%d/%m/%Y') AND" +
@@ -1024,7 +1024,7 @@ namespace BL.Trafico
                 string strSqlFrom = " FROM tra_ordenes_trabajo ot" +
                                     "  INNER JOIN " +
                                     "  tra_tareas ta ON ot.Id = ta.TraOrdenTrabajoId " +
-                                    "  INNER JOIN pro_presupuestos_versiones pre ON pre.Id = ta.ProPresupuestoVersionId " +
+                                    "  INNER JOIN pro_presupuestos pp ON pp.Id = ta.ProPresupuestoId INNER JOIN pro_presupuestos_versiones pre ON pre.Id = pp.ProPresupuestoVersionId " +
                                     "  INNER JOIN gen_estados_presupuestos est ON pre.GenEstadoPresupuestoId = est.Id " +
                                     " WHERE ot.GesEjecutivoId = @UsuarioId " +
                                     "AND ot.FechaHoraCreacion BETWEEN STR_TO_DATE(@FechaInicio, '%d/%m/%Y') AND" +

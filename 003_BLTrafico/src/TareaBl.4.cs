@@ -32,7 +32,7 @@ namespace BL.Trafico
                                         "gc.NombreComercial AS Cliente," +
                                         "gcp.Nombre AS Producto," +
                                         "gp.NombreCompleto AS EnviadoPor," +
-                                        "tt.Numero AS FechaHora " +
+                                        "tt.FechaHora AS FechaHora " +
                                     "FROM " +
                                       "tra_tareas tt " +
                                         "INNER JOIN tra_ordenes_trabajo tot ON tot.Id = tt.TraOrdenTrabajoId " +

@@ -1289,9 +1289,9 @@ namespace BL.Reportes
                         wCampo = dyn.Campo;
                     }
 
-                    // The text is named groupBy but holds a WHERE clause. It is appended verbatim
-                    // after the stored query.
-                    groupBy = " where @Campo BETWEEN CAST(@FechaInicial AS DATE) AND CAST(@FechaFinal AS DATE)";
+                    // The text is named groupBy but holds a WHERE clause on the stored column. It is
+                    // appended verbatim after the stored query.
+                    groupBy = " where " + wCampo + " BETWEEN CAST(@FechaInicial AS DATE) AND CAST(@FechaFinal AS DATE)";
 
                     // All three values must be non-null for the filtered form. If any one is
                     // missing, the stored query runs unfiltered and with no parameters.
@@ -1299,7 +1299,6 @@ namespace BL.Reportes
                     {
                         var _params = new
                         {
-                            Campo = wCampo,
                             FechaInicial = FechaInicio,
                             FechaFinal = FechaFin
                         };

@@ -23,8 +23,8 @@ namespace BL.Tests.HorasHombre
             AreaId = Db.Insertar("ges_areas", new { Nombre = Db.Unico("Area"), GesUnidadNegocioId = unidad });
             Nombre = Db.Unico("Nombre");
             long personaId = Db.Insertar("ges_personas", new { Documento = Db.Unico("D"), PrimerNombre = Nombre, NombreCompleto = Nombre + " Apellido" });
-            long empleadoId = Db.Insertar("ges_empleados", new { GesPersonaId = personaId, GesAreaId = AreaId, GesEmpresaId = EmpresaId });
-            Db.Insertar("ges_salarios", new { GesEmpleadoId = empleadoId, SalarioBase = 2400000, BeneficiosNoPrestaciones = 0, BonoAlimentacion = 0, Otros = 0 });
+            // The pay where EmpleadoBl stores it.
+            Db.Insertar("ges_empleados", new { GesPersonaId = personaId, GesAreaId = AreaId, GesEmpresaId = EmpresaId, SalarioBase = 2400000, BeneficiosNoPrestacionales = 0, BonoAlimentacion = 0, Otros = 0 });
             UsuarioId = Db.Insertar("ges_usuarios", new { UserName = Db.Unico("u"), GesPersonaId = personaId, GesEmpresaId = EmpresaId });
             Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = UsuarioId, GesEmpresaId = EmpresaId });
             Cliente = Db.Unico("Cliente");

@@ -142,6 +142,9 @@ namespace BL.Tests.Reportes
         {
             long id = Db.Insertar("rep_reportes", new { Consulta = "SELECT Codigo FROM tra_ordenes_trabajo ot", Campo = "ot.FechaHoraCreacion" });
             Contiene(bl.ReporteGeneral<dynamic>((int)id, null, null), p.Codigo);
+            // With dates, the stored column filters the stored query.
+            Contiene(bl.ReporteGeneral<dynamic>((int)id, Hoy, Manana), p.Codigo);
+            NoContiene(bl.ReporteGeneral<dynamic>((int)id, "2000-01-01", "2000-12-31"), p.Codigo);
         }
     }
 }

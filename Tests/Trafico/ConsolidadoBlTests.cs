@@ -4,6 +4,7 @@ using PPE.Utils;
 
 namespace BL.Tests.Trafico
 {
+    [Collection("Presupuestos")]
     public class ConsolidadoBlTests
     {
         /// <summary>The (indexLabel, y) pairs of a chart.</summary>
@@ -13,17 +14,23 @@ namespace BL.Tests.Trafico
         static IDictionary<string, object> Fila(Transaction ts) => Db.Filas(ts.Result).Single();
 
         // An executive's two open orders for one client; the first has two tasks of one department,
-        // one of them on a budget version pending the client's approval.
+        // one of them, made through TareaBl.Crear, on the order's budget, whose version is pending the client's approval.
         [Fact]
         public void ConsolidadoDelEjecutivo()
         {
-            var e = new Escenario();
-            long ot = e.Ot();
+            var p = new BL.Tests.Produccion.Presupuesto();
+            var e = p.E;
+            long ot = p.OtId;
             e.Ot();
             var depto = Db.Unico("Depto");
             long deptoId = Db.Insertar("ges_deptos_trafico", new { Nombre = depto });
-            long version = Db.Insertar("pro_presupuestos_versiones", new { GenEstadoPresupuestoId = 3, TotalCostoExterno = 500 });
-            Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = ot, GesDeptoTraficoId = deptoId, Numero = "1", ProPresupuestoVersionId = version });
+            DAL.ADB.Update("UPDATE pro_presupuestos_versiones SET GenEstadoPresupuestoId = 3, TotalCostoExterno = 500 WHERE Id = @VersionId", new { p.VersionId });
+            Assert.Equal(TransactionState.Completed, new TareaBl(e.Sesion).Crear(Db.Modelo(new
+            {
+                OrdenTrabajoId = ot, DepartamentoTraficoId = deptoId, FechaEntrega = "20/12/2031", HoraEntrega = "3:00 PM", TipoId = Db.Insertar("par_tipos_tareas", new { Nombre = "Pieza" }),
+                Titulo = "Pieza", Descripcion = "Hacer", PresupuestoId = p.Id, AprobarPresupuestoCliente = false, ListaResponsables = new List<long> { e.UsuarioId },
+                ListaAsignados = new List<long>(), ListaArchivos = (List<object>)null, ListaPiezasArte = (List<object>)null, Observaciones = "obs"
+            })).State);
             Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = ot, GesDeptoTraficoId = deptoId, Numero = "2" });
             string desde = DateTime.Now.AddDays(-1).ToString("dd/MM/yyyy"), hasta = DateTime.Now.AddDays(1).ToString("dd/MM/yyyy");
             long x = e.EjecutivoId, c = e.ClienteId;

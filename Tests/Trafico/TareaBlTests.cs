@@ -60,7 +60,9 @@ namespace BL.Tests.Trafico
             Assert.False((bool)vista.Editar);
             Assert.Equal("03:00 PM", (string)vista.HoraEntrega);
             Assert.Equal(1, Db.Valor<int>("SELECT Lectura FROM tra_tareas_usuarios WHERE TraTareaId = @id AND GesUsuarioId = @responsable", new { id, responsable }));
-            Assert.Equal(e.Identificador, ((string)((dynamic)bl.ConsutarDatos<dynamic>(id).Result).OrdenTrabajoCodigo)[..e.Identificador.Length]);
+            dynamic datos = bl.ConsutarDatos<dynamic>(id).Result;
+            Assert.Equal(e.Identificador, ((string)datos.OrdenTrabajoCodigo)[..e.Identificador.Length]);
+            Assert.Equal(DateTime.Today, ((DateTime)datos.FechaHora).Date);
             Assert.Equal(new[] { responsable, asignado }, Db.Filas(bl.ListarUsuariosAsignadosTarea<dynamic>(id, Catalogo.Buscar(null)).Result).Select(f => Convert.ToInt64(f["UsuarioId"])).OrderBy(i => i));
         }
 
