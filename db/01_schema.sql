@@ -1486,7 +1486,7 @@ CREATE TABLE pro_anticipos_items (
 CREATE TABLE pro_aprobaciones (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenAprobacionStatusId BIGINT,
   GenJerarquiaAprobacionTipoId BIGINT,
   GesJerarquiaAprobacionId BIGINT,
@@ -1531,7 +1531,7 @@ CREATE TABLE pro_facturas (
   Adjunto VARCHAR(255),
   AdjuntoComprimido VARCHAR(255),
   FechaDocumento DATETIME,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaVencimientoDocumento DATETIME,
   GenFacturaEstadoId BIGINT,
   GenFacturaTipoDocumento VARCHAR(255),
@@ -1548,7 +1548,7 @@ CREATE TABLE pro_facturas_clientes (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
   FechaFactura DATETIME,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaRechazo DATETIME,
   GenFacturaClienteEstadoId BIGINT,
   GesClienteId BIGINT,
@@ -1580,7 +1580,7 @@ CREATE TABLE pro_facturas_clientes_historicos (
 );
 CREATE TABLE pro_facturas_enviadas (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesUsuarioId BIGINT,
   GesUsuarioRecibeId BIGINT,
   NumeroCorte INT,
@@ -1639,7 +1639,7 @@ CREATE TABLE pro_presupuestos (
   DirigidoA VARCHAR(255),
   Estado INT DEFAULT 1,
   Factoring DECIMAL(20,4),
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaVigenciaFinal DATETIME,
   FechaVigenciaInicial DATETIME,
@@ -1799,23 +1799,11 @@ CREATE TABLE pro_presupuestos_anticipos_legalizaciones_items_impuestos (
   Total DECIMAL(20,4),
   UsuarioId BIGINT
 );
-CREATE TABLE pro_presupuestos_asociados (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  Cantidad DECIMAL(20,4),
-  CantidadAsociadoProveedor DECIMAL(20,4),
-  Dias INT,
-  Estado INT DEFAULT 1,
-  GesProveedorId BIGINT,
-  NombreAsociado VARCHAR(255),
-  ProPresupuestoItemId BIGINT,
-  ProPresupuestoOrdenCompraId BIGINT,
-  ValorUnitario DECIMAL(20,4)
-);
 CREATE TABLE pro_presupuestos_cabeceras_historicos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   CentroCostoCliente VARCHAR(255),
   DirigidoA VARCHAR(255),
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaVigenciaFinal DATETIME,
   FechaVigenciaInicial DATETIME,
   GenPresupuestoClasificacionId BIGINT,
@@ -1856,7 +1844,7 @@ CREATE TABLE pro_presupuestos_items (
   DescripcionInterna TEXT,
   Dias INT,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesProveedorId BIGINT,
   GesUsuarioId BIGINT,
   Grupo VARCHAR(255),
@@ -1944,7 +1932,7 @@ CREATE VIEW pro_presupuestos_items_view AS SELECT * FROM pro_presupuestos_items;
 CREATE TABLE pro_presupuestos_legalizaciones (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenLegalizacionEstadoId BIGINT,
   GesUsuarioId BIGINT,
   ProPresupuestoAnticipoId BIGINT,
@@ -2073,7 +2061,7 @@ CREATE TABLE pro_presupuestos_versiones (
   AnticiposInteresesBancarios DECIMAL(20,4),
   Estado INT DEFAULT 1,
   Factoring DECIMAL(20,4),
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenEstadoPresupuestoId BIGINT,
   GesUsuarioId BIGINT,
@@ -2193,7 +2181,7 @@ CREATE TABLE tra_ordenes_trabajo (
   CostoHoras DECIMAL(20,4),
   Descripcion TEXT,
   Estado INT DEFAULT 1,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   FechaHoraCreacion DATETIME DEFAULT CURRENT_TIMESTAMP,
   GenEstadoOrdenTrabajoId BIGINT,
   GesClienteId BIGINT,
@@ -2224,7 +2212,7 @@ CREATE TABLE tra_ordenes_trabajo_estados_historicos (
 CREATE TABLE tra_ordenes_trabajo_historicos (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Descripcion TEXT,
-  FechaHora DATETIME,
+  FechaHora DATETIME DEFAULT CURRENT_TIMESTAMP,
   GesEmpresaClienteContactoId BIGINT,
   GesUsuarioDirectorId BIGINT,
   GesUsuarioEjecutivoId BIGINT,
@@ -2472,3 +2460,5 @@ CREATE VIEW hoh_tipo_actividad AS SELECT Id, Nombre AS descripcion FROM par_tipo
 CREATE VIEW ges_clientes_contactos AS SELECT * FROM ges_empresas_clientes_contactos;
 -- The employees' pay, which EmpleadoBl stores on ges_empleados, as the cost reports read it.
 CREATE VIEW ges_salarios AS SELECT Id, Id AS GesEmpleadoId, SalarioBase, BonoAlimentacion, BeneficiosNoPrestacionales AS BeneficiosNoPrestaciones, Otros FROM ges_empleados;
+-- The associates, which PresupuestoItemAsociadoBl stores as items under their parent item.
+CREATE VIEW pro_presupuestos_asociados AS SELECT Id, Estado, GesProveedorId, ProPresupuestoItemId, ProPresupuestoOrdenCompraId, Nombre AS NombreAsociado, Dias, Cantidad, ValorUnitarioInterno AS ValorUnitario FROM pro_presupuestos_items WHERE ProPresupuestoItemId IS NOT NULL;

@@ -163,13 +163,12 @@ namespace BL.Produccion
             {
                 var sqlSelect = @"SELECT COUNT(1)";
 
-                // The user join only keeps rows whose user status matches the status of their
-                // group. Once a group's status changes, its users with a different status stop
-                // appearing in this list.
+                // The derived table keeps one pending active group per approval, so only the users
+                // of the group whose turn it is see the request, while their answer is pending.
                 var sqlFilterTotal = @"FROM pro_aprobaciones ppa  
-                    INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionId = ppa.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.Estado = 1
-                    INNER JOIN pro_aprobaciones_grupos  ppag ON ppag.Id = ppagu.ProAprobacionGrupoId and ppagu.GenAprobacionStatusId = ppag.GenAprobacionStatusId and ppag.Estado = 1
-                    INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppagu.GenAprobacionStatusId
+                    INNER JOIN (SELECT ProAprobacionId, Id, MIN(Orden) FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) ppag ON ppag.ProAprobacionId = ppa.Id
+                    INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1
+                    INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId
                     INNER JOIN pro_presupuestos pp ON  ppa.ProPresupuestoId = pp.Id
                     INNER JOIN pro_presupuestos_versiones ppv ON ppa.ProPresupuestoVersionId = ppv.Id
                     INNER JOIN ges_empresas ge ON ge.Id = pp.GesEmpresaId
@@ -195,8 +194,7 @@ namespace BL.Produccion
 
                 }
 
-                // This filters on the status of this user's answer (gas joins on ppagu), not on
-                // the status of the whole approval.
+                // An estado of null means no filter on the approval status.
                 if (estado.HasValue) sqlFilter += " AND gas.Id  = @Estado  ";
 
                 var sqlParams = new

@@ -466,6 +466,12 @@ namespace BL.Produccion
 
                 if (idEstadoPago == EstadoPagosClientes.Registrado.GetHashCode())
                 {
+                    #region Descuenta el pago del valor total pagado de la factura
+
+                    CambiarValorPagoFacturaCliente(facturaClienteId, FacturaClienteBl.ConsultarValorTotalPagoFactura(facturaClienteId) - ConsultarValorPagoCliente(id), _sesion, transaccion);
+
+                    #endregion
+
                     #region Regitra el estado de la factura en la tabla historicos
 
                     CambiarEstadoFacturaCliente(facturaClienteId, presupuestoId, presupuestoVersionId, FacturaClienteBl.EstadoFacturaCliente.Registrada, _sesion, transaccion);

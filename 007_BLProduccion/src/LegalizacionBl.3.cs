@@ -32,15 +32,15 @@ namespace BL.Produccion
                 // Validacion correo personal nulo
                 if (correoPersonal == null)
                 {
-                    // Fallback when the first query finds no personal e-mail. The same anticipoId
-                    // is used here against ges_usuarios.Id, not against the advance, and the LEFT
-                    // JOIN lets a user with no employee record give a null e-mail.
+                    // Fallback when the first query finds no personal e-mail: the business e-mail of
+                    // the advance's user. The LEFT JOIN lets a user with no employee record give a
+                    // null e-mail.
                     consulta = "SELECT ge.CorreoEmpresarial " +
                                       "AS CorreoEmpresarial " +
                                       "FROM ges_usuarios u " +
                                       "INNER JOIN ges_personas p ON p.Id = u.GesPersonaId " +
                                       "LEFT JOIN ges_empleados ge ON ge.GesPersonaId = p.Id " +
-                                      "WHERE u.Id = @Id LIMIT 1";
+                                      "WHERE u.Id = (SELECT GesUsuarioId FROM pro_presupuestos_anticipos WHERE Id = @Id) LIMIT 1";
 
                     correoPersonal = ADB.Query<string>(consulta, param);
                 }

@@ -1990,7 +1990,7 @@ namespace BL.Produccion
             decimal resultado = 0;
             try
             {
-                string query = "SELECT Valor FROM pro_presupuestos_impuestos WHERE ProPresupuestoId = @PresupuestoId AND ProPresupuestoVersionId = @PresupuestoVersionId AND Estado = 1";
+                string query = "SELECT Valor FROM pro_presupuestos_impuestos WHERE ProPresupuestoId = @PresupuestoId AND Estado = 1";
                 var impuestos = ADB.QueryList<float>(
                     query,
                     new{

@@ -846,9 +846,11 @@ namespace BL.Produccion
         else
         {
           tr = new Transaction { Message = "El presupuesto debe estar en estado: Aprobado por cliente o En ordenación", State = TransactionState.Error };
+          ADB.Rollback(trans);
+          return tr;
         }
         // Whatever happened in the branches above, this replaces tr with an Ok result and commits,
-        // so earlier error messages never reach the caller.
+        // so the error messages of those branches never reach the caller.
         msg = string.Format("{0} {1}", "Se ha actualizado el correctamente el anticipo # ", itemId);
         tr = new Transaction { Message = msg, State = TransactionState.Ok, Result = itemId };
 

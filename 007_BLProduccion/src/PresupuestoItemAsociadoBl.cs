@@ -541,7 +541,7 @@ namespace BL.Produccion
 					return transaction;
 				}
 
-                var ordenItem = PresupuestoItemBl.ConsultarOrden(itemId);
+                var ordenItem = PresupuestoItemBl.ConsultarOrden(itemAsociadoId);
 
                 var tran = ADB.GetTransaction();
 

@@ -100,7 +100,7 @@ namespace BL.Produccion
 
                     // This runs two count queries per row of the current page, so the cost grows
                     // with the page size, not the total.
-                    var queryOneCount = @"SELECT COUNT(*) AS Items FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @OrdenCompraId ";
+                    var queryOneCount = @"SELECT COUNT(*) AS Items FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @OrdenCompraId AND ProPresupuestoItemId IS NULL ";
                     long presupuestoItems;
                     using (MySqlCommand cmd = manager.CreateCommand())
                     {

@@ -373,8 +373,7 @@ namespace BL.Produccion
             Transaction tr = new Transaction();
             try
             {
-                // The count query only decides whether the page query runs; its number is not
-                // returned in the result.
+                // The count query decides whether the page query runs and is returned as the total.
                 string sql = $@"SELECT COUNT(1) AS Total ";
                 string sqlTables = @"
                                     FROM pro_presupuestos_ordenes_produccion ppop
@@ -393,9 +392,8 @@ namespace BL.Produccion
                 var sqlLimit = request.SqlLimit;
                 var sqlOrder = request.SqlOrder;
 
-                // The count query also carries the page limit, so the count comes from a query
-                // already limited to a page.
-                string sqlQuery = $"{sql} {sqlTables} {sqlSearch} {sqlLimit}";
+                // The count query takes no page limit, so it counts every matching order.
+                string sqlQuery = $"{sql} {sqlTables} {sqlSearch}";
                 // Wrapping the text in percent signs makes LIKE match it anywhere; an empty search
                 // yields a pattern that is not used because the clause is omitted.
                 var parametros = new { PresupuestoId = presupuestoId, Search = "%" + search + "%" };
@@ -419,6 +417,7 @@ namespace BL.Produccion
                 }
 
                 tr.Result = listResult;
+                tr.RecordsTotal = count;
                 tr.State = TransactionState.Ok;
             }
             catch (Exception e)

@@ -35,9 +35,8 @@ namespace BL.Produccion
                 var sqlLimit = request.SqlLimit;
                 var sqlOrder = request.SqlOrder;
 
-                // The limit is also appended to the count query; with a single count row, any
-                // offset past the first row leaves the count at zero and the list empty.
-                var sql = sqlCount + " " + sqlFrom + " " + sqlWhere + " " + sqlLimit;
+                // The count takes no limit, so it holds every matching version.
+                var sql = sqlCount + " " + sqlFrom + " " + sqlWhere;
                 var parameters = new
                 {
                     PresupuestoId = presupuestoId,
@@ -60,6 +59,7 @@ namespace BL.Produccion
                 }
 
                 tr.Result = list;
+                tr.RecordsTotal = result;
                 tr.State = TransactionState.Ok;
             }
             catch (Exception e)

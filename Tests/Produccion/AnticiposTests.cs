@@ -83,6 +83,9 @@ namespace BL.Tests.Produccion
             a.P.Bl.Bloquear(a.P.Id, 0);
             a.P.Estado(EstadoPresupuesto.InicialsinAprobar);
             Assert.Equal(TransactionState.Error, bl.Crear<dynamic>(a.Modelo(10m)).State);
+            // Nor is an advance cancelled there, and the caller is told so.
+            Assert.Equal(TransactionState.Error, bl.Cancelar<BrutoItem>(a.P.Id, a.P.VersionId, a.Id, false).State);
+            Assert.Equal((long)TipoEstadoAnticipo.Registrado, AnticipoBl.ConsultarEstadoAnticipoId(a.Id));
         }
     }
 
@@ -209,6 +212,9 @@ namespace BL.Tests.Produccion
             Assert.Equal(47.6m, Db.Valor<decimal>("SELECT ValorLegalizado FROM pro_presupuestos_anticipos WHERE Id = @Id", new { a.Id }));
             Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = a.P.E.UsuarioId, GesEmpresaId = a.P.E.EmpresaId });
             Assert.Equal(47.6m, (decimal)((dynamic)Db.Filas(bl.ListarAnticipos<dynamic>(Catalogo.Buscar(null), a.P.Id).Result).Single()).TotalLegalizado);
+            // Without a personal mail, the requester's business mail; with one, the personal mail.
+            Db.Insertar("ges_empleados", new { GesPersonaId = Db.Valor<long>("SELECT GesPersonaId FROM ges_usuarios WHERE Id = @UsuarioId", new { a.P.E.UsuarioId }), CorreoEmpresarial = "e@agencia" });
+            Assert.Equal("e@agencia", (string)bl.ConsultarCorreo(a.Id).Result);
             DAL.ADB.Update("UPDATE ges_personas SET Correo = 'l@localhost' WHERE Id = (SELECT GesPersonaId FROM ges_usuarios WHERE Id = @UsuarioId)", new { a.P.E.UsuarioId });
             Assert.Equal("l@localhost", (string)bl.ConsultarCorreo(a.Id).Result);
         }

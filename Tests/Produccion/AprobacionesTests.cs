@@ -26,12 +26,11 @@ namespace BL.Tests.Produccion
             Assert.Equal(TransactionState.Ok, ts.State);
         }
 
-        /// <summary>Answers the request as each approver in turn, from their own list, and returns the request's id.</summary>
+        /// <summary>Answers the request as each approver in turn, from their own list, where the second sees it only at their turn, and returns the request's id.</summary>
         public long Aprobar(Func<dynamic, dynamic> bl, string campo, AprobacionBl.AprobacionStatus segunda = AprobacionBl.AprobacionStatus.Aprobado,
-            TransactionState exito = TransactionState.Ok, bool soloSuTurno = true)
+            TransactionState exito = TransactionState.Ok)
         {
-            if (soloSuTurno)
-                Assert.Equal(0, ((Transaction)bl(Db.Sesion(Segundo)).Listar<dynamic>(Catalogo.Buscar(null), (long?)null)).RecordsTotal);
+            Assert.Equal(0, ((Transaction)bl(Db.Sesion(Segundo)).Listar<dynamic>(Catalogo.Buscar(null), (long?)null)).RecordsTotal);
             long id = 0;
             foreach (var (usuario, respuesta) in new[] { (Primero, AprobacionBl.AprobacionStatus.Aprobado), (Segundo, segunda) })
             {
@@ -142,8 +141,7 @@ namespace BL.Tests.Produccion
             Assert.Equal((long)PresupuestoItemAnticipoBl.TipoEstadoAnticipo.EnAprobacion, AnticipoBl.ConsultarEstadoAnticipo(an.Id));
             Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
             Assert.Equal(an.P.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
-            // Its list shows every request of the approver, whoever's turn it is.
-            a.Aprobar(s => new AprobacionAnticipoBl(s), "AprobacionPresupuestoGrupoUsuarioId", soloSuTurno: false);
+            a.Aprobar(s => new AprobacionAnticipoBl(s), "AprobacionPresupuestoGrupoUsuarioId");
             Assert.Equal((long)PresupuestoItemAnticipoBl.TipoEstadoAnticipo.Aprobado, AnticipoBl.ConsultarEstadoAnticipo(an.Id));
             Assert.Equal(2L, Convert.ToInt64(bl.ConsultarStatus(id).Result));
             Assert.Equal(2, bl.ListarJerarquia<dynamic>(an.Id, Catalogo.Todo()).RecordsTotal);

@@ -48,6 +48,8 @@ namespace BL.Tests.Produccion
 
             dynamic fila = Db.Filas(bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, f.P.E.ProductoId, f.P.OtId, "", "", Catalogo.Buscar("FC-1")).Result).Single();
             Assert.Equal((primera, 238m), (Convert.ToInt64(fila.IdFactura), (decimal)fila.Total));
+            var hoy = DateTime.Today.ToString("dd/MM/yyyy");
+            Assert.Equal(2, bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, f.P.E.ProductoId, f.P.OtId, hoy, hoy, Catalogo.Buscar("FC")).RecordsTotal);
             Assert.Equal("FC-2", (string)((dynamic)bl.ConsultarDetalleFacturaCliente<dynamic>(segunda).Result).Factura);
             Assert.Equal(2, bl.VerHistorico<dynamic>(f.P.VersionId, Catalogo.Buscar("FC")).RecordsTotal);
             Assert.Equal(("Registrada", 200d, 238m), (FacturaClienteBl.ConsultarEstadoFacturaCliente(primera), FacturaClienteBl.ConsultarValorFactura(primera), FacturaClienteBl.ConsultarValorTotalFactura(primera)));
@@ -103,6 +105,10 @@ namespace BL.Tests.Produccion
             // Cancelling a registered payment marks it cancelled and the invoice registered again.
             Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
             Assert.Equal(((long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado, "Registrada"), (FacturaPagoClienteBl.ConsultarEstadoPago(pago), FacturaClienteBl.ConsultarEstadoFacturaCliente(factura)));
+            Assert.Equal(257m, FacturaClienteBl.ConsultarValorTotalPagoFactura(factura));
+            // Restoring it pays the invoice in full again.
+            Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
+            Assert.Equal(("Pagada total", 357m), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), FacturaClienteBl.ConsultarValorTotalPagoFactura(factura)));
         }
     }
 
@@ -199,6 +205,7 @@ namespace BL.Tests.Produccion
             d.Enviar();
             var bl = new RevisarDocumentoBl(Db.Sesion(d.Revisor));
             Assert.Equal(d.FacturaId, Convert.ToInt64(Db.Filas(bl.ListarDocumento<dynamic>(0, "", "", Catalogo.Buscar(null)).Result).Single()["DocumentoId"]));
+            Assert.Single(Db.Filas(bl.ListarDocumento<dynamic>(0, DateTime.Today.ToString("dd/MM/yyyy"), DateTime.Today.AddDays(1).ToString("dd/MM/yyyy"), Catalogo.Buscar(null)).Result));
             Assert.Single(Db.Filas(bl.ListarTodosDocumentos<dynamic>().Result));
             // Someone the document was not sent to cannot approve it.
             Assert.NotEqual(TransactionState.Created, new RevisarDocumentoBl(d.O.P.E.Sesion).AprobarDocumento<dynamic>(d.Lista()).State);

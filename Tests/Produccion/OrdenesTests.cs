@@ -43,6 +43,13 @@ namespace BL.Tests.Produccion
             Assert.Equal(238m, Db.Valor<decimal>("SELECT Total FROM pro_presupuestos_ordenes_produccion WHERE Id = @id", new { id }));
             Assert.Equal(("Registrada", o.P.Id), ((string)((dynamic)bl.Consultar<dynamic>(id).Result).Estado, PresupuestoOrdenProduccionBl.ConsultarPresupuestoId(id)));
             Assert.Equal("El ítem tiene una orden de producción asociada.", o.P.Items.Eliminar(o.ItemId, o.P.Id).Message);
+            // With a second order, a page of one holds one and the total holds both.
+            long montaje = Db.Valor<long>("SELECT ProPresupuestoItemId FROM pro_presupuestos_items WHERE Id = @AsociadoId", new { o.AsociadoId });
+            Assert.StartsWith("Transacción finalizada correctamente", bl.Crear(o.Modelo(new[] { montaje })).Message);
+            var pagina = Catalogo.Buscar(o.Proveedor.Nombre);
+            (pagina.start, pagina.length) = (1, 1);
+            var ts = bl.Listar<dynamic>(o.P.Id, pagina);
+            Assert.Equal((2L, 1), (ts.RecordsTotal, Db.Filas(ts.Result).Count));
 
             Assert.Equal(TransactionState.Ok, bl.Cancelar(Db.Modelo(new { OrdenProduccionId = id, ObservacionesCancelacion = "Error" })).State);
             Assert.Equal(2L, PresupuestoOrdenProduccionBl.ConsultarEstadoOrdenProduccion(id));
@@ -109,6 +116,8 @@ namespace BL.Tests.Produccion
             Assert.Equal(TransactionState.CommittedSuccess, ts.State);
             long id = Convert.ToInt64(ts.Result);
             Assert.Equal(2, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @id", new { id }));
+            // The supplier's orders count the item and its associate once each.
+            Assert.Equal(2L, Convert.ToInt64(((dynamic)Db.Filas(bl.ListarPorProveedor<dynamic, dynamic>(o.Proveedor.Id, ConsultarVersionPresupuestoPorOrdenCompraId(id), Catalogo.Buscar(null)).Result).Single()).CantidadItem));
             Assert.Equal(3L, PresupuestoOrdenProduccionBl.ConsultarEstadoId(produccion));
             Assert.Equal("La Orden de Producción se encuentra trasladada.", bl.CrearApartirOrdenProduccion(Db.Modelo(new { OrdenProduccionId = produccion })).Message);
             CambiarEstadoOrdenCompra(id, EstadoPresupuestoOrdenCompra.Facturada, o.P.E.Sesion, null);

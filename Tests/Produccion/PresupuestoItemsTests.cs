@@ -65,10 +65,13 @@ namespace BL.Tests.Produccion
             p.Item("Montaje", 50m, 100m);
             Assert.Equal(a, Convert.ToInt64(Db.Filas(p.Items.ListarItemsInternosPorProveedor<dynamic>(proveedor.Id, p.Id, Catalogo.Buscar(null)).Result).Single()["Id"]));
             // These two fill CantidadAsociadoProveedor by reflection, so the caller hands in a class.
-            Db.Insertar("pro_presupuestos_asociados", new { ProPresupuestoItemId = a, GesProveedorId = proveedor.Id });
+            var asociados = new PresupuestoItemAsociadoBl(p.E.Sesion);
+            long asociado = Convert.ToInt64(asociados.Crear(p.Id, a, null).Result);
+            Assert.Equal(TransactionState.Ok, asociados.EditarListaAsociados(p.Id, a, new List<dynamic> { Db.Modelo(new { Id = asociado, Nombre = "Papel", Descripcion = "Papel", ProveedorId = (long?)proveedor.Id, Dias = 1, Cantidad = 1, ValorUnitario = 10m, Volumen = 0m, Impuestos = (List<long>)null }) }).State);
             var fila = ((List<ItemOrden>)p.Items.ConsultarItemOrdenCompra<ItemOrden>(proveedor.Id, p.VersionId, Catalogo.Buscar("Impre")).Result).Single();
             Assert.Equal(("Grupo", "Impresión", 1L), (fila.GrupoItem, fila.NombreItem, fila.CantidadAsociadoProveedor));
-            Assert.Equal(1, p.Items.ConsultarItemOrdenProduccion<ItemOrden>(proveedor.Id, p.VersionId, Catalogo.Buscar(null)).RecordsTotal);
+            // The item and its associate, both of the supplier.
+            Assert.Equal(2, p.Items.ConsultarItemOrdenProduccion<ItemOrden>(proveedor.Id, p.VersionId, Catalogo.Buscar(null)).RecordsTotal);
 
             long orden = Db.Insertar("pro_presupuestos_ordenes_produccion", new { ProPresupuestoId = p.Id });
             long compra = Db.Insertar("pro_presupuestos_ordenes_compras", new { ProPresupuestoId = p.Id });
@@ -97,11 +100,13 @@ namespace BL.Tests.Produccion
             // A new associate after the first one pushes the second down.
             long entre = Convert.ToInt64(bl.Crear(p.Id, a, primero).Result);
             Assert.Equal(new[] { primero, entre, segundo }, Db.Filas(bl.Listar<dynamic>(a, Catalogo.Buscar(null)).Result).OrderBy(f => Convert.ToInt32(f["Orden"])).Select(f => Convert.ToInt64(f["Id"])));
-            Assert.Equal(TransactionState.Ok, bl.Eliminar(entre, a, p.Id).State);
+            // Deleting the last one leaves the others' orders as they were.
+            Assert.Equal(TransactionState.Ok, bl.Eliminar(segundo, a, p.Id).State);
+            Assert.Equal(new[] { 1, 2 }, Db.Filas(bl.Listar<dynamic>(a, Catalogo.Buscar(null)).Result).Select(f => Convert.ToInt32(f["Orden"])).OrderBy(o => o));
             Assert.Equal(2m, Db.Valor<decimal>("SELECT CantidadAsociados FROM pro_presupuestos_items WHERE Id = @a", new { a }));
 
             dynamic Asociado(long id, decimal valor) => Db.Modelo(new { Id = id, Nombre = "Papel", Descripcion = "Papel", ProveedorId = (long?)proveedor.Id, Dias = 1, Cantidad = 3, ValorUnitario = valor, Volumen = 0m, Impuestos = new List<long> { p.ImpuestoId } });
-            Assert.Equal(TransactionState.Ok, bl.EditarListaAsociados(p.Id, a, new List<dynamic> { Asociado(primero, 100m), Asociado(segundo, 10m) }).State);
+            Assert.Equal(TransactionState.Ok, bl.EditarListaAsociados(p.Id, a, new List<dynamic> { Asociado(primero, 100m), Asociado(entre, 10m) }).State);
             // The associates cost 330 against the item's 200: 130 over.
             Assert.Equal((330m, 130m), (Db.Valor<decimal>("SELECT SubTotalAsociados FROM pro_presupuestos_items WHERE Id = @a", new { a }), Db.Valor<decimal>("SELECT TotalExcedenteAsociados FROM pro_presupuestos WHERE Id = @Id", new { p.Id })));
             Assert.Equal(57m, Db.Valor<decimal>("SELECT TotalImpuestosInternos FROM pro_presupuestos_items WHERE Id = @primero", new { primero }));
@@ -110,9 +115,9 @@ namespace BL.Tests.Produccion
             long compra = Db.Insertar("pro_presupuestos_ordenes_compras", new { ProPresupuestoId = p.Id });
             long produccion = Db.Insertar("pro_presupuestos_ordenes_produccion", new { ProPresupuestoId = p.Id });
             DAL.ADB.Update("UPDATE pro_presupuestos_items SET ProPresupuestoOrdenCompraId = @compra WHERE Id = @primero", new { compra, primero });
-            DAL.ADB.Update("UPDATE pro_presupuestos_items SET ProPresupuestoOrdenProduccionId = @produccion WHERE Id = @segundo", new { produccion, segundo });
+            DAL.ADB.Update("UPDATE pro_presupuestos_items SET ProPresupuestoOrdenProduccionId = @produccion WHERE Id = @entre", new { produccion, entre });
             Assert.Equal("El asociado tiene una orden de compra asociada.", bl.Eliminar(primero, a, p.Id).Message);
-            Assert.Equal("El asociado 2 tiene una orden de producción asociada.", bl.EditarListaAsociados(p.Id, a, new List<dynamic> { Asociado(segundo, 1m) }).Message);
+            Assert.Equal("El asociado 2 tiene una orden de producción asociada.", bl.EditarListaAsociados(p.Id, a, new List<dynamic> { Asociado(entre, 1m) }).Message);
             Assert.Equal(1, Convert.ToInt32(Db.Filas(bl.ListarPorOrdenCompra<dynamic>(compra, Catalogo.Buscar(null)).Result).Single()["ItemOrden"]));
             Assert.Equal(1, bl.ListarPorOrdenProduccion<dynamic>(produccion, Catalogo.Buscar(null)).RecordsTotal);
             Assert.Equal(300m, (decimal)((dynamic)Db.Filas(p.Items.ConsultarAsociacionOrdenCompraFactura<dynamic>(compra, 0, Catalogo.Buscar("Papel")).Result).Single()).SubTotal);

@@ -140,6 +140,13 @@ namespace BL.Tests.Produccion
             Assert.Equal(0, p.Items.Listar<dynamic>(p.Id, inicial, Catalogo.Buscar(null)).RecordsTotal);
             Assert.Equal(2, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_items_historico WHERE ProPresupuestoId = @Id", new { p.Id }));
             Assert.Equal(new[] { 1, 2, 2 }, Db.Filas(new PresupuestoRentabilidadBl().Listar<dynamic>(p.Id, Catalogo.Todo()).Result).Select(f => Convert.ToInt32(f["PresupuestoVersionInterna"])).OrderBy(v => v));
+            var pagina = Catalogo.Buscar(null);
+            (pagina.start, pagina.length) = (2, 2);
+            var versiones = new PresupuestoRentabilidadBl().Listar<dynamic>(p.Id, pagina);
+            Assert.Equal((3L, 1), (versiones.RecordsTotal, Db.Filas(versiones.Result).Count));
+            // The budget's 19 % tax still applies when the new version is totalled: 19 % of 300 + 200.
+            p.Item("Montaje", 50m, 100m);
+            Assert.Equal(95m, (decimal)((dynamic)Db.Filas(p.Bl.ListarResumenImpuestos<dynamic>(p.Id, Catalogo.Todo()).Result).Single()).TotalImpuestos);
 
             p.Estado(EstadoPresupuesto.Facturado);
             Assert.Equal("No se puede generar una nueva versión interna en este estado del presupuesto.", bl.CrearInterna(p.Id).Message);
@@ -191,8 +198,11 @@ namespace BL.Tests.Produccion
             Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(null)).Result).Single()["Id"]));
             var cliente = Db.Valor<string>("SELECT NombreComercial FROM ges_clientes WHERE Id = @ClienteId", new { p.E.ClienteId });
             Assert.Equal(p.Referencia, (string)((dynamic)Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(2, p.Id, Catalogo.Buscar(cliente.Substring(0, 5))).Result).Single()).Referencia);
-            // Another user sees none of it.
-            Assert.Equal(0, new BuscarPresupuestoBl(Db.Sesion(BL.Tests.Trafico.Escenario.Usuario())).ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(null)).RecordsTotal);
+            Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(p.Referencia.Substring(2))).Result).Single()["Id"]));
+            // Another user, linked to the company but not to the client, sees none of it.
+            long otro = BL.Tests.Trafico.Escenario.Usuario();
+            Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = otro, GesEmpresaId = p.E.EmpresaId });
+            Assert.Equal(0, new BuscarPresupuestoBl(Db.Sesion(otro)).ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(null)).RecordsTotal);
         }
     }
 
