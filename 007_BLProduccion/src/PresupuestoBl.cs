@@ -1994,8 +1994,7 @@ namespace BL.Produccion
                 var impuestos = ADB.QueryList<float>(
                     query,
                     new{
-                        PresupuestoId = presupuestoId,
-                        PresupuestoVersionId = presupuestoVersionId
+                        PresupuestoId = presupuestoId
                     }
                     , tr
                 );
