@@ -211,7 +211,7 @@ namespace BL.Gestion
                 conexion = DAL.AccesoBaseDatos.AbrirConexion();
                 string sqlQuery = "UPDATE ges_empresas_clientes_contactos " +
                     "SET PrimerNombre = @PrimerNombre, SegundoNombre = @SegundoNombre, PrimerApellido = @PrimerApellido, " +
-                        "SegundoApellido = @SegundoApellido, Cargo = @Cargo, Correo = @Correo, Telefono = @Telefono, " +
+                        "SegundoApellido = @SegundoApellido, NombreCompleto = CONCAT_WS(' ', NULLIF(@PrimerNombre, ''), NULLIF(@SegundoNombre, ''), NULLIF(@PrimerApellido, ''), NULLIF(@SegundoApellido, '')), Cargo = @Cargo, Correo = @Correo, Telefono = @Telefono, " +
                         "Celular = @Celular, Mes = @Mes, Dia = @Dia " +
                     "WHERE Id = @Id";
 

@@ -514,6 +514,7 @@ namespace BL.Produccion
                                 Result = id
                             };
                             ADB.Rollback(transaccion);
+                            return respuesta;
                         }
                         else if (nuevoValorTotalPago == valorTotalFactura)
                         {
@@ -574,6 +575,7 @@ namespace BL.Produccion
                                     State = TransactionState.Error
                                 };
                                 ADB.Rollback(transaccion);
+                                return respuesta;
                             }
                         }
                         else
@@ -637,6 +639,7 @@ namespace BL.Produccion
                                     State = TransactionState.Error
                                 };
                                 ADB.Rollback(transaccion);
+                                return respuesta;
                             }
                             #endregion
                          
@@ -652,6 +655,7 @@ namespace BL.Produccion
                             Result = id
                         };
                         ADB.Rollback(transaccion);
+                        return respuesta;
                     }
                 }
 

@@ -205,7 +205,7 @@ namespace BL.Produccion
                 {
                     List<TP> ListaItem = new List<TP>();
                     string sqlSelectItem =
-                                 @"SELECT NombreItem, Dias, Cantidad, ValorUnitarioInterno AS ValorUnitario FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @OrdenCompraId ";
+                                 @"SELECT NombreItem, Dias, Cantidad, ValorUnitarioInterno AS ValorUnitario FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @OrdenCompraId AND ProPresupuestoItemId IS NULL ";
 
                     using (MySqlCommand myCommand = conexion.CreateCommand())
                     {

@@ -138,6 +138,7 @@ namespace BL.Tests.Gestion
             Assert.Equal(contacto, Convert.ToInt64(Db.Filas(bl.ListarPorCliente<dynamic>(c.Id, Catalogo.Buscar("Luis"), c.EmpresaId).Result).Single()["Id"]));
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = id, PrimerNombre = "Ana", SegundoNombre = "", PrimerApellido = "Mora", SegundoApellido = "", Cargo = "Jefe", Correo = "l@localhost", Telefono = "1", Celular = "2", Mes = 3, Dia = 4 }))).State);
             Assert.Equal("Jefe", (string)((dynamic)bl.Consultar<dynamic>(id).Result).Cargo);
+            Assert.Equal("Ana Mora", (string)Db.Filas(bl.ListarOpciones<dynamic>(c.Id).Result).Single(r => Convert.ToInt64(r["Value"]) == id)["Text"]);
             Assert.Equal("l@localhost", (string)((dynamic)bl.ConsultarPorId<dynamic>(id).Result).Correo);
         }
     }

@@ -106,6 +106,13 @@ namespace BL.Tests.Produccion
             Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
             Assert.Equal(((long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado, "Registrada"), (FacturaPagoClienteBl.ConsultarEstadoPago(pago), FacturaClienteBl.ConsultarEstadoFacturaCliente(factura)));
             Assert.Equal(257m, FacturaClienteBl.ConsultarValorTotalPagoFactura(factura));
+            // Restoring it is refused, and nothing changes, while it would overpay the invoice or the invoice is paid in full.
+            long parcial = Convert.ToInt64(bl.Crear<dynamic>(Pago(50m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial)).Result);
+            Assert.Equal(("El pago sobre pasa el total de la factura", (long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado), (bl.Cancelar(pago).Message, FacturaPagoClienteBl.ConsultarEstadoPago(pago)));
+            long total = Convert.ToInt64(bl.Crear<dynamic>(Pago(50m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial)).Result);
+            Assert.Equal((TransactionState.Error, 357m), (bl.Cancelar(pago).State, FacturaClienteBl.ConsultarValorTotalPagoFactura(factura)));
+            bl.Cancelar(total);
+            bl.Cancelar(parcial);
             // Restoring it pays the invoice in full again.
             Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
             Assert.Equal(("Pagada total", 357m), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), FacturaClienteBl.ConsultarValorTotalPagoFactura(factura)));

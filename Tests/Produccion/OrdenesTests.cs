@@ -116,6 +116,9 @@ namespace BL.Tests.Produccion
             Assert.Equal(TransactionState.CommittedSuccess, ts.State);
             long id = Convert.ToInt64(ts.Result);
             Assert.Equal(2, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_items WHERE ProPresupuestoOrdenCompraId = @id", new { id }));
+            // The order lists its item and its associate once each.
+            dynamic orden = Db.Filas(bl.ListarPorId<dynamic, dynamic>(id, Catalogo.Buscar(null)).Result).Single();
+            Assert.Equal(("Impresión", 1), ((string)((IEnumerable<dynamic>)orden.ListaItem).Single().NombreItem, ((IEnumerable<dynamic>)orden.ListaAsociado).Count()));
             // The supplier's orders count the item and its associate once each.
             Assert.Equal(2L, Convert.ToInt64(((dynamic)Db.Filas(bl.ListarPorProveedor<dynamic, dynamic>(o.Proveedor.Id, ConsultarVersionPresupuestoPorOrdenCompraId(id), Catalogo.Buscar(null)).Result).Single()).CantidadItem));
             Assert.Equal(3L, PresupuestoOrdenProduccionBl.ConsultarEstadoId(produccion));
