@@ -1477,12 +1477,6 @@ CREATE TABLE par_tipos_tareas (
   UserAgent VARCHAR(255),
   UsuarioId BIGINT
 );
-CREATE TABLE pro_anticipos_items (
-  Id BIGINT AUTO_INCREMENT PRIMARY KEY,
-  ProPresupuestoAnticipoId BIGINT,
-  ProPresupuestoAsociadoId BIGINT,
-  ProPresupuestoItemId BIGINT
-);
 CREATE TABLE pro_aprobaciones (
   Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Estado INT DEFAULT 1,
@@ -2462,3 +2456,5 @@ CREATE VIEW ges_clientes_contactos AS SELECT * FROM ges_empresas_clientes_contac
 CREATE VIEW ges_salarios AS SELECT Id, Id AS GesEmpleadoId, SalarioBase, BonoAlimentacion, BeneficiosNoPrestacionales AS BeneficiosNoPrestaciones, Otros FROM ges_empleados;
 -- The associates, which PresupuestoItemAsociadoBl stores as items under their parent item.
 CREATE VIEW pro_presupuestos_asociados AS SELECT Id, Estado, GesProveedorId, ProPresupuestoItemId, ProPresupuestoOrdenCompraId, Nombre AS NombreAsociado, Dias, Cantidad, ValorUnitarioInterno AS ValorUnitario FROM pro_presupuestos_items WHERE ProPresupuestoItemId IS NOT NULL;
+-- The advanced items, which PresupuestoItemAnticipoBl stores per advance; an associate is reached through its item id.
+CREATE VIEW pro_anticipos_items AS SELECT Id, ProPresupuestoAnticipoId, ProPresupuestoItemId, NULL AS ProPresupuestoAsociadoId FROM pro_presupuestos_anticipos_items;

@@ -213,7 +213,7 @@ namespace BL.Tests.Gestion
 
             // An advance lists the legal documents of the suppliers of its items, under their type.
             long anticipo = Db.Insertar("pro_presupuestos_anticipos", new { Estado = 1 });
-            Db.Insertar("pro_anticipos_items", new { ProPresupuestoAnticipoId = anticipo, ProPresupuestoItemId = Db.Insertar("pro_presupuestos_items", new { GesProveedorId = p.Id }) });
+            Db.Insertar("pro_presupuestos_anticipos_items", new { ProPresupuestoAnticipoId = anticipo, ProPresupuestoItemId = Db.Insertar("pro_presupuestos_items", new { GesProveedorId = p.Id }) });
             Assert.Equal(tipo, (string)((dynamic)Db.Filas(bl.ConsultarProveedorDocumentoLegalPorAnticipo<dynamic>(anticipo, Catalogo.Buscar(p.Nit), p.Id).Result).Single()).NombreDocumentoLegal);
 
             Assert.Equal(TransactionState.Ok, bl.RemoverRegistro(Convert.ToInt64(fila.Id)).State);

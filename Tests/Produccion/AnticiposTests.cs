@@ -6,16 +6,19 @@ using static BL.Produccion.PresupuestoItemAnticipoBl;
 
 namespace BL.Tests.Produccion
 {
-    /// <summary>An approved budget with one taxed item (internal 200) and an advance of 100 plus 19 on it, made through PresupuestoItemAnticipoBl.Crear.</summary>
+    /// <summary>An approved budget with one taxed item (internal 200), or the given one, and an advance of 100 plus 19 on it, made through PresupuestoItemAnticipoBl.Crear.</summary>
     public class Anticipo
     {
-        public readonly Presupuesto P = new Presupuesto();
+        public readonly Presupuesto P;
         public readonly long ItemId, FormaPagoId = Db.Insertar("gen_anticipos_formas_pagos", new { Nombre = "Transferencia" }), Id;
         public readonly string Razon = Db.Unico("Compra de papel ");
 
-        public Anticipo()
+        public Anticipo() : this(new Presupuesto(), null) { }
+
+        public Anticipo(Presupuesto p, long? itemId)
         {
-            ItemId = P.Item("Impresión", 100m, 150m, impuestos: true);
+            P = p;
+            ItemId = itemId ?? P.Item("Impresión", 100m, 150m, impuestos: true);
             P.Estado(EstadoPresupuesto.AprobadoPorCliente);
             Db.Insertar("ges_empresas_impuestos", new { GesEmpresaId = P.E.EmpresaId, ParImpuestoId = P.ImpuestoId, Porcentaje = 19m });
             Transaction ts = new PresupuestoItemAnticipoBl(P.E.Sesion).Crear<dynamic>(Modelo(100m));

@@ -129,6 +129,10 @@ namespace BL.Tests.Produccion
             new PresupuestoOrdenCompraBl(o.P.E.Sesion).Crear(o.Modelo(new[] { o.ItemId }));
             long orden = Db.Valor<long>("SELECT Id FROM pro_presupuestos_ordenes_compras WHERE ProPresupuestoId = @Id", new { o.P.Id });
             var bl = new FacturaProveedorBl(o.P.E.Sesion);
+            // The advances made on the order's item are listed under the order.
+            var a = new Anticipo(o.P, o.ItemId);
+            long segundo = Convert.ToInt64(new PresupuestoItemAnticipoBl(o.P.E.Sesion).Crear<dynamic>(a.Modelo(10m)).Result);
+            Assert.Equal(new[] { a.Id, segundo }, Db.Filas(bl.ListarAnticipo<dynamic>(orden, Catalogo.Buscar(null)).Result).Select(r => Convert.ToInt64(r["NumeroAnticipo"])));
             var numero = Db.Unico("FP-");
             dynamic Factura() => Db.Modelo(new
             {
