@@ -296,11 +296,11 @@ namespace BL.Gestion
                 // par_tipos_preguntas_briefs.
                 var where = "WHERE gbp.Estado = 1 AND gbp.GesBriefId = @Id ";
 
-                var queryCount = query + " " + from + " " + where;
-
                 var searchValue = request.search.value;
                 if (searchValue != null)
                     from = from + " AND (gbp.Pregunta LIKE @search)";
+
+                var queryCount = query + " " + from + " " + where;
 
                 int records;
                 using (MySqlCommand command = sqlConnection.CreateCommand())

@@ -181,7 +181,10 @@ namespace BL.Tests.Gestion
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.EditarPregunta(cambio)).State);
             Assert.Contains("¿Público objetivo?", Db.Filas(bl.ListarPreguntas<dynamic>(id, Catalogo.Todo()).Result).Select(p => (string)p["Pregunta"]));
             Assert.Equal(2, bl.ListarPreguntas<dynamic>(id, Catalogo.Todo()).RecordsTotal);
-            Assert.Equal(TransactionState.Ok, bl.EliminarPregunta(preguntaId + 1).State);
+            var buscadas = bl.ListarPreguntas<dynamic>(id, Catalogo.Buscar("Público"));
+            Assert.Equal(1, buscadas.RecordsTotal);
+            Assert.Equal(TransactionState.Ok, bl.EliminarPregunta(Convert.ToInt64(Db.Filas(buscadas.Result).Single()["Id"])).State);
+            Assert.Equal(1, bl.ListarPreguntas<dynamic>(id, Catalogo.Todo()).RecordsTotal);
 
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = id, Nombre = nombre + "E" }))).State);
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.CambiarEstado(Db.Modelo(new { Id = id, Estado = 0 }))).State);
