@@ -69,13 +69,14 @@ namespace BL.HorasHombre
                     {
                         dbCommand.Transaction = dbTransaction;
 
-                        string sqlUpdate = $@"UPDATE hoh_actividad SET Estado = 0 WHERE Id = @Id ";
+                        string sqlUpdate = $@"UPDATE hoh_actividad SET Estado = 0 WHERE Id = @Id AND Estado = 1 ";
 
                         dbCommand.CommandText = sqlUpdate;
                         dbCommand.Prepare();
                         dbCommand.Parameters.AddWithValue("@Id", id);
 
-                        dbCommand.ExecuteNonQuery();
+                        if (dbCommand.ExecuteNonQuery() == 0)
+                            throw new Exception("Error, el registro no existe o ya se encuentra eliminado.");
                     }
                     transaction = new Transaction
                     {
@@ -122,9 +123,8 @@ namespace BL.HorasHombre
                         {//actualizar orden de trabajo
                             dbCommand.Transaction = dbTransaction;
 
-                            // The stored totals are reduced by this activity's hours and cost. The
-                            // SQL puts no floor on the result, so repeating this for the same
-                            // activity would subtract twice.
+                            // The stored totals are reduced by this activity's hours and cost,
+                            // once: an activity already deleted is refused above.
                             string sqlUpdate = $@" UPDATE tra_ordenes_trabajo SET TotalHoras = TotalHoras - @TotalHoras, CostoHoras = CostoHoras - @CostoHoras WHERE Id = @OrdenTrabajoId";
 
                             dbCommand.CommandText = sqlUpdate;
@@ -174,7 +174,7 @@ namespace BL.HorasHombre
             }
             catch (Exception e)
             {
-                transaction.Message = e.Message;
+                transaction = new Transaction { Message = e.Message };
             }
             finally
             {
@@ -562,10 +562,11 @@ namespace BL.HorasHombre
 
         public static double CalcularTotalHorasPorActividad(long id, MySqlConnection db = null)
         {
+            bool conexionPropia = db == null;
             try
             {
-                // When no connection is passed in, this opens one and never closes it.
-                if (db == null)
+                // When no connection is passed in, this opens one and closes it on exit.
+                if (conexionPropia)
                     db = DAL.AccesoBaseDatos.AbrirConexion();
 
                 double totalHoras;
@@ -590,13 +591,18 @@ namespace BL.HorasHombre
             {
                 throw;
             }
+            finally
+            {
+                if (conexionPropia && db != null) DAL.AccesoBaseDatos.CerrarConexion(db);
+            }
         }
 
         public static double CalcularCostoHorasPorActividad(long id, MySqlConnection db = null)
         {
+            bool conexionPropia = db == null;
             try
             {
-                if (db == null)
+                if (conexionPropia)
                     db = DAL.AccesoBaseDatos.AbrirConexion();
 
                 double costo;
@@ -637,14 +643,19 @@ namespace BL.HorasHombre
             {
                 throw;
             }
+            finally
+            {
+                if (conexionPropia && db != null) DAL.AccesoBaseDatos.CerrarConexion(db);
+            }
         }
 
         public static double CalcularCostoPorHoraLaboralDeUsuario(long usuarioId, MySqlConnection db = null)
         {
             double costoHoraEmpleado = 0;
+            bool conexionPropia = db == null;
             try
             {
-                if (db == null)
+                if (conexionPropia)
                     db = DAL.AccesoBaseDatos.AbrirConexion();
 
                 //  Costo hora del empleado: 
@@ -684,6 +695,10 @@ namespace BL.HorasHombre
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                if (conexionPropia && db != null) DAL.AccesoBaseDatos.CerrarConexion(db);
             }
         }
 
