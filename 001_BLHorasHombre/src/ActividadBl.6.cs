@@ -13,13 +13,15 @@ namespace BL.HorasHombre
 
         public static double ConsultarTotalHorasPorActividad(Int64 id, MySqlConnection db = null)
         {
+            bool cerrarConexion = false;
             try
             {
-                // A connection opened here is not closed by this method. When a connection is
-                // passed in, the caller keeps ownership of it.
+                // A connection opened here is closed by this method before it returns. When a
+                // connection is passed in, the caller keeps ownership of it.
                 if (db == null)
                 {
                     db = AccesoBaseDatos.AbrirConexion();
+                    cerrarConexion = true;
                 }
                 string strComando = "SELECT TotalHoras FROM hoh_actividad WHERE Id = @Id LIMIT 1";
                 using (MySqlCommand dbCommand = db.CreateCommand())
@@ -39,15 +41,24 @@ namespace BL.HorasHombre
             {
                 throw;
             }
+            finally
+            {
+                if (cerrarConexion)
+                {
+                    AccesoBaseDatos.CerrarConexion(db);
+                }
+            }
         }
 
         public static double ConsultarCostoHorasPorActividad(Int64 id, MySqlConnection db = null)
         {
+            bool cerrarConexion = false;
             try
             {
                 if (db == null)
                 {
                     db = AccesoBaseDatos.AbrirConexion();
+                    cerrarConexion = true;
                 }
                 string strComando = "SELECT CostoHoras FROM hoh_actividad WHERE Id = @Id LIMIT 1";
                 using (MySqlCommand dbCommand = db.CreateCommand())
@@ -64,6 +75,13 @@ namespace BL.HorasHombre
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                if (cerrarConexion)
+                {
+                    AccesoBaseDatos.CerrarConexion(db);
+                }
             }
         }
 
