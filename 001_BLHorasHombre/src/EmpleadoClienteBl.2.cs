@@ -65,7 +65,7 @@ namespace BL.HorasHombre
 					// divides its summed components by 240 to get an hourly rate; for example a
 					// total of 480000 gives 2000 per hour. Rows are grouped per company, so one
 					// rate stands for each company.
-					sql = " SELECT ((SELECT SUM(sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId  FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  WHERE emp.GesAreaId = @AreaId GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId; ";
+					sql = " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId  FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  WHERE emp.GesAreaId = @AreaId GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId; ";
 					using (var cmd = connection.CreateCommand())
 					{
 						cmd.CommandText = sql;
