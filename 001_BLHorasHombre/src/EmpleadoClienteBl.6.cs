@@ -103,7 +103,7 @@ namespace BL.HorasHombre
                             " AND Last_Day(STR_TO_DATE(@Fecha,'%d/%m/%Y')) ";
                     }
 
-                    sql = sql + " group by  cli.Id";
+                    sql = sql + " group by  cli.Id, hh.GesEmpresaId, empl.GesEmpresaId";
                     using (MySqlCommand command = connection.CreateCommand())
                     {
                         command.CommandText = sql;
@@ -126,7 +126,7 @@ namespace BL.HorasHombre
                     // of 10,000 per hour. Grouped by emp.GesEmpresaId, so one rate row is returned
                     // per employer value, not per employee.
                     sql = " SELECT ((SELECT " +
-                        "    SUM(sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal " +
+                        "    (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal " +
                         "      WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
                         " FROM ges_empleados emp " +
                         " INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId " +
