@@ -99,12 +99,12 @@ namespace BL.HorasHombre
 
                     // The wage per hour is the latest salary row's base pay plus bonuses and other
                     // items divided by 240, e.g. 2,400,000 / 240 = 10,000 per hour. Rows are
-                    // grouped by emp.GesEmpresaId, which is returned under the alias UsuarioId and
+                    // grouped by us.Id, which is returned under the alias UsuarioId and
                     // matched against the hours rows below.
-                    consultaSql = " SELECT ((SELECT SUM(sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
+                    consultaSql = " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, us.Id AS UsuarioId " +
                        " FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  " +
                        " WHERE FIND_IN_SET(us.Id, @Usuarios) " +
-                       " GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId;";
+                       " GROUP BY us.Id ORDER BY us.Id;";
 
                     using (var miComando = mySqlConnection.CreateCommand())
                     {
@@ -127,10 +127,9 @@ namespace BL.HorasHombre
                     foreach (var sal in empleadosSalarios)
                     {
                         dynamic sall = sal;
-                        // Only hours rows whose company equals a salary row's company (its
-                        // UsuarioId column) are costed; rows with no match are dropped from the
-                        // totals and from subTotal.
-                        if (habb.EmpresaId == sall.UsuarioId)
+                        // Each hours row is costed with its own user's wage; rows with no
+                        // match are dropped from the totals and from subTotal.
+                        if (habb.UsuarioId == sall.UsuarioId)
                         {
                             bool existe = false;
                             foreach (var can in listaCang)
