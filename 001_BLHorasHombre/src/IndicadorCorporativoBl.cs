@@ -210,9 +210,9 @@ namespace BL.HorasHombre
 
                 conn = DAL.AccesoBaseDatos.AbrirConexion();
                 // Each activity gives its length in hours, for example 08:00 to 10:30 gives 9000 s
-                // / 3600 = 2.5. The sum is rounded to DECIMAL(4,1), so totals up to 999.9 fit.
+                // / 3600 = 2.5. The sum is rounded to one decimal place.
                 // HorasPresupuestadas is only a placeholder, filled in later.
-                string sql1 = "SELECT distinct cast(sum((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)) AS DECIMAL(4, 1)) as HorasTrabajadas,0 as HorasPresupuestadas ";
+                string sql1 = "SELECT distinct round(sum((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)), 1) as HorasTrabajadas,0 as HorasPresupuestadas ";
                 string sqlQuery = " FROM hoh_actividad hh ";
                 string sqlFilter= " where hh.Estado=1 AND hh.GesEmpresaId = @empresaId AND hh.GesUsuarioId=@UsuarioId "+
                 " AND hh.Fecha BETWEEN STR_TO_DATE(@FechaInicio,'%d/%m/%Y') AND STR_TO_DATE(@FechaFin,'%d/%m/%Y') ";
@@ -290,7 +290,7 @@ namespace BL.HorasHombre
 
 
                 conn = DAL.AccesoBaseDatos.AbrirConexion();
-                // The same hour arithmetic and DECIMAL(4,1) limit apply as in Horas_Usuario.
+                // The same hour arithmetic applies as in Horas_Usuario, here with a DECIMAL(4,1) limit.
                 string sql1 = "SELECT distinct cast(sum((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)) AS DECIMAL(4, 1)) as HorasRegistradas,0 as HorasPresupuestadas ";
                 string sqlQuery = " FROM hoh_actividad hh ";
                 string sqlFilter = " where hh.Estado=1 AND hh.GesEmpresaId = @empresaId AND hh.GesUsuarioId=@UsuarioId " +
