@@ -66,7 +66,7 @@ namespace BL.HorasHombre
                     // column is aliased UsuarioId but holds emp.GesEmpresaId, and rows are grouped
                     // per company, so one cost stands for a company.
                     query2 =
-                        " SELECT ((SELECT SUM(sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
+                        " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
                         " FROM ges_empleados emp " +
                         " INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId " +
                         " WHERE FIND_IN_SET(us.Id, @Usuarios) GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId; ";
