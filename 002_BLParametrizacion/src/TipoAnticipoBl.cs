@@ -155,7 +155,7 @@ namespace BL.Parametrizacion
                 };
                 // The Id parameter is reused from the update's parameter object; if no row
                 // matches, the query yields 0, which is treated the same as an inactive type.
-                var consult = "SELECT T.Estado FROM par_tipos_anticipos t WHERE t.Id = @Id ";
+                var consult = "SELECT t.Estado FROM par_tipos_anticipos t WHERE t.Id = @Id ";
                 var resul1 = DAL.ADB.Query<int>(consult, parameters);
                 // Only a currently inactive type is checked, so reactivating or renaming it cannot
                 // duplicate the name of an active type; active types are updated without this
