@@ -280,7 +280,7 @@ namespace BL.Parametrizacion
                     model.Estado
                 };
 
-                var queryComprobar = @"SELECT T.Estado FROM par_empresas_documentos_tipos t WHERE t.Id = @Id ";
+                var queryComprobar = @"SELECT t.Estado FROM par_empresas_documentos_tipos t WHERE t.Id = @Id ";
                 // Reads the stored Estado of the row; a missing row or a stored value of 0 both
                 // yield 0 here.
                 var validarCambioEstado = ADB.Query<int>(queryComprobar, parameters);
