@@ -154,10 +154,11 @@ namespace BL.Parametrizacion
                 const string sqlWhere = "SELECT T.Estado FROM par_tipos_documento t WHERE t.Id = @Id ";
                 int estado = ADB.Query<int>(sqlWhere, args);
 
-                // The duplicate check runs only when the stored row is inactive, which blocks
-                // reactivating or renaming it to a name already active. Edits to active rows skip
-                // the check.
-                if (estado == 0) {
+                // The duplicate check always runs when the stored row is inactive, which blocks
+                // reactivating or renaming it to a name already active. Edits to active rows are
+                // checked against other active rows with the same name.
+                const string sqlDuplicado = "SELECT COUNT(1) FROM par_tipos_documento WHERE Nombre = @Nombre and Estado = 1 and Id <> @Id ";
+                if (estado == 0 || ADB.Query<int>(sqlDuplicado, args) > 0) {
                     if (ExisteNombreTipoDocumento(model.Nombre)) {
                         oTransaction.Message = "Ya existe un tipo de documento con ese nombre. Verifique e intente nuevamente.";
                         // State is not set on this early return, so the message travels with the
