@@ -201,10 +201,10 @@ namespace BL.Parametrizacion
                 // only @Id is used by this query.
                 var id = ADB.Query<int>(queryVerificar, param);
 
-                // Estado 0 means the entry is currently inactive. Only then is the name checked,
-                // because only active rows are counted as duplicates; editing an active entry
-                // skips the check.
-                if (id == 0)
+                // Estado 0 means the entry is currently inactive. Only active rows are counted
+                // as duplicates; an active entry is checked against the other active rows.
+                const string queryDuplicado = "SELECT COUNT(1) FROM par_tipos_pagos WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id ";
+                if (id == 0 || ADB.Query<int>(queryDuplicado, param) > 0)
                 {
                     // ExisteNombreTipoPago counts rows with this name and Estado = 1. If any
                     // exist, the method returns early with a message, no update, and the state of
