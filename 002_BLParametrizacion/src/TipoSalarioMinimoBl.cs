@@ -175,6 +175,13 @@ namespace BL.Parametrizacion
                 var Valor = model.Valor;
                 var Estado = model.Estado;
 
+                // Validar que no exista otro salario mínimo activo para el año
+                if (ExisteNombreTipoSalarioMinimo(Ano, Id))
+                {
+                    Respuesta.Message = "Ya existe un salario mínimo para ese año.";
+                    return Respuesta;
+                }
+
 
 
 
