@@ -278,7 +278,7 @@ namespace BL.Trafico
                 // This picks the newest template by highest Id, not by creation date. If the unit
                 // has no template, the reader has no row and the returned id depends on how
                 // AutoMapperField handles an empty reader.
-                string queryFechaCreacionOt = $" SELECT Id FROM ges_briefs WHERE UnidadNegocioId = @UnidadNegocioId ORDER BY Id DESC LIMIT 1 ";
+                string queryFechaCreacionOt = $" SELECT Id FROM ges_briefs WHERE GesUnidadNegocioId = @UnidadNegocioId ORDER BY Id DESC LIMIT 1 ";
 
                 using (var cmd = conn.CreateCommand())
                 {
@@ -354,7 +354,7 @@ namespace BL.Trafico
                     var sqlLimit = request.SqlLimit;
                     // Each row is one brief-and-file pair. rutaArchivo is null for briefs with no
                     // file.
-                    var querySql = sqlSuperior + " " + sqlSubCount + " " + sqlWhere + "  " + sqlLimit;
+                    var querySql = sqlSuperior + " " + sqlSubCount + " " + sqlWhere + (string.IsNullOrEmpty(campoSearch) ? "" : " AND (b.Nombre LIKE @Search OR cli.Nombre LIKE @Search) ") + "  " + sqlLimit;
                     using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = querySql;
@@ -470,7 +470,7 @@ namespace BL.Trafico
                                   "        gb.Nombre," +
                                   "        cli.Nombre as Producto," +
                                   "        b.Nombre as DesarrolladoPor," +
-                                  "        DATE_FORMAT(b.FechaHora, '%Y-%m-%d') as FechaCreacion," +
+                                  "        DATE_FORMAT(b.FechaHoraCreacion, '%Y-%m-%d') as FechaCreacion," +
                                   "        DATE_FORMAT(b.FechaEntrega, '%Y-%m-%d') as FechaEntrega " +
                                   "  FROM tra_briefs b " +
                                   "  INNER JOIN tra_ordenes_trabajo ot ON b.TraOrdenTrabajoId = ot.Id " +
