@@ -174,7 +174,7 @@ namespace BL.Trafico
 
                     // SqlLimit is appended after the WHERE clause, so any clause added to the
                     // query must go before it.
-                    var sql = repositorySql + " " + sentencia + " " + filterSql + " " + limitSql;
+                    var sql = repositorySql + " " + sentencia + " " + filterSql + " " + orderSql + " " + limitSql;
                     using (var command = conection.CreateCommand())
                     {
                         command.CommandText = sql;
@@ -518,7 +518,7 @@ namespace BL.Trafico
                     var limitSql = request.SqlLimit;
                     var orderSql = request.SqlOrder;
 
-                    var sql = repositorySql + " " + sentencia + " " + filterSql +" "+ limitSql;
+                    var sql = repositorySql + " " + sentencia + " " + filterSql +" "+ orderSql +" "+ limitSql;
                     using (var command = conection.CreateCommand())
                     {
                         command.CommandText = sql;
