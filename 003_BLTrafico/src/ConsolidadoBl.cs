@@ -127,7 +127,7 @@ namespace BL.Trafico
                                     " (STR_TO_DATE(@FechaFin, '%d/%m/%Y')) GROUP BY  ot.Estado " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -242,7 +242,7 @@ namespace BL.Trafico
                                     " GROUP BY  ot.GesClienteId " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -363,7 +363,7 @@ namespace BL.Trafico
                                     " GROUP BY  ot.GesClienteId " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -442,7 +442,7 @@ namespace BL.Trafico
                                     " GROUP BY  ta.GesDeptoId " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -563,7 +563,7 @@ namespace BL.Trafico
                                     " AND ot.GesClienteId=@ClienteId" +
                                     " GROUP BY ot.Id ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -677,7 +677,7 @@ namespace BL.Trafico
                                     " GROUP BY  ot.GesClienteId " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -792,7 +792,7 @@ namespace BL.Trafico
                                     " GROUP BY  ta.GesDeptoId " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -913,7 +913,7 @@ namespace BL.Trafico
                                     " GROUP BY  est.Id " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
@@ -1032,7 +1032,7 @@ namespace BL.Trafico
                                     " GROUP BY  est.Id " +
                                     " ";
                 busqueda = request.search.value;
-                string strSql = strSqlCantidad + " " + strSqlFrom;
+                string strSql = "SELECT COUNT(*) FROM (" + strSqlCantidad + " " + strSqlFrom + ") AS grupos";
                 int cant;
                 using (var command = conn.CreateCommand())
                 {
