@@ -106,9 +106,9 @@ namespace BL.Trafico
                     var sqlLimit = request.SqlLimit;
                     var sqlOrder = request.SqlOrder;
                     var sqlGroup = " GROUP BY  emp.Id ";
-                    // SqlLimit is appended straight after GROUP BY, so the page window applies to
-                    // company rows.
-                    var sql = query + " " + sqlCommon + " " + sqlWhere + sqlGroup + sqlLimit;
+                    // SqlOrder and SqlLimit are appended after GROUP BY, so ordering and the page
+                    // window apply to company rows.
+                    var sql = query + " " + sqlCommon + " " + sqlWhere + sqlGroup + " " + sqlOrder + " " + sqlLimit;
 
                     using (var commando = connection.CreateCommand())
                     {
