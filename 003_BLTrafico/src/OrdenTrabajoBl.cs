@@ -53,7 +53,7 @@ namespace BL.Trafico
                     "INNER JOIN ges_clientes_productos gcp ON tra.GesClienteProductoId = gcp.Id " +
                     "INNER JOIN ges_clientes gc ON tra.GesClienteId = gc.Id " +
                     "INNER JOIN gen_estados_ordenes_trabajo geot ON tra.GenEstadoOrdenTrabajoId = geot.Id " +
-                    "INNER JOIN ges_usuarios_clientes guc ON(tra.GesClienteId = guc.GesClienteId AND guc.GesClienteProductoId = tra.GesClienteProductoId AND guc.GesClienteSubProductoId IS NULL) OR(tra.GesClienteId = guc.GesClienteId AND guc.GesClienteProductoId = tra.GesClienteProductoId AND guc.GesClienteSubProductoId = tra.GesSubProductoId)AND guc.GesUsuarioId  = @UsuarioId " +
+                    "INNER JOIN ges_usuarios_clientes guc ON((tra.GesClienteId = guc.GesClienteId AND guc.GesClienteProductoId = tra.GesClienteProductoId AND guc.GesClienteSubProductoId IS NULL) OR(tra.GesClienteId = guc.GesClienteId AND guc.GesClienteProductoId = tra.GesClienteProductoId AND guc.GesClienteSubProductoId = tra.GesSubProductoId))AND guc.GesUsuarioId  = @UsuarioId " +
                     "INNER JOIN ges_usuarios_unidades_negocio gesuunine on ( tra.GesUnidadNegocioId = gesuunine.GesUnidadNegocioId)";
 
                 var sqlWhere = "WHERE tra.Estado = 1 ";
@@ -584,8 +584,8 @@ namespace BL.Trafico
                 try
                 {
                     //Data
-                    var sqlInsertOrdenTrabajo = "INSERT INTO tra_ordenes_trabajo (GesClienteProductoId,GesEmpresaId,GesClienteId,GesUsuarioDirectorId,GesUsuarioEjecutivoId,GesSubProductoId,Referencia,Descripcion,Codigo,GesUsuarioProductorEjecutivoId,GenEstadoOrdenTrabajoId,GesUsuarioId) " +
-                        "SELECT @ProductoId,GesEmpresaId,@ClienteId,GesUsuarioDirectorId,GesUsuarioEjecutivoId,GesSubProductoId,Referencia,Descripcion,@Codigo,GesUsuarioProductorEjecutivoId,@EstadoOrdenTrabajoId,@UsuarioId " +
+                    var sqlInsertOrdenTrabajo = "INSERT INTO tra_ordenes_trabajo (GesClienteProductoId,GesEmpresaId,GesClienteId,GesUsuarioDirectorId,GesUsuarioEjecutivoId,GesSubProductoId,Referencia,Descripcion,Codigo,GesUsuarioProductorEjecutivoId,GenEstadoOrdenTrabajoId,GesUsuarioId,GesUnidadNegocioId) " +
+                        "SELECT @ProductoId,GesEmpresaId,@ClienteId,GesUsuarioDirectorId,GesUsuarioEjecutivoId,GesSubProductoId,Referencia,Descripcion,@Codigo,GesUsuarioProductorEjecutivoId,@EstadoOrdenTrabajoId,@UsuarioId,GesUnidadNegocioId " +
                         "FROM tra_ordenes_trabajo WHERE Id = @OrdenTrabajoId";
 
                     var model1 = new
