@@ -277,7 +277,7 @@ namespace BL.Trafico
 
                 var search = request.search.value;
 
-                if (!String.IsNullOrEmpty(search)) filter += " AND ( Nombre LIKE @Search OR Moneda LIKE @Search OR SimboloMonetario LIKE @Search )";
+                if (!String.IsNullOrEmpty(search)) filter += " AND ( stat.Observacion LIKE @Search OR per.PrimerNombre LIKE @Search OR per.PrimerApellido LIKE @Search )";
 
                 var total = sqlCount + " " + from + " " + filter;
 
@@ -288,9 +288,10 @@ namespace BL.Trafico
                 {
                     cmd.CommandText = total;
                     cmd.Prepare();
-                    // Only @SolicitudId is bound on both queries, so the history queries carry no
-                    // @Search value.
+                    // @SolicitudId and @Search are bound on both queries. @Search is referenced
+                    // only when a search term was given.
                     cmd.Parameters.AddWithValue("@SolicitudId",solicitudId);
+                    cmd.Parameters.AddWithValue("@Search", @"%" + search + "%");
                     totalRegistros = Convert.ToInt32(cmd.ExecuteScalar());
                 }
 
@@ -307,6 +308,7 @@ namespace BL.Trafico
                         cmd.CommandText = query;
                         cmd.Prepare();
                         cmd.Parameters.AddWithValue("@SolicitudId", solicitudId);
+                        cmd.Parameters.AddWithValue("@Search", @"%" + search + "%");
                         using (var reader = cmd.ExecuteReader())
                         {
                             lista = Utils.AutoMapperList<T>(reader);
