@@ -582,10 +582,10 @@ namespace BL.Trafico
             {
                 //Si es una tarea de derivación, validar que sea el usuario responsable de la tarea del padre.
                 var sqlQuery = "SELECT COUNT(*) AS Total FROM tra_tareas tt INNER JOIN tra_tareas ttp ON ttp.Id = tt.TraTareaPadreId AND ttp.Estado = 1" +
-                    " INNER JOIN tra_tareas_usuarios ttu ON ttu.TraTareaId = tt.Id AND ttu.GesUsuarioId = ttp.GesUsuarioId AND ttu.Estado = 1 WHERE tt.Id = @TareaId" +
+                    " INNER JOIN tra_tareas_usuarios ttu ON ttu.TraTareaId = tt.Id AND ttu.GesUsuarioId = ttp.GesUsuarioId AND ttu.GesUsuarioId = @UsuarioId AND ttu.Estado = 1 WHERE tt.Id = @TareaId" +
                     " AND tt.Estado = 1";
 
-                var param = new { TareaId = tareaId };
+                var param = new { TareaId = tareaId, UsuarioId = usuarioId };
 
                 resultado = ADB.Query<int>(sqlQuery, param) > 0;
 
