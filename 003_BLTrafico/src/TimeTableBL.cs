@@ -73,8 +73,8 @@ namespace BL.Trafico
                         comando.CommandText = query3;
                         comando.Prepare();
                         comando.Parameters.AddWithValue("@usuarioId", usuarioId);
-                        comando.Parameters.AddWithValue("@fechaInicial", fechaInicial);
-                        comando.Parameters.AddWithValue("@fechafinal", fechaFinal);
+                        comando.Parameters.AddWithValue("@fechaInicial", fechaInicial ?? "");
+                        comando.Parameters.AddWithValue("@fechafinal", fechaFinal ?? "");
 
                         using (var dr = comando.ExecuteReader())
                         {
