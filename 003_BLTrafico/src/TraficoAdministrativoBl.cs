@@ -357,6 +357,7 @@ namespace BL.Trafico
                 var sql = "SELECT GesUsuarioId FROM ges_deptos_trafico_directores WHERE GesDeptoTraficoId =@DeptoId ";
                 dynamic queryBuilder = sql + " ";
 
+                AccesoBaseDatos.CerrarConexion(conn);
                 conn = AccesoBaseDatos.AbrirConexion();
 
                 using (var query = conn.CreateCommand())
@@ -663,7 +664,7 @@ namespace BL.Trafico
                 var where = "WHERE traTareaAdministrativaSolicitudId = @SolicitudId";
 
                 var search = request.search.value;
-                if (!string.IsNullOrEmpty(search)) where += " AND ( Nombre LIKE @Search OR Moneda LIKE @Search OR SimboloMonetario LIKE @Search )";
+                if (!string.IsNullOrEmpty(search)) where += " AND ( per.PrimerNombre LIKE @Search OR per.PrimerApellido LIKE @Search OR stat.Observacion LIKE @Search OR stat.FechaHora LIKE @Search )";
                 dynamic queryBuilderCount = select + " " + sql + " " + where;
 
                 //Se obtiene la cantidad de registros de la consulta
@@ -674,6 +675,7 @@ namespace BL.Trafico
                     query.CommandText = queryBuilderCount;
                     query.Prepare();
                     query.Parameters.AddWithValue("@SolicitudId", solicitudId);
+                    query.Parameters.AddWithValue("@Search", "%" + search + "%");
                     recordsTotal = Convert.ToInt32(query.ExecuteScalar());
                 }
 
@@ -701,6 +703,7 @@ namespace BL.Trafico
                         query.CommandText = querySelect;
                         query.Prepare();
                         query.Parameters.AddWithValue("@SolicitudId", solicitudId);
+                        query.Parameters.AddWithValue("@Search", "%" + search + "%");
 
                         using (MySqlDataReader reader = query.ExecuteReader())
                         {
@@ -847,6 +850,7 @@ namespace BL.Trafico
                           " WHERE dir.TraTareaAdministrativaId =@SolicitudId ";
                 dynamic queryBuilder = sql + " ";
 
+                AccesoBaseDatos.CerrarConexion(conn);
                 conn = AccesoBaseDatos.AbrirConexion();
 
                 using (var query = conn.CreateCommand())
