@@ -615,9 +615,9 @@ namespace BL.Trafico
 
                 if (countResult > 0)
                 {
-                    // CONCAT yields NULL in MySQL if any name part is NULL, so Empleado can come
-                    // back empty for people missing a middle name or second surname.
-                    string sql = " SELECT  stat.Id, CONCAT(per.PrimerNombre, ' ' , per.SegundoNombre, ' ', per.PrimerApellido, ' ', per.SegundoApellido) as Empleado, " +
+                    // CONCAT_WS skips NULL name parts, so Empleado stays filled for people
+                    // missing a middle name or second surname.
+                    string sql = " SELECT  stat.Id, CONCAT_WS(' ', per.PrimerNombre, per.SegundoNombre, per.PrimerApellido, per.SegundoApellido) as Empleado, " +
                                  " DATE_FORMAT(stat.FechaHora,'%d-%m-%Y %h:%i:%s %p') AS FechaCreacion, stat.Status AS Status  ";
 
                     string limit = request.SqlLimit;
@@ -720,9 +720,9 @@ namespace BL.Trafico
 
                 if (countResult > 0)
                 {
-                    // The same NULL rule for CONCAT applies here: one missing name part makes
-                    // Empleado NULL.
-                    string sql = " SELECT  stat.Id, CONCAT(per.PrimerNombre, ' ' , per.SegundoNombre, ' ', per.PrimerApellido, ' ', per.SegundoApellido) as Empleado, " +
+                    // The same rule applies here: CONCAT_WS skips a missing name part instead of
+                    // making Empleado NULL.
+                    string sql = " SELECT  stat.Id, CONCAT_WS(' ', per.PrimerNombre, per.SegundoNombre, per.PrimerApellido, per.SegundoApellido) as Empleado, " +
                                  " DATE_FORMAT(stat.FechaHora,'%d-%m-%Y %h:%i:%s %p') AS FechaCreacion, stat.Observacion AS Observacion  ";
 
                     string limit = request.SqlLimit;
