@@ -138,7 +138,7 @@ namespace BL.Gestion
                     var sqlSelect = "SELECT Id, Nombre, GesUnidadNegocioId AS UnidadNegocioId, CASE WHEN Estado = 1 THEN 'ACTIVO' ELSE 'DESACTIVO' END AS Estado ";
                     var sqlLimit = request.SqlLimit;
                     var sqlOrder = request.SqlOrder;
-                    var sqlFinal = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlLimit;
+                    var sqlFinal = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlOrder + " " + sqlLimit;
                     #endregion
                     using (var command = connector.CreateCommand())
                     {
