@@ -145,9 +145,9 @@ namespace BL.Gestion
                     string sp4 = @"SELECT c.Id AS Id, c.Nombre AS Nombre, c.Descripcion AS Descripcion, r.Nombre AS Rol,CASE WHEN c.Estado = 1 THEN 'ACTIVO' ELSE 'DESACTIVO' END AS Estado ";
                     var sqlLimit = request.SqlLimit;
                     var sqlOrder = request.SqlOrder;
-                    // Only the limit clause is appended here. sqlOrder is read but never
-                    // concatenated, so the page order is whatever MySQL returns.
-                    var sql = sp4 + " " + sp2 + " " + sp3 + " " + sqlLimit;
+                    // The order clause is appended before the limit clause, so each page follows
+                    // the requested ordering.
+                    var sql = sp4 + " " + sp2 + " " + sp3 + " " + sqlOrder + " " + sqlLimit;
 
                     using (var cm = cn.CreateCommand())
                     {
