@@ -123,8 +123,9 @@ namespace BL.Gestion
             catch (Exception ex)
             {
                 // Exceptions are not propagated to the caller; only the message is returned, and
-                // State stays as last set.
+                // State is set to Faulted.
                 transaction.Message = ex.Message;
+                transaction.State = TransactionState.Faulted;
             }
             finally
             {
