@@ -177,7 +177,7 @@ namespace BL.Gestion
                     SesionId = _sesion.Id,
                     IpAddress = _sesion.IpAddress,
                     UserAgent = _sesion.UserAgent,
-                    Estado = 1
+                    Estado = model.Estado
                 };
                 int tra = ADB.Update(sqlUpdate, parametrosUpdate);
                 if (tra <= 0)
