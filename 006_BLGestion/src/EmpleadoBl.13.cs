@@ -20,6 +20,7 @@ namespace BL.Gestion
                 if (!((long?)ConsutarPersonaId(model.Id)).HasValue)
                 {
                     transaction.Message = "No se pudo realizar la transacción.";
+                    DAL.ADB.Rollback(tr);
                     return transaction;
                 }
 
@@ -86,6 +87,7 @@ namespace BL.Gestion
                 // The message carries the exception text, and State keeps whatever the last
                 // assigned Transaction held.
                 transaction.Message = ex.Message;
+                DAL.ADB.Rollback(tr);
             }
 
             return transaction;
