@@ -63,7 +63,7 @@ namespace BL.Gestion
                     {
                         Transaction tr = new Transaction();
                         tr.Message = "No fue posible registrar el hijo con el documento " + model.ListadoHijos[index].DocumentoHijo + " en el sistema. Verifique e intente nuevamente";
-                        tr.State = TransactionState.Rollback;
+                        tr.State = TransactionState.Error;
                         transaction = tr;
                         return transaction;
                     }
