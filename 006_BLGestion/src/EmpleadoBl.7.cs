@@ -167,11 +167,10 @@ namespace BL.Gestion
             }
             catch (Exception ex)
             {
-                // An exception here leaves tran without State = Failed being set. Its State is
-                // whatever a new Transaction holds by default, and only the exception's message is
-                // copied.
+                // An exception here marks tran as Failed and copies the exception's message.
                 DAL.ADB.Rollback(transaction);
                 tran.Message = ex.Message;
+                tran.State = TransactionState.Failed;
             }
 
             return tran;
