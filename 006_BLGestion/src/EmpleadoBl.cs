@@ -208,7 +208,7 @@ namespace BL.Gestion
                 // The comparison uses zero-padded 'MM-DD' strings, so text order equals calendar
                 // order within one year. For example, a range of 2024-03-01..2024-03-31 compares
                 // '03-01'..'03-31', so a person born 1990-03-15 matches with '03-15'.
-                var sqlWhere = " WHERE  per.Estado = 1 AND ((DATE_FORMAT(per.FechaNacimiento, '%m-%d') >= DATE_FORMAT(@fechaInicial,'%m-%d') AND DATE_FORMAT(per.FechaNacimiento, '%m-%d') <= DATE_FORMAT(@fechaFinal, '%m-%d'))) ";
+                var sqlWhere = " WHERE  per.Estado = 1 AND ((DATE_FORMAT(@fechaInicial,'%m-%d') <= DATE_FORMAT(@fechaFinal, '%m-%d') AND DATE_FORMAT(per.FechaNacimiento, '%m-%d') >= DATE_FORMAT(@fechaInicial,'%m-%d') AND DATE_FORMAT(per.FechaNacimiento, '%m-%d') <= DATE_FORMAT(@fechaFinal, '%m-%d')) OR (DATE_FORMAT(@fechaInicial,'%m-%d') > DATE_FORMAT(@fechaFinal, '%m-%d') AND (DATE_FORMAT(per.FechaNacimiento, '%m-%d') >= DATE_FORMAT(@fechaInicial,'%m-%d') OR DATE_FORMAT(per.FechaNacimiento, '%m-%d') <= DATE_FORMAT(@fechaFinal, '%m-%d')))) ";
 
                 // Start and end come as given by the calendar request. A null is sent as an empty
                 // string to the count query.
@@ -240,12 +240,13 @@ namespace BL.Gestion
                 if (records > 0)
                 {
 
-                    // Each event is placed in the current server year, with start and end spanning
-                    // that whole day. For example, a birth date of 1990-07-15 yields "<this
-                    // year>-07-15T00:00:01" to "<this year>-07-15T23:59:59".
+                    // Each event is placed in the year of the requested range that holds its month
+                    // and day, with start and end spanning that whole day. For example, a birth
+                    // date of 1990-07-15 yields "<range year>-07-15T00:00:01" to "<range
+                    // year>-07-15T23:59:59".
                     const string sqlSelect = " SELECT CONCAT(per.PrimerNombre ,' ',per.PrimerApellido) as title, " +
-                                             " CONCAT(YEAR(NOW()), DATE_FORMAT(per.FechaNacimiento, '-%m-%d'), 'T', TIME_FORMAT('00:00:01', '%H:%i:%s')) AS start, " +
-                                             " CONCAT(YEAR(NOW()), DATE_FORMAT(per.FechaNacimiento, '-%m-%d'), 'T', TIME_FORMAT('23:59:59', '%H:%i:%s')) AS end, " +
+                                             " CONCAT(IF(DATE_FORMAT(per.FechaNacimiento, '%m-%d') >= DATE_FORMAT(@fechaInicial,'%m-%d'), YEAR(@fechaInicial), YEAR(@fechaFinal)), DATE_FORMAT(per.FechaNacimiento, '-%m-%d'), 'T', TIME_FORMAT('00:00:01', '%H:%i:%s')) AS start, " +
+                                             " CONCAT(IF(DATE_FORMAT(per.FechaNacimiento, '%m-%d') >= DATE_FORMAT(@fechaInicial,'%m-%d'), YEAR(@fechaInicial), YEAR(@fechaFinal)), DATE_FORMAT(per.FechaNacimiento, '-%m-%d'), 'T', TIME_FORMAT('23:59:59', '%H:%i:%s')) AS end, " +
                                              " 'CUM' as Tipo ";
 
                     var sql = sqlSelect + " " + sqlFrom + " " + sqlWhere ;
