@@ -513,11 +513,11 @@ namespace BL.Gestion
                 // times such as "08:30 AM".
                 const string sqlList = "SELECT COUNT(*) FROM ges_empleados_novedades WHERE Estado = 1 AND GesEmpleadoId = @EmpleadoId " +
                     "AND Id NOT IN ( SELECT Id FROM ges_empleados_novedades WHERE Estado = 1 AND GesEmpleadoId = @EmpleadoId AND ((" +
-                    " STR_TO_DATE(DATE_FORMAT(CONCAT(FechaInicial, ' ', HoraInicial), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') > STR_TO_DATE(CONCAT(@FechaInicial, ' ', @HoraInicial), '%d/%m/%Y %I:%i %p') " +
+                    " STR_TO_DATE(DATE_FORMAT(CONCAT(FechaInicial, ' ', HoraInicial), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') > STR_TO_DATE(CONCAT(@FechaFinal, ' ', @HoraFinal), '%d/%m/%Y %I:%i %p') " +
                     "AND  STR_TO_DATE(DATE_FORMAT(CONCAT(FechaFinal, ' ', HoraFinal), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') > STR_TO_DATE(CONCAT(@FechaFinal, ' ', @HoraFinal), '%d/%m/%Y %I:%i %p') ) " +
                     "OR (" +
                     " STR_TO_DATE(DATE_FORMAT(CONCAT(FechaInicial, ' ', HoraInicial), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') < STR_TO_DATE(CONCAT(@FechaInicial, ' ', @HoraInicial), '%d/%m/%Y %I:%i %p') " +
-                    "AND  STR_TO_DATE(DATE_FORMAT(CONCAT(FechaFinal, ' ', HoraFinal), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') < STR_TO_DATE(CONCAT(@FechaFinal, ' ', @HoraFinal), '%d/%m/%Y %I:%i %p') )) )";
+                    "AND  STR_TO_DATE(DATE_FORMAT(CONCAT(FechaFinal, ' ', HoraFinal), '%d/%m/%Y %I:%i %p'), '%d/%m/%Y %I:%i %p') < STR_TO_DATE(CONCAT(@FechaInicial, ' ', @HoraInicial), '%d/%m/%Y %I:%i %p') )) )";
 
                 using (var comando = conexion.CreateCommand())
                 {
