@@ -22,6 +22,7 @@ namespace BL.Gestion {
                 }
 
                 string sqlResult = sql1 + " " + sql2 + " " + sql3;
+                AccesoBaseDatos.CerrarConexion(connection);
                 connection = AccesoBaseDatos.AbrirConexion();
 
                 List<T> result = new List<T>();
