@@ -80,6 +80,7 @@ namespace BL.Gestion
                     }
                     if (ExisteNombreComercial(model.NombreComercial))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una empresa con este Nombre Comercial."
@@ -87,6 +88,7 @@ namespace BL.Gestion
                     }
                     if (ExisteRazonSocial(model.RazonSocial))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una empresa con esta Razón Social."
@@ -94,6 +96,7 @@ namespace BL.Gestion
                     }
                     if (ExisteNit(model.Nit))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una empresa con este Nit."
@@ -349,6 +352,7 @@ namespace BL.Gestion
                 {
                     if (ExisteNombreComercial(model.NombreComercial, model.Id))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una Empresa con este Nombre Comercial."
@@ -356,6 +360,7 @@ namespace BL.Gestion
                     }
                     if (ExisteRazonSocial(model.RazonSocial, model.Id))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una Empresa con esta Razón Social."
@@ -363,6 +368,7 @@ namespace BL.Gestion
                     }
                     if (ExisteNit(model.Nit, model.Id))
                     {
+                        ADB.Rollback(transactionAbd);
                         return transaction = new Transaction
                         {
                             Message = "Ya existe una Empresa con este Nit."
