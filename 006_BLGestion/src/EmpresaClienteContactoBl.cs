@@ -143,9 +143,9 @@ namespace BL.Gestion
                     string orderby = request.SqlOrder;
 
                     // Both queries share the same FROM and WHERE text, so the count and the page
-                    // always filter the same way; only the page query adds the limit from the
-                    // request.
-                    var sql = select + " " + fromPart + " " + where + " " + limit;
+                    // always filter the same way; only the page query adds the order and the limit
+                    // from the request.
+                    var sql = select + " " + fromPart + " " + where + " " + orderby + " " + limit;
 
                     using (var command = connection.CreateCommand())
                     {
