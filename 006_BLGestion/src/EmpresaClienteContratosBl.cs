@@ -76,18 +76,18 @@ namespace BL.Gestion
                     var dir = "";
                     if (order != null)
                     {
-                        dir = "ORDER BY";
                         foreach (var ord in order)
                         {
                             var column = ord.column;
                             var direction = ord.dir;
 
-                            dir += string.Format(" {0} {1}", column, direction);
+                            dir += (dir.Length == 0 ? "ORDER BY" : ",") + string.Format(" {0} {1}", column + 1,
+                                "desc".Equals(Convert.ToString(direction), StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC");
                         }
                     }
 
                     // Sentencia final
-                    var cmdText = $"{cmdSql} {cmdCommon} {cmdWhere} {limit}";
+                    var cmdText = $"{cmdSql} {cmdCommon} {cmdWhere} {dir} {limit}";
 
                     using (var cmd = conn.CreateCommand())
                     {
