@@ -77,7 +77,7 @@ namespace BL.Gestion
 
                     // The limit clause comes from the request and is appended after the filter, so
                     // paging applies to the filtered rows.
-                    var countSql2 = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlLimit;
+                    var countSql2 = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlOrder + " " + sqlLimit;
 
                     using (var myCommand = mySqlConnection.CreateCommand())
                     {
