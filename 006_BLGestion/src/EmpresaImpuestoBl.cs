@@ -345,9 +345,9 @@ namespace BL.Gestion
 
                         int _registrosUpdate = ADB.Update(sqlUpdate, m, trans);
 
-                        // If the registration had no e-mail rows, this update affects 0 rows. The
-                        // branch then reports an error and rolls back the registration update too.
-                        if (_registrosUpdate > 0)
+                        // If the registration had no e-mail rows, this update affects 0 rows, and
+                        // the new e-mails are still inserted.
+                        if (_registrosUpdate >= 0)
                         {
                             dynamic correosElectronicos = model.CorreosElectronicos;
                             sql = "";
@@ -530,12 +530,15 @@ namespace BL.Gestion
 
                 var result = ADB.Query<T>(sql, _model);
 
+                ADB.Commit(trans);
+
                 transaccion.State = TransactionState.Ok;
                 transaccion.Result = result;
 
             }
             catch (Exception e)
             {
+                ADB.Rollback(trans);
                 transaccion.Message = e.Message;
             }
 
@@ -548,11 +551,12 @@ namespace BL.Gestion
         public Transaction ConsultarImpuestoPorEmpresa<T>(long id)
         {
             Transaction transaccion = new Transaction();
+            MySqlConnection cnn = new MySqlConnection();
 
             try
             {
-                // This connection is never passed to CerrarConexion.
-                var cnn = AccesoBaseDatos.AbrirConexion();
+                // This connection is closed in the finally block.
+                cnn = AccesoBaseDatos.AbrirConexion();
 
                 string comandoSql = @"SELECT pi.Descripcion AS Nombre, gei.Valor " +
                     "FROM ges_empresas_impuestos gei INNER JOIN par_impuestos pi ON pi.Id = gei.ParImpuestoId " +
@@ -578,6 +582,10 @@ namespace BL.Gestion
             {
                 transaccion.Message = e.Message;
             }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(cnn);
+            }
 
             return transaccion;
         }
@@ -588,9 +596,10 @@ namespace BL.Gestion
         /// </summary>
         public List<T> ConsultarImpuestosPorEmpresa<T>( long id)
         {
+            MySqlConnection cnn = new MySqlConnection();
             try
             {
-                var cnn = AccesoBaseDatos.AbrirConexion();
+                cnn = AccesoBaseDatos.AbrirConexion();
 
                 string comandoSql = @"SELECT pi.Nombre, gei.Valor, pi.TipoCalculo FROM ges_empresas_impuestos gei " +
                     "INNER JOIN par_impuestos pi ON pi.Id = gei.ParImpuestoId WHERE gei.GesEmpresaId = @Id " +
@@ -615,6 +624,10 @@ namespace BL.Gestion
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(cnn);
             }
         }
 
