@@ -82,6 +82,9 @@ namespace BL.Gestion
                 if (proveedorId != 0)
                     queryWhere += " AND gep.Id = @ProveedorId ";
 
+                if (!string.IsNullOrEmpty(search))
+                    queryWhere += " AND (gpc.NombreCompleto LIKE @search OR gpc.Correo LIKE @search OR gep.NombreComercial LIKE @search) ";
+
                 string queryCount = $"{consultaInicial} {queryFrom} {queryWhere}";
                 
 
