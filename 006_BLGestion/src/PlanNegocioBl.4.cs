@@ -114,6 +114,7 @@ namespace BL.Gestion
                 // message.
                 ADB.Rollback(conn);
                 transaction.Message = e.Message;
+                transaction.State = TransactionState.Error;
             }
 
             return transaction;
