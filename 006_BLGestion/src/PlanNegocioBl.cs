@@ -112,6 +112,7 @@ namespace BL.Gestion
                     UnidadId = unidadId
                 };
                 var res = ADB.QueryList<T>(sql, param);
+                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -132,12 +133,13 @@ namespace BL.Gestion
             try
             {
                 var sql = "SELECT emp.Id as Value, CONCAT(gp.Documento, ' - ', gp.NombreCompleto) AS Text,rec.Porcentaje from ges_empresas_plan_negocio_recursos rec INNER JOIN ges_empleados emp ON emp.Id = rec.GesEmpleadoId " +
-                          "INNER JOIN ges_personas gp ON gp.Id = emp.GesPersonaId WHERE rec.GesEmpresaPlanNegocioId = @Id";
+                          "INNER JOIN ges_personas gp ON gp.Id = emp.GesPersonaId WHERE rec.GesEmpresaPlanNegocioId = @Id AND rec.Estado = 1";
                 var param = new
                 {
                     Id = id,
                 };
                 var res = ADB.QueryList<T>(sql, param);
+                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -166,6 +168,7 @@ namespace BL.Gestion
                     Id = id
                 };
                 var res = ADB.Query<T>(sql, param);
+                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -198,6 +201,7 @@ namespace BL.Gestion
                     Anio = anio
                 };
                 var res = ADB.Query<T>(sql, param);
+                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -227,6 +231,7 @@ namespace BL.Gestion
                     Id = id,
                 };
                 var res = ADB.QueryList<T>(sql, param);
+                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
