@@ -55,9 +55,8 @@ namespace BL.Gestion
                     string sqlLimit = request.SqlLimit;
                     string sqlOrder = request.SqlOrder;
 
-                    // sqlOrder is built but never placed in the command, so rows come back in
-                    // server order; only the LIMIT clause from the request is appended.
-                    string cmdSelect = $@"{sqlSelect} {sqlFrom} {sqlWhereSelect} {sqlLimit}";
+                    // The ORDER clause and then the LIMIT clause from the request are appended.
+                    string cmdSelect = $@"{sqlSelect} {sqlFrom} {sqlWhereSelect} {sqlOrder} {sqlLimit}";
 
                     using (MySqlCommand cmd = connection.CreateCommand())
                     {
