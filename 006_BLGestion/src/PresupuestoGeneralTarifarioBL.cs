@@ -148,10 +148,10 @@ namespace BL.Gestion
                         {
                             var c = row.column;
                             var d = row.dir;
-                            _queryOrder += string.Format(" {0} {1}", c, d);
+                            _queryOrder += string.Format("{0} {1} {2}", _queryOrder == "ORDER BY" ? "" : ",", c + 1, d);
                         }
                     }
-                    var _queryData_final = _queryData + " " + _query2 + " " + _query3 + " " + _queryLimit;
+                    var _queryData_final = _queryData + " " + _query2 + " " + _query3 + " " + (_queryOrder == "ORDER BY" ? "" : _queryOrder) + " " + _queryLimit;
                     #endregion
 
                     using (var sqlCmd = _conexion.CreateCommand())
