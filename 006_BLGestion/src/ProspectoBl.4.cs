@@ -28,7 +28,11 @@ namespace BL.Gestion
                     // The duplicate check runs only when the person already exists, because a
                     // person created in this call cannot yet have a prospect. It matches on
                     // company, person and position (CargoId).
-                    if (ExisteProspecto(model.EmpresaId, PersonaId.Value, model.InformacionLaboral.CargoId)) return new Transaction { Message = "Ya existe un registro con este Nombre y Modalidad de Pago.", State = TransactionState.Error };
+                    if (ExisteProspecto(model.EmpresaId, PersonaId.Value, model.InformacionLaboral.CargoId))
+                    {
+                        ADB.Rollback(_transaccionBd);
+                        return new Transaction { Message = "Ya existe un registro con este Nombre y Modalidad de Pago.", State = TransactionState.Error };
+                    }
                 }
 
                 if (PersonaId == null)
