@@ -36,7 +36,7 @@ namespace BL.Gestion
 							"gpl.SalarioBase AS Salario " +
 							"FROM ges_prospectos gp " +
 							"LEFT JOIN ges_prospectos_info_laboral gpl ON gpl.GesProspectoId = gp.Id " +
-							"INNER JOIN ges_personas gps ON gps.Id = gp.PersonaId AND gps.EsSuperAdmin = 0 " +
+							"INNER JOIN ges_personas gps ON gps.Id = gp.GesPersonaId AND gps.EsSuperAdmin = 0 " +
 							"WHERE gp.Id = @Id AND gp.Estado = 1 LIMIT 1";
 				
 				
