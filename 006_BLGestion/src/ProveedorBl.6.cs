@@ -15,10 +15,11 @@ namespace BL.Gestion
         public Transaction ConsultarProveedorPorId<T, E>(long id, bool forEditar = false)
         {
             var transaction = new Transaction();
+            dynamic conexion = null;
             try
             {
                 dynamic proveedor = null;
-                dynamic conexion = AccesoBaseDatos.AbrirConexion();
+                conexion = AccesoBaseDatos.AbrirConexion();
                 // The edit form returns country, department and city ids to preselect the choices,
                 // while the read form returns their names. The LEFT JOINs still return a supplier
                 // that has no city, with empty location fields. FechaConstitucion comes back as
@@ -102,6 +103,11 @@ namespace BL.Gestion
                 // Only Message is set here. The transaction keeps its default state and has no
                 // result.
                 transaction.Message = ex.Message;
+            }
+            finally
+            {
+                if (conexion != null)
+                    conexion.Close();
             }
 
             return transaction;
