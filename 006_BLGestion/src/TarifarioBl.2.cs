@@ -89,14 +89,14 @@ namespace BL.Gestion
                                          "gtg.Id AS SubGrupoId, " +
                                          "gtg2.Id AS GrupoId, " +
                                          "gti.Tarifas, " +
-                                         "pi.Id AS Impuesto, " +
-                                         "pi.Porcentaje AS Valor, " +
+                                         "(SELECT pi.Id FROM ges_tarifarios_impuestos gtimp INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = gti.Id ORDER BY pi.Id LIMIT 1) AS Impuesto, " +
+                                         "(SELECT pi.Porcentaje FROM ges_tarifarios_impuestos gtimp INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = gti.Id ORDER BY pi.Id LIMIT 1) AS Valor, " +
                                          "gti.Volumen, " +
                                          "gti.DescuentosAdicionales, " +
                                          "gtg.GesEmpresaId, " +
                                          "pd.ParPaisId " +
-                                 "FROM ges_tarifarios_items gti INNER JOIN ges_tarifarios_impuestos gtimp ON gti.Id = gtimp.gesTarifariosItemId " +
-                                 "INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId " +
+                                 "FROM ges_tarifarios_items gti " +
+                                 "INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId " +
                                  "INNER JOIN ges_tarifarios_grupos gtg2 ON gtg2.Id = gtg.GesTarifarioGrupoId INNER JOIN ges_empresas ge ON ge.Id = gtg.GesEmpresaId " +
                                  "INNER JOIN par_ciudades pc  ON pc.Id = ge.ParCiudadId INNER JOIN par_deptos pd  ON pd.Id = pc.ParDeptoId INNER JOIN par_paises pp  ON pp.Id = pd.ParPaisId " +
                                  "WHERE gti.GesTarifariosGruposId = @SubgrupoId AND gti.Estado = 1";
@@ -158,10 +158,12 @@ namespace BL.Gestion
                                 // the collection. The new item id must be read from LastInsertedId
                                 // before this insert replaces it.
                                 command.CommandText =
-                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) VALUE(@relItem, @relImpuesto )";
+                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) " +
+                                    "SELECT @relItem, gtimp.ParImpuestoId FROM ges_tarifarios_impuestos gtimp " +
+                                    "INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = @oldItem";
                                 command.Prepare();
                                 command.Parameters.AddWithValue("@relItem", lastInsertedId);
-                                command.Parameters.AddWithValue("@relImpuesto", itemsExportacion.Impuesto);
+                                command.Parameters.AddWithValue("@oldItem", itemsExportacion.Id);
 
                                 command.ExecuteNonQuery();
                                 #endregion
