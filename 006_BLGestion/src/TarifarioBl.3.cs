@@ -266,18 +266,19 @@ namespace BL.Gestion
                     string limitoffset = $"LIMIT {length} OFFSET {start}";
 
                     var orders = request.order;
+                    string queryOrder = "ORDER BY";
                     if (orders != null)
                     {
-                        string queryOrder = "ORDER BY";
                         foreach (var o in orders)
                         {
                             var column = o.column;
                             var dir = o.dir;
-                            queryOrder += $" {column} {dir}";
+                            queryOrder += $" {column + 1} {dir},";
                         }
                     }
+                    queryOrder += " gtg.Id";
 
-                    string selectQuery = select + " " + from + " " + where + " " + limitoffset;
+                    string selectQuery = select + " " + from + " " + where + " " + queryOrder + " " + limitoffset;
 
                     //preparo la consulta y le asigno los valores
 
