@@ -59,13 +59,13 @@ namespace BL.Gestion
                     {
                         cmdr.Transaction = tran;
                         // The query yields one row per item and tax pair because of the join to
-                        // ges_tarifarios_impuestos. Items without a tax are never copied, and an
+                        // ges_tarifarios_impuestos. Items without a tax still yield one row, and an
                         // item with two taxes produces two rows.
                         var getItemSubGrupo =
                             "SELECT  gti.Id, gti.Nombre AS Item, gtg.Id AS SubGrupoId, gtg2.Id AS GrupoId, gti.Tarifas, pi.Id AS Impuesto, pi.Porcentaje AS Valor, " +
                             "gti.Volumen, gti.DescuentosAdicionales, gtg.GesEmpresaId, pd.ParPaisId FROM ges_tarifarios_items gti " +
-                            "INNER JOIN ges_tarifarios_impuestos gtimp ON gti.Id = gtimp.gesTarifariosItemId " +
-                            "INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId INNER JOIN ges_tarifarios_grupos gtg2 ON gtg2.Id = gtg.GesTarifarioGrupoId " +
+                            "LEFT JOIN ges_tarifarios_impuestos gtimp ON gti.Id = gtimp.gesTarifariosItemId " +
+                            "LEFT JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId INNER JOIN ges_tarifarios_grupos gtg2 ON gtg2.Id = gtg.GesTarifarioGrupoId " +
                             "INNER JOIN ges_empresas ge ON ge.Id = gtg.GesEmpresaId INNER JOIN par_ciudades pc  ON pc.Id = ge.ParCiudadId INNER JOIN par_deptos pd  ON pd.Id = pc.ParDeptoId " +
                             "INNER JOIN par_paises pp  ON pp.Id = pd.ParPaisId " +
                             "WHERE gti.GesTarifariosGruposId = @SubgrupoId " +
@@ -79,11 +79,14 @@ namespace BL.Gestion
                         }
                     }
 
-                    // Each row inserts its own new item, so an item with two taxes becomes two
-                    // item copies with one tax each. With no active items, only the new subgroup
+                    // Each item is copied once, whatever its number of rows, and all of its taxes
+                    // are copied to the new item. With no active items, only the new subgroup
                     // is created.
+                    var copiados = new HashSet<long>();
                     foreach (dynamic item in items)
                     {
+                        long idItem = Convert.ToInt64(item.Id);
+                        if (!copiados.Add(idItem)) continue;
                         using (var cmdr = conexion.CreateCommand())
                         {
                             cmdr.Transaction = tran;
@@ -101,11 +104,11 @@ namespace BL.Gestion
                                 // insert, because that insert changes LastInsertedId.
                                 var relItem = cmdr.LastInsertedId;
                                 var relInsert =
-                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) VALUE(@relItem, @relImpuesto )";
+                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) SELECT @relItem, ParImpuestoId FROM ges_tarifarios_impuestos WHERE gesTarifariosItemId = @oldItem";
                                 cmdr.CommandText = relInsert;
                                 cmdr.Prepare();
                                 cmdr.Parameters.AddWithValue("@relItem", relItem);
-                                cmdr.Parameters.AddWithValue("@relImpuesto", item.Impuesto);
+                                cmdr.Parameters.AddWithValue("@oldItem", idItem);
                                 cmdr.ExecuteNonQuery();
                         }
                     }
