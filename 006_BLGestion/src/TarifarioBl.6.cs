@@ -139,18 +139,18 @@ namespace BL.Gestion
 					string limitOffset = string.Format("LIMIT {0} OFFSET {1}", limit, offset);
 					RequestDT.OrderDT[] orderOptions = request.order;
 					string order = "";
-					if (orderOptions != null)
+					if (orderOptions != null && orderOptions.Length > 0)
 					{
 						order = "ORDER BY";
 						foreach (var option in orderOptions)
 						{
 							int columnIndex = option.column;
-							string dir = option.dir;
-							order += string.Format(" {0} {1}", columnIndex, dir);
+							string dir = string.Equals(option.dir, "desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
+							order += string.Format("{0} {1} {2}", order == "ORDER BY" ? "" : ",", columnIndex + 1, dir);
 						}
 					}
 										
-					string itemsQry = select + " " + from + " " + where + " " + limitOffset;
+					string itemsQry = select + " " + from + " " + where + " " + order + " " + limitOffset;
 					using (MySqlCommand cmd = conexion.CreateCommand()) //variable cmd --ADO.NET
 					{
 						cmd.CommandText = itemsQry;
