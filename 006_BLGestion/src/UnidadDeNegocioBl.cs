@@ -41,7 +41,8 @@ namespace BL.Gestion
                 {
                     const string select = @"SELECT Id, GesEmpresaId AS EmpresaId, Nombre, CASE Estado WHEN 1 THEN 'Activo' WHEN 0 THEN 'Desactivo' END AS Estado ";
                     string order = request.SqlOrder;
-                    string sSql = select + " " + From + " " + Where + " " + order;
+                    string limit = request.SqlLimit;
+                    string sSql = select + " " + From + " " + Where + " " + order + " " + limit;
                     using (var com = con.CreateCommand())
                     {
                         com.CommandText = sSql;
