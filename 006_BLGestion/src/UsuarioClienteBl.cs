@@ -346,7 +346,7 @@ namespace BL.Gestion
                     "INNER JOIN ges_clientes gc ON guc.GesClienteId = gc.Id AND gc.Estado = 1 " +
                     "INNER JOIN ges_empresas_clientes gec ON gec.GesClienteId = gc.Id AND gec.GesEmpresaId = @EmpresaId AND gec.Estado = 1 " +
                     "INNER JOIN ges_clientes_productos gcp ON gcp.Id = guc.GesClienteProductoId AND gcp.Estado = 1 AND gcp.GesClienteProductoId IS NULL " +
-                    "WHERE guc.GesClienteId = @ClienteId AND guc.GesUsuarioId = @UsuarioId AND guc.Estado = 1 ORDER BY gc.NombreComercial";
+                    "WHERE guc.GesClienteId = @ClienteId AND guc.GesUsuarioId = @UsuarioId AND guc.Estado = 1 ORDER BY gcp.Nombre";
 
                 var param = new
                 {
