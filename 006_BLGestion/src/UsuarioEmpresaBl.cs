@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using DAL;
 using MySql.Data.MySqlClient;
 using PPE.Utils;
@@ -48,7 +49,7 @@ namespace BL.Gestion
                 {
                     string sql = @"SELECT guc.Id AS Id, ge.NombreComercial AS Empresa, ge.Nit as Nit, CASE guc.PorDefecto WHEN 1 THEN 'Si' ELSE 'No' END AS Defecto,  gp.UserName AS UserName, gp.PrimerNombre AS PrimerNombre, gp.SegundoNombre AS SegundoNombre, gp.PrimerApellido AS PrimerApellido, gp.SegundoApellido AS SegundoApellido, gp.Documento AS Documento,CASE guc.Estado WHEN 1 THEN 'Activado' ELSE 'Desactivado' END AS Estado";
                     var sqlRowNumber = request.SqlLimit;
-                    var sqlOrder = request.SqlOrder.Replace("Nombre", "PrimerNombre");
+                    var sqlOrder = Regex.Replace(request.SqlOrder, @"\bNombre\b", "PrimerNombre");
                     sql += @" " + sqlFrom + " " + sqlWhere + " " + sqlOrder + " " + sqlRowNumber;
                     using (var cmd = cnn.CreateCommand())
                     {
