@@ -144,8 +144,7 @@ namespace BL.Produccion
             {
                 // The disbursed amount is always the advance's full ValorTotalNeto, so a single
                 // disbursement covers the whole advance. If the lookup fails,
-                // ConsultarValorAnticipo swallows the error and returns 0, so a zero amount can
-                // reach the insert.
+                // ConsultarValorAnticipo rethrows and the catch below rolls back.
                 decimal id = ConsultarValorAnticipo(model.Id);
 
                 var anticipoEstadoId = ConsultarEstadoAnticipo(model.Id);
@@ -191,11 +190,11 @@ namespace BL.Produccion
                         tran.State = TransactionState.Error;
                         tran.Message = "ERROR AL REGISTRAR EL DESEMBOLSO DEL ANTICIPO";
                         ADB.Rollback(tr);
+                        return tran;
                     }
 
-                    // This history insert runs after the else branch above as well. When the
-                    // disbursement insert returned 0 and rollback was already called, execution
-                    // still reaches here and reuses the same tr.
+                    // This history insert runs only after the disbursement insert succeeded,
+                    // and reuses the same tr.
                     var sqlHistorico = "INSERT INTO pro_presupuestos_anticipos_historicos (ProAnticipoId, " +
                          "GesUsuarioId, GenEstadoAnticipoId, UsuarioId, Estado) " +
                          " VALUES (@ProAnticipoId, @GesUsuarioId, @GenEstadoAnticipoId, @UsuarioId, @Estado)";
@@ -300,12 +299,13 @@ namespace BL.Produccion
                 var sqlGetProyectos = sqlProyectos + " " + sqlFromProyectos + " " + sqlWhereProyectos + " ";
                 var resultProyectos = new { AnticipoId = anticipoId };
 
-                // Returns 0 on failure, just like ConsultarEstadoAnticipo.
+                // Unlike ConsultarEstadoAnticipo, errors propagate to the caller.
                 resultado = ADB.Query<decimal>(sqlGetProyectos, resultProyectos);
             }
             catch (Exception exc)
             {
                 tran.Message = exc.Message;
+                throw;
             }
 
             return resultado;
