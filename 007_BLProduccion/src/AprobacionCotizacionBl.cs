@@ -70,6 +70,13 @@ namespace BL.Produccion
                 // Turns the gross margin into a position in the hierarchy. Only the groups set up
                 // for that position are copied into the approval.
                 var posicionRentabilidad = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion(jerarquiaAprobacionVentasId.Value, rentabilidadBruta);
+                var gruposPosicion = ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1",
+                    new { JerarquiaAprobacionId = jerarquiaAprobacionVentasId, PosicionRentabilidad = posicionRentabilidad });
+                if (gruposPosicion <= 0)
+                {
+                    tran.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
+                    return tran;
+                }
                 var tranactiondb = ADB.GetTransaction();
 
                 try
@@ -154,7 +161,8 @@ namespace BL.Produccion
             {
                 string sql = "SELECT COUNT(1)";
                 string from = "FROM pro_aprobaciones ppa " +
-                    "INNER JOIN (SELECT ProAprobacionId, Id, MIN(Orden) FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) " +
+                    "INNER JOIN (SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g INNER JOIN (SELECT ProAprobacionId, MIN(Orden) AS Orden FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) m " +
+                    "ON m.ProAprobacionId = g.ProAprobacionId AND m.Orden = g.Orden WHERE g.GenAprobacionStatusId = @AprobacionStatusId AND g.Estado = 1) " +
                     "ppag ON ppag.ProAprobacionId = ppa.Id INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId " +
                     "AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId " +
                     "INNER JOIN pro_presupuestos pp ON ppa.ProPresupuestoId = pp.Id " +
