@@ -56,7 +56,7 @@ namespace BL.Produccion
 
                 // Both existence checks take only the hierarchy id, not the profitability
                 // position. Groups can therefore exist for the hierarchy while none match the
-                // position, and then the group insert copies zero rows.
+                // position, so that case is checked once the position is known.
                 if (!JerarquiaAprobacionBl.ExistenGruposPorJerarquiaAprobacionId((long)jerarquiaAprobacionId))
                 {
                     objTransaction.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
@@ -70,6 +70,12 @@ namespace BL.Produccion
                 }
 
                 var posicionRentabilidad = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion((long)jerarquiaAprobacionId, rentabilidadBruta);
+                if (ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1",
+                    new { JerarquiaAprobacionId = jerarquiaAprobacionId, PosicionRentabilidad = posicionRentabilidad }) == 0)
+                {
+                    objTransaction.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
+                    return objTransaction;
+                }
                 // All writes from here to Commit share one transaction. A failure in any insert
                 // rolls back the new version and the header row together.
                 object transaction = DAL.ADB.GetTransaction();
@@ -162,11 +168,11 @@ namespace BL.Produccion
             try
             {
                 var joinQuery = "SELECT COUNT(1)";
-                // The derived table groups the pending groups by approval so that each approval
-                // matches one group row. The user join then keeps only approvals where the current
+                // The derived table keeps, for each approval, the pending group with the lowest
+                // Orden. The user join then keeps only approvals where the current
                 // user still has a pending row in that group.
                 var fromQuery = "FROM pro_aprobaciones ppa INNER JOIN (" +
-                    "SELECT ProAprobacionId, Id, MIN(Orden) FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                    "SELECT pag.ProAprobacionId, pag.Id FROM pro_aprobaciones_grupos pag WHERE pag.GenAprobacionStatusId = @AprobacionStatusId AND pag.Estado = 1 AND pag.Orden = (SELECT MIN(pag2.Orden) FROM pro_aprobaciones_grupos pag2 WHERE pag2.ProAprobacionId = pag.ProAprobacionId AND pag2.GenAprobacionStatusId = @AprobacionStatusId AND pag2.Estado = 1)) ppag ON ppag.ProAprobacionId = ppa.Id " +
                     "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                     "INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId " +
                     "INNER JOIN pro_presupuestos pp ON ppa.ProPresupuestoId = pp.Id " +
