@@ -490,6 +490,14 @@ namespace BL.Produccion
                             DAL.ADB.Commit(transactionConn);
                         }
                     }
+                    else
+                    {
+                        transaction = new Transaction();
+                        transaction.Message = "Se ha actualizado el pago de la factura del proeveedor correctamente";
+                        transaction.State = TransactionState.Ok;
+                        transaction.Result = model.idFactura;
+                        DAL.ADB.Commit(transactionConn);
+                    }
 
                     
 
