@@ -32,9 +32,9 @@ namespace BL.Produccion
                 {
                     totalValor += legalizacion.ValorItem; 
                     totalImpuestos += legalizacion.TotalImpuestos;                    
-                    // This is assigned, not summed, so it ends up holding the Retencion of the
-                    // last item in the list. It is zero when the list is empty.
-                    impuestos = legalizacion.Retencion;
+                    // This sums the Retencion of every item in the list. It is zero when the
+                    // list is empty.
+                    impuestos += legalizacion.Retencion;
                 }
 
                 total = totalValor + totalImpuestos;
@@ -121,7 +121,7 @@ namespace BL.Produccion
                                 Adjunto = "",
                                 Estado = 1,
                                 UsuarioId = _sesion.Id,
-                                Retencion = impuestos
+                                Retencion = model1.Retencion
                             }, transaction);
 
                             // An ImpuestoId of zero means the item has no tax row of its own.
@@ -167,7 +167,7 @@ namespace BL.Produccion
                                         ProPresupuestoAnticipoLegalizacionItemId = lastinsertId2,
                                         ParImpuestoId = retencion,
                                         Estado = 1,
-                                        valorItem = totalValor,
+                                        valorItem = model1.ValorItem,
                                         UsuarioId = _sesion.Id,
                                         Retencion = impuestos
                                     }, transaction);
@@ -196,7 +196,7 @@ namespace BL.Produccion
                                 Adjunto = model1.Adjuntos.Url,
                                 Estado = 1,
                                 UsuarioId = _sesion.Id,
-                                Retencion = impuestos
+                                Retencion = model1.Retencion
                             }, transaction);
 
                             if (model1.ImpuestoId != 0)
