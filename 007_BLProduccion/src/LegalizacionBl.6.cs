@@ -154,8 +154,8 @@ namespace BL.Produccion
                             if (item.ImpuestoId != 0)
                             {
                                 var sqlQuery0 = "INSERT INTO pro_presupuestos_anticipos_legalizaciones_items_impuestos (ProPresupuestoLegalizacionId, ProPresupuestoAnticipoLegalizacionItemId, ParImpuestoId, "
-                        + " Porcentaje, Total, Estado, UsuarioId, Retencion) VALUES (@ProPresupuestoLegalizacionId, @ProPresupuestoAnticipoLegalizacionItemId, @ParImpuestoId"
-                        + ", @Porcentaje, @Total, @Estado, @UsuarioId, @Retencion) ";
+                        + " Porcentaje, Total, Estado, UsuarioId) VALUES (@ProPresupuestoLegalizacionId, @ProPresupuestoAnticipoLegalizacionItemId, @ParImpuestoId"
+                        + ", @Porcentaje, @Total, @Estado, @UsuarioId) ";
                                 var legalizacionItemsImpuestosId = ADB.Insert(sqlQuery0, new
                                 {
                                     ProPresupuestoLegalizacionId = model.LegalizacionId,
