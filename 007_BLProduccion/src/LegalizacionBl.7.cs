@@ -171,8 +171,7 @@ namespace BL.Produccion
         }
 
         /// <summary>
-        /// Copies one tax row from the old item onto the new item; LIMIT 1 means at most one tax
-        /// row per item is carried over even if the old item had several.
+        /// Copies every tax row of the old item onto the new item.
         /// </summary>
         public static long? CrearItemImpuestos(long? legalizacionId, long? itemAnterior, long? idLegalizacionDetalle,
             dynamic sesion, object tr)
@@ -182,7 +181,7 @@ namespace BL.Produccion
             {
                 // The INSERT ... SELECT copies nothing when the old item has no tax row.
                 string insert1 =
-                    "INSERT INTO pro_presupuestos_anticipos_legalizaciones_items_impuestos (ProPresupuestoLegalizacionId,ProPresupuestoAnticipoLegalizacionItemId,ParImpuestoId,Porcentaje,Total,UsuarioId) SELECT ProPresupuestoLegalizacionId,@ProPresupuestoLegalizacionItemId,ParImpuestoId,Porcentaje,Total,@UsuarioId FROM pro_presupuestos_anticipos_legalizaciones_items_impuestos WHERE ProPresupuestoLegalizacionId = @LegalizacionId AND ProPresupuestoAnticipoLegalizacionItemId = @ProPresupuestoAnticipoLegalizacionItemId LIMIT 1 ";
+                    "INSERT INTO pro_presupuestos_anticipos_legalizaciones_items_impuestos (ProPresupuestoLegalizacionId,ProPresupuestoAnticipoLegalizacionItemId,ParImpuestoId,Porcentaje,Total,UsuarioId) SELECT ProPresupuestoLegalizacionId,@ProPresupuestoLegalizacionItemId,ParImpuestoId,Porcentaje,Total,@UsuarioId FROM pro_presupuestos_anticipos_legalizaciones_items_impuestos WHERE ProPresupuestoLegalizacionId = @LegalizacionId AND ProPresupuestoAnticipoLegalizacionItemId = @ProPresupuestoAnticipoLegalizacionItemId ";
 
                 var arg1 = new
                 {
@@ -249,8 +248,7 @@ namespace BL.Produccion
         }
 
         /// <summary>
-        /// Returns only active rows (Estado = 1). Errors are swallowed and an empty list is
-        /// returned, so a failing query looks the same as a legalization with no items.
+        /// Returns only active rows (Estado = 1). Query errors are passed on to the caller.
         /// </summary>
         public static List<T> ConsultarAnticipoLegalizacion<T>(long? legalizacionId)
         {
@@ -269,6 +267,7 @@ namespace BL.Produccion
             catch (Exception e)
             {
                 transaction.Message = e.Message;
+                throw;
             }
 
             return response;
