@@ -133,15 +133,15 @@ namespace BL.Produccion
             Int64? crud = null;
             try
             {
-                var query = "SELECT pp.ValorLegalizado FROM pro_presupuestos_anticipos pp WHERE pp.Id = @AnticipoId ";
+                var query = "SELECT pp.ValorLegalizado FROM pro_presupuestos_anticipos pp WHERE pp.Id = @AnticipoId FOR UPDATE ";
                 var parametros = new { AnticipoId = anticipoId };
-                // The settled amount and the settlement total are read by id. The update below
-                // writes their sum back to the advance row.
-                var consulta = ADB.Query<decimal>(query, parametros);
+                // The settled amount and the settlement total are read by id inside the transaction,
+                // with the advance row locked. The update below writes their sum back to the advance row.
+                var consulta = ADB.Query<decimal>(query, parametros, tr);
 
                 var query2 = "SELECT pp.Total FROM pro_presupuestos_legalizaciones pp WHERE pp.Id = @LegalizacionId ";
                 var parametros2 = new { LegalizacionId = legalizacionId };
-                var consulta2 = ADB.Query<decimal>(query2, parametros2);
+                var consulta2 = ADB.Query<decimal>(query2, parametros2, tr);
 
                 var query3 = "UPDATE pro_presupuestos_anticipos SET " +
                             "ValorLegalizado = @ValorLegalizado " +
