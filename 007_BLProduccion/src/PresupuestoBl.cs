@@ -702,7 +702,7 @@ namespace BL.Produccion
 
                     using (var commandValorCostosExternosResult = commandValorCostosExternos.ExecuteReader())
                     {
-                        totalCostoExterno = Utils.AutoMapperField<long>(commandValorCostosExternosResult, "TotalCostoExterno");
+                        totalCostoExterno = Utils.AutoMapperField<double>(commandValorCostosExternosResult, "TotalCostoExterno");
                     }
                 }
 
@@ -1240,10 +1240,11 @@ namespace BL.Produccion
         /// </summary>
         public static long ConsultarPresupuestoIdPorVersionId(long versionId)
         {
+            var conn = new MySqlConnection();
             try
             {
                 long resultado;
-                var conn = AccesoBaseDatos.AbrirConexion();
+                conn = AccesoBaseDatos.AbrirConexion();
                 var query = "SELECT ProPresupuestoId FROM pro_presupuestos_Versiones WHERE Id = @ProPresupuestoId LIMIT 1";
 
                 using (var command = conn.CreateCommand())
@@ -1266,6 +1267,10 @@ namespace BL.Produccion
             {
 
                 throw;
+            }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(conn);
             }
         }
 
@@ -2221,6 +2226,7 @@ namespace BL.Produccion
         }
         public Transaction cancelarPPTO(long presupuestoId, long presupuestoVersionId, long? estado){
             bool canceladoAux = false;
+            bool tranFinalizada = false;
             Transaction tr = new Transaction();
             object tran = ADB.GetTransaction();
             long? presupuestoVersionInternaId;
@@ -2296,6 +2302,7 @@ namespace BL.Produccion
                            WHERE Id = @PresupuestoId";
 
                         ADB.Commit(tran);
+                        tranFinalizada = true;
 
                         long updatePresupuestoEstado = ADB.Update(
                                queryUpdatePresupuestoEstado,
@@ -2312,6 +2319,8 @@ namespace BL.Produccion
                     
                     }else{
                         canceladoAux = false;
+                        tranFinalizada = true;
+                        ADB.Rollback(tran);
                         tr.State = TransactionState.Error;
                         tr.Message = "El presupuesto tiene Anticipos o Ordenes de Compra / Producción creados";    
                     }
@@ -2320,6 +2329,7 @@ namespace BL.Produccion
                 
             }
             catch(Exception ex){
+                if (!tranFinalizada) ADB.Rollback(tran);
                 tr.Message = ex.Message;
             }
             return tr;
