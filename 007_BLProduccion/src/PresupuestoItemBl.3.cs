@@ -55,9 +55,10 @@ namespace BL.Produccion
 
 
                     sql = string.Format("SELECT ppi.Id AS Id,ppi.Orden,ppi.Comisionable,ppi.Mandato,ppi.ProPresupuestoOrdenProduccionId AS OrdenProduccionId, ppi.ProPresupuestoOrdenCompraId AS OrdenCompraId, ppi.Grupo,ppi.Nombre,ppi.DescripcionInterna,ppi.GesProveedorId AS ProveedorId,ppi.Dias,ppi.Cantidad,ppi.ValorUnitarioInterno,ppi.SubTotalInterno, " +
-                                        "ppi.PorcentajeAnticipo,ppi.Volumen,COALESCE(ppoc.Total) AS CostoOC,COALESCE(ppi.AcumuladoAnticipo) AS TotalAnticipos, COALESCE(ppal.TotalLegalizacion) AS CostoInterno,ppi.DescripcionExterna,ppi.ValorUnitarioExterno,ppi.SubTotalExterno,ppi.CostoExterno,ppi.RentabilidadParcial,ppi.PorcentajeRentabilidadParcial,ppi.CantidadAsociados,ppi.SubTotalAsociados,ppi.TotalCostoAsociados " +
+                                        "ppi.PorcentajeAnticipo,ppi.Volumen,COALESCE(MAX(ppoc.Total)) AS CostoOC,COALESCE(ppi.AcumuladoAnticipo) AS TotalAnticipos, COALESCE(SUM(ppal.TotalLegalizacion)) AS CostoInterno,ppi.DescripcionExterna,ppi.ValorUnitarioExterno,ppi.SubTotalExterno,ppi.CostoExterno,ppi.RentabilidadParcial,ppi.PorcentajeRentabilidadParcial,ppi.CantidadAsociados,ppi.SubTotalAsociados,ppi.TotalCostoAsociados " +
                                         "{0} " +
                                         "{1} " +
+                                        "GROUP BY ppi.Id " +
                                         "{2} " +
                                         "{3} ", sql, filtro, request.SqlOrder, request.SqlLimit);
 
