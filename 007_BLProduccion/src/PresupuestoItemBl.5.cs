@@ -61,12 +61,14 @@ namespace BL.Produccion
                         if (!ConsultarEstadoItem(itemGeneralId))
                         {
                             transaction.Message = string.Format("El ítem {0} no se encuentra activo, por favor recargue el presupuesto.", orden);
+                            ADB.Rollback(tr);
                             return transaction;
                         }
 
                         if (!ValidarItemPerteneceAPresupuesto(itemGeneralId, presupuestoId, presupuestoVersionId))
                         {
                             transaction.Message = "Ocurrió un error, por favor recargue el presupuesto.";
+                            ADB.Rollback(tr);
                             return transaction;
                         }
 
@@ -78,24 +80,28 @@ namespace BL.Produccion
                             if (ValidarItemTieneAsociadaOrdenProduccion(itemGeneralId))
                             {
                                 transaction.Message = string.Format("El ítem {0} tiene una orden de producción asociada.", orden);
+                                ADB.Rollback(tr);
                                 return transaction;
                             }
 
                             if (ValidarItemTieneAsociadaOrdenCompra(itemGeneralId))
                             {
                                 transaction.Message = string.Format("El ítem {0} tiene una orden de compra asociada.", orden);
+                                ADB.Rollback(tr);
                                 return transaction;
                             }
 
                             if (ValidarItemConAnticipo(itemGeneralId))
                             {
                                 transaction.Message = string.Format("El ítem {0} tiene anticipo(s) asociado(s).", orden);
+                                ADB.Rollback(tr);
                                 return transaction;
                             }
 
                             if (ValidarAsociadosConAnticipo(itemGeneralId))
                             {
                                 transaction.Message = string.Format("Los asociados del ítem {0} tiene anticipo(s) asociado(s).", orden);
+                                ADB.Rollback(tr);
                                 return transaction;
                             }
                         }
