@@ -37,6 +37,7 @@ namespace BL.Produccion
                         && estadoPresupuestoId != PresupuestoBl.EstadoPresupuesto.PagadoParcialmente.GetHashCode())
                     {
                         transaction.Message = "No se puede editar este ítem en este estado del presupuesto";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
@@ -47,6 +48,7 @@ namespace BL.Produccion
                     if (presupuestoBloqueadoId == 1)
                     {
                         transaction.Message = "No se puede editar el presupuesto ya que esta bloqueado";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
@@ -59,36 +61,42 @@ namespace BL.Produccion
                     if (!ConsultarEstadoItem(itemId))
                     {
                         transaction.Message = $"El ítem {orden} no se encuentra activo, por favor recargue el presupuesto.";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
                     if (!ValidarItemPerteneceAPresupuesto(itemId, presupuestoId, versionId))
                     {
                         transaction.Message = "Ocurrió un error, por favor recargue el presupuesto.";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
                     if (ValidarItemTieneAsociadaOrdenProduccion(itemId))
                     {
                         transaction.Message = $"El ítem {orden} tiene una orden de producción asociada.";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
                     if (ValidarItemTieneAsociadaOrdenCompra(itemId))
                     {
                         transaction.Message = $"El ítem {orden} tiene una orden de compra asociada.";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
                     if (ValidarItemConAnticipo(itemId))
                     {
                         transaction.Message = $"El ítem {orden} tiene anticipo(s) asociado(s).";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
 
                     if (ValidarAsociadosConAnticipo(itemId))
                     {
                         transaction.Message = $"El ítem {orden} tiene asociados anticipo(s) asociado(s).";
+                        ADB.Rollback(conn);
                         return transaction;
                     }
                     #endregion
