@@ -154,7 +154,12 @@ namespace BL.Produccion
                                 "AND ProPresupuestoOrdenCompraId IS NULL " +
                                 "AND ProPresupuestoOrdenProduccionId IS NULL " +
                                 "AND Estado = 1";
-                            DAL.ADB.Update(updateOrden, new { OrdenCompraId = idOrdenCompra, ItemId = item, PresupuestoId = model.PresupuestoId, PresupuestoVersionId = versionId }, TransaccionBD);
+                            if (Convert.ToInt64(DAL.ADB.Update(updateOrden, new { OrdenCompraId = idOrdenCompra, ItemId = item, PresupuestoId = model.PresupuestoId, PresupuestoVersionId = versionId }, TransaccionBD)) == 0)
+                            {
+                                DAL.ADB.Rollback(TransaccionBD);
+                                resultado.Message = "Ocurrió un error, por favor recargue la página.";
+                                return resultado;
+                            }
                             #endregion
 
                             // Totals are read per item and added to the running sums. Each item
