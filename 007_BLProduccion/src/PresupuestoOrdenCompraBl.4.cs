@@ -44,6 +44,7 @@ namespace BL.Produccion
 
                 #endregion
 
+                AccesoBaseDatos.CerrarConexion(manager);
                 manager = AccesoBaseDatos.AbrirConexion();
 
                 long cantidadTotalRegistros;
