@@ -53,9 +53,10 @@ namespace BL.Produccion
 
         public static long ConsultarVersionPresupuestoPorOrdenCompraId(long ordenCompra)
         {
+            var conexion = new MySqlConnection();
             try
             {
-                var conexion = AccesoBaseDatos.AbrirConexion();
+                conexion = AccesoBaseDatos.AbrirConexion();
 
                 // LIMIT 1 keeps the read to a single row even if several rows share the Id.
                 const string query = "SELECT ProPresupuestoVersionId FROM pro_presupuestos_ordenes_compras " +
@@ -77,6 +78,10 @@ namespace BL.Produccion
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(conexion);
             }
         }
 
