@@ -81,13 +81,22 @@ namespace BL.Produccion
                 // The transaction is opened here and owned by this method. The static overload
                 // only writes through it and never commits or rolls back.
                 var transaction = ADB.GetTransaction();
-                long? presupuestoVersionNuevaId = CrearInterna(
+                long? presupuestoVersionNuevaId;
+                try
+                {
+                    presupuestoVersionNuevaId = CrearInterna(
                                                         presupuestoId,
                                                         presupuestoVersionId,
                                                         estado,
                                                         _sesion,
                                                         transaction
                                                 );
+                }
+                catch
+                {
+                    ADB.Rollback(transaction);
+                    throw;
+                }
 
                 // A null id means no version row was copied. In that case none of the later writes
                 // ran, and everything in the transaction is rolled back.
@@ -152,13 +161,22 @@ namespace BL.Produccion
                 var presupuestoVersionId = PresupuestoBl.ConsultarVersionPresupuestoId(presupuestoId);
 
                 var transaction = ADB.GetTransaction();
-                long? presupuestoVersionNuevaId = CrearExterna(
+                long? presupuestoVersionNuevaId;
+                try
+                {
+                    presupuestoVersionNuevaId = CrearExterna(
                                                         presupuestoId,
                                                         presupuestoVersionId,
                                                         estado,
                                                         _sesion,
                                                         transaction
                                                 );
+                }
+                catch
+                {
+                    ADB.Rollback(transaction);
+                    throw;
+                }
 
                 if (presupuestoVersionNuevaId.HasValue)
                 {
