@@ -52,12 +52,12 @@ namespace BL.Produccion
                 // and reject also require this state.
                 var where = "WHERE pfe.Sigla = 'ENR' " +
                                    "AND pfen.GesUsuarioRecibeId = @GesUsuarioId";
-                // Dates are day/month/year strings converted by STR_TO_DATE. BETWEEN compares the
-                // bare date as midnight, so a FechaHora later on the end day is left out. For
-                // example, 05/03/2024 14:00 does not match a range ending at 05/03/2024.
+                // Dates are day/month/year strings converted by STR_TO_DATE. The end date is
+                // compared against the start of the following day, so any FechaHora on the end
+                // day is included. For example, 05/03/2024 14:00 matches a range ending at 05/03/2024.
                 if((fechaDesde != "" && fechaDesde != null) && (fechaHasta != "" && fechaHasta != null))
                 {
-                    where += " AND pf.FechaHora BETWEEN STR_TO_DATE(@FechaDesde, '%d/%m/%Y') AND STR_TO_DATE(@FechaHasta,'%d/%m/%Y')";
+                    where += " AND pf.FechaHora >= STR_TO_DATE(@FechaDesde, '%d/%m/%Y') AND pf.FechaHora < DATE_ADD(STR_TO_DATE(@FechaHasta,'%d/%m/%Y'), INTERVAL 1 DAY)";
                 }
                 else if((fechaDesde != "" && fechaDesde != null) || (fechaHasta != "" && fechaHasta != null))
                 {
@@ -67,7 +67,7 @@ namespace BL.Produccion
                     }
                     else
                     {
-                        where += " AND pf.FechaHora <= STR_TO_DATE(@FechaHasta,'%d/%m/%Y')";
+                        where += " AND pf.FechaHora < DATE_ADD(STR_TO_DATE(@FechaHasta,'%d/%m/%Y'), INTERVAL 1 DAY)";
                     }   
                 }
                 // An unknown tipo value adds no filter and so behaves like TODAS.
