@@ -157,10 +157,9 @@ namespace BL.Parametrizacion
                 // matches, the query yields 0, which is treated the same as an inactive type.
                 var consult = "SELECT t.Estado FROM par_tipos_anticipos t WHERE t.Id = @Id ";
                 var resul1 = DAL.ADB.Query<int>(consult, parameters);
-                // Only a currently inactive type is checked, so reactivating or renaming it cannot
-                // duplicate the name of an active type; active types are updated without this
-                // check.
-                if (resul1 == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (resul1 == 0 || DAL.ADB.Query<int>("SELECT COUNT(1) FROM par_tipos_anticipos WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", parameters) > 0)
                 {
                     // The duplicate check counts only active rows, so inactive types may share a
                     // name with each other or with the one being edited.

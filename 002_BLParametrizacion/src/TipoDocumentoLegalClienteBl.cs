@@ -210,11 +210,9 @@ namespace BL.Parametrizacion
                 // for the update. A missing row comes back as 0 here and is treated like an
                 // inactive one.
                 var estado = ADB.Query<int>(consulta, parametros);
-                // Only when the stored state is 0 (inactive) is the name checked against active
-                // entries, so an inactive row cannot come back under a name another active row
-                // already holds. A row that is already active skips the check, as it would
-                // otherwise match itself.
-                if (estado == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (estado == 0 || ADB.Query<int>("SELECT COUNT(1) FROM par_clientes_documentos_tipos WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", parametros) > 0)
                 {
                     if (ExisteNombreTipoDocumento(model.Nombre))
                     {

@@ -236,10 +236,9 @@ namespace BL.Parametrizacion
                 // when a deactivated type is being edited; an already active type skips it.
                 var sql = "SELECT T.Estado FROM par_empleados_documentos_tipos t WHERE t.Id = @Id ";
                 var estado = ADB.Query<int>(sql, query1);
-                // Only a currently deactivated row is checked, because ExisteNombreTipoDocumento
-                // counts active rows alone. An active type keeping its own name would otherwise
-                // count itself and be refused.
-                if (estado == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (estado == 0 || ADB.Query<int>("SELECT COUNT(1) FROM par_empleados_documentos_tipos WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", query1) > 0)
                 {
                     if (ExisteNombreTipoDocumento(model.Nombre))
                     {

@@ -285,10 +285,9 @@ namespace BL.Parametrizacion
                 // yield 0 here.
                 var validarCambioEstado = ADB.Query<int>(queryComprobar, parameters);
 
-                // The duplicate name check runs only when the stored row is inactive, so renaming
-                // an active row is not checked, and an inactive row with a taken name is refused
-                // even if it would stay inactive.
-                if (validarCambioEstado == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (validarCambioEstado == 0 || ADB.Query<int>("SELECT COUNT(1) FROM par_empresas_documentos_tipos WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", parameters) > 0)
                 {
                     // The row being edited is not excluded, but being inactive it is never counted
                     // by the check.

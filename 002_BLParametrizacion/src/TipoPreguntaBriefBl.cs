@@ -208,9 +208,9 @@ namespace BL.Parametrizacion
                 // its Id, and the extra properties it carries are unused by this query.
                 var estadoActualConsulta = ADB.Query<int>(sqlConsultar, parametrosEditar);
 
-                // The duplicate-name check runs only when the stored row is inactive (0); editing
-                // an already active row skips it, so renaming an active row is not checked here.
-                if (estadoActualConsulta == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (estadoActualConsulta == 0 || ADB.Query<int>("SELECT COUNT(1) FROM par_tipos_preguntas_briefs WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", parametrosEditar) > 0)
                 {
                     if (ExisteNombreTipoPreguntaBrief(model.Nombre))
                     {

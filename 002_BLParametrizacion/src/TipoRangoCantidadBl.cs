@@ -137,10 +137,9 @@ namespace BL.Parametrizacion
 
                 var estadoBd = ADB.Query<int>(sqlConsultaRangoCantidad, obj);
 
-                // Only an entry stored as inactive (Estado 0) gets the name check, because the
-                // check counts active rows and would otherwise find this entry itself. Active
-                // entries can be renamed or deactivated without any duplicate check.
-                if (estadoBd == 0)
+                // The name is checked against the active rows when the stored row is inactive, or
+                // when another active row already holds it; the row being edited is not counted.
+                if (estadoBd == 0 || ADB.Query<int>("SELECT COUNT(1) FROM par_tipos_rangos_cantidades WHERE Nombre = @Nombre AND Estado = 1 AND Id <> @Id", obj) > 0)
                 {
 
                     // Compares the new name against active rows only, so reactivating under a name
