@@ -245,7 +245,7 @@ namespace BL.Parametrizacion
                 // Reads the stored state before the update runs. A type stored with Estado 0 is
                 // about to be edited, and the edit may switch it back on. In that case the earlier
                 // check, which skips its own Id, is repeated without the exclusion.
-                string sqlActualizar = "SELECT T.Estado FROM par_tipos_credito t WHERE t.Id = @Id ";
+                string sqlActualizar = "SELECT t.Estado FROM par_tipos_credito t WHERE t.Id = @Id ";
                 int Estado = ADB.Query<int>(sqlActualizar, parameters);
                 if(Estado == 0)
                 {

@@ -205,7 +205,7 @@ namespace BL.Parametrizacion
             {
                 var parametros = new {model.Id, model.Nombre, model.Estado};
 
-                string consulta = @"SELECT T.Estado FROM par_clientes_documentos_tipos t WHERE t.Id = @Id ";
+                string consulta = @"SELECT t.Estado FROM par_clientes_documentos_tipos t WHERE t.Id = @Id ";
                 // The query reads only @Id from the anonymous object; the same object is reused
                 // for the update. A missing row comes back as 0 here and is treated like an
                 // inactive one.

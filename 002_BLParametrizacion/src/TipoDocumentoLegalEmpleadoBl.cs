@@ -234,7 +234,7 @@ namespace BL.Parametrizacion
 
                 // Reads the stored state before updating, so the duplicate-name check runs only
                 // when a deactivated type is being edited; an already active type skips it.
-                var sql = "SELECT T.Estado FROM par_empleados_documentos_tipos t WHERE t.Id = @Id ";
+                var sql = "SELECT t.Estado FROM par_empleados_documentos_tipos t WHERE t.Id = @Id ";
                 var estado = ADB.Query<int>(sql, query1);
                 // The name is checked against the active rows when the stored row is inactive, or
                 // when another active row already holds it; the row being edited is not counted.

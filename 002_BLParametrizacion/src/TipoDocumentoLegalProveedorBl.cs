@@ -186,7 +186,7 @@ namespace BL.Parametrizacion
 					return respuesta;
 				}
 
-				const string queryEstado = "SELECT T.Estado FROM par_tipos_doc_legales_prvd t WHERE t.Id = @Id ";
+				const string queryEstado = "SELECT t.Estado FROM par_tipos_doc_legales_prvd t WHERE t.Id = @Id ";
 				int estadoActual = ADB.Query<int>(queryEstado, new { Id = model.Id, Nombre=model.Nombre, Estado = model.Estado });
 
 				// Reactivating an inactive row must not create a second active entry with the same

@@ -151,7 +151,7 @@ namespace BL.Parametrizacion
                     model.Estado
                 };
 
-                const string sqlWhere = "SELECT T.Estado FROM par_tipos_documento t WHERE t.Id = @Id ";
+                const string sqlWhere = "SELECT t.Estado FROM par_tipos_documento t WHERE t.Id = @Id ";
                 int estado = ADB.Query<int>(sqlWhere, args);
 
                 // The duplicate check always runs when the stored row is inactive, which blocks

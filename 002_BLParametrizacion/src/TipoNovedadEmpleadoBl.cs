@@ -195,7 +195,7 @@ public class TipoNovedadEmpleadoBl
                 }
 
                 var param = new { Id = model.Id, Nombre = model.Nombre, Estado = model.Estado };
-                var queryEstado = "SELECT T.Estado FROM par_tipos_nvd_empleado t WHERE t.Id = @Id ";
+                var queryEstado = "SELECT t.Estado FROM par_tipos_nvd_empleado t WHERE t.Id = @Id ";
                 // The type's current state is read before the update so an inactive type can be
                 // checked again.
                 var estadoActual = ADB.Query<int>(queryEstado, param);

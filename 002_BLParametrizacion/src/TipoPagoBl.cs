@@ -196,7 +196,7 @@ namespace BL.Parametrizacion
                     Estado = model.Estado
                 };
 
-                const string queryVerificar = "SELECT T.Estado FROM par_tipos_pagos t WHERE t.Id = @Id ";
+                const string queryVerificar = "SELECT t.Estado FROM par_tipos_pagos t WHERE t.Id = @Id ";
                 // Reads the current Estado of the row; param also carries Nombre and Estado, and
                 // only @Id is used by this query.
                 var id = ADB.Query<int>(queryVerificar, param);

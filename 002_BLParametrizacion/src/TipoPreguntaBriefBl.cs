@@ -203,7 +203,7 @@ namespace BL.Parametrizacion
                     Estado = model.Estado,
                 };
 
-                var sqlConsultar = "SELECT T.Estado FROM par_tipos_preguntas_briefs t WHERE t.Id = @Id ";
+                var sqlConsultar = "SELECT t.Estado FROM par_tipos_preguntas_briefs t WHERE t.Id = @Id ";
                 // Reads the stored state before the update; parametrosEditar is reused only for
                 // its Id, and the extra properties it carries are unused by this query.
                 var estadoActualConsulta = ADB.Query<int>(sqlConsultar, parametrosEditar);

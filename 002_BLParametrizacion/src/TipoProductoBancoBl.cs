@@ -227,7 +227,7 @@ namespace BL.Parametrizacion
                     Estado = model.Estado
                 };
 
-                string sql = "SELECT T.Estado FROM par_tipos_prd_banco t WHERE t.Id = @Id ";
+                string sql = "SELECT t.Estado FROM par_tipos_prd_banco t WHERE t.Id = @Id ";
                 int estado = ADB.Query<int>(sql, modelBD);
                 // When the stored row is currently deactivated, the name is checked again against
                 // all active entries, with no row excluded.

@@ -132,7 +132,7 @@ namespace BL.Parametrizacion
             try
             {
                 var obj = new { Id = model.Id, Nombre = model.Nombre, Estado = model.Estado };
-                const string sqlConsultaRangoCantidad = "SELECT T.Estado FROM par_tipos_rangos_cantidades t " +
+                const string sqlConsultaRangoCantidad = "SELECT t.Estado FROM par_tipos_rangos_cantidades t " +
                                                          "WHERE t.Id = @Id ";
 
                 var estadoBd = ADB.Query<int>(sqlConsultaRangoCantidad, obj);

@@ -178,7 +178,7 @@ namespace BL.Parametrizacion {
           Estado = model.Estado
         };
 
-        string queryestado = "SELECT T.Estado FROM par_tipos_regimen t WHERE t.Id = @Id ";
+        string queryestado = "SELECT t.Estado FROM par_tipos_regimen t WHERE t.Id = @Id ";
         int  Estado = ADB.Query<int>(queryestado, parametros);
         // A deactivated row being edited is not covered by the Id-excluding check above, because
         // that check only counts active rows; this second check, with no Id to exclude, keeps a

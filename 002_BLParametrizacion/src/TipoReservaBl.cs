@@ -200,7 +200,7 @@ namespace BL.Parametrizacion
                 };
 
 
-                var sql = @"SELECT T.Estado FROM par_tipos_reserva t WHERE t.Id = @Id ";
+                var sql = @"SELECT t.Estado FROM par_tipos_reserva t WHERE t.Id = @Id ";
 
                 var estadoActual = ADB.Query<int>(sql, parametros);
 
