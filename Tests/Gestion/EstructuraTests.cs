@@ -152,6 +152,16 @@ namespace BL.Tests.Gestion
             Assert.Equal(TransactionState.Ok, bl.Eliminar<dynamic>(id).State);
             Assert.Equal(0, Convert.ToInt32(((dynamic)bl.ConsultarEstadoEmpresaImpuesto<dynamic>(Db.Modelo(new { Id = id })).Result).Value));
             Assert.False(EmpresaImpuestoBl.ExisteNombreEmpresaImpuesto(impuesto, empresa));
+
+            // A registration made without notification addresses can be edited.
+            long otro = Db.Insertar("par_impuestos", new { Nombre = Db.Unico("ICA"), Porcentaje = 1, GenTipoImpuestoId = 2 });
+            dynamic sinCorreos = Modelo();
+            sinCorreos.ImpuestoId = otro;
+            sinCorreos.CorreosElectronicos = new List<dynamic>();
+            Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear<dynamic>(empresa, sinCorreos)).State);
+            sinCorreos.Id = Db.Valor<long>("SELECT Id FROM ges_empresas_impuestos WHERE ParImpuestoId = @otro", new { otro });
+            sinCorreos.Estado = true;
+            Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar<dynamic>(sinCorreos, null)).State);
         }
     }
 

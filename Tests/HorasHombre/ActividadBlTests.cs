@@ -61,6 +61,9 @@ namespace BL.Tests.HorasHombre
             Assert.Equal(1m, Db.Valor<decimal>("SELECT TotalHoras FROM tra_ordenes_trabajo WHERE Id = @otId", new { otId }));
             Assert.Equal(0m, Db.Valor<decimal>("SELECT CostoHoras FROM pro_presupuestos WHERE Id = @presupuestoId", new { presupuestoId }));
             Assert.Equal(0, Db.Valor<int>("SELECT Estado FROM hoh_actividad WHERE Id = @id", new { id }));
+            // Deleting it again is refused and takes nothing more off.
+            Assert.NotEqual(TransactionState.Ok, bl.Eliminar(id, usuarioId).State);
+            Assert.Equal(1m, Db.Valor<decimal>("SELECT TotalHoras FROM tra_ordenes_trabajo WHERE Id = @otId", new { otId }));
         }
 
         [Fact]

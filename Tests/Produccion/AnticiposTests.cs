@@ -190,6 +190,26 @@ namespace BL.Tests.Produccion
             Assert.Equal(95.2m, Db.Valor<decimal>("SELECT Total FROM pro_presupuestos_legalizaciones WHERE Id = @id", new { id }));
             Assert.Equal(TransactionState.Ok, bl.CancelarItem(id, item).State);
             Assert.Equal(1, bl.ListarItemDetalle<dynamic>(id, Catalogo.Buscar(null)).RecordsTotal);
+
+            // An item with an attachment keeps its tax line.
+            dynamic adjunto = Item(a, 10m, "F4");
+            adjunto.Adjuntos = Db.Modelo(new { Url = "f4.pdf" });
+            Assert.Equal(TransactionState.Ok, bl.CrearItem<dynamic>(Db.Modelo(new { LegalizacionId = id, AnticipoId = a.Id, Legalizaciones = new List<dynamic> { adjunto } })).State);
+            Assert.Equal(1, Db.Valor<int>("SELECT COUNT(*) FROM pro_presupuestos_anticipos_legalizaciones_items_impuestos i INNER JOIN pro_presupuestos_anticipos_legalizaciones l ON l.Id = i.ProPresupuestoAnticipoLegalizacionItemId WHERE l.NumeroFactura = 'F4' AND l.ProLegalizacionId = @id", new { id }));
+        }
+
+        [Fact]
+        public void RetencionDeCadaItemYDelTotal()
+        {
+            var a = new Anticipo();
+            var bl = new LegalizacionBl(a.P.E.Sesion);
+            dynamic uno = Item(a, 20m, "F1"), dos = Item(a, 20m, "F2");
+            uno.Retencion = 1m;
+            dos.Retencion = 2m;
+            Assert.Equal(TransactionState.Ok, bl.Crear<dynamic>(Db.Modelo(new { AnticipoId = a.Id, Legalizaciones = new List<dynamic> { uno, dos }, Retenciones = (List<long>)null })).State);
+            long id = Db.Valor<long>("SELECT Id FROM pro_presupuestos_legalizaciones WHERE ProPresupuestoAnticipoId = @Id", new { a.Id });
+            Assert.Equal(3m, Db.Valor<decimal>("SELECT Retencion FROM pro_presupuestos_legalizaciones WHERE Id = @id", new { id }));
+            Assert.Equal(2m, Db.Valor<decimal>("SELECT Retencion FROM pro_presupuestos_anticipos_legalizaciones WHERE ProLegalizacionId = @id AND NumeroFactura = 'F2'", new { id }));
         }
 
         [Fact]
