@@ -84,6 +84,28 @@ namespace BL.Tests.Gestion
         }
 
         [Fact]
+        public void EditarCopiaCadaItemUnaVezConTodosSusImpuestos()
+        {
+            long grupo = Grupo(Db.Unico("Grupo"));
+            long sub = SubGrupo(grupo, "Impresos");
+            long volante = Item(sub, "Volante");
+            Db.Insertar("ges_tarifarios_impuestos", new { gesTarifariosItemId = volante, ParImpuestoId = Db.Insertar("par_impuestos", new { Nombre = "ICA", Porcentaje = 1m }) });
+            Db.Insertar("ges_tarifarios_items", new { Nombre = "Sello", GesTarifariosGruposId = sub, Tarifas = 5m });
+            const string activos = "FROM ges_tarifarios_items gti INNER JOIN ges_tarifarios_grupos g ON g.Id = gti.GesTarifariosGruposId " +
+                "INNER JOIN ges_tarifarios_grupos p ON p.Id = g.GesTarifarioGrupoId WHERE g.GesEmpresaId = @empresa AND g.Estado = 1 AND p.Estado = 1 AND gti.Estado = 1";
+            (string, int) Copias() => (Db.Valor<string>("SELECT GROUP_CONCAT(gti.Nombre ORDER BY gti.Nombre) " + activos, new { empresa }),
+                Db.Valor<int>("SELECT COUNT(*) FROM ges_tarifarios_impuestos t WHERE t.gesTarifariosItemId IN (SELECT gti.Id " + activos + ")", new { empresa }));
+
+            var nombre = Db.Unico("Grupo");
+            Assert.Equal(TransactionState.Commit, bl.EditarTarifarioGrupo<dynamic, dynamic>(Db.Modelo(new { Id = grupo, EmpresaId = empresa, Nombre = nombre })).State);
+            Assert.Equal(("Sello,Volante", 2), Copias());
+            long nuevoGrupo = Convert.ToInt64(Db.Filas(bl.ConsultarGrupoTarifario<dynamic>(empresa, Catalogo.Buscar(nombre)).Result).Single()["Id"]);
+            long nuevoSub = Convert.ToInt64(Db.Filas(bl.ConsultarSubGrupoTarifario<dynamic>(empresa, Catalogo.Buscar("Impresos")).Result).Single()["Id"]);
+            Assert.Equal(TransactionState.Commited, bl.EditarTarifarioSubGrupo<dynamic>(Db.Modelo(new { Id = nuevoSub, EmpresaId = empresa, NombreGrupo = nuevoGrupo, SubNombre = "Impresos color" })).State);
+            Assert.Equal(("Sello,Volante", 2), Copias());
+        }
+
+        [Fact]
         public void TarifasDeProveedoresYClientes()
         {
             long item = Item(SubGrupo(Grupo(Db.Unico("Grupo")), "Impresos"), "Volante");
