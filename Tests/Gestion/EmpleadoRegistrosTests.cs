@@ -115,6 +115,8 @@ namespace BL.Tests.Gestion
             Db.Insertar("ges_empleados_novedades", new { GesEmpleadoId = e.Id, FechaInicial = new DateTime(2031, 5, 5), FechaFinal = new DateTime(2031, 5, 5), HoraInicial = "08:00", HoraFinal = "12:00" });
             Assert.True(EmpleadoNovedadBl.ExisteNovedad(e.Id, "05/05/2031", "05/05/2031", "09:00 AM", "10:00 AM"));
             Assert.False(EmpleadoNovedadBl.ExisteNovedad(e.Id, "06/05/2031", "06/05/2031", "10:00 AM", "02:00 PM"));
+            // A period that starts inside the stored one and ends after it crosses it too.
+            Assert.True(EmpleadoNovedadBl.ExisteNovedad(e.Id, "05/05/2031", "05/05/2031", "10:00 AM", "02:00 PM"));
         }
 
         [Fact]

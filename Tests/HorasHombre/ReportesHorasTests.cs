@@ -92,6 +92,13 @@ namespace BL.Tests.HorasHombre
                 Assert.Equal((2f, 20000f), (fila.Horas, fila.Valor));
                 Assert.Equal(66.67f, fila.Porcentaje, 2);
             }
+            // Each user's hours are costed at that user's own pay: one more hour at 20,000.
+            long persona = Db.Insertar("ges_personas", new { Documento = Db.Unico("D"), PrimerNombre = Db.Unico("Nombre") });
+            Db.Insertar("ges_empleados", new { GesPersonaId = persona, GesAreaId = r.AreaId, GesEmpresaId = r.EmpresaId, SalarioBase = 4800000, BeneficiosNoPrestacionales = 0, BonoAlimentacion = 0, Otros = 0 });
+            long otro = Db.Insertar("ges_usuarios", new { UserName = Db.Unico("u"), GesPersonaId = persona, GesEmpresaId = r.EmpresaId });
+            Db.Insertar("hoh_actividad", new { GesUsuarioId = otro, GesEmpresaId = r.EmpresaId, GesClienteId = r.ClienteId, Fecha = new DateTime(2031, 3, 11), HoraInicial = "08:00", HoraFinal = "09:00" });
+            var porCliente = ((List<FilaReporte>)bl.ReporteTablaCliente<ValorHora, HorasEmpresa, FilaReporte>(Registro.Mes, r.EmpresaId, new List<long> { r.UsuarioId, otro }, req).Result).Single(f => f.Empresa == r.Cliente);
+            Assert.Equal((3f, 40000f), (porCliente.Horas, porCliente.Valor));
         }
     }
 
