@@ -15,13 +15,18 @@ namespace BL.Tests.Produccion
     {
         public readonly long Primero = BL.Tests.Trafico.Escenario.Usuario(), Segundo = BL.Tests.Trafico.Escenario.Usuario();
 
-        public Aprobadores(long empresaId, JerarquiaAprobacionTipo tipo)
+        /// <param name="posicion">The profitability position of both groups.</param>
+        /// <param name="segundoAntes">Stores the second group before the first, so their ids do not follow their order.</param>
+        public Aprobadores(long empresaId, JerarquiaAprobacionTipo tipo, int posicion = 1, bool segundoAntes = false)
         {
-            dynamic Grupo(string nombre, int orden, long usuario) => Db.Modelo(new { Grupo = nombre, Orden = orden, PosicionRentabilidadId = (int?)1, Usuarios = new[] { usuario } });
+            dynamic Grupo(string nombre, int orden, long usuario) => Db.Modelo(new { Grupo = nombre, Orden = orden, PosicionRentabilidadId = (int?)posicion, Usuarios = new[] { usuario } });
+            var grupos = new List<dynamic> { Grupo("Primero", 1, Primero), Grupo("Segundo", 2, Segundo) };
+            if (segundoAntes)
+                grupos.Reverse();
             Transaction ts = new JerarquiaAprobacionBl(Db.Sesion()).Crear(Db.Modelo(new
             {
                 JerarquiaAprobacionTipoId = (long)tipo, Empresas = new[] { empresaId }, Clientes = (long[])null, CentrosCosto = (long[])null, PorcentajeRentabilidad = 10f,
-                Grupos = new List<dynamic> { Grupo("Primero", 1, Primero), Grupo("Segundo", 2, Segundo) }
+                Grupos = grupos
             }));
             Assert.Equal(TransactionState.Ok, ts.State);
         }
@@ -102,6 +107,26 @@ namespace BL.Tests.Produccion
             a.Aprobar(s => new AprobacionPresupuestoBl(s), "AprobacionPresupuestoGrupoUsuarioId", AprobacionBl.AprobacionStatus.Rechazado);
             Assert.Equal((long)EstadoPresupuesto.Rechazado, ConsultarEstadoPresupuestoId(p.Id));
         }
+
+        [Fact]
+        public void ElTurnoSigueElOrdenDeLosGrupos()
+        {
+            var p = new Presupuesto();
+            p.Item("Impresión", 100m, 150m);
+            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.PresupuestoInterno, segundoAntes: true);
+            Assert.Equal(TransactionState.Ok, new AprobacionPresupuestoBl(p.E.Sesion).Crear(Db.Modelo(new { PresupuestoId = p.Id })).State);
+            a.Aprobar(s => new AprobacionPresupuestoBl(s), "AprobacionPresupuestoGrupoUsuarioId");
+        }
+
+        [Fact]
+        public void SinGruposParaSuRentabilidadNoSeSolicita()
+        {
+            var p = new Presupuesto();
+            p.Item("Impresión", 100m, 150m);
+            new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.PresupuestoInterno, posicion: 2);
+            Assert.NotEqual(TransactionState.Ok, new AprobacionPresupuestoBl(p.E.Sesion).Crear(Db.Modelo(new { PresupuestoId = p.Id })).State);
+            Assert.NotEqual((long)EstadoPresupuesto.PendienteDeAprobacion, ConsultarEstadoPresupuestoId(p.Id));
+        }
     }
 
     [Collection("Presupuestos")]
@@ -135,7 +160,7 @@ namespace BL.Tests.Produccion
         public void AnticipoAprobado()
         {
             var an = new Anticipo();
-            var a = new Aprobadores(an.P.E.EmpresaId, JerarquiaAprobacionTipo.Anticipos);
+            var a = new Aprobadores(an.P.E.EmpresaId, JerarquiaAprobacionTipo.Anticipos, segundoAntes: true);
             var bl = new AprobacionAnticipoBl(an.P.E.Sesion);
             long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = an.P.Id, AnticipoId = an.Id })).Result);
             Assert.Equal((long)PresupuestoItemAnticipoBl.TipoEstadoAnticipo.EnAprobacion, AnticipoBl.ConsultarEstadoAnticipo(an.Id));
