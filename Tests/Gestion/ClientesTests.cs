@@ -168,6 +168,11 @@ namespace BL.Tests.Gestion
             documento = Db.Valor<long>("SELECT DocumentoId FROM ges_clientes_contratos WHERE Id = @id", new { id });
             Assert.Equal("ZG9z", (string)((dynamic)bl.ConsultarDocumento<dynamic>(documento).Result).Base64);
             Assert.Equal("31/12/2031", (string)((dynamic)bl.ConsultarPorId<dynamic>(id).Result).FechaFin);
+            // An edit can set the contract inactive.
+            cambio.Estado = 0;
+            cambio.ReemplazarArchivo = false;
+            Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(cambio)).State);
+            Assert.Equal(0, Db.Valor<int>("SELECT Estado FROM ges_clientes_contratos WHERE Id = @id", new { id }));
         }
     }
 

@@ -129,6 +129,16 @@ namespace BL.Tests.Parametrizacion
     {
         [Fact] public void Ciclo() => Catalogo.Ciclo(new TipoPagoBl(Db.Sesion()), "par_tipos_pagos", duplicado: false, exito: PPE.Utils.TransactionState.Satisfactorio);
         [Fact] public void ExisteNombreTipoPago() => Catalogo.Existe("par_tipos_pagos", n => new TipoPagoBl().ExisteNombreTipoPago(n));
+
+        [Fact]
+        public void EditarNoTomaElNombreDeOtroActivo()
+        {
+            string uno = Db.Unico("Cat"), dos = Db.Unico("Cat");
+            long id = Db.Insertar("par_tipos_pagos", new { Nombre = uno });
+            Db.Insertar("par_tipos_pagos", new { Nombre = dos });
+            new TipoPagoBl(Db.Sesion()).Editar(Db.Modelo(new { Id = id, Nombre = dos, Estado = 1 }));
+            Assert.Equal(uno, Db.Valor<string>("SELECT Nombre FROM par_tipos_pagos WHERE Id = @id", new { id }));
+        }
     }
 
     public class TipoPreguntaBriefBlTests
