@@ -685,10 +685,9 @@ namespace BL.Trafico
                 if (recordsTotal > 0)
                 {
 
-                    // The name concatenates four name parts. CONCAT yields NULL for the whole name
-                    // if any part is NULL.
+                    // The name joins the four name parts; CONCAT_WS skips a missing one.
                     var sqlSelectBuilder = " SELECT  stat.Id, " +
-                        " CONCAT(per.PrimerNombre, ' ' , per.SegundoNombre, ' ', per.PrimerApellido, ' ', per.SegundoApellido) as Empleado, " +
+                        " CONCAT_WS(' ', per.PrimerNombre, per.SegundoNombre, per.PrimerApellido, per.SegundoApellido) as Empleado, " +
                         " DATE_FORMAT(stat.FechaHora,'%Y-%m-%d %h:%i:%s %p') AS FechaCreacion, " +
                         " stat.Observacion AS Status  ";
 

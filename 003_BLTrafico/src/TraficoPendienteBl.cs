@@ -755,8 +755,8 @@ namespace BL.Trafico
                 {
                     string Sql =
                             " SELECT " +
-                            "  stat.Id, CONCAT(per.PrimerNombre, ' ' , per.SegundoNombre, " +
-                            "' ', per.PrimerApellido, ' ', per.SegundoApellido) as Empleado, " +
+                            "  stat.Id, CONCAT_WS(' ', per.PrimerNombre, per.SegundoNombre, " +
+                            "per.PrimerApellido, per.SegundoApellido) as Empleado, " +
                             "  DATE_FORMAT(stat.FechaHora,'%d-%m-%Y %h:%i:%s %p') AS FechaCreacion, " +
                             "  stat.Status AS Status ";
 
@@ -890,8 +890,8 @@ namespace BL.Trafico
                 {
                     string Sql =
                             " SELECT " +
-                            "  stat.Id, CONCAT(per.PrimerNombre, ' ' , per.SegundoNombre, " +
-                            "' ', per.PrimerApellido, ' ', per.SegundoApellido) as Empleado, " +
+                            "  stat.Id, CONCAT_WS(' ', per.PrimerNombre, per.SegundoNombre, " +
+                            "per.PrimerApellido, per.SegundoApellido) as Empleado, " +
                             "  DATE_FORMAT(stat.FechaHora,'%d-%m-%Y %h:%i:%s %p') AS FechaCreacion, " +
                             "  stat.Observacion AS Observacion ";
 
