@@ -43,6 +43,8 @@ namespace BL.Tests.Trafico
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear(Db.Modelo(new { IdSolicitud = s.Id, UsuarioId = s.DirectorId, Status = "En compra" }))).State);
             Assert.Equal("En compra", (string)((dynamic)Db.Filas(bl.Listar<dynamic, dynamic>(0, s.UsuarioId, Catalogo.Buscar(s.Titulo)).Result).Single()).Status);
             Assert.Equal(1, bl.HistoricoStatus<dynamic>(s.Id, Catalogo.Buscar(null)).RecordsTotal);
+            // Searched by its author, who has no middle name or second surname, the history names them.
+            Assert.Equal("Dora Díaz", (string)Db.Filas(bl.HistoricoStatus<dynamic>(s.Id, Catalogo.Buscar("Dora")).Result).Single()["Empleado"]);
 
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.CierreSolicitud(Db.Modelo(new { Observacion = "Listo", UsuarioId = s.DirectorId, SolicitudId = s.Id }))).State);
             Assert.Equal(0, bl.Listar<dynamic, dynamic>(1, s.UsuarioId, Catalogo.Buscar(null)).RecordsTotal);
@@ -87,6 +89,7 @@ namespace BL.Tests.Trafico
 
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Crear(Db.Modelo(new { IdSolicitud = s.Id, UsuarioId = s.DirectorId, Status = "Revisada" }))).State);
             Assert.Equal("Revisada", (string)Db.Filas(bl.HistoricoStatus<dynamic>(s.Id, Catalogo.Buscar(null)).Result).Single()["Status"]);
+            Assert.Equal(1, bl.HistoricoStatus<dynamic>(s.Id, Catalogo.Buscar("Revis")).RecordsTotal);
             Assert.Equal("Revisada", (string)((dynamic)Db.Filas(bl.Listar<dynamic>(0, 0, s.UsuarioId, Catalogo.Buscar(s.Titulo)).Result).Single()).StatusDir);
 
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.CrearContacto(Db.Modelo(new { Nombre = "Pedro", Cargo = "Jefe", Correo = "p@localhost", Direccion = "Calle", Fijo = "1", Celular = "2", IdSolicitud = s.Id }))).State);
