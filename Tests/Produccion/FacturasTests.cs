@@ -258,6 +258,17 @@ namespace BL.Tests.Produccion
 
             Assert.Equal(TransactionState.Ok, bl.CancelarPagoProveedor(Db.Modelo(new { idPagoProveedor = pago, idFactura = d.FacturaId, idOrdenCompra = d.OrdenId, Observacion = "Error" })).State);
             Assert.Equal(("Cancelado", "Registrada", "Facturada"), (FacturaPagoProveedorBl.ConsultarEstadoPago(pago), FacturaPagoProveedorBl.ConsultarEstadoFactura(d.FacturaId), FacturaPagoProveedorBl.ConsultarEstadoOrdenCompra(d.OrdenId)));
+
+            // A payment whose order is already invoiced again is cancelled as well.
+            pago = Convert.ToInt64(bl.Crear<dynamic>(Db.Modelo(new
+            {
+                NumeroOrdenCompra = d.OrdenId, NumeroFacturaProveedorId = d.FacturaId, TotalFactura = 238m, ValorIvaFactura = 0m, TotalPago = 238m, FechaPago = "11/03/2031",
+                ListaAdjuntos = new List<dynamic>(), AdjuntoComprimido = (string)null
+            })).Result);
+            DAL.ADB.Update("UPDATE pro_presupuestos_ordenes_compras SET GenPresupuestoOrdenCompraEstadoId = @Facturada WHERE Id = @OrdenId",
+                new { Facturada = (int)PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra.Facturada, d.OrdenId });
+            Assert.Equal(TransactionState.Ok, bl.CancelarPagoProveedor(Db.Modelo(new { idPagoProveedor = pago, idFactura = d.FacturaId, idOrdenCompra = d.OrdenId, Observacion = "Error" })).State);
+            Assert.Equal("Cancelado", FacturaPagoProveedorBl.ConsultarEstadoPago(pago));
         }
     }
 }
