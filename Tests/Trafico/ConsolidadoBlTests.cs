@@ -42,6 +42,8 @@ namespace BL.Tests.Trafico
             Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaOtsCreadas<dynamic>(desde, hasta, x, req))["Cant"]));
             Assert.Equal(new Dictionary<string, long> { [cliente] = 2 }, Torta(bl.ReporteClientePie<dynamic>(desde, hasta, x, 1)));
             Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaClientes<dynamic>(desde, hasta, x, req))["Activas"]));
+            // The table's total counts its rows: one client, not that client's two orders.
+            Assert.Equal(1, bl.TablaClientes<dynamic>(desde, hasta, x, req).RecordsTotal);
             Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.ProductosCliente<dynamic>(desde, hasta, x, c)));
             Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaProductos<dynamic>(desde, hasta, x, c, req))["Cantidad"]));
             Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.SumatoriaProductosPie<dynamic>(desde, hasta, x)));
