@@ -146,6 +146,11 @@ namespace BL.Tests.Trafico
             Assert.True(TareaBl.ValidarUsuarioResponsableOAsignado(id, asignado));
             Assert.True(TareaBl.ValidarUsuarioCreador(id, e.UsuarioId));
             Assert.True(TareaBl.ValidarUsuarioResponsableTarea(id, responsable));
+            // On a task derived from it, the parent's creator assigned there is responsible; another user is not.
+            long derivada = Db.Insertar("tra_tareas", new { TraTareaPadreId = id, Numero = "2" });
+            Db.Insertar("tra_tareas_usuarios", new { TraTareaId = derivada, GesUsuarioId = e.UsuarioId });
+            Assert.True(TareaBl.ValidarUsuarioResponsableTarea(derivada, e.UsuarioId));
+            Assert.False(TareaBl.ValidarUsuarioResponsableTarea(derivada, asignado));
         }
     }
 }
