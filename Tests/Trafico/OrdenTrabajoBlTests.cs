@@ -72,6 +72,10 @@ namespace BL.Tests.Trafico
             Assert.Equal(1, ts.RecordsTotal);
             Assert.Equal(id, (long)((dynamic)Db.Filas(ts.Result).Single()).Id);
             Assert.Equal(2, bl.Listar<dynamic>(Catalogo.Buscar(null), (long)OrdenTrabajoBl.TipoCreacion.PorOtros, (long)OrdenTrabajoBl.OrdenTrabajoEstado.Abierta, anio).RecordsTotal);
+            // A user of the unit whom the client is not assigned to does not see its orders.
+            long otro = Escenario.Usuario();
+            Db.Insertar("ges_usuarios_unidades_negocio", new { GesUsuarioId = otro, GesUnidadNegocioId = e.UnidadId });
+            Assert.Equal(0, new OrdenTrabajoBl(Db.Sesion(otro)).Listar<dynamic>(Catalogo.Buscar(null), (long)OrdenTrabajoBl.TipoCreacion.PorOtros, (long)OrdenTrabajoBl.OrdenTrabajoEstado.Abierta, anio).RecordsTotal);
 
             Assert.Equal("Primera", (string)((dynamic)bl.Consultar<dynamic>(id).Result).Referencia);
             Assert.Equal(e.ClienteId, (long)((dynamic)bl.Consultar<dynamic>(id, true).Result).ClienteId);
