@@ -50,7 +50,7 @@ namespace BL.HorasHombre
 
                 var consulInicial = consultaConteo + " " + consultaFrom + " " + consultaWhere;
 
-                var habilitadosPortal = new List<E>();
+                var horasPorCliente = new List<E>();
                 var empleadosSalarios = new List<T>();
                 var subTotal = 0.00f;
 
@@ -93,7 +93,7 @@ namespace BL.HorasHombre
                         {
                             // The hours query groups by client and user, so one row per client per
                             // employee; its Horas is summed per pair and cast to DECIMAL(4,1).
-                            habilitadosPortal = PPE.Utils.Utils.AutoMapperList<E>(reader);
+                            horasPorCliente = PPE.Utils.Utils.AutoMapperList<E>(reader);
                         }
                     }
 
@@ -120,52 +120,52 @@ namespace BL.HorasHombre
 
                 }
 
-                var listaCang = new List<Z>();
-                foreach (var hab in habilitadosPortal)
+                var filasReporte = new List<Z>();
+                foreach (var hab in horasPorCliente)
                 {
-                    dynamic habb = hab;
+                    dynamic horas = hab;
                     foreach (var sal in empleadosSalarios)
                     {
-                        dynamic sall = sal;
+                        dynamic salario = sal;
                         // Each hours row is costed with its own user's wage; rows with no
                         // match are dropped from the totals and from subTotal.
-                        if (habb.UsuarioId == sall.UsuarioId)
+                        if (horas.UsuarioId == salario.UsuarioId)
                         {
                             bool existe = false;
-                            foreach (var can in listaCang)
+                            foreach (var can in filasReporte)
                             {
-                                dynamic canp = can;
+                                dynamic filaExistente = can;
                                 // Rows are merged by client name, not by id, so two clients with
                                 // the same NombreComercial fall into one entry, and each entry
                                 // keeps the EmpresaId of the first row that created it.
-                                if (habb.Empresa == canp.Empresa)
+                                if (horas.Empresa == filaExistente.Empresa)
                                 {
                                     existe = true;
                                     // subTotal grows once per matched pair, so if several salary
                                     // rows match one hours row its hours count more than once.
-                                    subTotal += habb.Horas;
-                                    canp.Valor += habb.Horas * sall.Valor;
-                                    canp.Horas += habb.Horas;
+                                    subTotal += horas.Horas;
+                                    filaExistente.Valor += horas.Horas * salario.Valor;
+                                    filaExistente.Horas += horas.Horas;
                                     break;
                                 }
                             }
 
                             if (!existe)
                             {
-                                subTotal += habb.Horas;
+                                subTotal += horas.Horas;
                                 // Z is built by reflection and must have public settable Empresa,
                                 // Valor, Horas and EmpresaId properties whose types accept the
                                 // assigned values, or SetValue throws and the whole report fails.
-                                Z canton = new Z();
+                                Z filaNueva = new Z();
                                 var propiedad = typeof(Z).GetProperty("Empresa");
-                                propiedad.SetValue(canton, habb.Empresa);
+                                propiedad.SetValue(filaNueva, horas.Empresa);
                                 propiedad = typeof(Z).GetProperty("Valor");
-                                propiedad.SetValue(canton, habb.Horas * sall.Valor);
+                                propiedad.SetValue(filaNueva, horas.Horas * salario.Valor);
                                 propiedad = typeof(Z).GetProperty("Horas");
-                                propiedad.SetValue(canton, habb.Horas);
+                                propiedad.SetValue(filaNueva, horas.Horas);
                                 propiedad = typeof(Z).GetProperty("EmpresaId");
-                                propiedad.SetValue(canton, habb.EmpresaId);
-                                listaCang.Add(canton);
+                                propiedad.SetValue(filaNueva, horas.EmpresaId);
+                                filasReporte.Add(filaNueva);
                             }
 
                         }
@@ -174,19 +174,19 @@ namespace BL.HorasHombre
 
 
                 // Porcentaje
-                foreach (var lista in listaCang)
+                foreach (var lista in filasReporte)
                 {
-                    dynamic listaa = lista;
+                    dynamic fila = lista;
                     // Each client's share of the summed hours, e.g. 30 of 120 hours gives 25. When
                     // subTotal is zero the list is empty, so this division does not run.
-                    float porcentaje = ((listaa.Horas * 100) / subTotal);
-                    listaa.Porcentaje = porcentaje;
+                    float porcentaje = ((fila.Horas * 100) / subTotal);
+                    fila.Porcentaje = porcentaje;
                 }
 
 
                 transaction = new Transaction
                 {
-                    Result = listaCang,
+                    Result = filasReporte,
                     RecordsTotal = records,
                     State = TransactionState.Ok
                 };

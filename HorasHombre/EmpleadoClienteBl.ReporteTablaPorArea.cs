@@ -145,7 +145,7 @@ namespace BL.HorasHombre
                     }
                 }
 
-                var Resulsuss = new List<Z>();
+                var filasReporte = new List<Z>();
                 foreach (dynamic itemHH in reporte)
                 {
                     foreach (dynamic itemArea in areas)
@@ -158,7 +158,7 @@ namespace BL.HorasHombre
 
                             var seEncuentraEnlista = false;
 
-                            foreach (dynamic itemR in Resulsuss)
+                            foreach (dynamic itemR in filasReporte)
                             {
                                 // Rows are merged by client name, so two clients with the same
                                 // NombreComercial end up in one row. A null name from the LEFT
@@ -194,7 +194,7 @@ namespace BL.HorasHombre
                                 propiedad.SetValue(tmpTabla, itemHH.Horas);
                                 propiedad = typeof(Z).GetProperty("EmpresaId");
                                 propiedad.SetValue(tmpTabla, itemHH.EmpresaId);
-                                Resulsuss.Add(tmpTabla);
+                                filasReporte.Add(tmpTabla);
                             }
 
                         }
@@ -203,7 +203,7 @@ namespace BL.HorasHombre
                 }
 
 
-                foreach (dynamic itemR in Resulsuss)
+                foreach (dynamic itemR in filasReporte)
                 {
                     // Example: 12.5 hours out of a total of 50 gives 25. When the result is empty
                     // this loop never runs, so the zero total is never used as a divisor.
@@ -217,7 +217,7 @@ namespace BL.HorasHombre
 
                 transaction = new Transaction
                 {
-                    Result = Resulsuss,
+                    Result = filasReporte,
                     RecordsTotal = count,
                     State = TransactionState.Ok,
                 };
