@@ -154,7 +154,7 @@ namespace BL.Produccion
                                 "AND ProPresupuestoOrdenCompraId IS NULL " +
                                 "AND ProPresupuestoOrdenProduccionId IS NULL " +
                                 "AND Estado = 1";
-                            if (Convert.ToInt64(DAL.ADB.Update(updateOrden, new { OrdenCompraId = idOrdenCompra, ItemId = item, PresupuestoId = model.PresupuestoId, PresupuestoVersionId = versionId }, TransaccionBD)) == 0)
+                            if (DAL.ADB.Update(updateOrden, new { OrdenCompraId = idOrdenCompra, ItemId = item, PresupuestoId = model.PresupuestoId, PresupuestoVersionId = versionId }, TransaccionBD) == 0)
                             {
                                 DAL.ADB.Rollback(TransaccionBD);
                                 resultado.Message = "Ocurrió un error, por favor recargue la página.";
