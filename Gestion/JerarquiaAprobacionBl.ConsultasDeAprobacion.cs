@@ -120,6 +120,16 @@ namespace BL.Gestion
         }
 
         /// <summary>
+        /// True when the hierarchy has an active group for the profitability position.
+        /// </summary>
+        public static bool ExistenGruposPorPosicionRentabilidad(Int64 jerarquiaAprobacionId, bool posicionRentabilidad)
+        {
+            var consulta = "SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos " +
+                "WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1";
+            return ADB.Query<Int32>(consulta, new { JerarquiaAprobacionId = jerarquiaAprobacionId, PosicionRentabilidad = posicionRentabilidad }) > 0;
+        }
+
+        /// <summary>
         /// True when at least one active member belongs to an active group of the hierarchy. Active
         /// members under inactive groups do not count.
         /// </summary>

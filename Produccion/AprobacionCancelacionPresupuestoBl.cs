@@ -80,8 +80,7 @@ namespace BL.Produccion
                 var obtenerPosicionRentabilidad = BL.Gestion.JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion(
                     jerarquiaAprobacionId.Value, rentabilidadBruta);
 
-                var gruposPosicionCount = DAL.ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1", new { JerarquiaAprobacionId = jerarquiaAprobacionId, PosicionRentabilidad = obtenerPosicionRentabilidad });
-                if (gruposPosicionCount == 0)
+                if (!BL.Gestion.JerarquiaAprobacionBl.ExistenGruposPorPosicionRentabilidad(jerarquiaAprobacionId.Value, obtenerPosicionRentabilidad))
                 {
                     transaction.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
                     return transaction;

@@ -65,8 +65,7 @@ namespace BL.Produccion
                 // position decides which group set the approval gets.
                 var posicionRentabilidad = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion(jerarquiaAprobacionId.Value, rentabilidadBruta);
 
-                var gruposPosicionCount = ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1", new { JerarquiaAprobacionId = jerarquiaAprobacionId, PosicionRentabilidad = posicionRentabilidad });
-                if (gruposPosicionCount == 0)
+                if (!JerarquiaAprobacionBl.ExistenGruposPorPosicionRentabilidad(jerarquiaAprobacionId.Value, posicionRentabilidad))
                 {
                     transaccion.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
                     return transaccion;

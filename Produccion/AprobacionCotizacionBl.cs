@@ -70,9 +70,7 @@ namespace BL.Produccion
                 // Turns the gross margin into a position in the hierarchy. Only the groups set up
                 // for that position are copied into the approval.
                 var posicionRentabilidad = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion(jerarquiaAprobacionVentasId.Value, rentabilidadBruta);
-                var gruposPosicion = ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1",
-                    new { JerarquiaAprobacionId = jerarquiaAprobacionVentasId, PosicionRentabilidad = posicionRentabilidad });
-                if (gruposPosicion <= 0)
+                if (!JerarquiaAprobacionBl.ExistenGruposPorPosicionRentabilidad(jerarquiaAprobacionVentasId.Value, posicionRentabilidad))
                 {
                     tran.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
                     return tran;

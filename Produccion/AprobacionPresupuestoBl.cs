@@ -70,8 +70,7 @@ namespace BL.Produccion
                 }
 
                 var posicionRentabilidad = JerarquiaAprobacionBl.ConsultarJerarquiaAprobacionRentabilidadPosicion((long)jerarquiaAprobacionId, rentabilidadBruta);
-                if (ADB.Query<int>("SELECT COUNT(1) FROM ges_jerarquias_aprobaciones_grupos WHERE GesJerarquiaAprobacionId = @JerarquiaAprobacionId AND PosicionRentabilidad = @PosicionRentabilidad AND Estado = 1",
-                    new { JerarquiaAprobacionId = jerarquiaAprobacionId, PosicionRentabilidad = posicionRentabilidad }) == 0)
+                if (!JerarquiaAprobacionBl.ExistenGruposPorPosicionRentabilidad((long)jerarquiaAprobacionId, posicionRentabilidad))
                 {
                     objTransaction.Message = "No se ha parametrizado los grupos de la jerarquía de aprobación para esta rentabilidad, comuníquese en el administrador.";
                     return objTransaction;
