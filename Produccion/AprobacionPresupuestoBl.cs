@@ -171,7 +171,7 @@ namespace BL.Produccion
                 // Orden. The user join then keeps only approvals where the current
                 // user still has a pending row in that group.
                 var fromQuery = "FROM pro_aprobaciones ppa INNER JOIN (" +
-                    "SELECT pag.ProAprobacionId, pag.Id FROM pro_aprobaciones_grupos pag WHERE pag.GenAprobacionStatusId = @AprobacionStatusId AND pag.Estado = 1 AND pag.Orden = (SELECT MIN(pag2.Orden) FROM pro_aprobaciones_grupos pag2 WHERE pag2.ProAprobacionId = pag.ProAprobacionId AND pag2.GenAprobacionStatusId = @AprobacionStatusId AND pag2.Estado = 1)) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                    "SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1)) ppag ON ppag.ProAprobacionId = ppa.Id " +
                     "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                     "INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId " +
                     "INNER JOIN pro_presupuestos pp ON ppa.ProPresupuestoId = pp.Id " +
