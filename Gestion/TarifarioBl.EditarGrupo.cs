@@ -89,8 +89,6 @@ namespace BL.Gestion
                                          "gtg.Id AS SubGrupoId, " +
                                          "gtg2.Id AS GrupoId, " +
                                          "gti.Tarifas, " +
-                                         "(SELECT pi.Id FROM ges_tarifarios_impuestos gtimp INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = gti.Id ORDER BY pi.Id LIMIT 1) AS Impuesto, " +
-                                         "(SELECT pi.Porcentaje FROM ges_tarifarios_impuestos gtimp INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = gti.Id ORDER BY pi.Id LIMIT 1) AS Valor, " +
                                          "gti.Volumen, " +
                                          "gti.DescuentosAdicionales, " +
                                          "gtg.GesEmpresaId, " +
@@ -158,9 +156,7 @@ namespace BL.Gestion
                                 // the collection. The new item id must be read from LastInsertedId
                                 // before this insert replaces it.
                                 command.CommandText =
-                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) " +
-                                    "SELECT @relItem, gtimp.ParImpuestoId FROM ges_tarifarios_impuestos gtimp " +
-                                    "INNER JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId WHERE gtimp.gesTarifariosItemId = @oldItem";
+                                    "INSERT INTO ges_tarifarios_impuestos (gesTarifariosItemId, ParImpuestoId) SELECT @relItem, ParImpuestoId FROM ges_tarifarios_impuestos WHERE gesTarifariosItemId = @oldItem";
                                 command.Prepare();
                                 command.Parameters.AddWithValue("@relItem", lastInsertedId);
                                 command.Parameters.AddWithValue("@oldItem", itemsExportacion.Id);

@@ -58,14 +58,11 @@ namespace BL.Gestion
                     using (var cmdr = conexion.CreateCommand())
                     {
                         cmdr.Transaction = tran;
-                        // The query yields one row per item and tax pair because of the join to
-                        // ges_tarifarios_impuestos. Items without a tax still yield one row, and an
-                        // item with two taxes produces two rows.
+                        // One row per active item; its taxes are copied from the item itself below.
                         var getItemSubGrupo =
-                            "SELECT  gti.Id, gti.Nombre AS Item, gtg.Id AS SubGrupoId, gtg2.Id AS GrupoId, gti.Tarifas, pi.Id AS Impuesto, pi.Porcentaje AS Valor, " +
+                            "SELECT  gti.Id, gti.Nombre AS Item, gtg.Id AS SubGrupoId, gtg2.Id AS GrupoId, gti.Tarifas, " +
                             "gti.Volumen, gti.DescuentosAdicionales, gtg.GesEmpresaId, pd.ParPaisId FROM ges_tarifarios_items gti " +
-                            "LEFT JOIN ges_tarifarios_impuestos gtimp ON gti.Id = gtimp.gesTarifariosItemId " +
-                            "LEFT JOIN par_impuestos pi ON pi.Id = gtimp.ParImpuestoId INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId INNER JOIN ges_tarifarios_grupos gtg2 ON gtg2.Id = gtg.GesTarifarioGrupoId " +
+                            "INNER JOIN ges_tarifarios_grupos gtg ON gtg.Id = gti.GesTarifariosGruposId INNER JOIN ges_tarifarios_grupos gtg2 ON gtg2.Id = gtg.GesTarifarioGrupoId " +
                             "INNER JOIN ges_empresas ge ON ge.Id = gtg.GesEmpresaId INNER JOIN par_ciudades pc  ON pc.Id = ge.ParCiudadId INNER JOIN par_deptos pd  ON pd.Id = pc.ParDeptoId " +
                             "INNER JOIN par_paises pp  ON pp.Id = pd.ParPaisId " +
                             "WHERE gti.GesTarifariosGruposId = @SubgrupoId " +
@@ -79,14 +76,10 @@ namespace BL.Gestion
                         }
                     }
 
-                    // Each item is copied once, whatever its number of rows, and all of its taxes
-                    // are copied to the new item. With no active items, only the new subgroup
-                    // is created.
-                    var copiados = new HashSet<long>();
+                    // Each item is copied once with all of its taxes. With no active items, only
+                    // the new subgroup is created.
                     foreach (dynamic item in items)
                     {
-                        long idItem = Convert.ToInt64(item.Id);
-                        if (!copiados.Add(idItem)) continue;
                         using (var cmdr = conexion.CreateCommand())
                         {
                             cmdr.Transaction = tran;
@@ -108,7 +101,7 @@ namespace BL.Gestion
                                 cmdr.CommandText = relInsert;
                                 cmdr.Prepare();
                                 cmdr.Parameters.AddWithValue("@relItem", relItem);
-                                cmdr.Parameters.AddWithValue("@oldItem", idItem);
+                                cmdr.Parameters.AddWithValue("@oldItem", item.Id);
                                 cmdr.ExecuteNonQuery();
                         }
                     }
