@@ -515,8 +515,6 @@ namespace BL.Gestion
         {
             Transaction transaccion = new Transaction();
 
-            var trans = ADB.GetTransaction();
-
             try
             {
                 string sql = @"SELECT Estado as Value FROM ges_empresas_impuestos WHERE Id = @Id";
@@ -530,15 +528,12 @@ namespace BL.Gestion
 
                 var result = ADB.Query<T>(sql, _model);
 
-                ADB.Commit(trans);
-
                 transaccion.State = TransactionState.Ok;
                 transaccion.Result = result;
 
             }
             catch (Exception e)
             {
-                ADB.Rollback(trans);
                 transaccion.Message = e.Message;
             }
 

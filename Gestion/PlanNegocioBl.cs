@@ -99,7 +99,6 @@ namespace BL.Gestion
 
         public Transaction ListarOpcionesAnios<T>(long empresaId, long unidadId)
         {
-            var transaction = ADB.GetTransaction();
             Transaction trans = new Transaction();
             try
             {
@@ -112,7 +111,6 @@ namespace BL.Gestion
                     UnidadId = unidadId
                 };
                 var res = ADB.QueryList<T>(sql, param);
-                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -128,7 +126,6 @@ namespace BL.Gestion
         }
         public Transaction ListarRecursos<T>(long id)
         {
-            var transaction = ADB.GetTransaction();
             Transaction trans = new Transaction();
             try
             {
@@ -139,7 +136,6 @@ namespace BL.Gestion
                     Id = id,
                 };
                 var res = ADB.QueryList<T>(sql, param);
-                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -156,7 +152,6 @@ namespace BL.Gestion
 
         public Transaction Consultar<T>(long id)
         {
-            var transaction = ADB.GetTransaction();
             Transaction trans = new Transaction();
             try
             {
@@ -168,7 +163,6 @@ namespace BL.Gestion
                     Id = id
                 };
                 var res = ADB.Query<T>(sql, param);
-                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -177,7 +171,6 @@ namespace BL.Gestion
             }
             catch (Exception e)
             {
-                ADB.Rollback(transaction);
                 trans.Message = e.Message;
             }
 
@@ -187,7 +180,6 @@ namespace BL.Gestion
 
         public Transaction ConsultarDetalle<T>(long empresaId, long unidadId, string anio)
         {
-            var transaction = ADB.GetTransaction();
             Transaction trans = new Transaction();
             try
             {
@@ -201,7 +193,6 @@ namespace BL.Gestion
                     Anio = anio
                 };
                 var res = ADB.Query<T>(sql, param);
-                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -210,7 +201,6 @@ namespace BL.Gestion
             }
             catch (Exception e)
             {
-                ADB.Rollback(transaction);
                 trans.Message = e.Message;
             }
 
@@ -219,7 +209,6 @@ namespace BL.Gestion
 
         public Transaction ListarDetalleMensual<T>(long id)
         {
-            var transaction = ADB.GetTransaction();
             Transaction trans = new Transaction();
             try
             {
@@ -231,7 +220,6 @@ namespace BL.Gestion
                     Id = id,
                 };
                 var res = ADB.QueryList<T>(sql, param);
-                ADB.Rollback(transaction);
                 trans = new Transaction
                 {
                     State = TransactionState.Ok,
@@ -240,7 +228,6 @@ namespace BL.Gestion
             }
             catch (Exception e)
             {
-                ADB.Rollback(transaction);
                 trans.Message = e.Message;
             }
 
