@@ -166,7 +166,7 @@ namespace BL.Produccion
                 // The derived table keeps one pending active group per approval, so only the users
                 // of the group whose turn it is see the request, while their answer is pending.
                 var sqlFilterTotal = @"FROM pro_aprobaciones ppa  
-                    INNER JOIN (SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1)) ppag ON ppag.ProAprobacionId = ppa.Id
+                    INNER JOIN " + AprobacionBl.GrupoPendienteEnTurno + @" ppag ON ppag.ProAprobacionId = ppa.Id
                     INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1
                     INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId
                     INNER JOIN pro_presupuestos pp ON  ppa.ProPresupuestoId = pp.Id

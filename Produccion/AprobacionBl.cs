@@ -18,6 +18,12 @@ namespace BL.Produccion {
         }
 
         /// <summary>
+        /// A derived table of each approval's group whose turn it is: among its active groups still
+        /// pending (@AprobacionStatusId), the lowest Orden, then the lowest Id.
+        /// </summary>
+        public const string GrupoPendienteEnTurno = "(SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1))";
+
+        /// <summary>
         /// Returns the approval that owns a group, or null when the group row is missing or its
         /// Estado is not 1.
         /// </summary>

@@ -154,7 +154,7 @@ namespace BL.Produccion
                 // groups. A request therefore disappears from a user's list once that user has
                 // answered it.
                 var sqlBody = "FROM pro_aprobaciones ppa " +
-                    "INNER JOIN (SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1)) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                    "INNER JOIN " + AprobacionBl.GrupoPendienteEnTurno + " ppag ON ppag.ProAprobacionId = ppa.Id " +
                     "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                     "INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId " +
                     "INNER JOIN pro_presupuestos pp ON ppa.ProPresupuestoId = pp.Id " +
@@ -362,7 +362,7 @@ namespace BL.Produccion
                 // Lists the recipients still pending for one approval, but only while the approval
                 // itself is Pendiente and active. After a close or a rejection the result is
                 // empty. The employee join is LEFT, so CorreoEmpresarial may be null.
-                var sql = @"SELECT gp.NombreCompleto AS NombreCompleto, ge.CorreoEmpresarial AS CorreoEmpresarial, gp.Correo AS CorreoPersonal FROM pro_aprobaciones ppa INNER JOIN (SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1)) ppag ON ppag.ProAprobacionId = ppa.Id INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 INNER JOIN ges_usuarios gu ON gu.Id = ppagu.GesUsuarioId INNER JOIN ges_personas gp ON gp.Id = gu.GesPersonaId LEFT JOIN ges_empleados ge ON ge.GesPersonaId = gp.Id WHERE ppa.Id = @PresupuestoAprobacionId AND ppa.GenAprobacionStatusId = @AprobacionStatusId AND ppa.Estado = 1";
+                var sql = @"SELECT gp.NombreCompleto AS NombreCompleto, ge.CorreoEmpresarial AS CorreoEmpresarial, gp.Correo AS CorreoPersonal FROM pro_aprobaciones ppa INNER JOIN " + AprobacionBl.GrupoPendienteEnTurno + @" ppag ON ppag.ProAprobacionId = ppa.Id INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 INNER JOIN ges_usuarios gu ON gu.Id = ppagu.GesUsuarioId INNER JOIN ges_personas gp ON gp.Id = gu.GesPersonaId LEFT JOIN ges_empleados ge ON ge.GesPersonaId = gp.Id WHERE ppa.Id = @PresupuestoAprobacionId AND ppa.GenAprobacionStatusId = @AprobacionStatusId AND ppa.Estado = 1";
                 var usuarios = ADB.QueryList<T>(sql, new { PresupuestoAprobacionId = presupuestoAprobacionId, AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode() });
 
                 res.State = TransactionState.Ok;

@@ -170,8 +170,8 @@ namespace BL.Produccion
                 // The derived table keeps, for each approval, the pending group with the lowest
                 // Orden. The user join then keeps only approvals where the current
                 // user still has a pending row in that group.
-                var fromQuery = "FROM pro_aprobaciones ppa INNER JOIN (" +
-                    "SELECT g.ProAprobacionId, g.Id FROM pro_aprobaciones_grupos g WHERE g.Id = (SELECT g2.Id FROM pro_aprobaciones_grupos g2 WHERE g2.ProAprobacionId = g.ProAprobacionId AND g2.GenAprobacionStatusId = @AprobacionStatusId AND g2.Estado = 1 ORDER BY g2.Orden, g2.Id LIMIT 1)) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                var fromQuery = "FROM pro_aprobaciones ppa INNER JOIN " +
+                    AprobacionBl.GrupoPendienteEnTurno + " ppag ON ppag.ProAprobacionId = ppa.Id " +
                     "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GesUsuarioId = @UsuarioId AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                     "INNER JOIN gen_aprobaciones_status gas ON gas.Id = ppa.GenAprobacionStatusId " +
                     "INNER JOIN pro_presupuestos pp ON ppa.ProPresupuestoId = pp.Id " +
