@@ -141,8 +141,8 @@ namespace BL.Produccion
             try
             {
                 string sqlCount = @"SELECT COUNT(*) AS Total ";
-                // The user-company and user-client filters apply to the advance's registering
-                // user, with DISTINCT so duplicate links do not repeat rows. The LEFT JOIN keeps
+                // The user-company and user-client filters apply to the session user, with
+                // DISTINCT so duplicate links do not repeat rows. The LEFT JOIN keeps
                 // advances with no settlements, so TotalLegalizado is NULL for them. The sum only
                 // counts settlements in states 1, 2 and 3.
                 string sqlCommon = @"FROM pro_presupuestos_anticipos ppa 
@@ -152,15 +152,15 @@ namespace BL.Produccion
                             INNER JOIN ges_usuarios gu ON gu.Id = ppa.GesUsuarioId
                             INNER JOIN ges_personas gpe ON gpe.Id = gu.GesPersonaId
                             INNER JOIN (SELECT DISTINCT GesUsuarioId, GesEmpresaId FROM ges_usuarios_empresas) gue
-                            ON gue.GesUsuarioId = gu.Id AND gue.GesEmpresaId = pp.GesEmpresaId
+                            ON gue.GesUsuarioId = @UsuarioId AND gue.GesEmpresaId = pp.GesEmpresaId
                             INNER JOIN (SELECT DISTINCT GesUsuarioId, GesClienteId FROM ges_usuarios_clientes) guc
-                            ON guc.GesUsuarioId = gu.Id AND guc.GesClienteId = pp.GesClienteId 
+                            ON guc.GesUsuarioId = @UsuarioId AND guc.GesClienteId = pp.GesClienteId 
                             LEFT JOIN (SELECT ProPresupuestoAnticipoId, SUM(Total) as TotalLegalizado FROM pro_presupuestos_legalizaciones WHERE GenLegalizacionEstadoId IN (1,2,3) GROUP BY ProPresupuestoAnticipoId) ppl
                             ON ppl.ProPresupuestoAnticipoId = ppa.Id ";
 
                 string sqlWhere = " ";
-                // Without a budget id, advances from every budget that passes the user filters are
-                // listed.
+                // Without a budget id, advances from every budget that passes the session user's
+                // filters are listed.
                 if (!presupuestoId.HasValue)
                 {
                     // States are matched by name, so renaming them in gen_estados_anticipos

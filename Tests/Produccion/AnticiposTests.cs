@@ -235,6 +235,8 @@ namespace BL.Tests.Produccion
             Assert.Equal(47.6m, Db.Valor<decimal>("SELECT ValorLegalizado FROM pro_presupuestos_anticipos WHERE Id = @Id", new { a.Id }));
             Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = a.P.E.UsuarioId, GesEmpresaId = a.P.E.EmpresaId });
             Assert.Equal(47.6m, (decimal)((dynamic)Db.Filas(bl.ListarAnticipos<dynamic>(Catalogo.Buscar(null), a.P.Id).Result).Single()).TotalLegalizado);
+            // A user not linked to the budget's company and client sees none of its advances.
+            Assert.Equal(0, new LegalizacionBl(Db.Sesion(new BL.Tests.Gestion.Usuario().Id)).ListarAnticipos<dynamic>(Catalogo.Buscar(null), a.P.Id).RecordsTotal);
             // Without a personal mail, the requester's business mail; with one, the personal mail.
             Db.Insertar("ges_empleados", new { GesPersonaId = Db.Valor<long>("SELECT GesPersonaId FROM ges_usuarios WHERE Id = @UsuarioId", new { a.P.E.UsuarioId }), CorreoEmpresarial = "e@agencia" });
             Assert.Equal("e@agencia", (string)bl.ConsultarCorreo(a.Id).Result);
