@@ -93,7 +93,7 @@ namespace BL.Gestion
                     string sqlLimit = request.SqlLimit;
                     string sqlOrder = request.SqlOrder;
 
-                    var sqlQuery = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlLimit;
+                    var sqlQuery = sqlSelect + " " + sqlFrom + " " + sqlWhere + " " + sqlOrder + " " + sqlLimit;
 
                     using (var comando = conexion.CreateCommand())
                     {

@@ -174,14 +174,14 @@ namespace BL.Gestion
                             resultado = Utils.Utils.AutoMapperList<T>(reader);
                         }
                     }
-
-                    tr = new Utils.Transaction()
-                    {
-                        Result = resultado,
-                        RecordsTotal = count,
-                        State = Utils.TransactionState.Ok
-                    };
                 }
+
+                tr = new Utils.Transaction()
+                {
+                    Result = resultado,
+                    RecordsTotal = count,
+                    State = Utils.TransactionState.Ok
+                };
             }
             catch (Exception e)
             {

@@ -66,7 +66,7 @@ namespace BL.Gestion
                 query = $"{query} {" AND ( gps.NombreComercial LIKE @Search || ga.Nombre LIKE @Search || gc.Nombre LIKE @Search || gun.Nombre LIKE @Search || gem.Estado LIKE @Search || gp.NombreCompleto LIKE @Search) "}";
             }
 
-            sqlOrder = request.SqlOrder.Replace("Nombre", "gp.NombreCompleto").Replace("Empresa", "gps.NombreComercial").Replace("Cargo", "gc.Nombre").Replace("UnidadNegocio", "gun.Nombre").Replace("Area", "ga.Nombre").Replace("Estado", "gem.Estado");
+            sqlOrder = request.SqlOrder.Replace("Nombre", "gp.NombreCompleto").Replace(" Empresa", " gps.NombreComercial").Replace("Cargo", "gc.Nombre").Replace("UnidadNegocio", "gun.Nombre").Replace("Area", "ga.Nombre").Replace("Estado", "gem.Estado");
             //Creamos el query para la consulta paginada
             string sqlFormat = $@" SELECT gp.NombreCompleto as Nombre,
                        gps.NombreComercial as Empresa,

@@ -148,9 +148,9 @@ namespace BL.Trafico
                     string strSqlSelect = "SELECT COUNT(*) AS Cant, CASE WHEN ot.Estado = 1 THEN 'Abierta' ELSE 'Cerrada' END AS Estado  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    // The limit clause from the request is appended after GROUP BY, so paging
-                    // applies to the grouped rows.
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    // The order and limit clauses from the request are appended after GROUP BY, so
+                    // sorting and paging apply to the grouped rows.
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -265,7 +265,7 @@ namespace BL.Trafico
                         " SUM(CASE WHEN ot.Estado = 0 then 1 else 0 END) AS Cerradas, cli.NombreComercial AS Cliente ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -387,7 +387,7 @@ namespace BL.Trafico
                         "COUNT(DISTINCT ot.Id) AS Cantidad, cli.Nombre AS Producto, ot.GesClienteId as ClienteId  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -462,7 +462,7 @@ namespace BL.Trafico
                         "COUNT(DISTINCT ot.Id) AS Cantidad, dept.Nombre AS Producto, ot.GesClienteId as ClienteId  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -582,7 +582,7 @@ namespace BL.Trafico
                         "SELECT ot.Codigo as Codigo,ot.Referencia as Referencia, ta.Numero as Numero,ta.Id as TareaId  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -698,7 +698,7 @@ namespace BL.Trafico
                         "COUNT(DISTINCT ot.Id) AS Cantidad, cli.Nombre AS Producto, ot.GesClienteId as ClienteId  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -811,7 +811,7 @@ namespace BL.Trafico
                         "COUNT(DISTINCT ot.Id) AS Cantidad, dept.Nombre AS Producto, ot.GesClienteId as ClienteId  ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -935,7 +935,7 @@ namespace BL.Trafico
                         "SELECT  est.Nombre AS Estado,count(ta.Id) AS Cantidad, sum(pre.TotalCostoExterno) as Valor   ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;
@@ -1050,7 +1050,7 @@ namespace BL.Trafico
                         "SELECT  est.Nombre AS Estado,count(ta.Id) AS Cantidad, sum(pre.TotalCostoExterno) as Valor   ";
                     string strSqlLimit = request.SqlLimit;
                     string strSqlOrder = request.SqlOrder;
-                    string strSqlData = strSqlSelect + " " + strSqlFrom + "  " + strSqlLimit;
+                    string strSqlData = strSqlSelect + " " + strSqlFrom + " " + strSqlOrder + " " + strSqlLimit;
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = strSqlData;

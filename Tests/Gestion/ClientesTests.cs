@@ -99,6 +99,7 @@ namespace BL.Tests.Gestion
             Assert.NotEqual(TransactionState.Ok, ((Transaction)bl.Crear(Db.Modelo(new { Nombre = "Bebidas", ClienteId = c.Id, Fee = 10m, ProductoId = (long?)null }))).State);
             long id = Convert.ToInt64(Db.Filas(bl.Listar<dynamic>(Catalogo.Buscar("Bebidas"), c.Id, null).Result).Single()["Id"]);
             Assert.Equal(1, bl.Listar<dynamic>(Catalogo.Buscar(null), c.Id, id).RecordsTotal);
+            Assert.Equal(TransactionState.Ok, bl.Listar<dynamic>(Catalogo.Buscar("Nada"), c.Id, id).State);
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = id, Nombre = "Jugos", ClienteId = c.Id, Fee = 12m }))).State);
             Assert.Equal(("Jugos", 12m), ((string)((dynamic)bl.Consultar<dynamic>(id).Result).Nombre, Convert.ToDecimal(((dynamic)bl.Consultar<dynamic>(id).Result).Fee)));
             Assert.True(ClienteProductoBl.ExisteNombreProducto("Jugos", c.Id));
@@ -136,6 +137,10 @@ namespace BL.Tests.Gestion
             // The company-client contacts: listed by client and company, read and edited.
             long contacto = Db.Insertar("ges_empresas_clientes_contactos", new { GesClienteId = c.Id, GesEmpresaId = c.EmpresaId, NombreCompleto = "Luis Mora", PrimerNombre = "Luis", PrimerApellido = "Mora" });
             Assert.Equal(contacto, Convert.ToInt64(Db.Filas(bl.ListarPorCliente<dynamic>(c.Id, Catalogo.Buscar("Luis"), c.EmpresaId).Result).Single()["Id"]));
+            var orden = Catalogo.Buscar(null);
+            orden.columns = new[] { new RequestDT.ColumnDT { data = "NombreCompleto" } };
+            orden.order = new[] { new RequestDT.OrderDT { column = 0, dir = "desc" } };
+            Assert.Equal(new[] { "Luis Mora", "Ana Ruiz Gil" }, Db.Filas(bl.ListarPorCliente<dynamic>(c.Id, orden).Result).Select(f => (string)f["NombreCompleto"]));
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.Editar(Db.Modelo(new { Id = id, PrimerNombre = "Ana", SegundoNombre = "", PrimerApellido = "Mora", SegundoApellido = "", Cargo = "Jefe", Correo = "l@localhost", Telefono = "1", Celular = "2", Mes = 3, Dia = 4 }))).State);
             Assert.Equal("Jefe", (string)((dynamic)bl.Consultar<dynamic>(id).Result).Cargo);
             Assert.Equal("Ana Mora", (string)Db.Filas(bl.ListarOpciones<dynamic>(c.Id).Result).Single(r => Convert.ToInt64(r["Value"]) == id)["Text"]);

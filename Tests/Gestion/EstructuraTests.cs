@@ -87,6 +87,9 @@ namespace BL.Tests.Gestion
             var ts = new EmpresaDirectorioBl().Listar<dynamic>(request);
             Assert.Equal(TransactionState.Success, ts.State);
             Assert.Equal(nombre, (string)Db.Filas(ts.Result).Single()["Nombre"]);
+            request.columns = new[] { new RequestDT.ColumnDT { data = "CorreoEmpresarial" } };
+            request.order = new[] { new RequestDT.OrderDT { column = 0 } };
+            Assert.Equal(TransactionState.Success, new EmpresaDirectorioBl().Listar<dynamic>(request).State);
             request.adicional["filtroEstadoId"] = "0";
             Assert.Empty(Db.Filas(new EmpresaDirectorioBl().Listar<dynamic>(request).Result));
         }

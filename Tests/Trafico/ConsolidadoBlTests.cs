@@ -63,6 +63,11 @@ namespace BL.Tests.Trafico
 
             // Nothing falls outside the dates.
             Assert.Empty(Torta(bl.ReporteOtCreada<dynamic>("01/01/2000", "31/12/2000", x)));
+            // The table's rows come in the order asked for.
+            DAL.ADB.Update("UPDATE tra_ordenes_trabajo SET Estado = 0 WHERE Id = @ot", new { ot });
+            req.columns = new[] { new RequestDT.ColumnDT { data = "Estado" } };
+            req.order = new[] { new RequestDT.OrderDT { column = 0, dir = "asc" } };
+            Assert.Equal(new[] { "Abierta", "Cerrada" }, Db.Filas(bl.TablaOtsCreadas<dynamic>(desde, hasta, x, req).Result).Select(f => (string)f["Estado"]));
         }
 
         [Fact]
