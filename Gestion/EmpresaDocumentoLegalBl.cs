@@ -253,6 +253,7 @@ namespace BL.Gestion
                     if (docId is null)
                     {
                         tr.Message = "Ocurrio un error adjuntando el documento.";
+                        ADB.Rollback(trans);
                         return tr;
                     }
                 }
@@ -293,6 +294,7 @@ namespace BL.Gestion
             catch (Exception ex)
             {
                 tr.Message = ex.Message;
+                ADB.Rollback(trans);
             }
             return tr;
         }

@@ -172,7 +172,7 @@ namespace BL.Gestion
                     // Convert.ToInt64 unwraps the nullable id returned by the insert. The splits
                     // are tied to the prospect, not to the job-information row.
                     Transaction _transaccion6 = CrearDistribucion(Convert.ToInt64(_prospectoId), model.InformacionSalarial.DistribucionSalarial, _transaccionBd) as Transaction;
-                    if (_transaccion6.State == TransactionState.Unsuccessful)
+                    if (_transaccion6.State != TransactionState.Successful)
                     {
                         // A failure in the salary splits discards the prospect and job information
                         // already inserted in this transaction.

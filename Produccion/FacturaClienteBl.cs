@@ -670,6 +670,12 @@ namespace BL.Produccion
                         return st;
                     }
                 }
+                else
+                {
+                    st.Message = string.Format("{0} {1} {2} {3}", "No se puede cancelar debido a que la factura número: ", facturaId, "esta en estado: ", facturaActual);
+                    ADB.Rollback(transaccion);
+                    return st;
+                }
 
                 //Si no hubo ningún inconveniente, retornar mensaje y realizar el commit
                 mensaje = string.Format("{0} {1}", "Se realizado la operación correctamente sobre la factura # ", facturaId);

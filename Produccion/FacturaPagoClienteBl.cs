@@ -166,6 +166,7 @@ namespace BL.Produccion
                                         State = TransactionState.Error
                                     };
                                     ADB.Rollback(transaccion);
+                                    return transaccionLocal;
                                 }
 
                                 #endregion
@@ -180,6 +181,7 @@ namespace BL.Produccion
                                 State = TransactionState.Error
                             };
                             ADB.Rollback(transaccion);
+                            return transaccionLocal;
                         }
                         #endregion
                         
@@ -192,6 +194,7 @@ namespace BL.Produccion
                             State = TransactionState.Error
                         };
                         ADB.Rollback(transaccion);
+                        return transaccionLocal;
                     }
 
                     transaccionLocal = new Transaction()

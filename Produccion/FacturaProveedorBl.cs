@@ -192,8 +192,7 @@ namespace BL.Produccion
                         comand.Parameters.AddWithValue("@FacturaId" , id);
 
                         // The count query binds @search even when the WHERE clause has no search
-                        // filter; the parameter is ignored in that case. When search is non-null,
-                        // the filter refers to alias gp, which this join list never declares.
+                        // filter; the parameter is ignored in that case.
                         count = long.Parse(comand.ExecuteScalar().ToString());
                     }
                     

@@ -40,9 +40,9 @@ namespace BL.Produccion
                     PresupuestoVersionBl.CrearInterna(presupuestoCotizacionId,
                         presupuestoCupertinoVersionId, PresupuestoBl.EstadoPresupuesto.InicialsinAprobar, _sesion, myTrans);
 
+                    ADB.Commit(myTrans);
                     transaction.Message = "Transacción finalizada correctamente.";
                     transaction.State = TransactionState.Ok;
-                    ADB.Commit(myTrans);
                 }
                 catch (Exception)
                 {

@@ -82,6 +82,10 @@ namespace BL.Tests.Gestion
             // Another position is a new prospect, and the person's data is updated.
             Assert.Equal(TransactionState.Ok, bl.Crear(Modelo(Db.Insertar("ges_cargos", new { Nombre = "Otro" }), "Lia")).State);
             Assert.Equal(2, bl.Listar<dynamic>(empresa, Catalogo.Buscar("Lia")).RecordsTotal);
+            // A salary split that cannot be stored leaves no prospect.
+            dynamic roto = Modelo(Db.Insertar("ges_cargos", new { Nombre = "Cuarto" }), "Ada");
+            roto.InformacionSalarial.DistribucionSalarial[0].Porcentaje = "cien";
+            Assert.Equal(TransactionState.Error, bl.Crear(roto).State);
 
             // A super-admin's person is not overwritten, and nothing is created.
             ADB.Update("UPDATE ges_personas SET EsSuperAdmin = 1 WHERE Documento = @documento", new { documento });

@@ -63,6 +63,9 @@ namespace BL.Tests.Produccion
             // Cancelling returns the budget to ordering in a new version.
             Assert.Equal(TransactionState.Ok, bl.Cancelar(segunda, f.P.Id).State);
             Assert.Equal(("Cancelada", (long)EstadoPresupuesto.EnOrdenacion), (FacturaClienteBl.ConsultarEstadoFacturaCliente(segunda), ConsultarEstadoPresupuestoId(f.P.Id)));
+            // A partly paid invoice is neither cancelled nor activated.
+            DAL.ADB.Update("UPDATE pro_facturas_clientes SET GenFacturaClienteEstadoId = 3 WHERE Id = @primera", new { primera });
+            Assert.Equal((TransactionState.Error, "Pagada parcial"), (bl.Cancelar(primera, f.P.Id).State, FacturaClienteBl.ConsultarEstadoFacturaCliente(primera)));
         }
 
         [Fact]
@@ -88,6 +91,10 @@ namespace BL.Tests.Produccion
             {
                 FacturaId = factura, ValorPagado = valor, FechaPago = "20/01/2031", TipoPagoId = (long)tipo, ClienteId = f.P.E.ClienteId, PresupuestoId = f.P.Id
             });
+            // A payment naming another client is refused, and nothing is stored.
+            dynamic ajeno = Pago(100m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial);
+            ajeno.ClienteId = 0L;
+            Assert.Equal((TransactionState.Error, 0), (bl.Crear<dynamic>(ajeno).State, Db.Valor<int>("SELECT COUNT(*) FROM pro_facturas_pagos_clientes WHERE ProFacturaClienteId = @factura", new { factura })));
             Transaction ts = bl.Crear<dynamic>(Pago(100m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial));
             long pago = Convert.ToInt64(ts.Result);
             Assert.Equal(("Pagada parcial", (long)EstadoPresupuesto.PagadoParcialmente), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), ConsultarEstadoPresupuestoId(f.P.Id)));
