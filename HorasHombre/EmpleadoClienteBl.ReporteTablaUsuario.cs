@@ -61,15 +61,13 @@ namespace BL.HorasHombre
                         }
                     }
 
-                    // Hourly cost per row: the newest salary row's bonus, benefits, other and base
-                    // pay summed, divided by 240. A monthly total of 4800 gives 20 per hour. The
-                    // column is aliased UsuarioId but holds emp.GesEmpresaId, and rows are grouped
-                    // per company, so one cost stands for a company.
+                    // Hourly cost per user: the newest salary row's bonus, benefits, other and base
+                    // pay summed, divided by 240. A monthly total of 4800 gives 20 per hour.
                     query2 =
-                        " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId " +
+                        " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, us.Id AS UsuarioId " +
                         " FROM ges_empleados emp " +
                         " INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId " +
-                        " WHERE FIND_IN_SET(us.Id, @Usuarios) GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId; ";
+                        " WHERE FIND_IN_SET(us.Id, @Usuarios) GROUP BY us.Id ORDER BY us.Id; ";
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = query2;
@@ -90,10 +88,9 @@ namespace BL.HorasHombre
                     foreach (var usuarioPago in dataValorUsuario)
                     {
                         dynamic usuarioValor = usuarioPago;
-                        // An hours row pairs with a cost row when its EmpresaId equals the cost
-                        // row's UsuarioId alias, which is the company id. Rows with no matching
-                        // cost row add nothing to TotalHoras or the result.
-                        if (usuarioHoras.EmpresaId == usuarioValor.UsuarioId)
+                        // Each hours row is costed with its own user's cost row. Rows with no
+                        // matching cost row add nothing to TotalHoras or the result.
+                        if (usuarioHoras.UsuarioId == usuarioValor.UsuarioId)
                         {
                             bool banderaEmpresa = false;
                             foreach (var horas in response2)
@@ -123,7 +120,7 @@ namespace BL.HorasHombre
                                 PropertyInfo propiedad = typeof(Z).GetProperty("Empresa");
                                 propiedad.SetValue(agregarNuevo, usuarioHoras.Empresa);
                                 propiedad = typeof(Z).GetProperty("Valor");
-                                // Valor is this user's hours times the company's hourly cost. For
+                                // Valor is this user's hours times the user's hourly cost. For
                                 // example, 12.5 hours at 20 per hour gives 250.
                                 propiedad.SetValue(agregarNuevo, usuarioHoras.Horas * usuarioValor.Valor);
                                 propiedad = typeof(Z).GetProperty("Horas");

@@ -47,8 +47,8 @@ namespace BL.HorasHombre
 	
 				if ( total > 0 )
 				{
-					var sql = " SELECT emp.NombreComercial AS Empresa,hh.GesEmpresaId AS EmpresaId,emp.Id AS UsuarioId,CAST(SUM((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)) AS DECIMAL(4, 1)) AS Horas  FROM hoh_actividad hh  LEFT JOIN ges_empresas emp ON hh.GesEmpresaId = emp.Id  INNER JOIN ges_usuarios us ON hh.GesUsuarioId = us.Id  INNER JOIN ges_personas per ON us.GesPersonaId = per.Id  INNER JOIN ges_empleados empl ON per.Id = empl.GesPersonaId  WHERE hh.Estado = 1 AND empl.GesAreaId = @Areas AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha, '%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha, '%d/%m/%Y'))  " 
-					+ " GROUP BY emp.Id";
+					var sql = " SELECT emp.NombreComercial AS Empresa,hh.GesEmpresaId AS EmpresaId,us.Id AS UsuarioId,CAST(SUM((TIME_TO_SEC((TIMEDIFF(hh.Hora_final, hh.Hora_inicial))) / 3600)) AS DECIMAL(4, 1)) AS Horas  FROM hoh_actividad hh  LEFT JOIN ges_empresas emp ON hh.GesEmpresaId = emp.Id  INNER JOIN ges_usuarios us ON hh.GesUsuarioId = us.Id  INNER JOIN ges_personas per ON us.GesPersonaId = per.Id  INNER JOIN ges_empleados empl ON per.Id = empl.GesPersonaId  WHERE hh.Estado = 1 AND empl.GesAreaId = @Areas AND hh.Fecha BETWEEN STR_TO_DATE(@Fecha, '%d/%m/%Y') AND Last_Day(STR_TO_DATE(@Fecha, '%d/%m/%Y'))  " 
+					+ " GROUP BY emp.Id, us.Id";
 					using (var cmd = connection.CreateCommand())
 					{
 						cmd.CommandText = sql;
@@ -63,9 +63,9 @@ namespace BL.HorasHombre
 					}
 					// The subquery takes the newest salary row per employee (highest Id) and
 					// divides its summed components by 240 to get an hourly rate; for example a
-					// total of 480000 gives 2000 per hour. Rows are grouped per company, so one
-					// rate stands for each company.
-					sql = " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, emp.GesEmpresaId AS UsuarioId  FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  WHERE emp.GesAreaId = @AreaId GROUP BY emp.GesEmpresaId ORDER BY emp.GesEmpresaId; ";
+					// total of 480000 gives 2000 per hour. Rows are grouped per user, so each
+					// user's hours take that user's rate.
+					sql = " SELECT ((SELECT (sal.BonoAlimentacion + sal.BeneficiosNoPrestaciones + sal.Otros + sal.SalarioBase) AS Val FROM ges_salarios sal WHERE sal.GesEmpleadoId = emp.Id ORDER BY sal.Id DESC LIMIT 1 )/240) AS Valor, us.Id AS UsuarioId  FROM ges_empleados emp  INNER JOIN ges_usuarios us ON emp.GesPersonaId = us.GesPersonaId  WHERE emp.GesAreaId = @AreaId GROUP BY us.Id ORDER BY us.Id; ";
 					using (var cmd = connection.CreateCommand())
 					{
 						cmd.CommandText = sql;
@@ -84,9 +84,7 @@ namespace BL.HorasHombre
 
 					foreach( dynamic vl in result1)
 					{
-						// Hours and rates are matched on UsuarioId, which the hours query fills
-						// from the company Id and the rate query fills from the employee's company
-						// Id.
+						// Hours and rates are matched on UsuarioId, the user's Id in both queries.
 						if(em.UsuarioId == vl.UsuarioId)
 						{
 							bool flagReciclaje = false;

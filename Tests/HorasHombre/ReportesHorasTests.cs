@@ -99,6 +99,12 @@ namespace BL.Tests.HorasHombre
             Db.Insertar("hoh_actividad", new { GesUsuarioId = otro, GesEmpresaId = r.EmpresaId, GesClienteId = r.ClienteId, Fecha = new DateTime(2031, 3, 11), HoraInicial = "08:00", HoraFinal = "09:00" });
             var porCliente = ((List<FilaReporte>)bl.ReporteTablaCliente<ValorHora, HorasEmpresa, FilaReporte>(Registro.Mes, r.EmpresaId, new List<long> { r.UsuarioId, otro }, req).Result).Single(f => f.Empresa == r.Cliente);
             Assert.Equal((3f, 40000f), (porCliente.Horas, porCliente.Valor));
+            foreach (var ts in new[] { bl.ReporteRablasEmpresaPorArea<ValorHora, HorasEmpresa, FilaReporte>(Registro.Mes, r.AreaId, req),
+                                       bl.ReporteTablaUsuario<ValorHora, HorasEmpresa, FilaReporte>(Registro.Mes, new List<long> { r.UsuarioId, otro }, req) })
+            {
+                var fila = ((List<FilaReporte>)ts.Result).Single();
+                Assert.Equal((4f, 50000f), (fila.Horas, fila.Valor));
+            }
         }
     }
 

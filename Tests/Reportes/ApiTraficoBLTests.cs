@@ -125,6 +125,10 @@ namespace BL.Tests.Reportes
             Contiene(bl.ReporteDetalleEmpleadoFinal<dynamic>(), p.Empleado + " Apellido");
             Contiene(bl.ReportePersonalDown<dynamic>(), p.Empresa);
             Contiene(bl.EmpleadosPreGen<dynamic>(), p.Empresa);
+            // A retired employee's severance days run to the retirement date.
+            DAL.ADB.Update("UPDATE ges_empleados SET FechaIngreso = '2030-01-01', FechaRetiro = '2030-01-31' WHERE GesEmpresaId = (SELECT Id FROM ges_empresas WHERE NombreComercial = @Empresa)", new { p.Empresa });
+            foreach (var ts in new[] { bl.ReportePersonalDown<dynamic>(), bl.EmpleadosPreGen<dynamic>() })
+                Assert.Equal(30L, Convert.ToInt64(Filas(ts.Result).Single(f => (string)f["Empresa"] == p.Empresa)["Dias_Cesantias"]));
         }
 
         [Fact]
