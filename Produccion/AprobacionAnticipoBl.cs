@@ -444,7 +444,7 @@ namespace BL.Produccion
                 string sql = @"SELECT 
                         gp.NombreCompleto AS NombreCompleto, ge.CorreoEmpresarial AS CorreoEmpresarial, gp.Correo AS CorreoPersonal
                         FROM pro_aprobaciones ppa INNER JOIN
-                        (SELECT ProAprobacionId,MIN(Id) AS Id FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) 
+                        " + AprobacionBl.GrupoPendienteEnTurno + @" 
                         ppag ON ppag.ProAprobacionId = ppa.Id 
 
                         INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id 

@@ -354,11 +354,11 @@ namespace BL.Produccion
 
             try
             {
-                // The group with the lowest Id among the pending ones counts as next. The LEFT
+                // The pending group whose turn it is counts as next. The LEFT
                 // JOIN keeps users who have no employee record, and their CorreoEmpresarial comes
                 // back null.
                 string sqlTotalRecords = "SELECT gp.NombreCompleto AS NombreCompleto, ge.CorreoEmpresarial AS CorreoEmpresarial, gp.Correo AS CorreoPersonal FROM pro_aprobaciones ppa " +
-                    "INNER JOIN (SELECT ProAprobacionId, MIN(Id) AS Id FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                    "INNER JOIN " + AprobacionBl.GrupoPendienteEnTurno + " ppag ON ppag.ProAprobacionId = ppa.Id " +
                     "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                     "INNER JOIN ges_usuarios gu ON gu.Id = ppagu.GesUsuarioId INNER JOIN ges_personas gp ON gp.Id = gu.GesPersonaId " +
                     "LEFT JOIN ges_empleados ge ON ge.GesPersonaId = gp.Id WHERE ppa.Id = @AprobacionId AND ppa.GenAprobacionStatusId = @AprobacionStatusId AND ppa.Estado = 1";

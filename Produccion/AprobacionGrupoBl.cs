@@ -30,10 +30,9 @@ namespace BL.Produccion
             long? res = null;
             try
             {
-                // MIN is taken over Id rather than Orden, so this picks the lowest-Id pending
-                // group ahead, which is the next in turn only when Ids rise with Orden. Null when
-                // no later group is pending.
-                var query = "SELECT MIN(pag.Id) AS Id FROM pro_aprobaciones_grupos pag INNER JOIN pro_aprobaciones_grupos pag2 ON pag2.Id = @AprobacionGrupoId AND pag.ProAprobacionId = pag2.ProAprobacionId AND pag.Orden > pag2.Orden WHERE pag.GenAprobacionStatusId = @AprobacionStatusId AND pag.Estado = 1";
+                // The pending group ahead with the lowest Orden (then Id) is the next in turn.
+                // Null when no later group is pending.
+                var query = "SELECT pag.Id FROM pro_aprobaciones_grupos pag INNER JOIN pro_aprobaciones_grupos pag2 ON pag2.Id = @AprobacionGrupoId AND pag.ProAprobacionId = pag2.ProAprobacionId AND pag.Orden > pag2.Orden WHERE pag.GenAprobacionStatusId = @AprobacionStatusId AND pag.Estado = 1 ORDER BY pag.Orden, pag.Id LIMIT 1";
                 var param = new { AprobacionGrupoId = aprobacionGrupoId, AprobacionStatusId = AprobacionBl.AprobacionStatus.Pendiente.GetHashCode() };
                 res = ADB.Query<long?>(query, param);
             }

@@ -375,11 +375,11 @@ namespace BL.Produccion
             Transaction transaction = new Transaction();
             try
             {
-                // This picks the pending group with the lowest Id. That matches Orden only if
-                // groups were inserted in Orden sequence. The LEFT JOIN on employees keeps users
-                // who have no employee record, and for them CorreoEmpresarial comes back null.
+                // This picks the pending group with the lowest Orden. The LEFT JOIN on employees
+                // keeps users who have no employee record, and for them CorreoEmpresarial comes
+                // back null.
                 var query = "SELECT gp.NombreCompleto AS NombreCompleto, ge.CorreoEmpresarial AS CorreoEmpresarial, gp.Correo AS CorreoPersonal FROM pro_aprobaciones ppa " +
-                "INNER JOIN (SELECT ProAprobacionId, MIN(Id) AS Id FROM pro_aprobaciones_grupos WHERE GenAprobacionStatusId = @AprobacionStatusId AND Estado = 1 GROUP BY ProAprobacionId) ppag ON ppag.ProAprobacionId = ppa.Id " +
+                "INNER JOIN " + AprobacionBl.GrupoPendienteEnTurno + " ppag ON ppag.ProAprobacionId = ppa.Id " +
                 "INNER JOIN pro_aprobaciones_grupos_usuarios ppagu ON ppagu.ProAprobacionGrupoId = ppag.Id AND ppagu.GenAprobacionStatusId = @AprobacionStatusId AND ppagu.Estado = 1 " +
                 "INNER JOIN ges_usuarios gu ON gu.Id = ppagu.GesUsuarioId " +
                 "INNER JOIN ges_personas gp ON gp.Id = gu.GesPersonaId " +

@@ -31,6 +31,11 @@ namespace BL.Tests.Produccion
             Assert.Equal(TransactionState.Ok, ts.State);
         }
 
+        /// <summary>Asserts that the next approvers listed are the first group's user alone.</summary>
+        public void SiguienteEsElPrimero(Transaction siguientes) => Assert.Equal(
+            Db.Valor<string>("SELECT gp.NombreCompleto FROM ges_usuarios gu INNER JOIN ges_personas gp ON gp.Id = gu.GesPersonaId WHERE gu.Id = @Primero", new { Primero }),
+            (string)Db.Filas(siguientes.Result).Single()["NombreCompleto"]);
+
         /// <summary>Answers the request as each approver in turn, from their own list, where the second sees it only at their turn, and returns the request's id.</summary>
         public long Aprobar(Func<dynamic, dynamic> bl, string campo, AprobacionBl.AprobacionStatus segunda = AprobacionBl.AprobacionStatus.Aprobado,
             TransactionState exito = TransactionState.Ok)
@@ -59,10 +64,10 @@ namespace BL.Tests.Produccion
         {
             var p = new Presupuesto(tipo == JerarquiaAprobacionTipo.Cotizacion ? TipoPresupuesto.Cotizacion : TipoPresupuesto.Presupuesto);
             p.Item("Impresión", 100m, 150m);
-            var a = new Aprobadores(p.E.EmpresaId, tipo);
+            var a = new Aprobadores(p.E.EmpresaId, tipo, segundoAntes: true);
             long id = Convert.ToInt64(((Transaction)bl(p.E.Sesion).Crear(Db.Modelo(new { PresupuestoId = p.Id }))).Result);
             Assert.Equal((long)pendiente, ConsultarEstadoPresupuestoId(p.Id));
-            Assert.Single(Db.Filas(((Transaction)bl(p.E.Sesion).ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id)).Result));
+            a.SiguienteEsElPrimero(bl(p.E.Sesion).ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id));
             Assert.Equal(p.Id, Convert.ToInt64(((dynamic)((Transaction)bl(p.E.Sesion).Consultar<dynamic>(id)).Result).PresupuestoId));
             a.Aprobar(bl, campo, segunda, exito);
             Assert.Equal((long)final, ConsultarEstadoPresupuestoId(p.Id));
@@ -114,7 +119,8 @@ namespace BL.Tests.Produccion
             var p = new Presupuesto();
             p.Item("Impresión", 100m, 150m);
             var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.PresupuestoInterno, segundoAntes: true);
-            Assert.Equal(TransactionState.Ok, new AprobacionPresupuestoBl(p.E.Sesion).Crear(Db.Modelo(new { PresupuestoId = p.Id })).State);
+            var bl = new AprobacionPresupuestoBl(p.E.Sesion);
+            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id })).Result)));
             a.Aprobar(s => new AprobacionPresupuestoBl(s), "AprobacionPresupuestoGrupoUsuarioId");
         }
 
@@ -164,7 +170,7 @@ namespace BL.Tests.Produccion
             var bl = new AprobacionAnticipoBl(an.P.E.Sesion);
             long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = an.P.Id, AnticipoId = an.Id })).Result);
             Assert.Equal((long)PresupuestoItemAnticipoBl.TipoEstadoAnticipo.EnAprobacion, AnticipoBl.ConsultarEstadoAnticipo(an.Id));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
+            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id));
             Assert.Equal(an.P.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
             a.Aprobar(s => new AprobacionAnticipoBl(s), "AprobacionPresupuestoGrupoUsuarioId");
             Assert.Equal((long)PresupuestoItemAnticipoBl.TipoEstadoAnticipo.Aprobado, AnticipoBl.ConsultarEstadoAnticipo(an.Id));
@@ -190,11 +196,11 @@ namespace BL.Tests.Produccion
                 }) }
             }));
             long legalizacion = Db.Valor<long>("SELECT Id FROM pro_presupuestos_legalizaciones WHERE ProPresupuestoAnticipoId = @Id", new { an.Id });
-            var a = new Aprobadores(an.P.E.EmpresaId, JerarquiaAprobacionTipo.Legalizacion);
+            var a = new Aprobadores(an.P.E.EmpresaId, JerarquiaAprobacionTipo.Legalizacion, segundoAntes: true);
             var bl = new AprobacionLegalizacionBl(an.P.E.Sesion);
             long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = an.P.Id, LegalizacionId = legalizacion })).Result);
             Assert.Equal((long)LegalizacionBl.TipoEstadoLegalizacion.EnAprobacion, LegalizacionBl.ConsultarEstadoLegalizacion(legalizacion));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
+            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id));
             Assert.Equal(an.P.Id, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).PresupuestoId));
             a.Aprobar(s => new AprobacionLegalizacionBl(s), "AprobacionPresupuestoGrupoUsuarioId", exito: TransactionState.Commited);
             Assert.Equal((long)LegalizacionBl.TipoEstadoLegalizacion.Aprobado, LegalizacionBl.ConsultarEstadoLegalizacion(legalizacion));
@@ -214,11 +220,11 @@ namespace BL.Tests.Produccion
             p.Item("Impresión", 100m, 150m);
             long orden = Db.Insertar("pro_presupuestos_ordenes_compras", new { ProPresupuestoId = p.Id, ProPresupuestoVersionId = p.VersionId, GenPresupuestoOrdenCompraEstadoId = 3 });
             long factura = Db.Insertar("pro_facturas", new { ProPresupuestoOrdenCompraId = orden, GenFacturaEstadoId = 1, NumeroDocumento = Db.Unico("F") });
-            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.FacturaProveedor);
+            var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.FacturaProveedor, segundoAntes: true);
             var bl = new AprobacionFacturaProveedorBl(p.E.Sesion);
             long id = Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id, FacturaProveedorId = factura })).Result);
             Assert.Equal((long)FacturaProveedorBl.EstadoFactura.EnRevision, FacturaProveedorBl.ConsultarEstadoFactura(factura));
-            Assert.Single(Db.Filas(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id).Result));
+            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(id));
             Assert.Equal(factura, Convert.ToInt64(((dynamic)bl.Consultar<dynamic>(id).Result).Id));
             a.Aprobar(s => new AprobacionFacturaProveedorBl(s), "AprobacionPresupuestoGrupoUsuarioId");
             Assert.Equal((long)FacturaProveedorBl.EstadoFactura.Aprobada, FacturaProveedorBl.ConsultarEstadoFactura(factura));
@@ -273,6 +279,10 @@ namespace BL.Tests.Produccion
             Assert.Equal(s.PrimerGrupo, AprobacionGrupoBl.ConsultarIdPorAprobacionGrupoUsuarioId(s.PrimerUsuario));
             Assert.Equal(s.SegundoGrupo, AprobacionGrupoBl.ConsultarAprobacionGrupoIdSiguientePendienteAprobacion(s.PrimerGrupo));
             Assert.Null(AprobacionGrupoBl.ConsultarAprobacionGrupoIdSiguientePendienteAprobacion(s.SegundoGrupo));
+            // A group stored last but ordered before the second comes next after the first.
+            long tercero = Db.Insertar("pro_aprobaciones_grupos", new { ProAprobacionId = s.Id, Nombre = "Tercero", Orden = 2, GenAprobacionStatusId = (long)AprobacionBl.AprobacionStatus.Pendiente });
+            DAL.ADB.Update("UPDATE pro_aprobaciones_grupos SET Orden = 3 WHERE Id = @SegundoGrupo", new { s.SegundoGrupo });
+            Assert.Equal(tercero, AprobacionGrupoBl.ConsultarAprobacionGrupoIdSiguientePendienteAprobacion(s.PrimerGrupo));
         }
     }
 
