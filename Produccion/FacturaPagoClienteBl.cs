@@ -471,19 +471,20 @@ namespace BL.Produccion
                 {
                     #region Descuenta el pago del valor total pagado de la factura
 
-                    CambiarValorPagoFacturaCliente(facturaClienteId, FacturaClienteBl.ConsultarValorTotalPagoFactura(facturaClienteId) - ConsultarValorPagoCliente(id), _sesion, transaccion);
+                    decimal valorRestante = FacturaClienteBl.ConsultarValorTotalPagoFactura(facturaClienteId) - ConsultarValorPagoCliente(id);
+                    CambiarValorPagoFacturaCliente(facturaClienteId, valorRestante, _sesion, transaccion);
 
                     #endregion
 
                     #region Regitra el estado de la factura en la tabla historicos
 
-                    CambiarEstadoFacturaCliente(facturaClienteId, presupuestoId, presupuestoVersionId, FacturaClienteBl.EstadoFacturaCliente.Registrada, _sesion, transaccion);
+                    CambiarEstadoFacturaCliente(facturaClienteId, presupuestoId, presupuestoVersionId, valorRestante > 0 ? FacturaClienteBl.EstadoFacturaCliente.PagadaParcial : FacturaClienteBl.EstadoFacturaCliente.Registrada, _sesion, transaccion);
 
                     #endregion
 
-                    #region Crea la versión del presupuesto en estado Facturado
+                    #region Crea la versión del presupuesto en estado Facturado, o Pagado parcialmente si quedan pagos
 
-                    PresupuestoVersionBl.CrearInterna(presupuestoId, presupuestoVersionId, PresupuestoBl.EstadoPresupuesto.Facturado, _sesion, transaccion);
+                    PresupuestoVersionBl.CrearInterna(presupuestoId, presupuestoVersionId, valorRestante > 0 ? PresupuestoBl.EstadoPresupuesto.PagadoParcialmente : PresupuestoBl.EstadoPresupuesto.Facturado, _sesion, transaccion);
 
                     #endregion
 

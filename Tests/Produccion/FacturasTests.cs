@@ -109,9 +109,10 @@ namespace BL.Tests.Produccion
             Assert.Equal(("Pagada total", (long)EstadoPresupuesto.Pagado), (FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), ConsultarEstadoPresupuestoId(f.P.Id)));
             Assert.Equal(TransactionState.Error, bl.Crear<dynamic>(Pago(1m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial)).State);
 
-            // Cancelling a registered payment marks it cancelled and the invoice registered again.
+            // Cancelling a registered payment marks it cancelled, and the invoice partly paid by the payment that remains.
             Assert.Equal(TransactionState.Ok, bl.Cancelar(pago).State);
-            Assert.Equal(((long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado, "Registrada"), (FacturaPagoClienteBl.ConsultarEstadoPago(pago), FacturaClienteBl.ConsultarEstadoFacturaCliente(factura)));
+            Assert.Equal(((long)FacturaPagoClienteBl.EstadoPagosClientes.Cancelado, "Pagada parcial", (long)EstadoPresupuesto.PagadoParcialmente),
+                (FacturaPagoClienteBl.ConsultarEstadoPago(pago), FacturaClienteBl.ConsultarEstadoFacturaCliente(factura), ConsultarEstadoPresupuestoId(f.P.Id)));
             Assert.Equal(257m, FacturaClienteBl.ConsultarValorTotalPagoFactura(factura));
             // Restoring it is refused, and nothing changes, while it would overpay the invoice or the invoice is paid in full.
             long parcial = Convert.ToInt64(bl.Crear<dynamic>(Pago(50m, FacturaPagoClienteBl.TipoPagoFacturasClientes.Parcial)).Result);
