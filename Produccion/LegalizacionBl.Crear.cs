@@ -97,11 +97,12 @@ namespace BL.Produccion
                         // Both branches insert the same invoice line. They differ in the stored
                         // attachment, which is the empty string when there is none and
                         // Adjuntos.Url otherwise.
+                        long? lastinsertId2;
                         if (model1.Adjuntos == null)
                         {
                             // This line's Id links its tax and withholding rows to the invoice
                             // line.
-                            var lastinsertId2 = ADB.Insert(consulta2, new
+                            lastinsertId2 = ADB.Insert(consulta2, new
                             {
                                 ProLegalizacionId = lastinsertId,
                                 ProPresupuestoLegalizacionVersionId = lastLegalizaionVersionId,
@@ -142,41 +143,10 @@ namespace BL.Produccion
                                     Retencion = impuestos
                                 }, transaction);
                             }
-
-                            // These withholding rows are written only inside the branch for items
-                            // with no attachment. They are repeated once for each such item, each
-                            // time with the same Retenciones list.
-                            if (model.Retenciones != null)
-                            {
-                                foreach (var retencion in model.Retenciones)  
-                                {          
-                                    // The percentage is read from par_impuestos by subquery,
-                                    // limited to country 1, active rows and tax type 3. If no row
-                                    // matches, both Porcentaje and Total are inserted as NULL
-                                    // rather than failing here.
-                                    var sqlImpuestos2 = "INSERT INTO pro_presupuestos_anticipos_legalizaciones_items_impuestos (ProPresupuestoLegalizacionId, ProPresupuestoAnticipoLegalizacionItemId, " +
-                                    "ParImpuestoId, Porcentaje,  Total, Estado, UsuarioId) VALUES (@ProPresupuestoLegalizacionId,  @ProPresupuestoAnticipoLegalizacionItemId,  @ParImpuestoId, ( SELECT " +
-                                    " Porcentaje  " +
-                                    " FROM par_impuestos WHERE ParPaisId = 1 AND Estado = 1 AND GenTipoImpuestoId = 3 AND Id = @ParImpuestoId ), (SELECT  Porcentaje  " +
-                                    " FROM par_impuestos WHERE ParPaisId = 1 AND Estado = 1 AND GenTipoImpuestoId = 3" +
-                                    "  AND Id = @ParImpuestoId) * @valorItem / 100, @Estado, @UsuarioId) ";
-
-                                    var insId3 = ADB.Insert(sqlImpuestos2, new
-                                    {
-                                        ProPresupuestoLegalizacionId = lastinsertId,    
-                                        ProPresupuestoAnticipoLegalizacionItemId = lastinsertId2,
-                                        ParImpuestoId = retencion,
-                                        Estado = 1,
-                                        valorItem = model1.ValorItem,
-                                        UsuarioId = _sesion.Id,
-                                        Retencion = impuestos
-                                    }, transaction);
-                                }
-                            }
                         }
                         else
                         {
-                            var lastinsertId2 = ADB.Insert(consulta2, new
+                            lastinsertId2 = ADB.Insert(consulta2, new
                             {
                                 ProLegalizacionId = lastinsertId,
                                 ProPresupuestoLegalizacionVersionId = lastLegalizaionVersionId,
@@ -214,6 +184,36 @@ namespace BL.Produccion
                                     Total = model1.TotalImpuestos,
                                     Estado = 1,
                                     UsuarioId = _sesion.Id
+                                }, transaction);
+                            }
+                        }
+
+                        // Each item, with or without an attachment, gets one withholding row per
+                        // entry of the Retenciones list, computed on the item's own value.
+                        if (model.Retenciones != null)
+                        {
+                            foreach (var retencion in model.Retenciones)  
+                            {          
+                                // The percentage is read from par_impuestos by subquery,
+                                // limited to country 1, active rows and tax type 3. If no row
+                                // matches, both Porcentaje and Total are inserted as NULL
+                                // rather than failing here.
+                                var sqlImpuestos2 = "INSERT INTO pro_presupuestos_anticipos_legalizaciones_items_impuestos (ProPresupuestoLegalizacionId, ProPresupuestoAnticipoLegalizacionItemId, " +
+                                "ParImpuestoId, Porcentaje,  Total, Estado, UsuarioId) VALUES (@ProPresupuestoLegalizacionId,  @ProPresupuestoAnticipoLegalizacionItemId,  @ParImpuestoId, ( SELECT " +
+                                " Porcentaje  " +
+                                " FROM par_impuestos WHERE ParPaisId = 1 AND Estado = 1 AND GenTipoImpuestoId = 3 AND Id = @ParImpuestoId ), (SELECT  Porcentaje  " +
+                                " FROM par_impuestos WHERE ParPaisId = 1 AND Estado = 1 AND GenTipoImpuestoId = 3" +
+                                "  AND Id = @ParImpuestoId) * @valorItem / 100, @Estado, @UsuarioId) ";
+
+                                var insId3 = ADB.Insert(sqlImpuestos2, new
+                                {
+                                    ProPresupuestoLegalizacionId = lastinsertId,    
+                                    ProPresupuestoAnticipoLegalizacionItemId = lastinsertId2,
+                                    ParImpuestoId = retencion,
+                                    Estado = 1,
+                                    valorItem = model1.ValorItem,
+                                    UsuarioId = _sesion.Id,
+                                    Retencion = impuestos
                                 }, transaction);
                             }
                         }

@@ -206,10 +206,14 @@ namespace BL.Tests.Produccion
             dynamic uno = Item(a, 20m, "F1"), dos = Item(a, 20m, "F2");
             uno.Retencion = 1m;
             dos.Retencion = 2m;
-            Assert.Equal(TransactionState.Ok, bl.Crear<dynamic>(Db.Modelo(new { AnticipoId = a.Id, Legalizaciones = new List<dynamic> { uno, dos }, Retenciones = (List<long>)null })).State);
+            dos.Adjuntos = Db.Modelo(new { Url = "f2.pdf" });
+            long retencion = Db.Insertar("par_impuestos", new { Nombre = Db.Unico("Rete"), ParPaisId = 1, GenTipoImpuestoId = 3, Porcentaje = 10m });
+            Assert.Equal(TransactionState.Ok, bl.Crear<dynamic>(Db.Modelo(new { AnticipoId = a.Id, Legalizaciones = new List<dynamic> { uno, dos }, Retenciones = new List<long> { retencion } })).State);
             long id = Db.Valor<long>("SELECT Id FROM pro_presupuestos_legalizaciones WHERE ProPresupuestoAnticipoId = @Id", new { a.Id });
             Assert.Equal(3m, Db.Valor<decimal>("SELECT Retencion FROM pro_presupuestos_legalizaciones WHERE Id = @id", new { id }));
             Assert.Equal(2m, Db.Valor<decimal>("SELECT Retencion FROM pro_presupuestos_anticipos_legalizaciones WHERE ProLegalizacionId = @id AND NumeroFactura = 'F2'", new { id }));
+            // Each item, the one with an attachment too, gets its row for the listed withholding, on its own value.
+            Assert.Equal(4m, Db.Valor<decimal>("SELECT SUM(Total) FROM pro_presupuestos_anticipos_legalizaciones_items_impuestos WHERE ProPresupuestoLegalizacionId = @id AND ParImpuestoId = @retencion", new { id, retencion }));
         }
 
         [Fact]
