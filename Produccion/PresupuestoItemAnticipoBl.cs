@@ -350,6 +350,7 @@ namespace BL.Produccion
                   tr.State = TransactionState.Error;
                   tr.Message = "ERROR AL REGISTRAR LOS DETALLES DE LOS IMPUESTOS DEL ANTICIPO";
                   ADB.Rollback(trans);
+                  return tr;
                 }
 
                 //se acumulan los totales del anticipo
@@ -362,6 +363,7 @@ namespace BL.Produccion
                 tr.State = TransactionState.Error;
                 tr.Message = "ERROR AL ACTUALIZAR LOS VALORES TOTALES DEL ANTICIPO EN EL ITEM DEL PRESUPUESTO";
                 ADB.Rollback(trans);
+                return tr;
               }
             }
             else
@@ -369,6 +371,7 @@ namespace BL.Produccion
               tr.State = TransactionState.Error;
               tr.Message = "ERROR AL REGISTRAR EL ANTICIPO";
               ADB.Rollback(trans);
+              return tr;
             }
           }
 
@@ -384,8 +387,8 @@ namespace BL.Produccion
             IdAnticipo = t,
 
           }, trans);
-          // The commit depends only on this update. Errors set earlier in the loop call Rollback
-          // but the loop goes on, so this last step decides the response.
+          // An error earlier in the loop has already rolled back and returned, so this last step
+          // decides the response.
           if (anticipo > 0)
           {
             tr = new Transaction { Message = "Se ha generado el anticipo # ", State = TransactionState.Ok, Result = t };
@@ -969,7 +972,7 @@ namespace BL.Produccion
     /// <summary>
     /// Cancels an advance's disbursements. The disbursements are deactivated, the disbursed value
     /// is set to 0 and the advance is marked Cancelado with a history row. The advance totals of
-    /// each related item are reset to 0, and the approval is set to Rechazado.
+    /// each related item are reduced by this advance's values, and the approval is set to Rechazado.
     /// </summary>
     public Transaction CancelarDesembolsar<T>(long anticipoId)
     {
@@ -1022,25 +1025,28 @@ namespace BL.Produccion
         {
 
           presupuestoItemId = Convert.ToInt64(r.GetType().GetProperty("PresupuestoItemId").GetValue(r, null));
+          decimal acumuladoAnticipo = Convert.ToDecimal(r.GetType().GetProperty("AcumuladoAnticipo").GetValue(r, null)) - Convert.ToDecimal(r.GetType().GetProperty("ValorTotalBruto").GetValue(r, null));
+          decimal totalImpuestoAnticipo = Convert.ToDecimal(r.GetType().GetProperty("TotalImpuestoAnticipo").GetValue(r, null)) - Convert.ToDecimal(r.GetType().GetProperty("ValorImpuestos").GetValue(r, null));
 
           string sql = @"UPDATE pro_presupuestos_items SET AcumuladoAnticipo = @AcumuladoAnticipo, TotalImpuestoAnticipo = @TotalImpuestoAnticipo, PorcentajeAnticipo = @PorcentajeAnticipo WHERE ProPresupuestoId = @ProPresupuestoId AND ProPresupuestoVersionId = @ProPresupuestoVersionId AND Id = @ProPresupuestoItemId AND Estado = 1 ";
 
-          // The item totals are set to 0, not reduced by this advance's values, so amounts from
-          // other advances on the same item are also cleared.
+          // The item totals are reduced by this advance's values, so amounts from other advances
+          // on the same item stay.
           int t = ADB.Update(sql, new
           {
             ProPresupuestoId = presupuestoId,
             ProPresupuestoVersionId = versionAnticipo,
             ProPresupuestoItemId = presupuestoItemId,
-            AcumuladoAnticipo = 0,
-            TotalImpuestoAnticipo = 0,
-            PorcentajeAnticipo = 0
+            AcumuladoAnticipo = acumuladoAnticipo,
+            TotalImpuestoAnticipo = totalImpuestoAnticipo,
+            PorcentajeAnticipo = ((acumuladoAnticipo + totalImpuestoAnticipo) * 100) / Convert.ToInt64(r.GetType().GetProperty("TotalItem").GetValue(r, null))
           }, trans);
 
           if (t <= 0)
           {
             tr = new Transaction { Message = "Ocurrió un error actualizando los datos del item del presupuesto.", State = TransactionState.Error };
             ADB.Rollback(trans);
+            return tr;
           }
         }
 

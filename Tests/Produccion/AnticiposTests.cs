@@ -116,9 +116,10 @@ namespace BL.Tests.Produccion
             DAL.ADB.Update("UPDATE ges_personas SET Correo = 'a@localhost' WHERE Id = (SELECT GesPersonaId FROM ges_usuarios WHERE Id = @UsuarioId)", new { a.P.E.UsuarioId });
             Assert.Equal("a@localhost", (string)bl.ConsultarCorreo(a.Id).Result);
 
-            // Cancelling the disbursement clears the item's advances.
+            // Cancelling the disbursement takes its advance off the item, and another advance on the item stays.
+            Assert.Equal(TransactionState.Ok, new PresupuestoItemAnticipoBl(a.P.E.Sesion).Crear<dynamic>(a.Modelo(20m)).State);
             Assert.Equal(TransactionState.Ok, new PresupuestoItemAnticipoBl(a.P.E.Sesion).CancelarDesembolsar<BrutoItem>(a.Id).State);
-            Assert.Equal(((long)TipoEstadoAnticipo.Cancelado, 0m), (AnticipoBl.ConsultarEstadoAnticipo(a.Id), ConsultarAcumuladoAnticipoItem(a.ItemId)));
+            Assert.Equal(((long)TipoEstadoAnticipo.Cancelado, 20m, 3.8m), (AnticipoBl.ConsultarEstadoAnticipo(a.Id), ConsultarAcumuladoAnticipoItem(a.ItemId), ConsultarTotalImpuestoAnticipoItem(a.ItemId)));
         }
     }
 }
