@@ -394,7 +394,7 @@ namespace BL.Produccion
 
                         // If no invoice row was updated, nothing is committed and the method
                         // returns the default Transaction with no state set; the open transaction
-                        // is not rolled back here.
+                        // is rolled back before the return.
                         if (resUp > 0)
                         {
                             var strHistorico = "INSERT INTO pro_facturas_historicos (ProFacturaId, ProPresupuestoOrdenCompraId, GesUsuarioId, GenFacturaEstadoId, Observacion) VALUES (@ProFacturaId, @ProPresupuestoOrdenCompraId,  @SesionId, @GenFacturaEstadoId, @Observacion )";
@@ -433,12 +433,11 @@ namespace BL.Produccion
                     }
                     else
                     {
-                        // This branch reports State Ok even though nothing changed, so callers
-                        // cannot tell a refusal from a success by State alone.
+                        // Nothing changed, so the refusal is reported as an error.
                         transaction = new Transaction
                         {
                             Message = "La órden de Compra asociada a la factura ya fue facturada o pagada",
-                            State = TransactionState.Ok,
+                            State = TransactionState.Error,
                             Result = facturaId
                         };
                     }
@@ -481,8 +480,8 @@ namespace BL.Produccion
                         };
                         var resUpOrd = ADB.Update(strOrdingUpdate, parOrd, tr);
                         // When the order update touches no row, the cancellation and history
-                        // insert are neither committed nor rolled back here, and the default
-                        // Transaction is returned.
+                        // insert are rolled back before the return, and the default Transaction
+                        // is returned.
                         if (resUpOrd > 0)
                         {
                             transaction = new Transaction
@@ -519,6 +518,8 @@ namespace BL.Produccion
                 throw;
             }
 
+            // Rolls back what no branch committed; a committed transaction is left as it is.
+            ADB.Rollback(tr);
             return transaction;
         }
 

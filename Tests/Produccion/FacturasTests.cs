@@ -161,6 +161,10 @@ namespace BL.Tests.Produccion
 
             Assert.Equal(TransactionState.Ok, bl.Cancelar(orden, factura).State);
             Assert.Equal(("CAN", (long)PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra.Registrada), (FacturaProveedorBl.ConsultarEstado(factura), PresupuestoOrdenCompraBl.ConsultarEstadoOrdenCompra(orden)));
+            // Once the order has another invoice, the cancelled one is not restored, and the caller is told so.
+            numero = Db.Unico("FP-");
+            Assert.Equal(TransactionState.Ok, bl.Crear<dynamic>(Factura()).State);
+            Assert.Equal((TransactionState.Error, "CAN"), (bl.Cancelar(orden, factura).State, FacturaProveedorBl.ConsultarEstado(factura)));
         }
     }
 }
