@@ -337,30 +337,35 @@ namespace BL.Produccion
 						if (!PresupuestoItemBl.ConsultarEstadoItem(itemAsociadoId1))
 						{
 							transaction.Message = string.Format("El asociado {0} no se encuentra activo, por favor recargue el presupuesto.", orden);
+							ADB.Rollback(tran);
 							return transaction;
 						}
 
 						if (!PresupuestoItemBl.ValidarItemPerteneceAPresupuesto(itemAsociadoId1, presupuestoId, versionId))
 						{
 							transaction.Message = "Ocurrió un error, por favor recargue el presupuesto.";
+							ADB.Rollback(tran);
 							return transaction;
 						}
 
 						if (PresupuestoItemBl.ValidarItemTieneAsociadaOrdenProduccion(itemAsociadoId1))
 						{
 							transaction.Message = string.Format("El asociado {0} tiene una orden de producción asociada.", orden);
+							ADB.Rollback(tran);
 							return transaction;
 						}
 
 						if (PresupuestoItemBl.ValidarItemTieneAsociadaOrdenCompra(itemAsociadoId1))
 						{
 							transaction.Message = string.Format("El asociado {0} tiene una orden de compra asociada.", orden);
+							ADB.Rollback(tran);
 							return transaction;
 						}
 
 						if (PresupuestoItemBl.ValidarAsociadosConAnticipo(itemAsociadoId1))
 						{
 							transaction.Message = string.Format("El asociado {0} tiene anticipo(s) asociado(s).", orden);
+							ADB.Rollback(tran);
 							return transaction;
 						}
 
