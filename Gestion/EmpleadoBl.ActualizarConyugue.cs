@@ -67,10 +67,12 @@ namespace BL.Gestion
                     
 
                     // No row matched the spouse ID, so a new record is created. Result still
-                    // reports 0 rows in that case.
+                    // reports 0 rows in that case, and a failed insert is returned as it is.
                     if (filasAfectadas <= 0)
                     {
-                        this.CrearConyugue(empleadoId, model.DetalleConyugue, transaccion);
+                        Transaction creado = this.CrearConyugue(empleadoId, model.DetalleConyugue, transaccion);
+                        if (creado.State == TransactionState.Error)
+                            return creado;
                     }
                     resultado.State = TransactionState.Ok;
                     resultado.Result = filasAfectadas;

@@ -27,7 +27,7 @@ namespace BL.Gestion
                     // message, and nothing here undoes the rows already marked inactive or
                     // inserted.
                     var nuevoRegistro = CrearDistribucion(prospectoId, model.DistribucionSalarial, transaccion) as Transaction;
-                    if (nuevoRegistro.State == TransactionState.Unsuccessful)
+                    if (nuevoRegistro.State != TransactionState.Successful)
                     {
                         result.Message = nuevoRegistro.Message;
                         result.State = TransactionState.Unsuccessful;
@@ -40,8 +40,8 @@ namespace BL.Gestion
             }
             catch (Exception ex)
             {
-                // An exception leaves State at the value a new Transaction starts with rather than
-                // setting it to Unsuccessful, so callers only get the message.
+                // An exception leaves State at the value a new Transaction starts with (Error)
+                // rather than setting it to Unsuccessful.
                 result.Message = ex.Message;
             }
 

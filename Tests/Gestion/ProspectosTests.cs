@@ -71,6 +71,9 @@ namespace BL.Tests.Gestion
             var reparto = Db.Modelo(new { DistribucionSalarial = new List<dynamic> { Db.Modelo(new { EmpresaId = empresa, UnidadNegocioId = unidad, Porcentaje = 60m }), Db.Modelo(new { EmpresaId = empresa, UnidadNegocioId = unidad, Porcentaje = 40m }) } });
             Assert.Equal(TransactionState.Successful, bl.ActualizarDistribucionSalarial(id, true, reparto, null).State);
             Assert.Equal(2, Distribuciones(id));
+            // A split that cannot be stored is not reported as stored.
+            reparto.DistribucionSalarial[1].Porcentaje = "cuarenta";
+            Assert.NotEqual(TransactionState.Successful, bl.ActualizarDistribucionSalarial(id, true, reparto, null).State);
         }
 
         [Fact]
