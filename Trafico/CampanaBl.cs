@@ -145,10 +145,12 @@ namespace BL.Trafico
                 var sentencia = "FROM tra_campanas camp " +
                           " INNER JOIN ges_empresas emp ON camp.GesEmpresaId = emp.Id" +
                           " INNER JOIN ges_clientes cli ON camp.GesClienteId = cli.Id";
-                // The filter uses named parameters, and every command built from it must add both
-                // @EmpresaId and @ClienteId.
+                // The filter uses named parameters, and every command built from it must add
+                // @EmpresaId, @ClienteId and @Search.
                 var filterSql = "WHERE  camp.GesEmpresaId =@EmpresaId AND camp.GesClienteId =@ClienteId ";
                 var search = request.search.value;
+                if (!string.IsNullOrEmpty(search))
+                    filterSql += "AND ( camp.Id LIKE @Search OR camp.Descripcion LIKE @Search ) ";
                 var countQuery = reporsitoryCount + " " + sentencia + " " + filterSql;
                 var totalcount = 0;
 
@@ -158,6 +160,7 @@ namespace BL.Trafico
                     command.Prepare();
                     command.Parameters.AddWithValue("@EmpresaId", empresaId);
                     command.Parameters.AddWithValue("@ClienteId", clienteId);                    
+                    command.Parameters.AddWithValue("@Search", "%" + search + "%");
                     totalcount = Convert.ToInt32(command.ExecuteScalar());
                 }
 
@@ -181,6 +184,7 @@ namespace BL.Trafico
                         command.Prepare();
                         command.Parameters.AddWithValue("@EmpresaId", empresaId);
                         command.Parameters.AddWithValue("@ClienteId", clienteId);
+                        command.Parameters.AddWithValue("@Search", "%" + search + "%");
                         using (var dataReader = command.ExecuteReader())
                         {
                             tList = Utils.AutoMapperList<T>(dataReader);

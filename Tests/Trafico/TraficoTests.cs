@@ -54,6 +54,8 @@ namespace BL.Tests.Trafico
             long campana = Convert.ToInt64(Db.Filas(ts.Result).Single()["Id"]);
             Assert.Equal(TransactionState.Ok, ((Transaction)bl.CambiarCampana(Db.Modelo(new { Id = campana, Descripcion = "Navidad 2031" }))).State);
             Assert.Equal("Navidad 2031", (string)Db.Filas(bl.ListarCampanas<dynamic>(e.ClienteId, e.EmpresaId).Result).Single()["Text"]);
+            // The list's search finds the campaign by its name.
+            Assert.Equal((1L, 0L), (bl.ListarCampana<dynamic>(e.EmpresaId, e.ClienteId, Catalogo.Buscar("2031")).RecordsTotal, bl.ListarCampana<dynamic>(e.EmpresaId, e.ClienteId, Catalogo.Buscar("Pascua")).RecordsTotal));
 
             // An order with no campaign is offered, joined, listed with it, and let go.
             ts = bl.ListarOt<dynamic>(e.EmpresaId, e.ClienteId, Catalogo.Buscar(null));
