@@ -49,14 +49,15 @@ namespace BL.Produccion
                 }
                 string search = request.search.value;
                 // An empty search string still adds the clause and becomes "%%" for the LIKE,
-                // while the exact-match comparisons use the same wrapped value.
+                // while the exact-match comparisons take the search text as it is.
                 if (search != null)
-                    where += " AND (cliente.NombreComercial LIKE @Search OR pp.Id = @Search OR ppv.VersionInterna = @Search OR ppv.VersionExterna = @Search OR tipos.Nombre = @Search OR pp.Referencia LIKE @Search OR empresa.NombreComercial = @Search OR cliente.NombreComercial = @Search OR gcp.Nombre = @Search OR tot.Codigo = @Search OR est.Nombre = @Search) ";
+                    where += " AND (cliente.NombreComercial LIKE @Search OR pp.Id = @Valor OR ppv.VersionInterna = @Valor OR ppv.VersionExterna = @Valor OR tipos.Nombre = @Valor OR pp.Referencia LIKE @Search OR empresa.NombreComercial = @Valor OR cliente.NombreComercial = @Valor OR gcp.Nombre = @Valor OR tot.Codigo = @Valor OR est.Nombre = @Valor) ";
                 var recordsFilteredSql = recordsFiltered + " " + from + " " + where + " ";
                 var rows = new List<T>();
                 var param = new
                 {
                     Search = "%" + search + "%",
+                    Valor = search,
                     Filtro = filtro,
                     Usuario = ((dynamic)_sesion).Id
                 };

@@ -199,6 +199,9 @@ namespace BL.Tests.Produccion
             var cliente = Db.Valor<string>("SELECT NombreComercial FROM ges_clientes WHERE Id = @ClienteId", new { p.E.ClienteId });
             Assert.Equal(p.Referencia, (string)((dynamic)Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(2, p.Id, Catalogo.Buscar(cliente.Substring(0, 5))).Result).Single()).Referencia);
             Assert.Equal(p.Id, Convert.ToInt64(Db.Filas(bl.ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(p.Referencia.Substring(2))).Result).Single()["Id"]));
+            // The exact fields match the search text as it is, such as the state's name.
+            var estado = Db.Valor<string>("SELECT e.Nombre FROM gen_estados_presupuestos e INNER JOIN pro_presupuestos p ON p.GenEstadoPresupuestoId = e.Id WHERE p.Id = @Id", new { p.Id });
+            Assert.Equal(1, bl.ListarOpcionesPorFiltro<dynamic>(1, p.OtId, Catalogo.Buscar(estado)).RecordsTotal);
             // Another user, linked to the company but not to the client, sees none of it.
             long otro = BL.Tests.Trafico.Escenario.Usuario();
             Db.Insertar("ges_usuarios_empresas", new { GesUsuarioId = otro, GesEmpresaId = p.E.EmpresaId });
