@@ -88,12 +88,12 @@ namespace BL.Produccion
                 {
                     sqlWhere = "WHERE ordentrabajo.GesEmpresaId = @EmpresaId AND ordentrabajo.GesClienteId = @ClienteId AND ordentrabajo.GesClienteProductoId = @ProductoId AND ordentrabajo.Id = @OtId ";
                 }
-                var fechas = "AND DATE_FORMAT(factura.FechaHora, '%d/%m/%Y') BETWEEN @FechaInico AND @FechaFin ";
+                var fechas = "AND DATE(factura.FechaHora) BETWEEN STR_TO_DATE(@FechaInico, '%d/%m/%Y') AND STR_TO_DATE(@FechaFin, '%d/%m/%Y') ";
 
 
                 // The single & evaluates both comparisons. The date filter is added only when both
-                // strings differ from "". The BETWEEN compares the FechaHora text formatted as
-                // dd/mm/yyyy, so both parameters must be sent in that same text format.
+                // strings differ from "". Both parameters are read as dd/mm/yyyy dates, and the
+                // BETWEEN compares FechaHora's date with them.
                 if (fechaInico != "" & fechaFin != "")
                 {
                     sqlWhere += fechas;

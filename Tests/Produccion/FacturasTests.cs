@@ -50,6 +50,8 @@ namespace BL.Tests.Produccion
             Assert.Equal((primera, 238m), (Convert.ToInt64(fila.IdFactura), (decimal)fila.Total));
             var hoy = DateTime.Today.ToString("dd/MM/yyyy");
             Assert.Equal(2, bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, f.P.E.ProductoId, f.P.OtId, hoy, hoy, Catalogo.Buscar("FC")).RecordsTotal);
+            // A range from the end of last year to the start of next year holds today's invoices too.
+            Assert.Equal(2, bl.Listar<dynamic>(f.P.E.EmpresaId, f.P.E.ClienteId, f.P.E.ProductoId, f.P.OtId, "31/12/" + (DateTime.Today.Year - 1), "01/01/" + (DateTime.Today.Year + 1), Catalogo.Buscar("FC")).RecordsTotal);
             Assert.Equal("FC-2", (string)((dynamic)bl.ConsultarDetalleFacturaCliente<dynamic>(segunda).Result).Factura);
             Assert.Equal(2, bl.VerHistorico<dynamic>(f.P.VersionId, Catalogo.Buscar("FC")).RecordsTotal);
             Assert.Equal(("Registrada", 200d, 238m), (FacturaClienteBl.ConsultarEstadoFacturaCliente(primera), FacturaClienteBl.ConsultarValorFactura(primera), FacturaClienteBl.ConsultarValorTotalFactura(primera)));
