@@ -120,7 +120,9 @@ namespace BL.Tests.Produccion
             p.Item("Impresión", 100m, 150m);
             var a = new Aprobadores(p.E.EmpresaId, JerarquiaAprobacionTipo.PresupuestoInterno, segundoAntes: true);
             var bl = new AprobacionPresupuestoBl(p.E.Sesion);
-            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(Convert.ToInt64(bl.Crear(Db.Modelo(new { PresupuestoId = p.Id })).Result)));
+            Transaction ts = bl.Crear(Db.Modelo(new { PresupuestoId = p.Id }));
+            Assert.Equal(TransactionState.Ok, ts.State);
+            a.SiguienteEsElPrimero(bl.ListarUsuariosSiguientesPendientesPorAprobar<dynamic>(Convert.ToInt64(ts.Result)));
             a.Aprobar(s => new AprobacionPresupuestoBl(s), "AprobacionPresupuestoGrupoUsuarioId");
         }
 
