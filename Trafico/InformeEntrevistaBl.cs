@@ -783,7 +783,7 @@ namespace BL.Trafico
                 string asistentesCliViewsql = @"SELECT a.Correo, a.Nombre FROM tra_informes_entrevista_asistentes_cliente a WHERE a.TraInformeEntrevistaId = @InformeReunionId";
                 result.ListaClientes = ADB.QueryList<R>(asistentesCliViewsql, obj);
 
-                string compromisosAgViewsql = @"SELECT u.Id, p.NombreCompleto as Nombre, ca.Fecha, ca.Compromiso FROM tra_informes_entrevista_compromisos_agencia ca INNER JOIN ges_usuarios u on u.Id= ca.GesUsuarioId INNER JOIN ges_personas p on p.Id=u.GesPersonaId WHERE ca.traInformeEntrevistaId = @InformeReunionId ";
+                string compromisosAgViewsql = @"SELECT u.Id, p.NombreCompleto as Nombre, ca.Fecha, ca.Compromiso as Descripcion FROM tra_informes_entrevista_compromisos_agencia ca INNER JOIN ges_usuarios u on u.Id= ca.GesUsuarioId INNER JOIN ges_personas p on p.Id=u.GesPersonaId WHERE ca.traInformeEntrevistaId = @InformeReunionId ";
                 result.ListaCompromisosAgencia = ADB.QueryList<S>(compromisosAgViewsql, obj);
 
                 // Both commitment lists are read into S, so S must fit the columns of both
@@ -846,8 +846,8 @@ namespace BL.Trafico
                     // The topics are stored twice: joined by commas in the Temas column, and as
                     // one row each in tra_informes_entrevista_temas further down. For example,
                     // ["Budget","Media"] gives "Budget,Media". A topic containing a comma cannot
-                    // be told apart in the joined form.
-                    var parTemas = string.Join(",", model.ListaTemas);
+                    // be told apart in the joined form. With no list, the column stays empty.
+                    var parTemas = model.ListaTemas == null ? null : string.Join(",", model.ListaTemas);
 
                     var obj1 = new
                     {

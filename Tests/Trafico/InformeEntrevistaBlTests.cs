@@ -48,6 +48,7 @@ namespace BL.Tests.Trafico
             Assert.Equal("10:30:00", (string)informe.HoraFin);
             Assert.Equal("Campaña", (string)Db.Filas((object)informe.ListaTemas)[0]["Tema"]);
             Assert.Equal(nombreAsistente, (string)Db.Filas((object)informe.ListaAsistentes)[0]["Nombre"]);
+            Assert.Equal("Enviar piezas", (string)Db.Filas((object)informe.ListaCompromisosAgencia).Single()["Descripcion"]);
             Assert.Equal("Enviar piezas", (string)Db.Filas(bl.ListarCompromisosAgencia<dynamic>(id).Result).Single()["Descripcion"]);
             Assert.Equal("Aprobar", (string)Db.Filas(bl.ListarCompromisosCliente<dynamic>(id).Result).Single()["Descripcion"]);
             Assert.Equal("a@localhost", (string)Db.Filas(bl.ListaCorreos<dynamic>(id).Result).Single()["Correo"]);
@@ -59,19 +60,22 @@ namespace BL.Tests.Trafico
         public void CrearVersionGuardaOtroInforme()
         {
             Crear();
-            Transaction ts = new InformeEntrevistaBl(e.Sesion).CrearVersion(Db.Modelo(new
+            Transaction Version(List<string> temas) => new InformeEntrevistaBl(e.Sesion).CrearVersion(Db.Modelo(new
             {
                 OtId = ot, Titulo = "Reunión v2", TipoReunionId = tipoReunion, TipoInformeId = tipoInforme, FechaReunion = "16/12/2031", LugarReunion = "Sala", HoraInicio = "9 : 00 AM",
                 HoraFin = "10 : 00 AM", InformacionGeneral = "General", Nota = "", DeptoId = (long?)null, CiudadId = (long?)null, Motivo = "Cambio", UsuariosId = e.UsuarioId,
                 ListaAsistentesAgencia = new List<dynamic> { Db.Modelo(new { id = asistente }) }, ListaAsistentesAgenciaCopia = (List<dynamic>)null,
                 ListaClientes = (List<dynamic>)null,
                 ListaCompromisosAgencia = new List<dynamic>(), ListaCompromisosAgenciaVersion = new List<dynamic> { Db.Modelo(new { UsuarioId = asistente, fecha = "20/12/2031", descripcion = "Piezas v2" }) },
-                ListaCompromisosCliente = (List<dynamic>)null, ListaTemas = new List<string> { "Campaña", "Medios" }
+                ListaCompromisosCliente = (List<dynamic>)null, ListaTemas = temas
             }));
+            var ts = Version(new List<string> { "Campaña", "Medios" });
             Assert.Equal(TransactionState.Ok, ts.State);
             var bl = new InformeEntrevistaBl(e.Sesion);
             Assert.Equal(2, bl.ListarInformesEntrevista<dynamic>(Catalogo.Buscar(null), ot).RecordsTotal);
             Assert.Equal("Piezas v2", (string)Db.Filas(bl.ListarCompromisosAgencia<dynamic>((long)ts.Result).Result).Single()["Descripcion"]);
+            // The topics are optional.
+            Assert.Equal(TransactionState.Ok, Version(null).State);
         }
 
         [Fact]
