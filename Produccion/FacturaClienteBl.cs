@@ -724,9 +724,7 @@ namespace BL.Produccion
 
                     using (MySqlDataReader dr = cmd.ExecuteReader())
                     {
-                        // The field is read through AutoMapperField<long> and then stored in a
-                        // double.
-                        valorFacturaCliente = Utils.AutoMapperField<long>(dr, "ValorFacturaSinIva");
+                        valorFacturaCliente = Utils.AutoMapperField<double>(dr, "ValorFacturaSinIva");
                     }
                 }
                 return valorFacturaCliente;
@@ -1216,9 +1214,10 @@ namespace BL.Produccion
         public Transaction ConsultarImpuestosRentables<T>()
         {
             Transaction st = new Transaction();
+            MySqlConnection connection = new MySqlConnection();
             try
             {
-                var connection = AccesoBaseDatos.AbrirConexion();
+                connection = AccesoBaseDatos.AbrirConexion();
                 var sql = "SELECT pi.Id as Value, pi.Nombre as Text FROM par_impuestos pi INNER JOIN gen_tipos_impuestos gti ON  gti.Id = pi.GenTipoImpuestoId WHERE pi.Estado = 1 AND gti.Nombre = 'Rentable' ";
 
                 using (var cmd = connection.CreateCommand())
@@ -1242,6 +1241,10 @@ namespace BL.Produccion
             {
                 st.Message = ex.Message;
             }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(connection);
+            }
 
             return st;
         }
@@ -1253,9 +1256,10 @@ namespace BL.Produccion
         public Transaction ConsultarImpuestosRetencion<T>()
         {
             Transaction st = new Transaction();
+            MySqlConnection connection = new MySqlConnection();
             try
             {
-                var connection = AccesoBaseDatos.AbrirConexion();
+                connection = AccesoBaseDatos.AbrirConexion();
                 var sql = "SELECT pi.Id as Value, pi.Nombre as Text FROM par_impuestos pi INNER JOIN gen_tipos_impuestos gti ON  gti.Id = pi.GenTipoImpuestoId WHERE pi.Estado = 1 AND gti.Nombre = 'Retencion' ";
 
                 using (var cmd = connection.CreateCommand())
@@ -1278,6 +1282,10 @@ namespace BL.Produccion
             catch (Exception ex)
             {
                 st.Message = ex.Message;
+            }
+            finally
+            {
+                AccesoBaseDatos.CerrarConexion(connection);
             }
 
             return st;

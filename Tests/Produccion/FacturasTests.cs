@@ -61,6 +61,9 @@ namespace BL.Tests.Produccion
             Assert.Equal(f.P.E.ClienteId, Convert.ToInt64(Db.Filas(bl.ConsultarClientes<dynamic>(f.P.E.EmpresaId).Result).Single()["Value"]));
             Assert.Contains(2031, Db.Filas(bl.ConsultarListaAnios<dynamic>().Result).Select(r => Convert.ToInt32(r["Text"])));
             Assert.Equal("IVA", (string)((dynamic)bl.ConsultarDetalleImpuesto<dynamic>(f.P.ImpuestoId).Result).Nombre);
+            long retencion = Db.Insertar("par_impuestos", new { Nombre = Db.Unico("Rete"), GenTipoImpuestoId = 3 });
+            Assert.Equal((true, false), (Db.Filas(bl.ConsultarImpuestosRetencion<dynamic>().Result).Any(r => Convert.ToInt64(r["Value"]) == retencion),
+                                         Db.Filas(bl.ConsultarImpuestosRentables<dynamic>().Result).Any(r => Convert.ToInt64(r["Value"]) == retencion)));
 
             // Cancelling returns the budget to ordering in a new version.
             Assert.Equal(TransactionState.Ok, bl.Cancelar(segunda, f.P.Id).State);
@@ -68,6 +71,9 @@ namespace BL.Tests.Produccion
             // A partly paid invoice is neither cancelled nor activated.
             DAL.ADB.Update("UPDATE pro_facturas_clientes SET GenFacturaClienteEstadoId = 3 WHERE Id = @primera", new { primera });
             Assert.Equal((TransactionState.Error, "Pagada parcial"), (bl.Cancelar(primera, f.P.Id).State, FacturaClienteBl.ConsultarEstadoFacturaCliente(primera)));
+            // The value keeps its cents.
+            DAL.ADB.Update("UPDATE pro_facturas_clientes SET ValorFacturaSinIva = 200.25 WHERE Id = @primera", new { primera });
+            Assert.Equal(200.25d, FacturaClienteBl.ConsultarValorFactura(primera));
         }
 
         [Fact]
