@@ -294,10 +294,8 @@ namespace BL.Trafico
         //Productos de cliente
         public Transaction ProductosCliente <T>(string fechaInicial, string fechaFinal, long usuarioId, long clienteId)
         {
-            // Pie data for one client's products. The join is on client id, so each order appears
-            // once for every product row of that client. Grouping by client id yields a single
-            // slice whose y is orders times products. For example, 4 orders and 3 products give y
-            // = 12.
+            // Pie data for one client's products: one slice per product, whose y is the number of
+            // the executive's orders for that product.
             Transaction tr = new Transaction();
             MySqlConnection conn = new MySqlConnection();
             try
@@ -308,12 +306,12 @@ namespace BL.Trafico
                     " SELECT COUNT(*) AS y, cli.Nombre AS indexLabel " +
                     " FROM tra_ordenes_trabajo ot" +
                     "  INNER JOIN " +
-                    "  ges_clientes_productos cli ON ot.GesClienteId = cli.GesClienteId" +
+                    "  ges_clientes_productos cli ON ot.GesClienteProductoId = cli.Id" +
                     "  WHERE ot.GesEjecutivoId = @UsuarioId " +
                     "  AND ot.FechaHoraCreacion BETWEEN STR_TO_DATE(@FechaInicio, '%d/%m/%Y') AND" +
                     "  (STR_TO_DATE(@FechaFin, '%d/%m/%Y')) AND " +
                     "  ot.GesClienteId = @ClienteId " +
-                    "  GROUP BY  ot.GesClienteId ";
+                    "  GROUP BY  cli.Id ";
                 using (var command = conn.CreateCommand())
                 {
                     command.CommandText = strSql;

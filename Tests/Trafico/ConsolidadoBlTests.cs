@@ -48,6 +48,9 @@ namespace BL.Tests.Trafico
             Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaProductos<dynamic>(desde, hasta, x, c, req))["Cantidad"]));
             Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.SumatoriaProductosPie<dynamic>(desde, hasta, x)));
             Assert.Equal(2L, Convert.ToInt64(Fila(bl.TablaProductosSumatoria<dynamic>(desde, hasta, x, req))["Cantidad"]));
+            // A product with no orders adds no slice and counts no order again.
+            Db.Insertar("ges_clientes_productos", new { GesClienteId = c, Nombre = "Otro" });
+            Assert.Equal(new Dictionary<string, long> { ["Producto"] = 2 }, Torta(bl.ProductosCliente<dynamic>(desde, hasta, x, c)));
 
             Assert.Equal(new Dictionary<string, long> { [depto] = 2 }, Torta(bl.TareasCliente<dynamic>(desde, hasta, x, c)));
             Assert.Equal(new Dictionary<string, long> { [depto] = 2 }, Torta(bl.SumatoriaTareasPie<dynamic>(desde, hasta, x)));
