@@ -636,7 +636,7 @@ namespace BL.Produccion
 
                     var strSelect = "SELECT ppoc.Id AS OrdenCompraId, pf.Id AS FacturaId, pf.NumeroDocumento AS NumeroDocumento, gp.Nit AS NitProveedor, gp.NombreLegal AS NombreLegal, pf.ValorDocumento AS ValorDocumento, pf.ImpuestoDocumento AS ImpuestoDocumento, pf.ValorTotalDocumento AS ValorTotalDocumento, gfe.Sigla AS Estado " +
                     "FROM pro_presupuestos_ordenes_compras ppoc " +
-                    "LEFT JOIN pro_facturas pf ON pf.ProPresupuestoOrdenCompraId = ppoc.Id " +
+                    "LEFT JOIN pro_facturas pf ON pf.ProPresupuestoOrdenCompraId = ppoc.Id AND pf.GenFacturaEstadoId <> @Cancelada " +
                     "LEFT JOIN gen_facturas_estados gfe ON gfe.Id = pf.GenFacturaEstadoId " +
                     "INNER JOIN ges_proveedores gp ON gp.Id = ppoc.GesProveedorId ";
                     var strWhere = "WHERE ppoc.Id = @OrdenCompraId LIMIT 1";
@@ -650,6 +650,7 @@ namespace BL.Produccion
                         comand.Prepare();
 
                         comand.Parameters.AddWithValue("@OrdenCompraId", ordenCompraId);
+                        comand.Parameters.AddWithValue("@Cancelada", (int)EstadoFactura.Cancelada);
 
                         using (var reader = comand.ExecuteReader())
                         {

@@ -171,8 +171,11 @@ namespace BL.Tests.Produccion
             Assert.Equal(("CAN", (long)PresupuestoOrdenCompraBl.EstadoPresupuestoOrdenCompra.Registrada), (FacturaProveedorBl.ConsultarEstado(factura), PresupuestoOrdenCompraBl.ConsultarEstadoOrdenCompra(orden)));
             // Once the order has another invoice, the cancelled one is not restored, and the caller is told so.
             numero = Db.Unico("FP-");
-            Assert.Equal(TransactionState.Ok, bl.Crear<dynamic>(Factura()).State);
+            var nueva = bl.Crear<dynamic>(Factura());
+            Assert.Equal(TransactionState.Ok, nueva.State);
             Assert.Equal((TransactionState.Error, "CAN"), (bl.Cancelar(orden, factura).State, FacturaProveedorBl.ConsultarEstado(factura)));
+            // The order's invoice is the new one, not the cancelled one.
+            Assert.Equal(Convert.ToInt64(nueva.Result), Convert.ToInt64(((dynamic)bl.ConsultarFactura<dynamic>(orden).Result).FacturaId));
         }
     }
 }
