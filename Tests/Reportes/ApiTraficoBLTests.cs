@@ -61,6 +61,13 @@ namespace BL.Tests.Reportes
             // The dates filter: nothing of the chain was made in 2000.
             NoContiene(bl.ReporteOT<dynamic>("2000-01-01", "2000-12-31"), p.Codigo);
             NoContiene(bl.ReporteTraficoFinal<dynamic>("2000-01-01", "2000-12-31"), p.Codigo);
+            // Another order in the same unit, with the same reference and description, has a row of its own.
+            var codigo = Db.Unico("OT");
+            DAL.ADB.Update("INSERT INTO tra_ordenes_trabajo (Codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId) " +
+                "SELECT @codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId FROM tra_ordenes_trabajo WHERE Id = @OtId", new { codigo, p.OtId });
+            Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = Db.Valor<long>("SELECT Id FROM tra_ordenes_trabajo WHERE Codigo = @codigo", new { codigo }), GesDeptoTraficoId = Db.Valor<long>("SELECT GesDeptoTraficoId FROM tra_tareas WHERE TraOrdenTrabajoId = @OtId", new { p.OtId }), Numero = "1" });
+            Contiene(bl.ReporteTraficoFinal<dynamic>(Hoy, Manana), p.Codigo);
+            Contiene(bl.ReporteTraficoFinal<dynamic>(Hoy, Manana), codigo);
         }
 
         [Fact]
@@ -108,6 +115,9 @@ namespace BL.Tests.Reportes
         public void AnticiposYLegalizaciones()
         {
             Contiene(bl.ReporteAnticipoLegalizaciones<dynamic>(), p.Concepto);
+            // An advance with no settlement yet is listed too.
+            long anticipo = Db.Insertar("pro_presupuestos_anticipos", new { ProPresupuestoId = p.PresupuestoId, GesUsuarioId = p.UsuarioId, GenAnticipoEstadoId = 1, FechaCreacion = DateTime.Now });
+            Assert.Contains(Filas(bl.ReporteAnticipoLegalizaciones<dynamic>().Result), f => Convert.ToInt64(f["Numero_de_Anticipo"]) == anticipo);
             Contiene(bl.ReporteAnticipoLegalizacionesDesembolsado<dynamic>(), p.Concepto);
             var objet = bl.ReporteAnticipoLegalizacionesObjet<dynamic>(Hoy, Manana);
             Assert.Contains(Parte(objet, "Anticipos"), f => f["Observacion"]?.ToString() == p.Concepto);
