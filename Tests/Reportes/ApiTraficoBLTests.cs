@@ -63,9 +63,9 @@ namespace BL.Tests.Reportes
             NoContiene(bl.ReporteTraficoFinal<dynamic>("2000-01-01", "2000-12-31"), p.Codigo);
             // Another order in the same unit, with the same reference and description, has a row of its own.
             var codigo = Db.Unico("OT");
-            DAL.ADB.Update("INSERT INTO tra_ordenes_trabajo (Codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId) " +
-                "SELECT @codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId FROM tra_ordenes_trabajo WHERE Id = @OtId", new { codigo, p.OtId });
-            Db.Insertar("tra_tareas", new { TraOrdenTrabajoId = Db.Valor<long>("SELECT Id FROM tra_ordenes_trabajo WHERE Codigo = @codigo", new { codigo }), GesDeptoTraficoId = Db.Valor<long>("SELECT GesDeptoTraficoId FROM tra_tareas WHERE TraOrdenTrabajoId = @OtId", new { p.OtId }), Numero = "1" });
+            long otra = DAL.ADB.Insert("INSERT INTO tra_ordenes_trabajo (Codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId) " +
+                "SELECT @codigo, Referencia, Descripcion, GesEmpresaId, GesClienteId, GesUnidadNegocioId, GenEstadoOrdenTrabajoId, GesUsuarioDirectorId, GesUsuarioEjecutivoId, GesUsuarioId FROM tra_ordenes_trabajo WHERE Id = @OtId", new { codigo, p.OtId }).Value;
+            DAL.ADB.Insert("INSERT INTO tra_tareas (TraOrdenTrabajoId, GesDeptoTraficoId, Numero) SELECT @otra, GesDeptoTraficoId, Numero FROM tra_tareas WHERE TraOrdenTrabajoId = @OtId", new { otra, p.OtId });
             Contiene(bl.ReporteTraficoFinal<dynamic>(Hoy, Manana), p.Codigo);
             Contiene(bl.ReporteTraficoFinal<dynamic>(Hoy, Manana), codigo);
         }
